@@ -1,0 +1,35 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using DataStructure;
+using Infragistics.Windows.Ribbon;
+using Infragistics.Windows.Ribbon.Events;
+using Main.Card.Edit;
+using Main.Card.Item;
+using Main.Card.Preview;
+using Main.Card.Preview.EasyPreview;
+using Main.Card.Printer;
+using Main.Card.Span;
+using UiSupporting;
+using UiSupporting.UiUtilities;
+using UiSupporting.Utilities;
+using Main.Card.ViewModel;
+
+namespace Main.Card.ItemLayout {
+	/// <summary>
+	/// Marker types with no members of their own; the type lets these grids be told apart from
+	/// plain Grid instances.
+	/// </summary>
+	internal class PropertyInputGrid : Grid
+	{
+	}
+
+	internal class PropertyRowSpaceGrid : Grid {
+	}
+
+	internal class PropertyGroupContentGrid : Grid {
+	}
+
+	internal class PropertyInfoGrid : Grid {
+	}
+}

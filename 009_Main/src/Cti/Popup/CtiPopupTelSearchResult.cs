@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Threading;
+using CommonData;
+using DataStructure;
+using UiSupporting;
+using UiSupporting.DataGrid.SpecialFields;
+
+namespace Main.Cti.Popup
+{
+    /// <summary>
+    /// NoSearch differs from NotFound: no search was run at all.
+    /// </summary>
+    public enum CtiPopupTelSearchResult
+    {
+        None,
+        Found,
+        NotFound,
+        NoSearch,
+    }
+}

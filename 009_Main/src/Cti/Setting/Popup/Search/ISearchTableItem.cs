@@ -1,0 +1,10 @@
+using CommonData;
+using DataStructure;
+
+namespace Main.Cti.Setting.Popup.Search
+{
+    public interface ISearchTableItem
+    {
+        TableId ItemTableId { get; }
+    }
+}

@@ -1,0 +1,102 @@
+using DataStructure;
+using System;
+using System.Text.RegularExpressions;
+using UtilitiesLib.Basic;
+using UtilitiesLib.Format;
+
+namespace Main.Data
+{
+    public class ShortTextFormatter : IShortTextFormatter
+    {
+        private readonly ITelNoSplitter _telNoSplitter;
+
+        /// <summary>
+        /// Matches digit-only strings, including the empty string; \d also accepts non-ASCII
+        /// Unicode digits.
+        /// </summary>
+        private static readonly Regex NumRegex = new Regex(@"^\d*$", RegexOptions.Compiled);
+
+        /// <summary> コンストラクタ </summary>
+        public ShortTextFormatter(ITelNoSplitter telNoSplitter)
+        {
+            _telNoSplitter = telNoSplitter;
+        }
+
+        /// <summary> 表示変換を行う関数を返す </summary>
+        public Func<string, string> GetDisplayShortTextFunc(DataFormat format)
+        {
+            switch (format)
+            {
+                case DataFormat.なし:
+                    // A null function means the text is left unconverted.
+                    return null;
+                case DataFormat.半角:
+                    return StringUtility.ToHankaku;
+                case DataFormat.全角:
+                    return StringUtility.ToZenkaku;
+                case DataFormat.電話番号:
+                    return SplitTelNo;
+                case DataFormat.郵便番号:
+                    return SplitZipCode;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary> 正規化を行う関数を返す </summary>
+        public Func<string, string> GetNormalizeShortTextFunc(DataFormat format)
+        {
+            switch (format)
+            {
+                case DataFormat.なし:
+                    return null;
+                case DataFormat.半角:
+                    return StringUtility.ToHankaku;
+                case DataFormat.全角:
+                    return StringUtility.ToZenkaku;
+                // Both codes share one normalizer because each is stored without separators and
+                // re-split only for display.
+                case DataFormat.電話番号:
+                case DataFormat.郵便番号:
+                    // ハイフンをはずす
+                    return NormalizeCode;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary> 電話番号を分割した文字列を返す </summary>
+        public string SplitTelNo(string telNo)
+        {
+            return _telNoSplitter.Split(telNo);
+        }
+
+        /// <summary> 郵便番号を表す文字列に変換する </summary>
+        public string SplitZipCode(string zipCode)
+        {
+            // Null becomes an empty string for display, while NormalizeCode keeps null as null.
+            if (zipCode == null) return "";
+
+            // 3 桁以下なら変換しない
+            if (zipCode.Length <= 3) return zipCode;
+
+            // 数値文字列でない場合は変換しない
+            if (!NumRegex.IsMatch(zipCode)) return zipCode;
+
+            // Splits after the third digit, so "1234567" becomes "123-4567"; a shorter or longer
+            // all-digit string is still split there.
+            return $"{zipCode.Substring(0, 3)}-{zipCode.Substring(3)}";
+        }
+
+        /// <summary> コード文字列を正規化する </summary>
+        public static string NormalizeCode(string str)
+        {
+            if (str == null) return null;
+            str = StringUtility.ToHankaku(str);
+            // Hyphens are removed only after the half-width conversion, so full-width ones are
+            // removed too if ToHankaku turns them into either of these two characters.
+            str = str.Replace("-", "").Replace("ｰ", "");
+            return str.Trim();
+        }
+    }
+}

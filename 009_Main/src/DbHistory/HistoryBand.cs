@@ -1,0 +1,8 @@
+using DataStructure;
+using UiSupporting;
+using UiSupporting.DataGrid;
+using UiSupporting.DataGrid.Processing;
+
+namespace Main.DbHistory
+{
+}

@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+
+namespace Main.DbShare
+{
+    public partial class InputPcTokenHelpPane : UserControl
+    {
+        /// <summary>
+        /// InitializeComponent loads the XAML help content; without it the pane stays empty.
+        /// </summary>
+        public InputPcTokenHelpPane() => this.InitializeComponent();
+    }
+}

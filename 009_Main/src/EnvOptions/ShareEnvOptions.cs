@@ -1,0 +1,5 @@
+using CommonData;
+
+namespace Main.EnvOptions
+{
+}

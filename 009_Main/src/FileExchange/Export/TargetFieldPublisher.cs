@@ -1,0 +1,7 @@
+using CommonData;
+using DataStructure;
+using UiSupporting;
+
+namespace Main.FileExchange.Export
+{
+}

@@ -1,0 +1,12 @@
+using DataStructure;
+using Table = DataStructure.Table;
+
+namespace Main.LayoutKeeping.FieldDisplay
+{
+	/// <summary>
+	/// Node variant without a check box.
+	/// </summary>
+	public class FieldDisplayViewNodeNoCheck : FieldDisplayViewNode
+	{
+	}
+}

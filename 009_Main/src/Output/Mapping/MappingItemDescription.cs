@@ -1,0 +1,9 @@
+namespace Main.Output.Mapping
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class MappingItemDescription
+    {
+    }
+}

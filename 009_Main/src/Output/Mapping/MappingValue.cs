@@ -1,0 +1,6 @@
+using DataStructure;
+using UiSupporting;
+
+namespace Main.Output.Mapping
+{
+}

@@ -1,0 +1,7 @@
+namespace WebApiCommon.CtiActivation
+{
+    public class CtiConnectorResponse : WebApiResponse
+    {
+        public CtiActivationInfo ActivationInfo { get; set; }
+    }
+}
