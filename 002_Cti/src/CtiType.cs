@@ -71,5 +71,45 @@ namespace Cti
         [Name("シミュレータ")]
         [Sign("*")]
         Simulator = 7,
+
+        /// <summary>
+        /// ひかり電話(メタル) SIP連携
+        /// </summary>
+        [Name("ひかり電話(メタル)")]
+        [Sign("HM")]
+        HikariMetal = 9,
+
+        /// <summary>
+        /// モニター (着信数に数えない)
+        /// </summary>
+        Monitoring = 10,
+
+        /// <summary>
+        /// TAPIサーバーの内線
+        /// </summary>
+        TapiServerExtention = 11,
+
+        // Names the callers use for members above. The value is what settings store, so each
+        // keeps the value (and the attributes) of the member it stands for.
+
+        [Name(" ")]
+        [Sign("-")]
+        Uninitialized = None,
+
+        [Name("ひかりルーター")]
+        [Sign("H")]
+        FlatRate01 = Hikari,
+
+        [Name("アロハND5/6")]
+        [Sign("A5")]
+        Aloha = AlohaND5,
+
+        [Name("シミュレータ")]
+        [Sign("*")]
+        Tel = Simulator,
+
+        [Name("シミュレータ")]
+        [Sign("*")]
+        Other = Simulator,
     }
 }

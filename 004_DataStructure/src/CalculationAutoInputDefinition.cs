@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DataStructure.Calculation;
 using DataStructure.Util;
-using WebAPICommonModel;
 
 namespace DataStructure
 {

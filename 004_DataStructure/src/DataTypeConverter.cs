@@ -122,12 +122,12 @@ namespace DataStructure
 					 dataType == DataType.Number );
 		}
 
-		public static bool CanMakeIndex( DataType dataType )
+		public static bool CanMakeIndex( this DataType dataType )
 		{
 			return DataStructure.Impl.RecordIndexManager.CanMakeIndex( dataType );
 		}
 
-		public static bool IsLink( DataType dataType )
+		public static bool IsLink( this DataType dataType )
 		{
 			return ( dataType == DataType.TableLink ||
 					 dataType == DataType.AutoLink );

@@ -6,7 +6,6 @@ using DataStructure.EditLock;
 using DataStructure.Impl;
 using DataStructure.Net;
 using DataStructure.Permissions;
-using DataStructure.Search;
 using DataStructure.Serialization;
 using DataStructure.Storing;
 using System;
@@ -344,7 +343,7 @@ namespace DataStructure
 							field.CalculationAutoInput = field.CalculationAutoInput.ConvertCalculationFormula( field );
 						}
 					}
-					if( field.DataType == DataType.Numeric && field.AutoNumber != null )
+					if( field.DataType == DataType.Number && field.AutoNumber != null )
 					{
 						using( DebugSetting.BeginToSuppressVerifyEdit() )
 						{
@@ -611,7 +610,7 @@ namespace DataStructure
 			// to 42.
 			return string.Format( "db_age_{0}", age );
 		}
-		public static long ParseTransactionLogName( string name )
+		public static long ParseTransactionLogName( this string name )
 		{
 			var match = DbAgeRegex.Match( name );
 			if( match.Success == false )
@@ -648,6 +647,13 @@ namespace DataStructure
 		internal static void InvokeErrorOccurred( this IImplDatabase implDb, DbApiResult ret )
 		{
 			implDb.InvokeErrorOccurred( ret.Error, ret.IsFatal, ret.IsDbDeleted, ret.IsRestoration, ret.ResponseOption );
+		}
+		/// <summary>
+		/// The connection thread's form: an error is not fatal unless fatal is given.
+		/// </summary>
+		internal static void InvokeErrorOccurred( this IImplDatabase implDb, string msg, bool fatal = false, bool isDbDeleted = false, bool isRestoration = false )
+		{
+			implDb.InvokeErrorOccurred( msg, fatal, isDbDeleted, isRestoration, null );
 		}
 		public static void DebugLostEditLock( this IDatabase db )
 		{
@@ -758,7 +764,7 @@ namespace DataStructure
 				switch( propertyInfo.Name )
 				{
 				case nameof( IValueList.Db ):
-				case nameof( IValueList.FieldIds ):
+				case "FieldIds":
 					return false;
 				}
 			}

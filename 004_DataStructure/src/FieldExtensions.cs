@@ -176,7 +176,7 @@ namespace DataStructure
         /// <param name="record">レコード。</param>
         /// <param name="throwable">実行時例外が発生する可能性があるフィールド指定で例外を発生させるときは true。</param>
         /// <returns>計算済みセル値。</returns>
-        internal static CalculatedCellValue CalculateCell( this IImplField implField, IRecord record, bool throwable )
+        internal static CalculatedCellValue CalculateCell( this IImplField implField, IRecord record, bool throwable = false )
         {
             // A missing formula or an unbuilt property both give an invalid value rather than
             // throwing.
@@ -278,7 +278,7 @@ namespace DataStructure
         /// <param name="field">フィールド。</param>
         /// <param name="includeCalculation">計算を含むときは true。</param>
         /// <returns>自フィールドがリンクフィールドならば true。</returns>
-        public static bool IsLink( this IField field, bool includeCalculation )
+        public static bool IsLink( this IField field, bool includeCalculation = false )
         {
             // With includeCalculation, a calculation whose result is a link type also counts as a
             // link.

@@ -145,7 +145,7 @@ namespace DataStructure {
         /// For a multi-value field a non-null value becomes a one-element array that replaces the
         /// whole cell; null clears the cell.
         /// </summary>
-        public static bool SetValueAutoCommon(IField field, object value, Action<object> setAction) {
+        public static bool SetValueAutoCommon(this IField field, object value, Action<object> setAction) {
             Type type = field.GetCellType();
             if( value != null) {
                 if (!type.IsInstanceOfType(value)) {

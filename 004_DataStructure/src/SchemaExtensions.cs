@@ -73,7 +73,7 @@ namespace DataStructure {
             schema.ProcessFields( ClearCalculationPropertyResolved );
         }
         private static void ClearCalculationPropertyResolved(IField field) {
-            ICalculationProperty property = field.GetImplField().CalculationProperty;
+            CalculationProperty property = field.GetImplField().CalculationProperty;
             property?.ClearResolvedProperty();
         }
         /// <summary>

@@ -1,4 +1,3 @@
-using DataStructure.Handlers.DbOperations;
 using DataStructure.Impl;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using DataStructure.Handlers.SaveLoad;
 using System;
 
 namespace DataStructure {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.ComponentModel;
-using Infragistics.Collections;
 
 namespace Infragistics.Documents.Parsing
 {

@@ -1,4 +1,3 @@
-using Infragistics.Shared;
 using Infragistics.Windows;
 using Infragistics.Windows.Themes.Internal;
 using System.Windows.Resources;

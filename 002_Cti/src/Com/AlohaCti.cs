@@ -1,7 +1,6 @@
 using System;
 using System.IO.Ports;
 using System.Text.RegularExpressions;
-using CommonDataLib;
 
 namespace Cti.Com
 {

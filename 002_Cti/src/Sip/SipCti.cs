@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using CommonDataLib;
 using Independentsoft.Sip;
 using UtilitiesLib.Net;
 using UtilitiesLib.Tasks;

@@ -52,7 +52,7 @@ namespace Cti.Sip
 		{
 			var list = new List<SipInfo>();
 
-			var sipInfo = FindHikariRouter( DefaultHikariRouterIp );
+			var sipInfo = FindHikariRouter( HikariRouterIp );
 			if( sipInfo != null ) {
 				list.Add( sipInfo );
 			}
@@ -210,6 +210,11 @@ namespace Cti.Sip
 		}
 
 		private static readonly SipCtiManager Manager = new SipCtiManager();
+
+		/// <summary>
+		/// 検出で探すひかりルーターのアドレス (設定で変えられる)
+		/// </summary>
+		public string HikariRouterIp { get; set; } = DefaultHikariRouterIp;
 
 		/// <summary>
 		/// User-Agent ヘッダに設定する文字列

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Utilities;
 
 namespace DataStructure.Calculation {
     /// <summary>
@@ -1351,7 +1350,7 @@ namespace DataStructure.Calculation {
                             case DataType.ShortText:
                             case DataType.LongText:
                                 if (this._displayShortTextFunc == null) {
-                                    return this.GetArrayCalculationValueString;
+                                    return GetArrayCalculationValueString;
                                 } else {
                                     return this.GetArrayCalculationValueStringWithFormat;
                                 }

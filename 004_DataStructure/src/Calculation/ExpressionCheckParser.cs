@@ -1,7 +1,6 @@
 using Brirarel.DataCalc;
 using Infragistics.Documents.Parsing;
 using System.Text;
-using Symbols = CommonData.Symbols;
 using UtilitiesLib.Log;
 using Infragistics.Documents.Parsing.Tokenization;
 

@@ -105,7 +105,7 @@ namespace DataStructure.Calculation
         /// error when a cell is calculated, so the error surfaces at calculation time rather than
         /// here.
         /// </summary>
-        public CalculationProperty GetProperty(ITable thisTable, ICellValueType returnType)
+        public CalculationProperty GetProperty(ITable thisTable, ICellValueType returnType = null)
         {
             Func<CalculationContext, object> calcCellFunc;
             ParseErrorItem errItem;

@@ -314,7 +314,7 @@ namespace DataStructure.Calculation
             var elements = new List<string>();
 
             DataType actualDataType = parseResult.CellInfo.ActualDataType;
-            DataFormat dataFormat = parseResult.CellInfo.CellValueFormat?.DataFormat ?? DataFormat.General;
+            DataFormat dataFormat = parseResult.CellInfo.CellValueFormat?.DataFormat ?? DataFormat.None;
             ReferenceRecordAccessor referenceAccessor = parseResult.CellInfo.ReferenceRecordAccessor;
             // A missing reference falls back to the empty table id; the reference part is shown
             // only when that table is not deleted.
@@ -327,7 +327,7 @@ namespace DataStructure.Calculation
 
             elements.Add("データ型:" + NameAttribute.GetName(actualDataType));
 
-            if (dataFormat != DataFormat.General)
+            if (dataFormat != DataFormat.None)
                 elements.Add("書式:" + NameAttribute.GetName(dataFormat));
 
             if (!refTable.IsDeleted)

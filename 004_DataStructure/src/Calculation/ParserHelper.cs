@@ -6,8 +6,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using Infragistics.Documents.Parsing;
-using DataStructure.Calculation.CalculationFunction;
-using DataStructure.Calculation.CalculationFunction.Implement;
 using UtilitiesLib.Log;
 
 

@@ -53,7 +53,7 @@ namespace DataStructure.Calculation
         /// Records and fields are kept in two parallel lists; index i of each belongs to the same
         /// entry.
         /// </summary>
-        public void AddItem(IRecord record, IField field)
+        public void AddItem(IRecord record, IField field = null)
         {
             if (_items != null)
             {

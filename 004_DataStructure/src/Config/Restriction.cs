@@ -98,10 +98,10 @@ namespace DataStructure.Config
 				OptionType type = validOption.Type;
 				switch(type)
 				{
-					// Only CTIPopup and TotalRecord are known; any other option throws
+					// Only CtiCountMax and DbRecordsMax are known; any other option throws
 					// UnknownOptionException and stops at the first unknown one.
-					case OptionType.CTIPopup: this.CtiPopupCount = int.MaxValue; break;
-					case OptionType.TotalRecord: this.TotalRecordCount = 1000000; break;
+					case OptionType.CtiCountMax: this.CtiPopupCount = int.MaxValue; break;
+					case OptionType.DbRecordsMax: this.TotalRecordCount = 1000000; break;
 					default: throw new UnknownOptionException(type);
 				}
 			}

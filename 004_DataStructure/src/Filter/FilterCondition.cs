@@ -7,8 +7,7 @@ using System.Linq;
 using System.Text;
 using UtilitiesLib.Basic;
 
-using static DataStructure.DefinitionConstants;
-using static DataStructure.DefinitionConstants.FilterOperator;
+using static DataStructure.Filter.FilterOperator;
 
 #endregion Using Directives
 

@@ -101,12 +101,12 @@ namespace DataStructure.History
       }
 
       /// <summary>
-      /// This deserializes the item's JSON Content with no type name. Malformed or mismatched
-      /// content fails inside JsonUtility.
+      /// This deserializes the item's plain JSON Content (the type is given, the JSON names none).
+      /// Malformed or mismatched content gives null from JsonUtility.
       /// </summary>
       public static DbHistoryContent Get(WebApiCommon.Db.DbHistoryPack.Item item)
       {
-         return (DbHistoryContent)JsonUtility.StringDeserialize(item.Content, typeof(DbHistoryContent), noTypeName: true);
+         return (DbHistoryContent)JsonUtility.StringDeserialize(item.Content, typeof(DbHistoryContent));
       }
 
       /// <summary>

@@ -12,7 +12,7 @@ namespace DataStructure.History
 		/// Turned into a SpaceUserId by GetUserId; SetFromMetadata ignores the result when it is
 		/// empty.
 		/// </summary>
-		SpaceUserIdParam User { get; }
+		int User { get; }
 
 		TerminalNameInfo TerminalName { get; }
 

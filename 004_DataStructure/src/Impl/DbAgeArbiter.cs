@@ -17,7 +17,7 @@ namespace DataStructure.Impl
 
         private readonly LockInfo _lockInfo = new LockInfo();
 
-        private static readonly Log.Logger Log = UtilitiesLib.Log.Logger.Get(nameof(DbAgeArbiter));
+        private static readonly UtilitiesLib.Log.Logger Log = UtilitiesLib.Log.Logger.Get(nameof(DbAgeArbiter));
 
         private class LockInfo
         {

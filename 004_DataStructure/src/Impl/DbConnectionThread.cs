@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using CommonData;
-using DataStructure.IO;
 using DataStructure.Net;
 using DataStructure.Serialization;
 using UtilitiesLib.IO;

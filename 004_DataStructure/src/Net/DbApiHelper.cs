@@ -1,9 +1,7 @@
 namespace DataStructure.Net;
 
 using CommonData;
-using DataCalc;
 using DataStructure.Impl;
-using DataStructure.Net.StorageServices.StorageApi;
 using DataStructure.Serialization;
 using System;
 using System.Collections.Generic;
@@ -17,7 +15,6 @@ using UtilitiesLib.Basic;
 using UtilitiesLib.IO;
 using UtilitiesLib.Log;
 using UtilitiesLib.Tasks;
-using UtilitiesLib.Time;
 using WebApiCommon.Db;
 using WebApiCommon.ShareSpace;
 using WebApiCommon;
@@ -281,7 +278,7 @@ internal class DbApiHelper
     }
 
     /// <summary>共有スペースからダウンロード専用はサーバに即刻切断された時のために Restart させる。originalDbApp,export からダウンしてくる時は仕様的にサーバは切断しないので、ダウンロードフラグで判定はしない</summary>
-    private DbLoginType GetLoginType() => (DbDownloading) ? DbLoginType.DownloadOnly : DbLoginType.Normal;
+    private DbLoginType GetLoginType() => (DbDownloading) ? DbLoginType.Download : DbLoginType.Normal;
 
     private async Task<bool> UpdateTopicSubscriptionAsync(SessionInfo info)
     {
@@ -663,7 +660,7 @@ internal class DbApiHelper
         {
             throw new NetworkException("通信エラーです。", e.Message);
         }
-        var request = new BinaryDataRequest { Operation = BinaryDataOperation.Add, CategoryName = categoryName, BlobName = blobName };
+        var request = new BinaryDataRequest { Operation = BinaryDataOperation.StoreData, CategoryName = categoryName, BlobName = blobName };
         var response = await PostAsync<BinaryDataResponse, BinaryDataRequest>("OperateBinaryData", request).ConfigureAwait(false);
         var r = DbApiResult.FromResponse(response);
         if (r.HasError) { throw new NetworkException("通信エラーです。", r.OrgErrorMsg ?? r.Error); }
@@ -673,7 +670,7 @@ internal class DbApiHelper
 
     public async Task<byte[]> GetBinaryDataAsync(string categoryName, long id)
     {
-        var request = new BinaryDataRequest { Operation = BinaryDataOperation.Get, CategoryName = categoryName, DataId = id };
+        var request = new BinaryDataRequest { Operation = BinaryDataOperation.GetBlobName, CategoryName = categoryName, DataId = id };
         var response = await PostAsync<BinaryDataResponse, BinaryDataRequest>("OperateBinaryData", request).ConfigureAwait(false);
         var r = DbApiResult.FromResponse(response);
         if (r.HasError) { throw new NetworkException("通信エラーです。", r.OrgErrorMsg ?? r.Error); }

@@ -1,7 +1,6 @@
 using System;
 using DataStructure.Keys;
 using UtilitiesLib.Basic;
-using WebApiCommon.DataClasses;
 using WebApiCommon.ShareSpace.Permissions;
 
 namespace DataStructure.Permissions

@@ -14,7 +14,7 @@ namespace DataStructure.RecordOrdering
 		/// ID順序情報があるか判定
 		/// </summary>
 		public bool HasOrderInfo => MaxOrderedId > 0;
-		public RecordOrder(RecordId[] orderedIds)
+		public RecordOrder(RecordId[] orderedIds = null)
 		{
 			if (orderedIds == null || orderedIds.Length == 0)
 			{

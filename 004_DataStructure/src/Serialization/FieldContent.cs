@@ -429,7 +429,7 @@ namespace DataStructure.Serialization
 					context.Update(VersionInfo.Ver2_2_0);
 				}
 			}
-			if (FunctionButton == (int)FunctionButtonType.TextMemo)
+			if (FunctionButton == (int)FunctionButtonType.Mailer)
 			{
 				context.Update(VersionInfo.Ver2_2_0);
 			}

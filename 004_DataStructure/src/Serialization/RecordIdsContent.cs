@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Collections.Generic;
-using Utilities;
 using DataStructure.Keys;
 
 namespace DataStructure.Serialization

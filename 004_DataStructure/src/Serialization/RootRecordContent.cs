@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using DataStructure.Keys;
 using DataStructure.Impl;
-using DataStructure.Serialization.UserInfo;
 using UtilitiesLib.IO;
 
 namespace DataStructure.Serialization
@@ -123,7 +122,7 @@ namespace DataStructure.Serialization
 					continue;
 				}
 				recordContext.SetCurrentField(field);
-				object cell = record.GetCell(field.Id, mustDefify: false);
+				object cell = record.GetCell(field.Id, rawMode: true);
 				// Null cells are left out, so on reading an absent index means the cell stays
 				// unset.
 				if (cell != null)

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using DataStructure.RecordOrdering;
+using DataStructure.AutoNumber;
 
 namespace DataStructure.Serialization
 {

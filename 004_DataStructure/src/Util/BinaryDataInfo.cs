@@ -1,4 +1,3 @@
-using DataStructure.Handlers.DbOperations;
 using System;
 using System.Collections.Generic;
 using System.IO;

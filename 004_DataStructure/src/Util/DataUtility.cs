@@ -108,7 +108,7 @@ namespace DataStructure.Util {
             return DateTime.TryParse(str, out ret);
         }
 
-        public static T[] DuplicateArray<T>(T[] arr, object context = null) {
+        public static T[] DuplicateArray<T>(this T[] arr, object context = null) {
             if (arr == null) return null;
             // Clone gives a new array; elements are then copied one by one so the result shares no
             // mutable items.
@@ -120,7 +120,7 @@ namespace DataStructure.Util {
             return arr;
         }
 
-        public static List<T> DuplicateList<T>(List<T> list, object context = null) {
+        public static List<T> DuplicateList<T>(this List<T> list, object context = null) {
             if (list == null) return null;
 
             // Copying the list first leaves the caller's list untouched while its items are
@@ -133,7 +133,7 @@ namespace DataStructure.Util {
             return list;
         }
 
-        public static Dictionary<TKey, TValue> DuplicateDictionary<TKey, TValue>(Dictionary<TKey, TValue> dic, object context = null) {
+        public static Dictionary<TKey, TValue> DuplicateDictionary<TKey, TValue>(this Dictionary<TKey, TValue> dic, object context = null) {
             if (dic == null) return null;
 
             var ret = new Dictionary<TKey, TValue>(dic.Count);

@@ -10,8 +10,8 @@ namespace UtilitiesLib.Basic {
 		/// Assumes 96 pixels per inch and 25.4 mm per inch, so 96 px is 25.4 mm and 1 mm is about
 		/// 3.78 px.
 		/// </summary>
-		public static double PxToMillimeter(double px) { return px * 25.4 / 96; }
-		public static double MillimeterToPx(double mm) { return mm * 96 / 25.4; }
+		public static double PxToMillimeter(this double px) { return px * 25.4 / 96; }
+		public static double MillimeterToPx(this double mm) { return mm * 96 / 25.4; }
 		public static double InchToMillimeter(double inch) { return inch * 25.4; }
 		public static double MillimeterToInch(double mm) { return mm / 25.4; }
 

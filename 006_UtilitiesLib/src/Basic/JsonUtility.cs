@@ -36,11 +36,11 @@ namespace UtilitiesLib.Basic {
 
 		/// <summary>シリアライズしてクローンする</summary>
 		[return: NotNullIfNotNull("obj")]
-		public static T? SerializingClone<T>(T? obj) where T : class =>
+		public static T? SerializingClone<T>(this T? obj) where T : class =>
 			obj == null ? null : Deserialize<T>(Serialize(obj))!;
 
 		/// <summary>両者をシリアライズして一致するかを判定する</summary>
-		public static bool SerializingCompare(object? a, object? b) {
+		public static bool SerializingCompare(this object? a, object? b) {
 			if (a == null && b == null) return true;
 			if (a == null || b == null) return false;
 
@@ -108,9 +108,9 @@ namespace UtilitiesLib.Basic {
 		}
 
 		/// <summary>オブジェクトをJsonにしてから、バイト列に変換する</summary>
-		public static byte[] Serialize(object obj, bool compress = false, Type? type = null) {
+		public static byte[] Serialize(object obj, bool isCompress = false, Type? type = null) {
 			using var ms = new MemoryStream();
-			if (compress) {
+			if (isCompress) {
 				// The deflate stream must be disposed before ToArray, or the trailing compressed
 				// block is missing.
 				using (var ds = new DeflateStream(ms, CompressionMode.Compress))
@@ -132,8 +132,8 @@ namespace UtilitiesLib.Basic {
 		}
 
 		/// <summary>Json文字列でシリアライズされたバイト列を、オブジェクトに復元する</summary>
-		public static T? Deserialize<T>(byte[] bytes, bool compress = false) where T : class =>
-			Deserialize(bytes, typeof(T), compress) as T;
+		public static T? Deserialize<T>(byte[] bytes, bool isCompress = false) where T : class =>
+			Deserialize(bytes, typeof(T), isCompress) as T;
 
 		/// <summary>Json文字列でシリアライズされたバイト列を、オブジェクトに復元する</summary>
 		public static object? Deserialize(byte[] bytes, Type type, bool compress = false) {

@@ -48,7 +48,7 @@ namespace UtilitiesLib.Basic {
 		}
 
 		/// <summary>有効桁数で丸めた数値を得る</summary>
-		public static double RoundToCompare(double d) {
+		public static double RoundToCompare(this double d) {
 			if (d.Equals(0.0)) return 0.0;
 			// l is the decimal exponent; for example 1234.5 gives l = 3, so it rounds to 10
 			// decimals, keeping about 14 significant digits.
@@ -65,7 +65,7 @@ namespace UtilitiesLib.Basic {
 			RoundToCompare(d1).Equals(RoundToCompare(d2));
 
 		/// <summary>配列要素が等しいか評価する</summary>
-		public static bool ArrayEquals(Array? arr1, Array? arr2) {
+		public static bool ArrayEquals(this Array? arr1, Array? arr2) {
 			if (arr1 == null && arr2 == null) return true;
 			if (arr1 == null || arr2 == null) return false;
 			if (arr1.Length != arr2.Length) return false;

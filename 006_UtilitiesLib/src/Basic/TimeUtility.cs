@@ -226,7 +226,7 @@ namespace UtilitiesLib.Basic
             return new DateTime(year, month, day);
         }
 
-        public static DateTime TruncateSec(DateTime dateTime)
+        public static DateTime TruncateSec(this DateTime dateTime)
         {
             return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, dateTime.Second);
         }

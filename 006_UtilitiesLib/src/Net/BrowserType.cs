@@ -7,6 +7,11 @@ namespace UtilitiesLib.Net
     /// </summary>
     public enum BrowserType
     {
+        /// <summary>
+        /// No browser chosen yet (for example, when none or several are running at first use).
+        /// </summary>
+        [Name("未設定")]
+        NotSet = -1,
         [Name("Windows既定のブラウザ")]
         OsStandard ,
         [Name("Microsoft Edge")]

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using CommonData.Def;
-using CommonData.Model;
 
 namespace DataStructure.Calculation.Function
 {

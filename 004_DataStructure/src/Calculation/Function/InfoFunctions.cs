@@ -1,6 +1,3 @@
-using CommonData.Def;
-using CommonData.Model;
-using Parser;
 
 namespace DataStructure.Calculation.Function
 {
@@ -40,7 +37,7 @@ namespace DataStructure.Calculation.Function
         [FunctionUsage("エラー調査", "値", "論理値(BOOL)", "値がエラーかどうかを返します。")]
         public static ParseResult IsError(FunctionArgs args)
         {
-            var calcFunc = args.GetParamCalcFunc(0);
+            var calcFunc = args.GetParamCalcFunc(0, true);
             return FunctionHelper.GetParseResultForFunction(calcContext =>
             {
                 try

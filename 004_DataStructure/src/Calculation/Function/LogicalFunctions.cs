@@ -1,5 +1,4 @@
 using System;
-using CommonData.Helper;
 
 namespace DataStructure.Calculation.Function
 {

@@ -1,4 +1,3 @@
-using CommonLibrary.DataStructure;
 using System;
 using UtilitiesLib.Basic;
 

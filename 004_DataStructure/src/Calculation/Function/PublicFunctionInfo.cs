@@ -1,4 +1,3 @@
-using CommonLibrary.DataStructure;
 using System;
 using System.Linq;
 using UtilitiesLib.Basic;

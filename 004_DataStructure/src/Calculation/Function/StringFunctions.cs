@@ -3,7 +3,7 @@ using UtilitiesLib.Basic;
 using static DataStructure.Calculation.CalculationHelper;
 using static DataStructure.Calculation.CalculationValueExtensions;
 using static DataStructure.Calculation.CalculationException;
-using static DataStructure.Parse.ParserHelper;
+using static DataStructure.Calculation.ParserHelper;
 using System;
 using System.Globalization;
 

@@ -7,7 +7,6 @@ namespace DataStructure.Impl.Dummy
     using DataStructure.Config;
     using DataStructure.EditLock;
     using DataStructure.Net;
-    using DataStructure.Share;
     using DataStructure.Storing;
     using DataStructure.UserControl;
     using UtilitiesLib;

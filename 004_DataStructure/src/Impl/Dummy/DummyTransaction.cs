@@ -5,7 +5,6 @@ namespace DataStructure.Impl.Dummy
    using DataStructure.EditLock;
    using DataStructure.Serialization;
    using WebApiCommon.Db;
-   using DataStructure.Share;
    using DataStructure.UserControl;
 
    /// <summary>

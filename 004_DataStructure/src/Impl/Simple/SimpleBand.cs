@@ -61,7 +61,7 @@ namespace DataStructure.Impl.Simple
 
 		public SimpleBand(SimpleTable table, BandContent? content = null)
 		{
-			Id = content?.Id ?? default;
+			Id = BandId.Get(table, content?.Id ?? 0);
 			// Field index 0 is reserved, so cell index is field index minus this offset; e.g.
 			// field 3 is stored in cells[2].
 			_indexOffset = 1;

@@ -12,7 +12,6 @@ using DataStructure.Serialization;
 using DataStructure.Storing;
 using DataStructure.UserControl;
 using DataStructure.Util;
-using DataStructure.View;
 using UtilitiesLib.Basic;
 using UtilitiesLib.IO;
 using UtilitiesLib.Log;
@@ -20,7 +19,6 @@ using UtilitiesLib.Threading;
 using UtilitiesLib.Tasks;
 using UtilitiesLib.Collections;
 using DataStructure.Config;
-using UtilitiesLib.Formatting;
 using WebApiCommon;
 using WebApiCommon.Db;
 using WebApiCommon.ShareSpace;
@@ -742,7 +740,7 @@ namespace DataStructure.Impl.Simple
 
 					response = await _dbApiHelper.CommitAsync(
 						age, shareSettingAge, serverLockNos, committingData );
-					if( !this.CheckResponse( response, realTransaction ) )
+					if( !CheckResponse( response, realTransaction ) )
 					{
 						return -1;
 					}

@@ -9,9 +9,6 @@ using DataStructure.Storing;
 using DataStructure.Filter;
 using DataStructure.Conversion;
 using DataStructure.RecordOrdering;
-using DataStructure.EntityInstance;
-using DataStructure.Formatting;
-using DataStructure.ImportExport.ExportToCsv;
 using UtilitiesLib;
 using System.Diagnostics;
 
@@ -209,7 +206,7 @@ namespace DataStructure.Impl.Simple
 
       internal void SetLinksForRecords()
       {
-         var updater = _linkManager.CreateUpdater(SimpleRootRecord.UpdateLink, updateInvoker: true);
+         var updater = _linkManager.CreateUpdater(SimpleRootRecord.UpdateLink, tableLinkOnly: true);
          // A null updater means there are no link definitions, so nothing needs touching.
          if (updater == null)
             return;
@@ -222,7 +219,7 @@ namespace DataStructure.Impl.Simple
 
       internal void ClearLinksForRecords()
       {
-         var updater = _linkManager.CreateUpdater(SimpleRootRecord.UpdateLink, updateInvoker: true);
+         var updater = _linkManager.CreateUpdater(SimpleRootRecord.UpdateLink, tableLinkOnly: true);
          if (updater == null)
             return;
          ProcessAllRecords(record =>

@@ -1119,7 +1119,7 @@ namespace DataStructure.Impl.Simple
             {
                 ApplyValueList(pair.Key, pair.Value, age, false);
             }
-            _assignedAddingValueListDataList.ForEach(pair => ApplyValueList(pair.Id, pair.Data, age, true));
+            _assignedAddingValueListDataList.ForEach(pair => ApplyValueList(pair.Id.Value, pair.Data, age, true));
 
             // Records are applied after value lists and schemas, so they meet the final layout.
             // Record order is applied last, after all record additions and deletions.
@@ -1308,7 +1308,7 @@ namespace DataStructure.Impl.Simple
 
             foreach (var pair in _assignedAddingValueListDataList)
             {
-                transactionSerializer.WriteAssignedAddingValueList(pair.Id, pair.Data);
+                transactionSerializer.WriteAssignedAddingValueList(pair.Id.Value, pair.Data);
             }
             foreach (var pair in _addingValueListDataList)
             {

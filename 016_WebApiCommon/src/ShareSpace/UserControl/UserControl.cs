@@ -321,7 +321,7 @@ namespace WebApiCommon.ShareSpace.UserControl
 
         public UserLoginErrorType ErrorType { get; set; }
 
-        public bool Continuable => ErrorType != UserLoginErrorType.None;
+        public bool Continuable => ErrorType != UserLoginErrorType.Other;
 
         public string ErrorMsg { get; set; }
 

@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using DataStructure;
+using DataStructure.Config;
+using DataStructure.Serialization;
+
+namespace Brirarel.Tests.DataStructure
+{
+    /// <summary>
+    /// A database in a temporary folder, made and opened the way Main does it
+    /// (MainContainer.CreateDatabase, DbCreator.CreateTables, DemoData's RecordCreator).
+    /// </summary>
+    internal sealed class TestDb : IDisposable
+    {
+        public string Dir { get; }
+        public IDatabase Db { get; private set; }
+
+        public TestDb(Restriction restriction = null)
+        {
+            Dir = Path.Combine(Path.GetTempPath(), "ds-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+            Db = Open(restriction);
+            Db.CompleteLoad(true);
+        }
+
+        private IDatabase Open(Restriction restriction)
+        {
+            return DbFactoryCreator.GetDbFactory(DbFactoryCreator.Algorism.Normal)
+                .CreateStandaloneDatabase(new DataSerializer(Path.Combine(Dir, "db")), restriction ?? Restriction.GetStandard(), "test-pc");
+        }
+
+        /// <summary>Saves, closes and loads the database again from its folder.</summary>
+        public void Reopen()
+        {
+            Db.Save(true);
+            Db.Close();
+            Db = Open(null);
+            Assert(Db.Load());
+            Db.CompleteLoad();
+        }
+
+        private static void Assert(bool ok)
+        {
+            if (!ok) throw new InvalidOperationException("load failed");
+        }
+
+        public ITransaction Begin()
+        {
+            var lockResult = Db.EditLockAsync().Result;
+            return Db.CreateTransaction(lockResult.LockNo);
+        }
+
+        /// <summary>Adds a table whose root band holds the given fields (name, type, formula).</summary>
+        public ITable AddTable(string name, params (string Name, DataType Type, string Formula)[] fields)
+        {
+            var transaction = Begin();
+            ITable table;
+            using (Db.BeginAccessLock())
+            {
+                table = transaction.Db.CreateTable();
+                table.Name = name;
+                var list = fields.Select(f =>
+                {
+                    var field = table.CreateField();
+                    field.Name = f.Name;
+                    field.DataType = f.Type;
+                    if (f.Formula != null) field.CalculationFormula = f.Formula;
+                    return field;
+                }).ToList();
+                table.GetRootBand().SetFields(list);
+                table.Schema.CaptionFieldId = list[0].Id;
+                table.Schema.ClearCalculationProperty();
+                table.Schema.SetCalculationProperty(null);
+                transaction.AddingTable(table);
+            }
+            Db.Commit(transaction);
+            return Db.FindTable(name);
+        }
+
+        /// <summary>Adds one record per row; each row gives the values of the named fields.</summary>
+        public void AddRecords(ITable table, string[] fieldNames, params object[][] rows)
+        {
+            var transaction = Begin();
+            using (Db.BeginAccessLock())
+            {
+                foreach (var row in rows)
+                {
+                    var record = table.CreateRecord();
+                    transaction.AddingRecord(table.Id, record);
+                    for (int i = 0; i < fieldNames.Length; i++)
+                    {
+                        record.AddValueAuto(table.FindRootField(fieldNames[i]), row[i]);
+                    }
+                }
+            }
+            Db.Commit(transaction);
+        }
+
+        public object[] Column(ITable table, string fieldName)
+        {
+            table = Db.FindTable(table.Name);
+            var field = table.FindRootField(fieldName);
+            return table.GetAllRecordIdList().Select(id => table.GetRecord(id).GetCell(field.Id)).ToArray();
+        }
+
+        public void Dispose()
+        {
+            try { Db?.Close(); } catch (Exception) { }
+            try { Directory.Delete(Dir, true); } catch (Exception) { }
+        }
+    }
+}
