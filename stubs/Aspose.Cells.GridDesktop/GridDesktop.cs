@@ -41,12 +41,6 @@ namespace Aspose.Cells.GridDesktop
 
     public class CellRangeEventArgs : EventArgs
     {
-        public CellRangeEventArgs(CellRange range)
-        {
-            Range = range;
-        }
-
-        public CellRange Range { get; }
     }
 
     public class GridDesktop : Control
@@ -64,7 +58,7 @@ namespace Aspose.Cells.GridDesktop
 
         public bool SheetsBarVisible { get; set; } = true;
 
-        public System.Drawing.Font DefaultCellFont { get; set; } = new System.Drawing.Font(FontFamily.GenericSansSerif, 11);
+        public System.Drawing.Font DefaultCellFont { get; } = new System.Drawing.Font(FontFamily.GenericSansSerif, 11);
 
         public event EventHandler<WorkBookEvents> FinishLoadFile;
         public event EventHandler<WorkBookEvents> FinishCalculate;
@@ -123,7 +117,7 @@ namespace Aspose.Cells.GridDesktop
 
         internal void OnFocusedCellChanged(GridCell cell) => FocusedCellChanged?.Invoke(this, new CellEventArgs(cell));
 
-        internal void OnSelectedCellRangeChanged(CellRange range) => SelectedCellRangeChanged?.Invoke(this, new CellRangeEventArgs(range));
+        internal void OnSelectedCellRangeChanged() => SelectedCellRangeChanged?.Invoke(this, new CellRangeEventArgs());
 
         protected override void OnDoubleClick(EventArgs e)
         {

@@ -59,6 +59,7 @@ namespace Aspose.Cells.GridDesktop
             _selection.Clear();
             _selection.Add(MergeOf(row, column) ?? new CellRange(this, row, column, row, column));
             _desktop.OnFocusedCellChanged(GetFocusedCell());
+            _desktop.OnSelectedCellRangeChanged();
         }
 
         public ArrayList GetAllSelectedRanges() => new ArrayList(_selection);

@@ -30,7 +30,6 @@ namespace Aspose.Cells
     public enum LoadFormat
     {
         Auto,
-        Xlsx,
         SpreadsheetML,
     }
 
@@ -106,7 +105,7 @@ namespace Aspose.Cells
             return new MemoryStream(buffer.ToArray());
         }
 
-        internal void SetBook(XLWorkbook book)
+        private void SetBook(XLWorkbook book)
         {
             Book = book;
             Worksheets = new WorksheetCollection(this);

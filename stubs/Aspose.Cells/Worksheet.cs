@@ -31,11 +31,7 @@ namespace Aspose.Cells
 
         public PageSetup PageSetup { get; }
 
-        public string Name
-        {
-            get => XLSheet.Name;
-            set => XLSheet.Name = value;
-        }
+        public string Name => XLSheet.Name;
 
         public int Index => XLSheet.Position - 1;
 
@@ -72,7 +68,6 @@ namespace Aspose.Cells
     public enum CopyFormatType
     {
         SameAsAbove,
-        SameAsBelow,
         Clear,
     }
 

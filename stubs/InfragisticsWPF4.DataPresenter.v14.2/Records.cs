@@ -282,14 +282,14 @@ namespace Infragistics.Windows.DataPresenter
 
     public class VisibleDataBlock
     {
-        public VisibleDataBlock(IList<Record> records, IList<Field> fields)
+        public VisibleDataBlock(List<Record> records, List<Field> fields)
         {
             Records = records;
             Fields = fields;
         }
 
-        public IList<Record> Records { get; }
-        public IList<Field> Fields { get; }
+        public List<Record> Records { get; }
+        public List<Field> Fields { get; }
     }
 
     public abstract class UndeleteRecordsStrategy

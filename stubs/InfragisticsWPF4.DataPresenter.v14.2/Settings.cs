@@ -42,10 +42,13 @@ namespace Infragistics.Windows.DataPresenter
     public enum ScrollingMode { Default, Immediate, Deferred, DeferredWithScrollTips }
     public enum SortEvaluationMode { Default, Auto, Manual, UseCollectionView }
     public enum SortStatus { NotSorted, Ascending, Descending }
+    public enum SelectionType { Default, None, Single, Extended, ExtendedAutoDrag, SingleAutoDrag, Range }
 
     public struct FieldLength
     {
         public FieldLength(double value) : this(value, FieldLengthUnitType.Pixel) { }
+
+        public FieldLength(FieldLength other) : this(other.Value, other.UnitType) { }
 
         public FieldLength(double value, FieldLengthUnitType unitType)
         {

@@ -265,8 +265,6 @@ namespace Infragistics.Windows.Controls
     public class ExpansionIndicator : ToggleButton { }
 
     public enum ItemContainerGenerationMode { Virtualize, Recycle, PreLoad, LazyLoad }
-
-    public enum SelectionType { Default, None, Single, Extended, ExtendedAutoDrag, SingleAutoDrag, Range }
 }
 
 namespace Infragistics.Windows.Ribbon

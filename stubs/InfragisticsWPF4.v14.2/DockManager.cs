@@ -42,6 +42,8 @@ namespace Infragistics.Windows.DockManager
         public PaneLocation PaneLocation { get; set; }
         public bool IsActivePane { get; internal set; }
         public bool IsActiveDocument { get; internal set; }
+        internal long LastActivated { get; private set; }
+        private static long _activationCount;
 
         public event EventHandler<PaneClosingEventArgs> Closing;
         public event EventHandler<PaneClosedEventArgs> Closed;
@@ -50,6 +52,7 @@ namespace Infragistics.Windows.DockManager
         /// <summary>Makes this the active pane (and the active document of its host), and focuses it.</summary>
         public bool Activate()
         {
+            LastActivated = ++_activationCount;
             foreach (var pane in AllPanes())
             {
                 pane.IsActivePane = pane == this;
@@ -158,6 +161,13 @@ namespace Infragistics.Windows.DockManager
         public ContentPane ActivePane => GetPanes().FirstOrDefault(p => p.IsActivePane);
 
         public event EventHandler<PaneDragStartingEventArgs> PaneDragStarting;
+
+        /// <summary>The content panes in activation order (most recently activated first) or in visible order.</summary>
+        public IEnumerable<ContentPane> GetPanes(PaneNavigationOrder order)
+        {
+            var panes = GetPanes().ToList();
+            return order == PaneNavigationOrder.ActivationOrder ? panes.OrderByDescending(p => p.LastActivated).ToList() : panes;
+        }
 
         /// <summary>All content panes of the split panes and of the content (document host).</summary>
         internal IEnumerable<ContentPane> GetPanes()

@@ -1,5 +1,8 @@
+using System;
 using System.Linq;
 using DataStructure;
+using DataStructure.Calculation;
+using DataStructure.Config;
 using Xunit;
 
 namespace Brirarel.Tests.DataStructure
@@ -17,6 +20,73 @@ namespace Brirarel.Tests.DataStructure
 
             Assert.Equal(new object[] { "山田", "佐藤" }, t.Column(table, "名前"));
             Assert.Equal(new object[] { 1200d, 80d }, t.Column(table, "金額"));
+        }
+            [Fact]
+        public void CalculationFieldComputesFromItsFormula()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("商品",
+                ("名前", DataType.ShortText, null), ("単価", DataType.Number, null), ("数量", DataType.Number, null),
+                ("金額", DataType.Calculation, "[単価]*[数量]+1"),
+                ("表示", DataType.Calculation, "[名前] & \"様\""),
+                ("切上", DataType.Calculation, "ROUNDUP([単価]/3, 0)"));
+            t.AddRecords(table, new[] { "名前", "単価", "数量" }, new object[] { "りんご", 100d, 3d });
+
+            Assert.Equal(301d, t.Column(table, "金額").Single());
+            Assert.Equal("りんご様", t.Column(table, "表示").Single());
+            Assert.Equal(34d, t.Column(table, "切上").Single());
+        }
+
+        [Fact]
+        public void BadFormulaReportsItsSyntaxError()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("商品", ("単価", DataType.Number, null));
+
+            // As FormulaSetting.ParseExpression parses what the formula window holds.
+            ExpressionResult result;
+            using (t.Db.BeginAccessLock())
+            {
+                var position = new BandPosition(table, table.GetRootBand());
+                result = ExpressionParserSelector.ForType(ExpressionType.CalculationDataType, position, new RefTableDictionary(table), t.Db)
+                    .Parse("[単価] * ", null);
+            }
+
+            Assert.True(result.HasError);
+            Assert.Equal(CalculationException.ErrorType.InvalidSyntax, result.Errors[0].Type);
+        }
+
+        [Fact]
+        public void StandardEditionRefusesTheRecordPastItsLimit()
+        {
+            var restriction = Restriction.GetStandard();
+            using var t = new TestDb(restriction);
+            var table = t.AddTable("顧客", ("名前", DataType.ShortText, null));
+            var rows = Enumerable.Range(0, restriction.TotalRecordCount).Select(i => new object[] { "n" + i }).ToArray();
+            t.AddRecords(table, new[] { "名前" }, rows);
+
+            var e = Assert.Throws<RestrictionException>(() => t.AddRecords(table, new[] { "名前" }, new object[] { "over" }));
+
+            Assert.Equal(Restriction.Type.TotalRecordCount, e.RestrictionType);
+            Assert.Equal(restriction.TotalRecordCount, t.Db.FindTable("顧客").GetAllRecordIdList().Count);
+        }
+
+        [Fact]
+        public void EditLockHeldByOneTransactionRefusesAnother()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("顧客", ("名前", DataType.ShortText, null));
+            t.AddRecords(table, new[] { "名前" }, new object[] { "山田" });
+            var id = t.Db.FindTable("顧客").GetAllRecordIdList().Single();
+
+            var first = t.Db.EditLockAsync(table.Id, id).Result;
+            // A lock the client lock manager refuses comes back as no task at all.
+            var second = t.Db.EditLockAsync(table.Id, id);
+
+            Assert.True(first.IsSuccess);
+            Assert.Null(second);
+            t.Db.EditUnlockAsync(first.LockNo).Wait();
+            Assert.True(t.Db.EditLockAsync(table.Id, id).Result.IsSuccess);
         }
     }
 }

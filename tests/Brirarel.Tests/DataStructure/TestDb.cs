@@ -93,6 +93,8 @@ namespace Brirarel.Tests.DataStructure
                         record.AddValueAuto(table.FindRootField(fieldNames[i]), row[i]);
                     }
                 }
+                // As DemoData and the record editors do before committing.
+                transaction.Check();
             }
             Db.Commit(transaction);
         }
