@@ -14,7 +14,6 @@ using Brirarel;
 using Main.Data;
 using UtilitiesLib;
 using UtilitiesLib.IO;
-using UtilitiesLib.WpfHelpers;
 
 namespace Main
 {

@@ -278,9 +278,7 @@ namespace Main
 
         private void NetworkAvailabilityChanged(object? sender, NetworkAvailabilityEventArgs e)
         {
-            // Network availability is reported as power events: available maps to PowerOn,
-            // unavailable to PowerOffStart.
-            var type = e.IsAvailable ? SystemEventType.PowerOn : SystemEventType.PowerOffStart;
+            var type = e.IsAvailable ? SystemEventType.NetworkAvailable : SystemEventType.NetworkUnavailable;
 
             _uiGlobal.SystemEventOccurred(type);
         }
@@ -290,11 +288,10 @@ namespace Main
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            // Device arrival is reported as a resume. handled is never set, so WPF still processes
-            // the message.
+            // handled is never set, so WPF still processes the message.
             if (msg == WM_DEVICECHANGE && wParam.ToInt32() == DBT_DEVICEARRIVAL)
             {
-                _uiGlobal.SystemEventOccurred(SystemEventType.PowerResume);
+                _uiGlobal.SystemEventOccurred(SystemEventType.DeviceArrival);
             }
 
             return IntPtr.Zero;
@@ -559,7 +556,7 @@ namespace Main
             var spacePermissionsHolder = UserLoginManager.GetLoginUserSpacePermissionsHolder(spaceId);
             // Local files pass SpaceId.Empty and an empty share id; the permission holder decides
             // whether those can be viewed.
-            if (!spacePermissionsHolder.GetDbPermission(DbPermissionType.View, shareDbId))
+            if (!spacePermissionsHolder.GetDbPermission(DbPermissionType.Open, shareDbId))
             {
                 dataFileLock.Dispose();
 
@@ -631,7 +628,7 @@ namespace Main
         {
             switch (e.Status)
             {
-                case DbConnectionStatus.Start:
+                case DbConnectionStatus.Initialized:
                     // Read before _shareDbFirstAccess is cleared. Only a failed first download of
                     // a share DB ends the app; a later connection failure returns without exiting.
                     var isFirstFailure = _shareDbFirstAccess;
@@ -707,7 +704,7 @@ namespace Main
                     }
                     break;
 
-                case DbConnectionStatus.Fault:
+                case DbConnectionStatus.Finalized:
                     break;
 
                 default:
@@ -1032,7 +1029,7 @@ namespace Main
 
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    SetStatusMessage(StatusMessageType.Status, statusBuf.ToString(), clickAction, true);
+                    SetStatusMessage(StatusMessageType.AppInfo, statusBuf.ToString(), clickAction, true);
                 }));
             }
         }
@@ -1044,7 +1041,7 @@ namespace Main
             {
                 case DbInfoStatusActionType.None:
                     break;
-                case DbInfoStatusActionType.ShareManager:
+                case DbInfoStatusActionType.OpenShareManagement:
                     action = () => ShareManager.OpenShareSpaceWindow(_uiGlobal, this);
                     statusBuf.Append(" (クリックで共有管理を開く)");
                     break;
@@ -1242,7 +1239,7 @@ namespace Main
         {
             var pane = new Main.MainPanes.Start.StartPane();
 
-            var result = _contentManger.AddContent(pane, pane.PageName, tabGroupPane: tabGroupPane);
+            var result = _contentManger.AddContent(pane, pane.PageName, false, tabGroupPane);
             pane.Initialize(_uiGlobal, this);
 
             return result;
@@ -1252,7 +1249,7 @@ namespace Main
         {
             var pane = new Main.MainPanes.TableSelector.TableSelectorPane();
 
-            var result = _contentManger.AddContent(pane, pane.PageName, tabGroupPane: tabGroupPane);
+            var result = _contentManger.AddContent(pane, pane.PageName, false, tabGroupPane);
             pane.Initialize(_uiGlobal, this);
 
             return result;
@@ -1260,7 +1257,7 @@ namespace Main
 
         public ContentPane? AddRecordListPane(ITable table, bool floating = false, Action<object>? initAction = null, IRecordListPaneParam? paneContent = null)
         {
-            if (!Main.DbPermissions.IsTableVisible(table.Id, RecordDisplayFormat.CardList))
+            if (!Main.DbPermissions.IsTableVisible(table.Id, RecordDisplayFormat.Table))
             {
                 _uiGlobal.ShowNotPermittedMessage("「" + table.Name + "」テーブル");
                 return null;
@@ -1301,7 +1298,7 @@ namespace Main
 
         public void SwitchToRecordListPane(ITable table, Main.MainPanes.IMainPane? oldPane = null, Main.MainPanes.RecordList.IRecordListPaneContent? paneContent = null)
         {
-            if (!Main.DbPermissions.IsTableVisible(table.Id, RecordDisplayFormat.CardList))
+            if (!Main.DbPermissions.IsTableVisible(table.Id, RecordDisplayFormat.Table))
             {
                 _uiGlobal.ShowNotPermittedMessage("「" + table.Name + "」テーブル");
                 return;
@@ -1328,11 +1325,11 @@ namespace Main
 
         private void UpdateMainPaneStatusMessage()
         {
-            // The Grouping message is cleared whenever the active pane sets no status message of
+            // The main-pane message is cleared whenever the active pane sets no status message of
             // its own, including when no main pane is active.
             if (GetActiveMainPane()?.SetMainPaneStatusMessage() != true)
             {
-                SetStatusMessage(StatusMessageType.Grouping, null, null, false);
+                SetStatusMessage(StatusMessageType.MainPaneInfo, null, null, false);
             }
         }
 
@@ -1414,9 +1411,9 @@ namespace Main
         public void SetStatusMessage(StatusMessageType messageType, string? message, Action? action, bool canClose)
         {
             var accessor = _statusMessageAccessorSet.GetStatusMessageAccessor(messageType);
-            // An emergency message is always reset to null first, so the new text is set on a
+            // A top-priority message is always reset to null first, so the new text is set on a
             // cleared accessor.
-            if (messageType == StatusMessageType.Emergency)
+            if (messageType == StatusMessageType.TopPriority)
             {
                 accessor.SetMessage(null, null, false);
             }

@@ -5,7 +5,6 @@ using Main.Restricting;
 
 using DataStructure.Config;
 using UiSupporting;
-using Utilities;
 
 namespace Main {
 	/// <summary>
@@ -44,46 +43,6 @@ namespace Main {
 				box.Owner = owner;
 			}
 			box.ShowDialog();
-		}
-
-		public static void ShowRestrictionPro(this UiGlobal uiGlobal, string title, Window owner = null) {
-			var msg = "この機能は Brirarel PRO でのみご利用出来ます。\nご利用するにはアップグレードが必要です。";
-			var box = new RestrictionMessageBox(uiGlobal, msg, title);
-			if (owner != null) {
-				box.Owner = owner;
-			}
-			box.ShowDialog();
-		}
-
-		public static WebPageHelper GetWebPage(this UiGlobal uiGlobal) {
-			return new WebPageHelper(uiGlobal);
-		}
-
-		public static void JumpWebPage(this UiGlobal uiGlobal, string url) {
-			uiGlobal.GetWebPage().JumpWebPage(url);
-		}
-
-		public static Action GetJumpWebPageAction(this UiGlobal uiGlobal, string url) {
-			return () => uiGlobal.JumpWebPage(url);
-		}
-
-		/// <summary>
-		/// Usable before UiGlobal exists: with a null UiGlobal the message goes to the console and
-		/// None is returned, so callers must not treat None as a user choice.
-		/// </summary>
-		public static MessageBoxResult ShowMessageSafe(
-			this UiGlobal uiGlobal,
-			string msg,
-			string caption = null,
-			MessageBoxButton button = MessageBoxButton.OK
-		) {
-			if (uiGlobal != null) {
-				return uiGlobal.ShowMessage(msg, caption, button, null);
-			} else {
-				var tmp = string.IsNullOrEmpty(caption) ? "" : $" ({caption})";
-				Console.WriteLine($"Message: {msg}{tmp}");
-				return MessageBoxResult.None;
-			}
 		}
 	}
 }

@@ -11,3 +11,11 @@ namespace UiSupporting
         Commiting
     }
 }
+
+namespace UiSupporting
+{
+    public static class EditStatusExtensions
+    {
+        public static bool HasDataToCommit(this EditStatus status) => EditInfo.HasDataToCommit(status);
+    }
+}

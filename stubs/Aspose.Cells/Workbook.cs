@@ -1,6 +1,6 @@
 // Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in 009_Main.
 // The workbook holds its sheets in a ClosedXML workbook, which reads and writes .xlsx; the clipboard's
-// XML Spreadsheet is read by SpreadsheetMLReader; XPS "rendering" gives blank pages only.
+// XML Spreadsheet is read by SpreadsheetMLReader; XPS and PDF "rendering" give blank pages only.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,6 +52,8 @@ namespace Aspose.Cells
         Xlsx,
         Xlsm,
         Xps,
+        Pdf,
+        Html,
     }
 
     public class WorkbookSettings
@@ -140,6 +142,16 @@ namespace Aspose.Cells
             if (saveFormat == SaveFormat.Xps)
             {
                 XpsWriter.Write(this, stream);
+                return;
+            }
+            if (saveFormat == SaveFormat.Pdf)
+            {
+                PdfWriter.Write(this, stream);
+                return;
+            }
+            if (saveFormat == SaveFormat.Html)
+            {
+                HtmlWriter.Write(this, stream);
                 return;
             }
             SaveXlsx().CopyTo(stream);

@@ -31,7 +31,7 @@ namespace UtilitiesLib.Basic {
 			// Sorts the values in place using their signs as keys; values without a sign get a
 			// null key.
 			Array.Sort(list.OfType<Enum>().Select(GetSign).ToArray(), list);
-			return list.Cast<T>().ToArray();
+			return list.Cast<T>().Distinct().ToArray();
 		}
 	}
 }

@@ -8,12 +8,6 @@ using Main.Card.LayoutManagement;
 
 namespace Main.Card
 {
-    public interface ICamineRaContent
-    {
-        Dictionary<long, CardTableLayoutContent> ChildTableLayout { get; }
-        Dictionary<long, CardTableLayoutContent> RefTableLayout { get; }
-    }
-
     public class CamineRaContent : ICamineRaContent
     {
         public int LayoutVersion { get; set; }

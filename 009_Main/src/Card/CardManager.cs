@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using UiSupporting;
 using UiSupporting.Managers;
-using Utilities;
 
 namespace Main.Card
 {
@@ -58,14 +57,14 @@ namespace Main.Card
 					FieldId? fieldId = null, IRootRecord? contentRecord = null,
 					ICardBinder? binder = null, int? layoutIndexRequest = null)
 		{
-			if(!DbPermissions.IsTableVisible(table.Id, DataStructure.Permissions.RecordDisplayFormat.Edit)) {
+			if(!DbPermissions.IsTableVisible(table.Id, DataStructure.Permissions.RecordDisplayFormat.Card)) {
 				_uiGlobal.ShowNotPermittedMessage(OpeningCaption);
 				return null;
 			}
 
 			// An empty record id means a new record, so opening it also requires create
 			// permission.
-			if(recordId.IsEmpty && !DbPermissions.IsRecordEditable(DataStructure.Permissions.EditPermissionType.Create, table.Id)) {
+			if(recordId.IsEmpty && !DbPermissions.IsRecordEditable(DataStructure.Permissions.EditPermissionType.Add, table.Id)) {
 				_uiGlobal.ShowNotPermittedMessage(OpeningCaption);
 				return null;
 			}

@@ -266,7 +266,7 @@ namespace Main.Card
             NewAddButton.Visibility = Visibility.Collapsed;
          }
 
-         if (!Main.GetSpaceDbPermission(DbPermissionType.DbHistory))
+         if (!Main.GetSpaceDbPermission(DbPermissionType.History))
          {
             HistoryButton.Visibility = Visibility.Collapsed;
          }
@@ -2651,7 +2651,7 @@ namespace Main.Card
             // A new record has no id, so the last record of the table supplies the sample data.
             var displayRecordsId = (RecordId.IsEmpty) ? GetLastRecordId() : RecordId;
             var individualChildBandInfo = new FieldWidthChildBandInfo(childPane.Band, displayRecordsId);
-            var displayRecords = new DisplayRecords(Table);
+            var displayRecords = new DisplayRecords(Table, displayRecordsId.IsEmpty ? RecordId.EmptyArray : new[] { displayRecordsId });
 
             ShowFieldWidthSettingWindow(controller, tabName, individualChildBandInfo, displayRecords);
          }

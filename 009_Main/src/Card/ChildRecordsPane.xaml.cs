@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using UiSupporting;
 using UiSupporting.DataGrid;
-using UiSupporting.DataGrid.RecordUpdates;
 using UiSupporting.DataGrid.Sort;
 using UiSupporting.Managers;
 using UiSupporting.UiUtilities;
@@ -99,7 +98,7 @@ namespace Main.Card
       };
       _helper.SetupRecordSelectorPopup(_recordControlParam);
 
-      ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.RecordEditing);
+      ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.Edit);
       SetFieldLayout(DataGrid.FieldLayoutSettings);
       // Layout editing makes the grid read-only and leaves out drag reordering, since no
       // SortHelper is attached.
@@ -228,7 +227,7 @@ namespace Main.Card
       if (_parentWindow.IsNewRecord)
         return true;
 
-      return DbPermissions.IsRecordEditable(EditPermissionType.EditRecordValue, _parentWindow.TableId);
+      return DbPermissions.IsRecordEditable(EditPermissionType.Change, _parentWindow.TableId);
     }
 
     public void UpdateColumns(ViewBand childViewBand, bool isInitializing)
@@ -336,7 +335,7 @@ namespace Main.Card
       var viewRecord = e.DraggingTarget.Record is DataRecord record ? record.DataItem as IViewRecord : null;
       var viewRootRecord = viewRecord?.ViewRoot;
       if (!viewRootRecord.IsNewRecord
-        && !DbPermissions.IsRecordEditable(EditPermissionType.EditRecordValue, Table.Id))
+        && !DbPermissions.IsRecordEditable(EditPermissionType.Change, Table.Id))
       {
         e.Cancel = true;
         _uiGlobal.ShowNotPermittedMessage("レコード変更");

@@ -293,8 +293,8 @@ namespace Main.Card
 
                 switch (field.DataType)
                 {
-                    case DataType.LinkRef:
-                        // A LinkRef field points straight at the parent record's id.
+                    case DataType.TableLink:
+                        // A TableLink field points straight at the parent record's id.
                         var recordId = _linkedRecord.RecordId;
                         rootRecord.SetValueAuto(_fieldId, recordId);
                         break;
@@ -496,8 +496,8 @@ namespace Main.Card
                 var field = _table.GetField(_fieldId);
                 // Records can be added only through a link field at the root of this table, and
                 // only when the user may modify it.
-                var canAdd = field != null && (field.DataType == DataType.LinkRef || field.DataType == DataType.AutoLink)
-                  && field.IsInRoot() && DbPermissions.IsRecordEditable(DataStructure.Permissions.EditPermissionType.Modify, _table.Id);
+                var canAdd = field != null && (field.DataType == DataType.TableLink || field.DataType == DataType.AutoLink)
+                  && field.IsInRoot() && DbPermissions.IsRecordEditable(DataStructure.Permissions.EditPermissionType.Change, _table.Id);
                 DataGrid.FieldLayoutSettings.AllowAddNew = canAdd;
                 _dataGridController?.Helper.ControlBox.SetAddButtonVisibility(canAdd ? Visibility.Visible : Visibility.Collapsed);
                 if (isChanged)

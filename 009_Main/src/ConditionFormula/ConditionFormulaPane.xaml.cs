@@ -55,26 +55,24 @@ namespace Main.ConditionFormula {
 
 		private static readonly ComboEditorItem<SimpleConditionCompareType>[] StringCompareComboItems = CreateCompareComboItems(
 				SimpleConditionCompareType.Equals,
-				SimpleConditionCompareType.NotEquals,
-				SimpleConditionCompareType.IsEmpty,
-				SimpleConditionCompareType.NotEmpty
+				SimpleConditionCompareType.NotEquals
 		);
 
 		private static readonly ComboEditorItem<SimpleConditionCompareType>[] NumberCompareComboItems = CreateCompareComboItems(
 				SimpleConditionCompareType.Equals,
 				SimpleConditionCompareType.NotEquals,
-				SimpleConditionCompareType.GreatThan,
+				SimpleConditionCompareType.GreaterThan,
 				SimpleConditionCompareType.LessThan,
-				SimpleConditionCompareType.GreatOrEqual,
-				SimpleConditionCompareType.LessThanOrEqual
+				SimpleConditionCompareType.GreaterEqual,
+				SimpleConditionCompareType.LessEqual
 		);
 
 		private static readonly ComboEditorItem<SimpleConditionCompareType>[] DateCompareComboItems = CreateCompareComboItems(
 		);
 
 		private static readonly ComboEditorItem<SimpleConditionCompareType>[] LinkCompareComboItems = CreateCompareComboItems(
-				SimpleConditionCompareType.IsEmpty,
-				SimpleConditionCompareType.NotEmpty
+				SimpleConditionCompareType.Equals,
+				SimpleConditionCompareType.NotEquals
 		);
 
 		private readonly List<ComboEditorItem<FieldId>> _fieldComboItemList = new List<ComboEditorItem<FieldId>>();
@@ -305,17 +303,16 @@ namespace Main.ConditionFormula {
 		/// </summary>
 		private static ComboEditorItem<SimpleConditionCompareType>[] GetCompareComboItems(DataType actualDataType) {
 			switch (actualDataType) {
-				case DataType.Text:
-				case DataType.CodedText:
+				case DataType.ShortText:
+				case DataType.LongText:
 					return StringCompareComboItems;
 				case DataType.Number:
 					return NumberCompareComboItems;
-				case DataType.Date:
+				case DataType.DateTime:
 					return DateCompareComboItems;
-				case DataType.Link:
-				case DataType.File:
+				case DataType.TableLink:
 					return LinkCompareComboItems;
-				case DataType.LinkCollection:
+				case DataType.AutoLink:
 					throw new NotSupportedException("現在未対応：" + actualDataType);
 				case DataType.Calculation:
 				default:
@@ -429,10 +426,10 @@ namespace Main.ConditionFormula {
 			}
 
 			var conditionValue = ConditionFieldValueInput.GetConditionValue();
-			// A missing value is accepted only for IsEmpty and NotEmpty, which need no operand.
+			// A missing value is accepted only for Equals and NotEquals, which then test for an empty value.
 			if (conditionValue == null) {
-				if (compareType != SimpleConditionCompareType.IsEmpty
-						&& compareType != SimpleConditionCompareType.NotEmpty
+				if (compareType != SimpleConditionCompareType.Equals
+						&& compareType != SimpleConditionCompareType.NotEquals
 				) {
 					return null;
 				}
@@ -459,7 +456,7 @@ namespace Main.ConditionFormula {
 			// Checking this button clears the other buttons of the panel, so later simple-mode
 			// edits do not overwrite the edited formula.
 			ConditionCalculationRadioButton.IsChecked = true;
-			var savingFormula = setting.ExpressionResult?.GetExpression(ExpressionFormat.Saving);
+			var savingFormula = setting.ExpressionResult?.GetExpression(ExpressionFormat.Save);
 			UpdateFormulaTextBox(savingFormula, setting.Band);
 		}
 
@@ -468,7 +465,7 @@ namespace Main.ConditionFormula {
 				var bandId = GetTargetBandId();
 				var band = _table.Schema.GetBand(bandId);
 				var formula = _calculationPack?.Formula;
-				return new FormulaSetting(ExpressionType.Formula, formula, band, null, new RefTableDictionary(_table));
+				return new FormulaSetting(ExpressionType.Conditions, formula, band, null, new RefTableDictionary(_table));
 			}
 		}
 	}

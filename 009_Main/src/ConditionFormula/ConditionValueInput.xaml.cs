@@ -214,8 +214,8 @@ namespace Main.ConditionFormula
 			DataType actualDataType = field.GetActualDataType();
 			switch (actualDataType)
 			{
-				case DataType.String:
-				case DataType.Plural:
+				case DataType.ShortText:
+				case DataType.LongText:
 				case DataType.Number:
 					if (this.HasValueList)
 					{
@@ -233,8 +233,8 @@ namespace Main.ConditionFormula
 					this.ValueDateTimeInput.Visibility = Visibility.Visible;
 					break;
 
-				case DataType.Table:
-				case DataType.MultiTable:
+				case DataType.TableLink:
+				case DataType.AutoLink:
 					{
 						this._linkTable = field.GetLinkTable();
 						this._recordItem = new RecordItem(this._linkTable);
@@ -245,9 +245,6 @@ namespace Main.ConditionFormula
 						this.RecordIdComboEditor.Visibility = Visibility.Visible;
 					}
 					break;
-
-				case DataType.File:
-					throw new NotSupportedException("現在未対応：" + actualDataType);
 
 				default:
 					throw new ArgumentOutOfRangeException(nameof(actualDataType), actualDataType, null);
@@ -281,8 +278,8 @@ namespace Main.ConditionFormula
 			DataType actualDataType = this._field.GetActualDataType();
 			switch (actualDataType)
 			{
-				case DataType.String:
-				case DataType.Plural:
+				case DataType.ShortText:
+				case DataType.LongText:
 				case DataType.Number:
 					if (this.HasValueList)
 					{
@@ -306,8 +303,8 @@ namespace Main.ConditionFormula
 					this.ValueDateTimeInput.Value = value as DateTime?;
 					break;
 
-				case DataType.Table:
-				case DataType.MultiTable:
+				case DataType.TableLink:
+				case DataType.AutoLink:
 					{
 						// Only a single RecordId is accepted. Any other value, including null,
 						// clears the selection.
@@ -316,9 +313,6 @@ namespace Main.ConditionFormula
 						this.SetSelectedRecordIds(this.RecordIdComboEditor, recordIds);
 					}
 					break;
-
-				case DataType.File:
-					throw new NotSupportedException("現在未対応：" + actualDataType);
 
 				default:
 					throw new ArgumentOutOfRangeException(nameof(actualDataType), actualDataType, null);
@@ -335,8 +329,8 @@ namespace Main.ConditionFormula
 			string targetText = this.GetTargetText();
 			switch (actualDataType)
 			{
-				case DataType.String:
-				case DataType.Plural:
+				case DataType.ShortText:
+				case DataType.LongText:
 					// An empty or null text is returned as null.
 					return string.IsNullOrEmpty(targetText) ? (object)null : targetText;
 
@@ -347,8 +341,8 @@ namespace Main.ConditionFormula
 				case DataType.DateTime:
 					return this.ValueDateTimeInput.Value;
 
-				case DataType.Table:
-				case DataType.MultiTable:
+				case DataType.TableLink:
+				case DataType.AutoLink:
 					{
 						RecordId[] recordIds = this._recordItem.RecordIds;
 						// Only the first selected record is returned. An empty id is returned as
@@ -356,9 +350,6 @@ namespace Main.ConditionFormula
 						RecordId recordId = (recordIds.Length != 0) ? recordIds[0] : RecordId.Empty;
 						return recordId.IsEmpty ? (object)null : recordId;
 					}
-
-				case DataType.File:
-					throw new NotSupportedException("現在未対応：" + actualDataType);
 
 				default:
 					throw new ArgumentOutOfRangeException(nameof(actualDataType), actualDataType, null);

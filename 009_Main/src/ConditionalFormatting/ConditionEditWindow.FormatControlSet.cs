@@ -9,13 +9,10 @@ using UiSupporting;
 using UiSupporting.ComboEditor;
 using UiSupporting.ConditionalFormatting;
 using UiSupporting.ConditionFormula;
-using UiSupporting.DataPresenter;
-using UiSupporting.DataTreePresenter;
 using UiSupporting.UiUtilities;
 using System.Windows;
 using System.Windows.Controls;
 using UiSupporting.Mvvm;
-using Utilities;
 using System.Windows.Media;
 
 namespace Main.ConditionalFormatting {

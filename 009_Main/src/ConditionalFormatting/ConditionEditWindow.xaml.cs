@@ -15,11 +15,8 @@ using UiSupporting;
 using UiSupporting.ComboEditor;
 using UiSupporting.ConditionalFormatting;
 using UiSupporting.ConditionFormula;
-using UiSupporting.DataPresenter;
-using UiSupporting.DataTreePresenter;
 using UiSupporting.Mvvm;
 using UiSupporting.UiUtilities;
-using Utilities;
 
 namespace Main.ConditionalFormatting {
 	/// <summary>

@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using Cti;
 using CommonData;
 using CsvHelper;
-using ObriBex.Internal.CtiSystemCore;
+using static ObriBex.Internal.CtiSystemCore;
 using JetBrains.Annotations;
 using Main.Cti.Popup;
 using Main.Data;
@@ -21,7 +21,6 @@ using UiSupporting;
 using UtilitiesLib.Basic;
 using UtilitiesLib.Log;
 using UiSupporting.UserControls;
-using UiSupporting.UserControls.Information;
 using DataStructure;
 using DataStructure.Permissions;
 using WebApiCommon.License;
@@ -465,7 +464,7 @@ namespace Main.Cti
                 return;
             }
 
-            if (!DbPermissions.CanUseDbFunction(DbFunctionType.GrouNameEditing))
+            if (!DbPermissions.CanUseDbFunction(DbFunctionType.CtiGroupDef))
             {
                 _uiGlobal.ShowNotPermittedMessage("着信グループ定義");
                 return;
@@ -772,19 +771,19 @@ namespace Main.Cti
         #region CTIデバイス接続
 
         /// <summary>
-        /// Resume retries COM devices and Wake retries SIP devices. Any other event type throws.
+        /// A device arrival retries COM devices and an available network retries SIP devices. Any other event type throws.
         /// </summary>
         public void SystemEventOccurred(SystemEventType type)
         {
             switch (type)
             {
-                case SystemEventType.Resume:
+                case SystemEventType.DeviceArrival:
                     RunRetryAll(DeviceType.Com);
                     break;
-                case SystemEventType.Wake:
+                case SystemEventType.NetworkAvailable:
                     RunRetryAll(DeviceType.Sip);
                     break;
-                case SystemEventType.NetworkDisconnected:
+                case SystemEventType.NetworkUnavailable:
                     RunSetError(DeviceType.Sip, "ネットワークが切断しました。");
                     break;
                 default:
@@ -807,7 +806,7 @@ namespace Main.Cti
             // 接続中のものなら、errorに変更する
             bool IsTarget(DeviceSetting setting)
             {
-                if (!setting.IsUsed || setting.Status != SettingStatus.Connected)
+                if (!setting.IsUsed || setting.Status != ConnectionStatus.Connect)
                 {
                     return false;
                 }
@@ -932,7 +931,7 @@ namespace Main.Cti
         /// </summary>
         public async void SwitchFunction()
         {
-            if (!DbPermissions.CanUseDbFunction(DbFunctionType.SettingEditing))
+            if (!DbPermissions.CanUseDbFunction(DbFunctionType.CtiOnOff))
             {
                 _uiGlobal.ShowNotPermittedMessage("CTI利用切替");
                 return;
@@ -980,7 +979,7 @@ namespace Main.Cti
 
         public async void SwitchMultiTelNo()
         {
-            if (!DbPermissions.CanUseDbFunction(DbFunctionType.SettingEditing))
+            if (!DbPermissions.CanUseDbFunction(DbFunctionType.CtiOnOff))
             {
                 _uiGlobal.ShowNotPermittedMessage("CTI利用切替");
                 return;

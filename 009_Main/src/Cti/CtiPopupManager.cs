@@ -155,8 +155,8 @@ namespace Main.Cti
                     telSearchResult = CtiTelSearchResult.Get(
                         popupSetting.GetValidSearchSettings(), telInfo, Db);
                     popupInfo.SearchResult = telSearchResult.HasItem
-                        ? CtiPopupTelSearchResult.Exist
-                        : CtiPopupTelSearchResult.NoExist;
+                        ? CtiPopupTelSearchResult.Found
+                        : CtiPopupTelSearchResult.NotFound;
                 }
             }
             else
@@ -459,7 +459,7 @@ namespace Main.Cti
 
             if (!ret)
             {
-                throw new RestrictionException(Db.Restriction, Restriction.Type.Cti);
+                throw new RestrictionException(Db.Restriction, Restriction.Type.CtiPopupCount);
             }
         }
 
@@ -633,7 +633,7 @@ namespace Main.Cti
 
                     // Automatic calculation values are applied the same way as for an added
                     // record.
-                    addHistoryRecord.SetCalculationAutoInputValues(CalculationAutoInputTiming.AddAndDiffEdit);
+                    addHistoryRecord.SetCalculationAutoInputValues(CalculationAutoInputTiming.NewRecordEditing);
                     transaction.AddingRecord(setHistoryTable.Id, addHistoryRecord);
                 }
 
@@ -678,10 +678,10 @@ namespace Main.Cti
 
             int nameLen = groupName.Length;
 
-            if (destGroupInputField.DataType == DataType.String)
+            if (destGroupInputField.DataType == DataType.ShortText)
             {
                 IValueList valueList = db.GetValueList(destGroupInputField.ValueListId);
-                if (valueList.IsDeleted || valueList.Data.DataType != DataType.String)
+                if (valueList.IsDeleted || valueList.Data.DataType != DataType.ShortText)
                 {
                     // With no usable string value list, the group name itself is stored.
                     return groupName;
@@ -705,7 +705,7 @@ namespace Main.Cti
                     ? str.Contains(groupName) : groupName.Contains(str));
             }
 
-            if (destGroupInputField.DataType == DataType.Reference)
+            if (destGroupInputField.DataType == DataType.TableLink)
             {
                 ITable table = db.GetTable(destGroupInputField.LinkInfo.LinkTableId);
                 if (table.IsDeleted)

@@ -1,6 +1,5 @@
 using CommonData;
 using Main.Cti.Popup;
-using UiSupporting.Common;
 
 namespace Main.Cti
 {

@@ -96,8 +96,8 @@ namespace Main.CtiConnector
 
             switch (res.ConnectionType)
             {
-                case CtiConnectionType.Notify:
-                case CtiConnectionType.TerminalId:
+                case CtiConnectionType.Lib:
+                case CtiConnectionType.Development:
                     return;
 
                 case CtiConnectionType.None:

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using Main.Net;
-using Main.Page;
 using UtilitiesLib;
 using UiSupporting;
 using Main.Data;

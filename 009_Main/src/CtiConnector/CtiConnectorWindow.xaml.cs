@@ -480,7 +480,7 @@ namespace Main.CtiConnector {
 
 		public void SetStatusMessage (StatusMessageType messageType, string message, Action action, bool canClose) {
 			var accessor = this._statusMessageAccessorSet.GetStatusMessageAccessor (messageType);
-			if (messageType == StatusMessageType.Error) {
+			if (messageType == StatusMessageType.TopPriority) {
 				accessor.SetMessage (null, null, false); //エラーはサーバー更新が失敗する場合に設定されるが
 											//サーバー更新の失敗は古いデータであるだけなので重要度が低い。
 											//よって他のメッセージを表示させるために、エラーの表示クリア

@@ -13,7 +13,6 @@ using Main.Cti;
 using Main.Data;
 using UiSupporting;
 using UiSupporting.UiUtilities;
-using UtilitiesApp;
 using UtilitiesLib.Basic;
 using UtilitiesLib.Net;
 

@@ -1,7 +1,6 @@
 using UtilitiesLib;
 using Main.DbCreation;
 using Main.DbShare;
-using Main.Base.Utilities;
 using Main.Resident;
 using System;
 using System.Collections.Generic;
@@ -20,7 +19,6 @@ using WebApiCommon.Contract;
 using WebApiCommon.License;
 using WebApiCommon.News;
 using WebApiCommon.VerInfo;
-using Factory.VersionUp;
 using CommonData;
 
 namespace Main.Data

@@ -25,7 +25,6 @@ using Main.Print;
 using Main.Restricting;
 using Main.Settings;
 using Main.TableManagement;
-using Main.TitleMessages;
 using Main.ValueList;
 using System;
 using System.Collections.Generic;
@@ -42,7 +41,6 @@ using UiSupporting.Managers;
 using UiSupporting.UiUtilities;
 using UiSupporting.ValueList;
 using UtilitiesLib.Basic;
-using UtilitiesLib.Configuration;
 using UtilitiesLib.Debugging;
 using UtilitiesLib.IO;
 using UtilitiesLib.Log;
@@ -117,6 +115,13 @@ namespace Main.Data
 
         public MainContainer(string dbBasePath, Restriction restriction, TelNoSplitter splitter, bool load, DbId shareDbId, UserControlDbInfoContent userControlDbInfo)
             : this(null, dbBasePath, restriction, splitter, null, load, shareDbId, userControlDbInfo, null) { }
+
+        /// <summary>
+        /// The container of the database that dataFileLock holds (none: a container without a database); the share
+        /// id defaults to the lock's.
+        /// </summary>
+        public MainContainer(DataFileLock dataFileLock, Restriction restriction, TelNoSplitter splitter, WindowChecker windowChecker, bool load = false, DbId? shareDbId = null, UserControlDbInfoContent userControlDbInfo = null, DbDetailPermissionsContent dbPermissions = null)
+            : this(dataFileLock, dataFileLock?.BasePath, restriction, splitter, windowChecker, load, shareDbId ?? dataFileLock?.ShareDbId ?? DbId.Empty, userControlDbInfo, dbPermissions) { }
 
         private MainContainer(DataFileLock dataFileLock, string dbBasePath, Restriction restriction, TelNoSplitter splitter, WindowChecker windowChecker, bool load, DbId shareDbId, UserControlDbInfoContent userControlDbInfo, DbDetailPermissionsContent dbPermissions)
         {
@@ -359,9 +364,9 @@ namespace Main.Data
             return appVer;
         }
 
-        public void SetStatusMessage(string msg, StatusMessageType type = StatusMessageType.Normal)
+        public void SetStatusMessage(string msg, StatusMessageType type = StatusMessageType.AppInfo)
         {
-            _mainWindow?.SetStatusMessage(type, msg);
+            _mainWindow?.SetStatusMessage(type, msg, null, true);
         }
 
         public void ShowRestrictionMessage(UiGlobal uiGlobal, RestrictionException exception, Window owner, string customMessage = null)
@@ -497,7 +502,7 @@ namespace Main.Data
             var settingData = settingPack.GetCurrentSettingDataFunc(args);
             if (settingData == null) return null;
 
-            var content = new DbSettingContent(name);
+            var content = new DbSettingContent(name, null);
             settingPack.SetSettingDataAction(content, settingData);
             return content;
         }
@@ -535,7 +540,7 @@ namespace Main.Data
             var restrictionException = CheckMainRestriction();
             if (restrictionException != null)
             {
-                var se = new DbErrorEventArg(restrictionException.Message, true);
+                var se = new DbErrorEventArg(restrictionException.Message, true, false, false, null);
                 _mainWindow?.DbErrorOccurred(this, se);
             }
         }

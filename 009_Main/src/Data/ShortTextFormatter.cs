@@ -27,16 +27,16 @@ namespace Main.Data
         {
             switch (format)
             {
-                case DataFormat.なし:
+                case DataFormat.None:
                     // A null function means the text is left unconverted.
                     return null;
-                case DataFormat.半角:
+                case DataFormat.Hankaku:
                     return StringUtility.ToHankaku;
-                case DataFormat.全角:
+                case DataFormat.Zenkaku:
                     return StringUtility.ToZenkaku;
-                case DataFormat.電話番号:
+                case DataFormat.Tel:
                     return SplitTelNo;
-                case DataFormat.郵便番号:
+                case DataFormat.ZipCode:
                     return SplitZipCode;
                 default:
                     return null;
@@ -48,16 +48,16 @@ namespace Main.Data
         {
             switch (format)
             {
-                case DataFormat.なし:
+                case DataFormat.None:
                     return null;
-                case DataFormat.半角:
+                case DataFormat.Hankaku:
                     return StringUtility.ToHankaku;
-                case DataFormat.全角:
+                case DataFormat.Zenkaku:
                     return StringUtility.ToZenkaku;
                 // Both codes share one normalizer because each is stored without separators and
                 // re-split only for display.
-                case DataFormat.電話番号:
-                case DataFormat.郵便番号:
+                case DataFormat.Tel:
+                case DataFormat.ZipCode:
                     // ハイフンをはずす
                     return NormalizeCode;
                 default:

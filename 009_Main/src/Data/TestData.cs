@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using DataStructure;
 using DataStructure.EditLock;
+using DataFormat = DataStructure.DataFormat;
 using Main.Cti;
 using UiSupporting;
 
@@ -57,15 +58,15 @@ namespace Main.Data
 					// OfType<int> unboxes each element, so int input is stored as a double array
 					// like the Double case, e.g. -100 becomes -100.0.
 					data.Values = values.OfType<int>().Select(i => (double)i).ToArray(); // double型に変換
-					data.DataType = DataType.Numeric;
+					data.DataType = DataType.Number;
 					break;
 				case TypeCode.Double:
 					data.Values = values;
-					data.DataType = DataType.Numeric;
+					data.DataType = DataType.Number;
 					break;
 				case TypeCode.String:
 					data.Values = values;
-					data.DataType = DataType.Text;
+					data.DataType = DataType.ShortText;
 					break;
 				default:
 					// Only int, double and string element types are accepted; any other T throws.
@@ -83,7 +84,7 @@ namespace Main.Data
 			{
 				var field = table.CreateField();
 				field.Name = "文字列";
-				field.DataType = DataType.Text;
+				field.DataType = DataType.ShortText;
 				// The index is the position among lists of that data type. "文字列" takes the first
 				// Text list and "数値" the first Numeric list; an index past the end leaves the
 				// field with ValueListId.Empty.
@@ -94,7 +95,7 @@ namespace Main.Data
 			{
 				var field = table.CreateField();
 				field.Name = "文字列(複)";
-				field.DataType = DataType.Text;
+				field.DataType = DataType.ShortText;
 				field.IsMultiValue = true;
 				field.ValueListId = FindValueListId(db, field.DataType, 1);
 				fields.Add(field);
@@ -102,14 +103,14 @@ namespace Main.Data
 			{
 				var field = table.CreateField();
 				field.Name = "数値";
-				field.DataType = DataType.Numeric;
+				field.DataType = DataType.Number;
 				field.ValueListId = FindValueListId(db, field.DataType, 0);
 				fields.Add(field);
 			}
 			{
 				var field = table.CreateField();
 				field.Name = "数値(複)";
-				field.DataType = DataType.Numeric;
+				field.DataType = DataType.Number;
 				field.IsMultiValue = true;
 				field.ValueListId = FindValueListId(db, field.DataType, 1);
 				fields.Add(field);
@@ -117,16 +118,16 @@ namespace Main.Data
 			{
 				var field = table.CreateField();
 				field.Name = "電話番号";
-				field.DataType = DataType.Text;
-				field.DataFormat = DataFormat.Phone;
+				field.DataType = DataType.ShortText;
+				field.DataFormat = DataFormat.Tel;
 				field.ValueListId = FindValueListId(db, "電話番号");
 				fields.Add(field);
 			}
 			{
 				var field = table.CreateField();
 				field.Name = "電話番号(複)";
-				field.DataType = DataType.Text;
-				field.DataFormat = DataFormat.Phone;
+				field.DataType = DataType.ShortText;
+				field.DataFormat = DataFormat.Tel;
 				field.IsMultiValue = true;
 				field.ValueListId = FindValueListId(db, "電話番号");
 				fields.Add(field);
@@ -364,7 +365,7 @@ namespace Main.Data
 				var field = table.CreateField();
 				string helpText = "";
 				field.IsMultiValue = false;
-				field.DataType = DataType.Text;
+				field.DataType = DataType.ShortText;
 				switch(i)
 				{
 					case 1:
@@ -372,7 +373,7 @@ namespace Main.Data
 						helpText = "-Multi";
 						break;
 					case 2:
-						field.DataType = DataType.Date;
+						field.DataType = DataType.DateTime;
 						field.DataFormat = DataFormat.Date;
 						if(!isChild) {
 							field.IsUniq = true;
@@ -380,24 +381,24 @@ namespace Main.Data
 						helpText = "-Date";
 						break;
 					case 3:
-						field.DataType = DataType.Date;
+						field.DataType = DataType.DateTime;
 						field.DataFormat = DataFormat.DateTime;
 						field.IsMultiValue = true;
 						helpText = "-DateMulti";
 						break;
 					case 4:
-						field.DataType = DataType.Numeric;
+						field.DataType = DataType.Number;
 						helpText = "-Num";
 						break;
 					case 5:
-						field.DataType = DataType.Numeric;
+						field.DataType = DataType.Number;
 						field.IsMultiValue = true;
 						helpText = "-NumMulti";
 						break;
 					case 6:
 						if(useLink)
 						{
-							field.DataType = DataType.Link;
+							field.DataType = DataType.TableLink;
 							field.LinkInfo = new LinkFieldInfo()
 							{
 								IsAutoLink = false,
@@ -409,7 +410,7 @@ namespace Main.Data
 					case 7:
 						if(useLink)
 						{
-							field.DataType = DataType.Link;
+							field.DataType = DataType.TableLink;
 							field.LinkInfo = new LinkFieldInfo()
 							{
 								IsAutoLink = false,
@@ -422,7 +423,7 @@ namespace Main.Data
 					case 8:
 						if(useAuto)
 						{
-							field.DataType = DataType.Auto;
+							field.DataType = DataType.AutoLink;
 							// The lambda captures this field and the fields array, so the
 							// assignment lands on the right field once the loop has ended.
 							actionList.Add(() =>
@@ -443,7 +444,7 @@ namespace Main.Data
 						if(!isChild) {
 							field.IsUniq = true;
 						}
-						field.DataFormat = DataFormat.Phone;
+						field.DataFormat = DataFormat.Tel;
 						helpText = "-Tel";
 						break;
 					case 10:
@@ -529,7 +530,7 @@ namespace Main.Data
 			}
 			if(cellType == typeof(RecordId))
 			{
-				if(field.DataType == DataType.Link)
+				if(field.DataType == DataType.TableLink)
 				{
 					var list = subTable.GetAllRecordIdList();
 					if(field.IsMultiValue)

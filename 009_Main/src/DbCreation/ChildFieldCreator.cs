@@ -81,36 +81,36 @@ namespace Main.DbCreation
         /// </summary>
         public IField Add(
             string name,
-            DataType dataType = DataType.StringFlat,
-            DataFormat dataFormat = DataFormat.Invalid,
+            DataType dataType = DataType.ShortText,
+            DataFormat dataFormat = DataFormat.None,
             bool isMulti = false,
             bool isNotEmpty = false,
-            bool isUniq = false,
-            CreationValueList? creationValueList = null,
-            object initialValue = null,
-            ValueKind initialKind = ValueKind.Value,
-            FunctionButtonType buttonType = FunctionButtonType.None)
+            bool unique = false,
+            CreationValueList? listType = null,
+            object defaultValue = null,
+            ValueKind initialKind = ValueKind.None,
+            FunctionButtonType button = FunctionButtonType.None)
         {
             var field = Table.CreateField();
             field.Name = name;
             field.DataType = dataType;
             // Invalid means "no format given", leaving the field's own default.
-            if(dataFormat != DataFormat.Invalid)
+            if(dataFormat != DataFormat.None)
             {
                 field.DataFormat = dataFormat;
             }
             field.IsMultiValue = isMulti;
             field.IsNotEmpty = isNotEmpty;
-            field.IsUniq = isUniq;
-            if(creationValueList != null)
+            field.IsUniq = unique;
+            if(listType != null)
             {
                 // The value list is looked up or created by the shared setting, so the same kind
                 // of list maps to one id across tables.
-                field.ValueListId = Setting.GetValueListId(Db, creationValueList.Value);
+                field.ValueListId = Setting.GetValueListId(Db, listType.Value);
             }
-            field.InitialValue = initialValue;
+            field.InitialValue = defaultValue;
             field.InitialKind = initialKind;
-            field.FunctionButton = buttonType;
+            field.FunctionButton = button;
 
             Fields.Add(field);
             return field;

@@ -64,7 +64,7 @@ namespace Main.DbCreation
 		{
 			// The same _data instance is passed on, so choices made here and by the demo preset
 			// carry forward.
-			var finalWindow = new DbCreationFinalWindow( _uiGlobal, _windowTransitionStack, parentWindow: null, _data );
+			var finalWindow = new DbCreationFinalWindow( _uiGlobal, _windowTransitionStack, transactionHolder: null, _data );
 			_windowTransitionStack.OpenWindow( finalWindow );
 		}
 	}

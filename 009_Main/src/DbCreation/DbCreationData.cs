@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Main.AppCommon;
 using System.Runtime.CompilerServices;
 using System.ComponentModel;
 

@@ -261,7 +261,7 @@ namespace Main.DbCreation
                         }
                     }
 
-                    DbCreator.CreateDbData(Main, _data);
+                    DbCreator.CreateDbData(Main, _data, false, false);
 
                     // Marks loading complete, then saves with true.
                     Db.CompleteLoad();
@@ -285,6 +285,24 @@ namespace Main.DbCreation
         private void DeleteDb()
         {
             DbCreator.DeleteDb(_data);
+        }
+
+        /// <summary>
+        /// An empty value or one holding any of the invalid characters is refused with a message.
+        /// </summary>
+        private bool CheckName(string value, char[] invalidChars, string label)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                _uiGlobal.ShowMessage(label + "を入力して下さい。", Title);
+                return false;
+            }
+            if (value.IndexOfAny(invalidChars) >= 0)
+            {
+                _uiGlobal.ShowMessage(label + "に使用できない文字が含まれています。", Title);
+                return false;
+            }
+            return true;
         }
     }
 }

@@ -48,7 +48,7 @@ namespace Main.DbCreation
             if (uiGlobal.HasContainer) return;
 
             uiGlobal.GetWindow<MainWindow>()
-                .SetupMain(null, SpaceId.Empty);
+                .SetupMain(null, SpaceId.Empty, null, null, false);
         }
 
         public void Start()

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using UiSupporting;
-using MessageBox = UiSupporting.MessageBox;
 using System.IO;
 using UiSupporting.UiUtilities;
 using System.Windows.Controls;
@@ -200,6 +199,22 @@ namespace Main.DbCreation
 			// IsOk stays false for Cancel, the close box, or any failed check.
 			IsOk = true;
 			Close();
+		}
+
+		/// <summary>
+		/// An empty value or one holding any of the invalid characters is refused with a message.
+		/// </summary>
+		bool CheckName(string value, char[] invalidChars, string label)
+		{
+			if (string.IsNullOrEmpty(value)) {
+				_uiGlobal.ShowMessage(label + "を入力して下さい。");
+				return false;
+			}
+			if (value.IndexOfAny(invalidChars) >= 0) {
+				_uiGlobal.ShowMessage(label + "に使用できない文字が含まれています。");
+				return false;
+			}
+			return true;
 		}
 	}
 }

@@ -1086,7 +1086,7 @@ namespace Main.DbCreation
             Condition = new ConditionBundleContent {
                   SimpleCondition = new SimpleConditionContent {
                      Field = field.Id.Value,
-                     CompareType = SimpleConditionCompareType.Equal,
+                     CompareType = SimpleConditionCompareType.Equals,
                      ValueType = field.GetActualDataType()
                   },
             },
@@ -1311,7 +1311,7 @@ namespace Main.DbCreation
 
          var callCountField = customer.FindRootField( 着信回数 );
          if ( callCountField != null ) {
-            var condition = ConditionContent.Create( customer.Id, callCountField.Id, FilterOperator.NotEqual );
+            var condition = ConditionContent.Create( customer.Id, callCountField.Id, FilterOperator.NotEquals );
             condition.Text = "0";
             list.Add(
                      new TableLayoutContent.LayoutContent {
@@ -1335,7 +1335,7 @@ namespace Main.DbCreation
 
          var 誕生月Field = customer.FindRootField( 誕生月 );
          if ( 誕生月Field != null ) {
-            var condition = ConditionContent.Create( customer.Id, 誕生月Field.Id, FilterOperator.Between );
+            var condition = ConditionContent.Create( customer.Id, 誕生月Field.Id, FilterOperator.Range );
             // Birth month between 6 and 8, June through August.
             condition.Text = "6";
             condition.TextSub = "8";
@@ -1809,7 +1809,7 @@ namespace Main.DbCreation
       private static ValueListData CreateGenderValueList()
       {
          return new ValueListData {
-               DataType = DataType.Text,
+               DataType = DataType.ShortText,
                Values = new[] { "男性", "女性", }
          };
       }
@@ -1817,7 +1817,7 @@ namespace Main.DbCreation
       private static ValueListData CreateBloodTypeValueList()
       {
          return new ValueListData {
-               DataType = DataType.Text,
+               DataType = DataType.ShortText,
                Values = new[] { "A", "B", "O", "AB", }
          };
       }
@@ -1825,7 +1825,7 @@ namespace Main.DbCreation
       private static ValueListData CreateCustomerClassValueList()
       {
          return new ValueListData {
-               DataType = DataType.Text,
+               DataType = DataType.ShortText,
                Values = new[] { "特別会員", "会員", "未会員", "その他" }
          };
       }
@@ -1833,7 +1833,7 @@ namespace Main.DbCreation
       private static ValueListData CreateProjectStatusValueList()
       {
          return new ValueListData {
-               DataType = DataType.Text,
+               DataType = DataType.ShortText,
                Values = ProjectStatusValues
          };
       }
@@ -1841,7 +1841,7 @@ namespace Main.DbCreation
       private static ValueListData CreateInquiryTypeValueList()
       {
          return new ValueListData {
-               DataType = DataType.Text,
+               DataType = DataType.ShortText,
                Values = new[] { Inquiry質問, Inquiry要望, Inquiryクレーム }
          };
       }
@@ -1849,7 +1849,7 @@ namespace Main.DbCreation
       private static ValueListData CreateStaffKindValueList()
       {
          return new ValueListData {
-               DataType = DataType.Text,
+               DataType = DataType.ShortText,
                Values = new[] { "社員", "アルバイト", }
          };
       }
@@ -1863,7 +1863,7 @@ namespace Main.DbCreation
          }
 
          return new ValueListData {
-               DataType = DataType.Real,
+               DataType = DataType.Number,
                Values = values
          };
       }
@@ -1871,7 +1871,7 @@ namespace Main.DbCreation
       private static ValueListData CreateProjectAccuracyValueList()
       {
          return new ValueListData {
-               DataType = DataType.Text,
+               DataType = DataType.ShortText,
                Values = new[] { "A", "B", "C" }
          };
       }
@@ -1879,7 +1879,7 @@ namespace Main.DbCreation
       private static ValueListData CreateYesNoValueList()
       {
          return new ValueListData {
-            DataType = DataType.Text,
+            DataType = DataType.ShortText,
             Values = new[] { "Yes", "No" }
          };
       }

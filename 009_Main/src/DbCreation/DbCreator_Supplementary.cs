@@ -26,7 +26,7 @@ namespace Main.DbCreation
                            Where( field => field != null ).
                            Select( field => field.Id ).ToArray();
             var contentList = fieldIds.
-               Select( fieldId => ConditionContent.Create( customerTableId, fieldId, FilterOperator.BeginWith ) ).
+               Select( fieldId => ConditionContent.Create( customerTableId, fieldId, FilterOperator.StartsWith ) ).
                ToArray();
             var content = FilterContent.CreateRoot( contentList );
             filterKeeper.SetRecordSelectionFilter( customerTableId, content );

@@ -13,7 +13,7 @@ namespace Main.DbCreation
       {
          // Count fields are added only when the referencing table exists. Otherwise the formula's
          // reference could not resolve.
-         creator.Add( 店舗名, DataType.Text, DataFormat.Text, isSortKey: true, defaultValue: null );
+         creator.Add( 店舗名, DataType.ShortText, DataFormat.None, isSortKey: true, defaultValue: null );
 
          if ( creator.HasTable( CreationTable.Customer ) ) {
             creator.AddCalculation( 登録顧客数, $"COUNT([{GetRefRecords( CreationTable.Customer, 登録店舗 )}])" );
@@ -68,16 +68,16 @@ namespace Main.DbCreation
             creator.AddCalculation( 案件数, $"COUNT([{GetRefRecords( CreationTable.Project, 店舗 )}])" );
          }
 
-         creator.Add( メモ, DataType.LongText, DataFormat.Text, isSortKey: false, defaultValue: null );
+         creator.Add( メモ, DataType.LongText, DataFormat.None, isSortKey: false, defaultValue: null );
       }
 
       private static void CreateStaff( FieldCreator creator )
       {
-         creator.Add( 名前, DataType.Text, DataFormat.Text, isSortKey: true, defaultValue: null );
+         creator.Add( 名前, DataType.ShortText, DataFormat.None, isSortKey: true, defaultValue: null );
 
-         creator.Add( スタッフ種別, DataType.Text, DataFormat.Text, isSortKey: false, listType: CreationValueList.StaffKind );
+         creator.Add( スタッフ種別, DataType.ShortText, DataFormat.None, isSortKey: false, listType: CreationValueList.StaffKind );
 
-         creator.Add( TelNoName, DataType.Text, DataFormat.TelNumber, isSortKey: false, defaultValue: null );
+         creator.Add( TelNoName, DataType.ShortText, DataFormat.Tel, isSortKey: false, defaultValue: null );
 
          if ( creator.HasTable( CreationTable.Project ) && creator.HasTable( CreationTable.ProjectProgress ) ) {
             // Sums 金額 for projects whose progress is marked "Yes" for sales. Non-matching projects
@@ -98,38 +98,38 @@ namespace Main.DbCreation
    """"))" );
          }
 
-         creator.Add( メモ, DataType.LongText, DataFormat.Text, isSortKey: false, defaultValue: null );
+         creator.Add( メモ, DataType.LongText, DataFormat.None, isSortKey: false, defaultValue: null );
       }
 
       private static void CreateCustomer( FieldCreator creator )
       {
-         creator.Add( 名前, DataType.Text, DataFormat.Text, isSortKey: true, defaultValue: null );
+         creator.Add( 名前, DataType.ShortText, DataFormat.None, isSortKey: true, defaultValue: null );
 
-         var phoneticField = creator.Add( フリガナ, DataType.Text, DataFormat.Text, isSortKey: false, defaultValue: null );
+         var phoneticField = creator.Add( フリガナ, DataType.ShortText, DataFormat.None, isSortKey: false, defaultValue: null );
          // フリガナ is filled from 名前 on import.
          phoneticField.CalculationAutoInput = new CalculationAutoInputDefinition( "PHONETIC([名前])",
-                                                                                  CalculationAutoInputTiming.OnImport, creator.Db,
+                                                                                  CalculationAutoInputTiming.InitialValue, creator.Db,
                                                                                   phoneticField );
 
-         creator.Add( 分類, DataType.Text, DataFormat.Text, isSortKey: false, listType: CreationValueList.CustomerClass );
+         creator.Add( 分類, DataType.ShortText, DataFormat.None, isSortKey: false, listType: CreationValueList.CustomerClass );
          if ( creator.HasTable( CreationTable.Shop ) ) {
             creator.AddTableLink( 登録店舗, CreationTable.Shop );
          }
 
-         creator.Add( TelNoName, DataType.Text, DataFormat.TelNumber, true, false );
+         creator.Add( TelNoName, DataType.ShortText, DataFormat.Tel, true, false );
 
-         var zip = creator.Add( 郵便番号, DataType.Text, DataFormat.Zip, isSortKey: false );
+         var zip = creator.Add( 郵便番号, DataType.ShortText, DataFormat.ZipCode, isSortKey: false );
 
-         var address = creator.Add( 住所, DataType.Text, DataFormat.Text, isSortKey: false, button: FunctionButtonType.Map );
+         var address = creator.Add( 住所, DataType.ShortText, DataFormat.None, isSortKey: false, button: FunctionButtonType.Map );
          // This is deferred until all fields exist, so the zip code can point at the address
          // field's Id.
          creator.AddFinalAction( () => {
                                     zip.ZipCodeDetail = new ZipCodeDetail { AddressFieldId = address.Id };
                                  } );
 
-         creator.Add( 建物など, DataType.Text, DataFormat.Text, isSortKey: false );
+         creator.Add( 建物など, DataType.ShortText, DataFormat.None, isSortKey: false );
 
-         creator.Add( 生年月日, DataType.Date, DataFormat.YMD, isSortKey: false );
+         creator.Add( 生年月日, DataType.DateTime, DataFormat.Date, isSortKey: false );
 
          // This is empty when there is no birth date. Otherwise it shows years and remaining
          // months, for example "34歳 5ヶ月".
@@ -137,15 +137,15 @@ namespace Main.DbCreation
 
          creator.AddCalculation( 誕生月, $"MONTH([{生年月日}])" );
 
-         creator.Add( 性別, DataType.Text, DataFormat.Text, isSortKey: false, listType: CreationValueList.Gender );
+         creator.Add( 性別, DataType.ShortText, DataFormat.None, isSortKey: false, listType: CreationValueList.Gender );
 
-         creator.Add( 血液型, DataType.Text, DataFormat.Text, isSortKey: false, listType: CreationValueList.BloodType );
+         creator.Add( 血液型, DataType.ShortText, DataFormat.None, isSortKey: false, listType: CreationValueList.BloodType );
 
-         creator.Add( Eメール, DataType.Text, DataFormat.Email, isSortKey: false, button: FunctionButtonType.Mail );
+         creator.Add( Eメール, DataType.ShortText, DataFormat.Hankaku, isSortKey: false, button: FunctionButtonType.Mailer );
 
-         creator.Add( URL, DataType.Text, DataFormat.Email, isSortKey: false, button: FunctionButtonType.Url );
+         creator.Add( URL, DataType.ShortText, DataFormat.Hankaku, isSortKey: false, button: FunctionButtonType.Browser );
 
-         creator.Add( ファイル, DataType.Text, DataFormat.Text, isSortKey: false, button: FunctionButtonType.Edit );
+         creator.Add( ファイル, DataType.ShortText, DataFormat.None, isSortKey: false, button: FunctionButtonType.App );
 
          if ( creator.HasTable( CreationTable.CallHistory ) ) {
             creator.AddCalculation( 着信回数, $"COUNT([{GetRefRecords( CreationTable.CallHistory, 顧客 )}])" );
@@ -192,16 +192,16 @@ namespace Main.DbCreation
                CellValueFormat.GetYenFormat();
          }
 
-         creator.Add( メモ, DataType.LongText, DataFormat.Text, isSortKey: false, defaultValue: null );
+         creator.Add( メモ, DataType.LongText, DataFormat.None, isSortKey: false, defaultValue: null );
       }
 
       private static void CreateCallHistory( FieldCreator creator, CtiCustomCreationSetting ctiCustom )
       {
-         creator.Add( CallHistoryDateTime, DataType.Date, DataFormat.YMDhms, isSortKey: false, defaultValue: null );
+         creator.Add( CallHistoryDateTime, DataType.DateTime, DataFormat.DateTimeSec, isSortKey: false, defaultValue: null );
 
          creator.AddCalculation( 曜日, $"TEXT.D([{CallHistoryDateTime}], \"ddd\")" );
 
-         creator.Add( TelNoName, DataType.Text, DataFormat.TelNumber, isSortKey: false, defaultValue: null );
+         creator.Add( TelNoName, DataType.ShortText, DataFormat.Tel, isSortKey: false, defaultValue: null );
 
          if ( creator.HasTable( CreationTable.Customer ) ) {
             // Links automatically by matching telephone numbers. 顧客着信回数 reads the customer's 着信回数
@@ -231,7 +231,7 @@ namespace Main.DbCreation
 
       private static void CreateReservation( FieldCreator creator, bool useCti )
       {
-         creator.Add( 予約日時, DataType.Date, DataFormat.YMDhm, isSortKey: false, defaultValue: null );
+         creator.Add( 予約日時, DataType.DateTime, DataFormat.DateTime, isSortKey: false, defaultValue: null );
 
          // 終了
          if ( creator.HasTable( CreationTable.ReservationCourse ) ) {
@@ -250,7 +250,7 @@ namespace Main.DbCreation
 
          // 電話番号
          if ( useCti ) {
-            creator.Add( TelNoName, DataType.Text, DataFormat.TelNumber, isSortKey: false, defaultValue: null );
+            creator.Add( TelNoName, DataType.ShortText, DataFormat.Tel, isSortKey: false, defaultValue: null );
          }
 
          // 顧客
@@ -284,30 +284,30 @@ namespace Main.DbCreation
 
       private static void CreateReservationCourse( FieldCreator creator )
       {
-         creator.Add( コース名, DataType.Text, DataFormat.Text, isSortKey: true, defaultValue: null );
-         creator.Add( 時間_分, DataType.Real, DataFormat.Text, isSortKey: false, defaultValue: null );
-         ( (ICellValueFormat)creator.Add( 料金, DataType.Real, DataFormat.Cash, isSortKey: false, defaultValue: null ) ).CustomNumberFormat = CustomNumberFormat.GetYenFormat();
-         creator.Add( メモ, DataType.LongText, DataFormat.Text, isSortKey: false, defaultValue: null );
+         creator.Add( コース名, DataType.ShortText, DataFormat.None, isSortKey: true, defaultValue: null );
+         creator.Add( 時間_分, DataType.Number, DataFormat.None, isSortKey: false, defaultValue: null );
+         ( (ICellValueFormat)creator.Add( 料金, DataType.Number, DataFormat.CustomNumber, isSortKey: false, defaultValue: null ) ).CustomNumberFormat = CustomNumberFormat.GetYenFormat();
+         creator.Add( メモ, DataType.LongText, DataFormat.None, isSortKey: false, defaultValue: null );
       }
 
       private static void CreateReservationPlace( FieldCreator creator )
       {
-         creator.Add( 名称, DataType.Text, DataFormat.Text, isSortKey: true, defaultValue: null );
-         creator.Add( 座席数, DataType.Real, DataFormat.Text, isSortKey: false, defaultValue: null );
-         creator.Add( メモ, DataType.LongText, DataFormat.Text, isSortKey: false, defaultValue: null );
+         creator.Add( 名称, DataType.ShortText, DataFormat.None, isSortKey: true, defaultValue: null );
+         creator.Add( 座席数, DataType.Number, DataFormat.None, isSortKey: false, defaultValue: null );
+         creator.Add( メモ, DataType.LongText, DataFormat.None, isSortKey: false, defaultValue: null );
       }
 
       private static void CreateOrder( FieldCreator creator, bool useCti, bool hasDriver )
       {
          // Order numbers start at 1 and go up by 1.
-         creator.Add( 注文番号, DataType.Real, DataFormat.Text, false, false, true ).AutoNumber = new AutoNumberDefinition( 1d, null, null, false, 1d );
-         creator.Add( 注文日, DataType.Date, DataFormat.YMD, false, false, false, null, null, ValueKind.Today );
+         creator.Add( 注文番号, DataType.Number, DataFormat.None, false, false, true ).AutoNumber = new AutoNumberDefinition( 1d, null, null, false, 1d );
+         creator.Add( 注文日, DataType.DateTime, DataFormat.Date, false, false, false, null, null, ValueKind.Today );
          if ( creator.HasTable( CreationTable.Shop ) ) {
             creator.AddTableLink( 店舗, CreationTable.Shop );
          }
 
          if ( useCti ) {
-            creator.Add( TelNoName, DataType.Text, DataFormat.TelNumber, isSortKey: false, defaultValue: null );
+            creator.Add( TelNoName, DataType.ShortText, DataFormat.Tel, isSortKey: false, defaultValue: null );
          }
 
          if ( creator.HasTable( CreationTable.Customer ) ) {
@@ -326,25 +326,25 @@ namespace Main.DbCreation
          // The order totals depend on the 明細 band, which is added below. Formulas refer to fields
          // by name, so it is assumed they are resolved after all fields exist.
          creator.AddCalculation( 小計, $"SUM([{Band明細}/{金額}])" ).CellValueFormatDirect = CellValueFormat.GetYenFormat();
-         ( (ICellValueFormat)creator.Add( 税率, DataType.Real, DataFormat.Cash, isSortKey: false, defaultValue: 0.1 ) ).CustomNumberFormat =
+         ( (ICellValueFormat)creator.Add( 税率, DataType.Number, DataFormat.CustomNumber, isSortKey: false, defaultValue: 0.1 ) ).CustomNumberFormat =
             new CustomNumberFormat( 0, null, false, false, true );
          // Tax is rounded down. For example, 1,234 × 0.1 gives a tax of 123 and a total of 1,357.
          creator.AddCalculation( 消費税, $"IF(COUNT([{小計}], [{税率}])=2, ROUNDDOWN([{小計}] * [{税率}]), \"\")" ).CellValueFormatDirect =
             CellValueFormat.GetYenFormat();
          creator.AddCalculation( 合計, $"SUM([{小計}], [{消費税}])" ).CellValueFormatDirect = CellValueFormat.GetYenFormat();
-         creator.Add( メモ, DataType.LongText, DataFormat.Text, isSortKey: false, defaultValue: null );
+         creator.Add( メモ, DataType.LongText, DataFormat.None, isSortKey: false, defaultValue: null );
 
          var itemBand = creator.AddBand( Band明細 );
          itemBand.AddTableLink( 商品, CreationTable.OrderCommodity );
-         var priceField = itemBand.Add( 単価, DataType.Real, DataFormat.Cash, isSortKey: false, defaultValue: null );
+         var priceField = itemBand.Add( 単価, DataType.Number, DataFormat.CustomNumber, defaultValue: null );
          ( (ICellValueFormat)priceField ).CustomNumberFormat = CustomNumberFormat.GetYenFormat();
          // The unit price is copied from the linked product when the product changes, and it can
          // still be edited per line.
-         priceField.CalculationAutoInput = new CalculationAutoInputDefinition( $"[{商品}//{単価}]", CalculationAutoInputTiming.OnUpdateRelated, creator.Db,
+         priceField.CalculationAutoInput = new CalculationAutoInputDefinition( $"[{商品}//{単価}]", CalculationAutoInputTiming.NewRecordEditing | CalculationAutoInputTiming.ExistingRecordEditing, creator.Db,
                                                                                priceField );
-         itemBand.Add( 数量, DataType.Real, DataFormat.Text, isSortKey: false, listType: CreationValueList.OrderCount );
+         itemBand.Add( 数量, DataType.Number, DataFormat.None, listType: CreationValueList.OrderCount );
          itemBand.AddCalculation( 金額, $"IF(COUNT([{数量}], [{単価}])=2, [{数量}] * [{単価}], \"\")" ).CellValueFormatDirect = CellValueFormat.GetYenFormat();
-         itemBand.Add( 備考, DataType.Text, DataFormat.Text, isSortKey: false, defaultValue: null );
+         itemBand.Add( 備考, DataType.ShortText, DataFormat.None, defaultValue: null );
 
          // 在庫
          if ( creator.HasTable( CreationTable.OrderCommodity ) && creator.HasTable( CreationTable.CommodityStock ) ) {
@@ -354,9 +354,9 @@ namespace Main.DbCreation
 
       private static void CreateOrderCommodity( FieldCreator creator )
       {
-         creator.Add( 商品名, DataType.Text, DataFormat.Text, isSortKey: true, defaultValue: null );
+         creator.Add( 商品名, DataType.ShortText, DataFormat.None, isSortKey: true, defaultValue: null );
 
-         ( (ICellValueFormat)creator.Add( 単価, DataType.Real, DataFormat.Cash, isSortKey: false, defaultValue: null ) ).CustomNumberFormat = CustomNumberFormat.GetYenFormat();
+         ( (ICellValueFormat)creator.Add( 単価, DataType.Number, DataFormat.CustomNumber, isSortKey: false, defaultValue: null ) ).CustomNumberFormat = CustomNumberFormat.GetYenFormat();
 
          // 在庫
          if ( creator.HasTable( CreationTable.Order ) ) {
@@ -400,24 +400,24 @@ namespace Main.DbCreation
                CellValueFormat.GetCustomNumberFormat( 0, null, false, false, true );
          }
 
-         creator.Add( メモ, DataType.LongText, DataFormat.Text, isSortKey: false, defaultValue: null );
+         creator.Add( メモ, DataType.LongText, DataFormat.None, isSortKey: false, defaultValue: null );
       }
 
       private static void CreateCommodityStock( FieldCreator creator )
       {
-         creator.Add( 仕入日, DataType.Date, DataFormat.YMD, false, false, false, null, null, ValueKind.Today );
+         creator.Add( 仕入日, DataType.DateTime, DataFormat.Date, false, false, false, null, null, ValueKind.Today );
 
          creator.AddTableLink( 商品, CreationTable.OrderCommodity );
-         ( (ICellValueFormat)creator.Add( 数量, DataType.Real, DataFormat.Cash, isSortKey: false, defaultValue: null ) ).CustomNumberFormat = new CustomNumberFormat();
+         ( (ICellValueFormat)creator.Add( 数量, DataType.Number, DataFormat.CustomNumber, isSortKey: false, defaultValue: null ) ).CustomNumberFormat = new CustomNumberFormat();
       }
 
       private static void CreateProject( FieldCreator creator )
       {
          // IDs are numbered automatically in the A5 format, starting at 1.
-         creator.Add( 案件ID, DataType.Text, DataFormat.Text, false, false, true ).AutoNumber =
+         creator.Add( 案件ID, DataType.ShortText, DataFormat.None, false, false, true ).AutoNumber =
             new AutoNumberDefinition( 1d, creator.Db, AutoNumberFormatSettingWindow.GetA5Format(), false, 1d );
 
-         creator.Add( 案件名, DataType.Text, DataFormat.Text, isSortKey: true, defaultValue: null );
+         creator.Add( 案件名, DataType.ShortText, DataFormat.None, isSortKey: true, defaultValue: null );
 
          if ( creator.HasTable( CreationTable.Shop ) ) {
             creator.AddTableLink( 店舗, CreationTable.Shop );
@@ -427,11 +427,11 @@ namespace Main.DbCreation
          // expected to create those tables alongside Project.
          creator.AddTableLink( 進捗, CreationTable.ProjectProgress );
 
-         creator.Add( 確度, DataType.Text, DataFormat.Text, isSortKey: false, listType: CreationValueList.ProjectAccuracy );
+         creator.Add( 確度, DataType.ShortText, DataFormat.None, isSortKey: false, listType: CreationValueList.ProjectAccuracy );
 
-         ( (ICellValueFormat)creator.Add( 金額, DataType.Real, DataFormat.Cash, isSortKey: false, defaultValue: null ) ).CustomNumberFormat = CustomNumberFormat.GetYenFormat();
+         ( (ICellValueFormat)creator.Add( 金額, DataType.Number, DataFormat.CustomNumber, isSortKey: false, defaultValue: null ) ).CustomNumberFormat = CustomNumberFormat.GetYenFormat();
 
-         creator.Add( 日付, DataType.Date, DataFormat.YMD, isSortKey: false, defaultValue: null );
+         creator.Add( 日付, DataType.DateTime, DataFormat.Date, isSortKey: false, defaultValue: null );
 
          // 顧客
          creator.AddTableLink( 顧客, CreationTable.Customer );
@@ -441,20 +441,20 @@ namespace Main.DbCreation
          // 対応回数
          creator.AddCalculation( 対応回数, $"COUNTB([{Bandコメント}/日付])" );
 
-         creator.Add( メモ, DataType.LongText, DataFormat.Text, isSortKey: false, defaultValue: null );
+         creator.Add( メモ, DataType.LongText, DataFormat.None, isSortKey: false, defaultValue: null );
 
          // コメント
          var messageBand = creator.AddBand( Bandコメント );
-         messageBand.Add( 日付, DataType.Date, DataFormat.YMD, isSortKey: false, defaultValue: null );
-         messageBand.Add( コメント, DataType.Text, DataFormat.Text, isSortKey: false, defaultValue: null );
+         messageBand.Add( 日付, DataType.DateTime, DataFormat.Date, defaultValue: null );
+         messageBand.Add( コメント, DataType.ShortText, DataFormat.None, defaultValue: null );
       }
 
       private static void CreateProjectProgress( FieldCreator creator )
       {
-         creator.Add( No_, DataType.Real, DataFormat.Text, false, false, true );
+         creator.Add( No_, DataType.Number, DataFormat.None, false, false, true );
          // Progress names must be unique.
-         creator.Add( 進捗名, DataType.Text, DataFormat.Text, isSortKey: true, defaultValue: null, unique: true );
-         creator.Add( 売上対象, DataType.Text, DataFormat.Text, isSortKey: false, listType: CreationValueList.YesNo );
+         creator.Add( 進捗名, DataType.ShortText, DataFormat.None, isSortKey: true, defaultValue: null, unique: true );
+         creator.Add( 売上対象, DataType.ShortText, DataFormat.None, isSortKey: false, listType: CreationValueList.YesNo );
 
          // 前月合計、今月合計
          // 案件・進捗
@@ -476,14 +476,14 @@ namespace Main.DbCreation
 
       private static void CreateInquiry( FieldCreator creator, bool useCti )
       {
-         creator.Add( 受付日, DataType.Date, DataFormat.YMD, false, false, false, null, null, ValueKind.Today );
+         creator.Add( 受付日, DataType.DateTime, DataFormat.Date, false, false, false, null, null, ValueKind.Today );
 
          if ( creator.HasTable( CreationTable.Shop ) ) {
             creator.AddTableLink( 店舗, CreationTable.Shop );
          }
 
          if ( useCti ) {
-            creator.Add( TelNoName, DataType.Text, DataFormat.TelNumber, isSortKey: false, defaultValue: null );
+            creator.Add( TelNoName, DataType.ShortText, DataFormat.Tel, isSortKey: false, defaultValue: null );
          }
 
          if ( creator.HasTable( CreationTable.Customer ) ) {
@@ -495,8 +495,8 @@ namespace Main.DbCreation
             }
          }
 
-         creator.Add( 種類, DataType.Text, DataFormat.Text, isSortKey: false, listType: CreationValueList.InquiryType );
-         creator.Add( 内容, DataType.LongText, DataFormat.Text, isSortKey: false, defaultValue: null );
+         creator.Add( 種類, DataType.ShortText, DataFormat.None, isSortKey: false, listType: CreationValueList.InquiryType );
+         creator.Add( 内容, DataType.LongText, DataFormat.None, isSortKey: false, defaultValue: null );
       }
 
       #endregion

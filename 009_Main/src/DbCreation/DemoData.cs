@@ -2,11 +2,8 @@ using DataStructure;
 using DataStructure.Aggregate;
 using DataStructure.EditLock;
 using DataStructure.Filter;
-using DataStructure.If;
 using DataStructure.Serialization;
-using DataStructure.Serialization.ViewSetting;
 using InfoBase;
-using InfoBase.If;
 using Main.Data;
 using Main.Parts.Aggregate;
 using Main.Parts.Filter;
@@ -15,7 +12,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using DataStructure.Record;
 
 namespace Main.DbCreation
 {
@@ -127,7 +123,7 @@ namespace Main.DbCreation
 		public static DemoData CreateData(MainContainer mainContainer, DemoType demoType, bool isMultiShop, Func<string, ZipAddress> lookupZipAddressFunc)
 		{
 			var dbCreationData = GetCreationData(demoType, isMultiShop);
-			var setting = DbCreator.CreateDbData(mainContainer, dbCreationData, removeFile: false, overwrite: true);
+			var setting = DbCreator.CreateDbData(mainContainer, dbCreationData, saveToDataStore: false, isDemo: true);
 			var db = mainContainer.Db;
 			var result = new DemoData(dbCreationData, db, lookupZipAddressFunc);
 			result.CreateDataInternal(dbCreationData, setting, db);
@@ -218,7 +214,7 @@ namespace Main.DbCreation
 			// 正しいトランザクションができるのではないか確認する
 			try
 			{
-				transaction.Check(TransactionCheckType.Insert);
+				transaction.Check(TransactionCheckType.RealRewriteAndCheck);
 			}
 			catch (DataStructureException)
 			{
@@ -350,7 +346,7 @@ namespace Main.DbCreation
 				var values = DemoValues.GetCustomer(random, genderValues);
 				// 名前
 				record.AddValueAuto(nameField, values[0]);
-				record.SetCalculationAutoInputValue(kanaField, CalculationAutoInputTiming.RecordCreation);
+				record.SetCalculationAutoInputValue(kanaField, CalculationAutoInputTiming.NewRecordEditing);
 				// 分類
 				if (classValues != null)
 				{
@@ -729,7 +725,7 @@ namespace Main.DbCreation
 			GetShopFilter(conditionList, db, creationTable.Name());
 			if (creationTable == CreationTable.Reservation) GetReservationDateFilter(conditionList, db);
 			if (conditionList.Count == 0) return null;
-			var group = new ConditionGroupContent { GroupType = GroupType.And, Conditions = conditionList.ToArray() };
+			var group = new ConditionGroupContent { GroupType = GroupType.Root, Conditions = conditionList.ToArray() };
 			return new FilterContent { IsFilterOpened = true, Root = group };
 		}
 
@@ -738,7 +734,7 @@ namespace Main.DbCreation
 			var table = db.FindTable(tableName);
 			var shopField = table?.FindRootField("店舗");
 			if (shopField == null) return;
-			var condition = ConditionContent.Create(table.Id, shopField.Id, FilterOperator.NotEqual);
+			var condition = ConditionContent.Create(table.Id, shopField.Id, FilterOperator.NotEquals);
 			conditionList.Add(condition);
 		}
 
@@ -747,7 +743,7 @@ namespace Main.DbCreation
 			var table = db.FindTable(CreationTable.Reservation.Name());
 			var dateField = table?.FindRootField("予約日時");
 			if (dateField == null) return;
-			var condition = ConditionContent.Create(table.Id, dateField.Id, FilterOperator.NotEqual);
+			var condition = ConditionContent.Create(table.Id, dateField.Id, FilterOperator.NotEquals);
 			condition.DateTimeTicks = DateTime.Today.Ticks;
 			conditionList.Add(condition);
 		}
@@ -782,7 +778,7 @@ namespace Main.DbCreation
 			var amountField = db.FindTable(CreationTable.Project.Name())?.FindRootField("金額");
 			if (amountField != null)
 			{
-				itemList.Add(GetYenFormatAggregateItemContent(amountField, AggregateType.Average));
+				itemList.Add(GetYenFormatAggregateItemContent(amountField, AggregateType.Avg));
 				itemList.Add(GetYenFormatAggregateItemContent(amountField, AggregateType.Sum));
 			}
 		}
@@ -797,8 +793,8 @@ namespace Main.DbCreation
 				itemList.Add(new AggregateItemContent
 				{
 					Field = minField.Id.Value,
-					AggregateType = AggregateType.Average,
-					DataFormat = DataFormat.Decimal,
+					AggregateType = AggregateType.Avg,
+					DataFormat = DataFormat.CustomNumber,
 					CustomNumberFormat = CustomNumberFormatContent.GetInstance(new CustomNumberFormat())
 				});
 			}
@@ -812,7 +808,7 @@ namespace Main.DbCreation
 			var amountField = db.FindTable(CreationTable.Order.Name())?.FindRootField("合計");
 			if (amountField != null)
 			{
-				itemList.Add(GetYenFormatAggregateItemContent(amountField, AggregateType.Average));
+				itemList.Add(GetYenFormatAggregateItemContent(amountField, AggregateType.Avg));
 				itemList.Add(GetYenFormatAggregateItemContent(amountField, AggregateType.Sum));
 			}
 		}
@@ -823,19 +819,19 @@ namespace Main.DbCreation
 			{
 				Field = field.Id.Value,
 				AggregateType = aggregateType,
-				DataFormat = DataFormat.Decimal,
+				DataFormat = DataFormat.CustomNumber,
 				CustomNumberFormat = CustomNumberFormatContent.GetInstance(CustomNumberFormat.GetYenFormat())
 			};
 		}
 
-		internal static AggregateItemContent GetAvgAggregateItemContent(IField field, int floatingPoint)
+		internal static AggregateItemContent GetAvgAggregateItemContent(IField field, int floatingPoint = 1)
 		{
 			return new AggregateItemContent
 			{
 				Field = field.Id.Value,
-				AggregateType = AggregateType.Average,
-				DataFormat = DataFormat.Decimal,
-				CustomNumberFormat = CustomNumberFormatContent.GetInstance(new CustomNumberFormat(floatingPoint))
+				AggregateType = AggregateType.Avg,
+				DataFormat = DataFormat.CustomNumber,
+				CustomNumberFormat = CustomNumberFormatContent.GetInstance(new CustomNumberFormat(floatingPoint, null, true, false, false))
 			};
 		}
 

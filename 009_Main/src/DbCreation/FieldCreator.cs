@@ -30,17 +30,17 @@ namespace Main.DbCreation {
         
         public bool HasTable(Main.DbCreation.CreationTable creationTable) => _setting.HasTable(creationTable);
 
-        public IField Add(string name,DataType dataType = DataType.Text, DataFormat dataFormat = DataFormat.None,
-            bool isMulti = false, bool isNotEmpty = false, bool isUniq = false,
-            Main.DbCreation.CreationValueList? creationValueList = null, object initialValue = null, ValueKind initialKind = ValueKind.Value,
-            FunctionButtonType buttonType = FunctionButtonType.None,bool isCaption=false) {
-            // The index is taken before Add, so it points at the field about to be added; a later
-            // caption field replaces an earlier one.
-            if(isCaption) {
+        public IField Add(string name,DataType dataType = DataType.ShortText, DataFormat dataFormat = DataFormat.None,
+            bool isMulti = false, bool isNotEmpty = false, bool unique = false,
+            Main.DbCreation.CreationValueList? listType = null, object defaultValue = null, ValueKind initialKind = ValueKind.None,
+            FunctionButtonType button = FunctionButtonType.None,bool isSortKey=false) {
+            // The sort key is the caption field (the record's name). The index is taken before
+            // Add, so it points at the field about to be added; a later one replaces an earlier one.
+            if(isSortKey) {
                 _captionFieldIndex = _rootCreator.Fields.Count;
             }
-            return _rootCreator.Add(name, dataType, dataFormat, isMulti, isNotEmpty, isUniq, creationValueList,
-                initialValue, initialKind, buttonType);
+            return _rootCreator.Add(name, dataType, dataFormat, isMulti, isNotEmpty, unique, listType,
+                defaultValue, initialKind, button);
         }
 
         public IField AddTableLink(string name,Main.DbCreation.CreationTable creationLinkTable, string linkFieldName = null, string sourceFieldName = null) {

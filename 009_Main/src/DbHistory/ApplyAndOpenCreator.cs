@@ -1,5 +1,4 @@
 using DataStructure;
-using DataStructure.Cards.ValueLists;
 using DataStructure.History;
 using DataStructure.RecordOrdering;
 using DataStructure.Serialization;
@@ -41,25 +40,25 @@ namespace Main.DbHistory
             // ordering kinds return false, as does any kind added later until it is listed here.
             switch (targetType.Kind)
             {
-                case TransactionSerializer.Kind.TableName:
-                case TransactionSerializer.Kind.Table:
-                case TransactionSerializer.Kind.TableAndAutoNumber:
-                case TransactionSerializer.Kind.DeleteTable:
-                case TransactionSerializer.Kind.Schema:
-                case TransactionSerializer.Kind.ValueList:
-                case TransactionSerializer.Kind.ValueListName:
-                case TransactionSerializer.Kind.DeleteRecord:
-                case TransactionSerializer.Kind.ValueListDataType:
-                case TransactionSerializer.Kind.AddTable:
-                case TransactionSerializer.Kind.DeleteValueList:
-                case TransactionSerializer.Kind.SettingPortion:
-                case TransactionSerializer.Kind.RecordOrder:
+                case TransactionSerializer.Kind.ChangingTableInfo:
+                case TransactionSerializer.Kind.AssignedAddingTable:
+                case TransactionSerializer.Kind.AutoNumberInfo:
+                case TransactionSerializer.Kind.DeletingTable:
+                case TransactionSerializer.Kind.UpdatingSchema:
+                case TransactionSerializer.Kind.AssignedAddingValueList:
+                case TransactionSerializer.Kind.AddingValueList:
+                case TransactionSerializer.Kind.DeletingRecords:
+                case TransactionSerializer.Kind.ChangingValueList:
+                case TransactionSerializer.Kind.AddingTable:
+                case TransactionSerializer.Kind.DeletingValueList:
+                case TransactionSerializer.Kind.Eof:
+                case TransactionSerializer.Kind.UpdatingRecordOrder:
                     return false;
 
-                case TransactionSerializer.Kind.Records:
-                case TransactionSerializer.Kind.RecordsAndAutoNumber:
-                case TransactionSerializer.Kind.AddRecords:
-                case TransactionSerializer.Kind.UpdateRecords:
+                case TransactionSerializer.Kind.AssignedAddingRecord:
+                case TransactionSerializer.Kind.AddingTable_Record:
+                case TransactionSerializer.Kind.AddingRecord:
+                case TransactionSerializer.Kind.UpdatingRecord:
                     return true;
 
                 default:
@@ -113,7 +112,7 @@ namespace Main.DbHistory
         private void OpenAndSet(RecordId recordId, IRootRecord rootRecord)
         {
             var cm = _uiGlobal.CardManager;
-            cm.Open(rootRecord.GetTable(), recordId, rootRecord: rootRecord);
+            cm.Open(rootRecord.GetTable(), recordId, contentRecord: rootRecord);
         }
 
         /// <summary>

@@ -94,25 +94,25 @@ namespace Main.DbHistory
         {
             switch (kind)
             {
-                case TransactionSerializer.Kind.DeleteRecord:
-                case TransactionSerializer.Kind.DeleteTable:
-                case TransactionSerializer.Kind.DeleteValueList:
+                case TransactionSerializer.Kind.DeletingRecords:
+                case TransactionSerializer.Kind.DeletingTable:
+                case TransactionSerializer.Kind.DeletingValueList:
                     return true;
 
-                case TransactionSerializer.Kind.Table:
-                case TransactionSerializer.Kind.AddTable:
-                case TransactionSerializer.Kind.TableAndAutoNumber:
-                case TransactionSerializer.Kind.TableName:
-                case TransactionSerializer.Kind.Records:
-                case TransactionSerializer.Kind.ValueList:
-                case TransactionSerializer.Kind.ValueListName:
-                case TransactionSerializer.Kind.Schema:
-                case TransactionSerializer.Kind.ValueListDataType:
-                case TransactionSerializer.Kind.RecordOrder:
-                case TransactionSerializer.Kind.SettingPortion:
-                case TransactionSerializer.Kind.RecordsAndAutoNumber:
-                case TransactionSerializer.Kind.AddRecords:
-                case TransactionSerializer.Kind.UpdateRecords:
+                case TransactionSerializer.Kind.AssignedAddingTable:
+                case TransactionSerializer.Kind.AddingTable:
+                case TransactionSerializer.Kind.AutoNumberInfo:
+                case TransactionSerializer.Kind.ChangingTableInfo:
+                case TransactionSerializer.Kind.AssignedAddingRecord:
+                case TransactionSerializer.Kind.AssignedAddingValueList:
+                case TransactionSerializer.Kind.AddingValueList:
+                case TransactionSerializer.Kind.UpdatingSchema:
+                case TransactionSerializer.Kind.ChangingValueList:
+                case TransactionSerializer.Kind.UpdatingRecordOrder:
+                case TransactionSerializer.Kind.Eof:
+                case TransactionSerializer.Kind.AddingTable_Record:
+                case TransactionSerializer.Kind.AddingRecord:
+                case TransactionSerializer.Kind.UpdatingRecord:
                     return false;
             }
 
@@ -221,18 +221,18 @@ namespace Main.DbHistory
         {
             switch (kind)
             {
-                case TransactionSerializer.Kind.Table:
-                case TransactionSerializer.Kind.AddTable:
-                case TransactionSerializer.Kind.TableAndAutoNumber:
-                case TransactionSerializer.Kind.DeleteTable:
+                case TransactionSerializer.Kind.AssignedAddingTable:
+                case TransactionSerializer.Kind.AddingTable:
+                case TransactionSerializer.Kind.AutoNumberInfo:
+                case TransactionSerializer.Kind.DeletingTable:
                     return true;
 
-                case TransactionSerializer.Kind.Schema:
+                case TransactionSerializer.Kind.UpdatingSchema:
                     // A null old kind means no table-level change has been recorded yet for this
                     // table.
                     if (oldKind == null
-                        || oldKind == TransactionSerializer.Kind.Schema
-                        || oldKind == TransactionSerializer.Kind.SettingPortion)
+                        || oldKind == TransactionSerializer.Kind.UpdatingSchema
+                        || oldKind == TransactionSerializer.Kind.Eof)
                     {
                         return true;
                     }
@@ -241,9 +241,9 @@ namespace Main.DbHistory
                         return false;
                     }
 
-                case TransactionSerializer.Kind.SettingPortion:
+                case TransactionSerializer.Kind.Eof:
                     if (oldKind == null
-                        || oldKind == TransactionSerializer.Kind.SettingPortion)
+                        || oldKind == TransactionSerializer.Kind.Eof)
                     {
                         return true;
                     }
@@ -252,17 +252,17 @@ namespace Main.DbHistory
                         return false;
                     }
 
-                case TransactionSerializer.Kind.TableName:
-                case TransactionSerializer.Kind.ValueList:
-                case TransactionSerializer.Kind.ValueListName:
-                case TransactionSerializer.Kind.ValueListDataType:
-                case TransactionSerializer.Kind.Records:
-                case TransactionSerializer.Kind.RecordsAndAutoNumber:
-                case TransactionSerializer.Kind.AddRecords:
-                case TransactionSerializer.Kind.UpdateRecords:
-                case TransactionSerializer.Kind.DeleteRecord:
-                case TransactionSerializer.Kind.DeleteValueList:
-                case TransactionSerializer.Kind.RecordOrder:
+                case TransactionSerializer.Kind.ChangingTableInfo:
+                case TransactionSerializer.Kind.AssignedAddingValueList:
+                case TransactionSerializer.Kind.AddingValueList:
+                case TransactionSerializer.Kind.ChangingValueList:
+                case TransactionSerializer.Kind.AssignedAddingRecord:
+                case TransactionSerializer.Kind.AddingTable_Record:
+                case TransactionSerializer.Kind.AddingRecord:
+                case TransactionSerializer.Kind.UpdatingRecord:
+                case TransactionSerializer.Kind.DeletingRecords:
+                case TransactionSerializer.Kind.DeletingValueList:
+                case TransactionSerializer.Kind.UpdatingRecordOrder:
                     return false;
             }
 

@@ -58,6 +58,61 @@ namespace Main.DbHistory
             return Manager;
         }
 
+        /// <summary>
+        /// 更新履歴ウィンドウのフィルタ条件を作る。ローカルのIDを履歴の値(共有用割当)に置き換え、
+        /// 表示テキストには現在の名前を使う。withNonRecordItems はレコード以外の変更
+        /// ("[レコード以外]") もレコード条件に含める。null の項目は絞り込まない。
+        /// </summary>
+        public FilterParam GetFilterParam(IDatabase db, TableId? tableId, RecordId[] recordIds = null, bool withNonRecordItems = false,
+            EditType[] editTypes = null, ValueListId[] valueListIds = null, string[] settingNames = null)
+        {
+            var param = new FilterParam();
+            using (db.BeginAccessLock())
+            {
+                var table = tableId.HasValue && !tableId.Value.IsEmpty ? db.GetTable(tableId.Value) : null;
+                if (table != null)
+                {
+                    param.Table = CreateFilterItem(new[] { table.Id.Value }, new[] { table.Name });
+
+                    if (recordIds != null)
+                    {
+                        var values = recordIds.Select(id => id.Value).ToList();
+                        var names = recordIds.Select(id => table.GetRecord(id).GetCaptionName()).ToList();
+                        if (withNonRecordItems)
+                        {
+                            var (name, value) = GetSpecialRecordItem((int)RecordViewValue.Deleted);
+                            values.Add(value);
+                            names.Add(name);
+                        }
+                        param.Record = CreateFilterItem(values, names);
+                    }
+                }
+
+                if (editTypes != null)
+                {
+                    param.EditType = CreateFilterItem(editTypes, editTypes.Select(e => e.ToString()));
+                }
+                if (valueListIds != null)
+                {
+                    param.ValueList = CreateFilterItem(valueListIds.Select(id => id.Value), valueListIds.Select(id => db.GetValueList(id).Data.Name));
+                }
+                if (settingNames != null)
+                {
+                    param.Setting = CreateFilterItem(settingNames, settingNames);
+                }
+            }
+            return param;
+        }
+
+        private static FilterItem<T> CreateFilterItem<T>(IEnumerable<T> values, IEnumerable<string> names)
+        {
+            return new FilterItem<T>
+            {
+                FilterValue = new HashSet<T>(values),
+                DisplayText = Parts.ItemSelection.ItemSelectionUtility.GetDisplayText(names.ToArray(), name => name),
+            };
+        }
+
         private DbHistoryManager()
         {
             var netHelper = new NetHelper();
@@ -84,7 +139,7 @@ namespace Main.DbHistory
             var perHolder = AppData.UserLoginManager.GetLoginUserSpacePermissionsHolder(spaceId.Value);
             // Viewing history requires RelayDownload permission on this database; without it a
             // message is shown and no window opens.
-            var isPermission = perHolder.GetDbPermission(DbPermissionType.RelayDownload, dbId);
+            var isPermission = perHolder.GetDbPermission(DbPermissionType.Download, dbId);
             if (!isPermission)
             {
                 uiGlobal.ShowNotPermittedMessage("更新履歴");

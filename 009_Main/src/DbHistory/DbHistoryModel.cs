@@ -210,16 +210,10 @@ namespace Main.DbHistory {
                 if(items == null || items.Length == 0) {
                     return;
                 }
-                // True when the items are not all DbMultipleRecordEdit; then those items are
-                // dropped below, and they are kept only when every item is of that kind.
-                var isMultipleRecordEdit = items.Length != items.Count(item => item.Kind == TransactionSerializer.Kind.DbMultipleRecordEdit);
                 var itemAges = content.Detail.ItemAges;
                 var list = new List<ChildRecord>();
                 for(int i = 0 ; i < items.Length ; i++) {
                     var item = items[i];
-                    if(isMultipleRecordEdit && item.Kind == TransactionSerializer.Kind.DbMultipleRecordEdit) {
-                        continue;
-                    }
                     // Without per-item ages every child takes the parent's DbAge.
                     var age = itemAges?[i] ?? DbAge;
                     list.Add(new ChildRecord(item,age));

@@ -508,11 +508,11 @@ namespace Main.DbHistory
             {
                 case EditType.None:
                     return "なし";
-                case EditType.New:
+                case EditType.First:
                     return "先頭";
-                case EditType.Insert:
+                case EditType.Add:
                     return "追加";
-                case EditType.Modify:
+                case EditType.Change:
                     return "更新";
                 case EditType.Delete:
                     return "削除";
@@ -562,17 +562,13 @@ namespace Main.DbHistory
             {
                 switch (model.Kind)
                 {
-                    case TransactionSerializer.Kind.FieldBase:
-                    case TransactionSerializer.Kind.ValueListBase:
-                    case TransactionSerializer.Kind.TableRecord:
-                        return null;
-                    case TransactionSerializer.Kind.Name:
+                    case TransactionSerializer.Kind.ChangingTableInfo:
                         return " (名称)";
-                    case TransactionSerializer.Kind.TableStructure:
+                    case TransactionSerializer.Kind.UpdatingSchema:
                         return " (テーブル定義)";
-                    case TransactionSerializer.Kind.AutoNumber:
+                    case TransactionSerializer.Kind.AutoNumberInfo:
                         return " (オートナンバー)";
-                    case TransactionSerializer.Kind.RecordOrder:
+                    case TransactionSerializer.Kind.UpdatingRecordOrder:
                         return " (レコード並び替え)";
                     default:
                         return null;

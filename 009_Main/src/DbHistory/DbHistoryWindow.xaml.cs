@@ -16,7 +16,6 @@ using DataStructure.Util;
 using Infragistics.Collections;
 using Infragistics.Controls.Editors;
 using Infragistics.Windows.Controls;
-using Infragistics.Windows.Controls.Events;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.DataPresenter.Events;
 using JetBrains.Annotations;
@@ -373,7 +372,7 @@ namespace Main.DbHistory
             dateTimeInput.Setup(Application.Current);
 
             // MaskInput を使用
-            const DataFormat format = DataFormat.DateTimePrecisionMinute;
+            const DataStructure.DataFormat format = DataStructure.DataFormat.DateTime;
             dateTimeInput.Width = ConditionPane.GetDateTimeInputWidth(format);
             dateTimeInput.Mask = DataFormatDefines.GetMask(format);
             dateTimeInput.DropDownButtonDisplayMode = DropDownButtonDisplayMode.MouseOver;
@@ -384,7 +383,7 @@ namespace Main.DbHistory
         ComboContainer<T> SetupSelectionCombo<T>(XamComboEditor comboEditor, HistoryItemSelectionManager.ItemType itemType, Action<HashSet<T>, ItemSelectionViewTable<T>> getRecordsAction)
         {
             comboEditor.IsEditable = false;
-            comboEditor.DisplayMemberPath = nameof(ComboEditorItem.DisplayText);
+            comboEditor.DisplayMemberPath = nameof(Infragistics.Windows.Editors.ComboBoxDataItem.DisplayText);
             comboEditor.SelectedValuePath = "Value";
             var combo = new ComboContainer<T>(comboEditor);
 
@@ -705,14 +704,14 @@ namespace Main.DbHistory
             {
                 Target = CellBindingTarget.CellValuePresenter,
                 Property = nameof(Border.Background),
-                Binding = new Binding($"DataItem.{nameof(DbHistoryViewModel.DetailItem.Button)}.{nameof(DbHistoryViewModel.BindingButton.Background)}") { Mode = BindingMode.OneWay }
+                Binding = new Binding($"DataItem.{nameof(DbHistoryViewModel.DetailItem.Button)}.{nameof(DbHistoryViewModel.Button.Background)}") { Mode = BindingMode.OneWay }
             });
 
             buttonFieldSet.CellBindings.Add(new CellBinding()
             {
                 Target = CellBindingTarget.CellValuePresenter,
                 Property = nameof(IsEnabled),
-                Binding = new Binding($"DataItem.{nameof(DbHistoryViewModel.DetailItem.Button)}.{nameof(DbHistoryViewModel.BindingButton.IsEnabled)}") { Mode = BindingMode.OneWay }
+                Binding = new Binding($"DataItem.{nameof(DbHistoryViewModel.DetailItem.Button)}.{nameof(DbHistoryViewModel.Button.IsEnabled)}") { Mode = BindingMode.OneWay }
             });
 
             fieldLayouts.Add(layout);
@@ -1053,7 +1052,7 @@ namespace Main.DbHistory
         {
             const string caption = "DBダウンロード";
 
-            if (!SpacePermissions.GetDbPermission(DbPermissionType.DisplayBackup, DbId))
+            if (!SpacePermissions.GetDbPermission(DbPermissionType.History, DbId))
             {
                 _uiGlobal.ShowNotPermittedMessage(caption);
                 return;
@@ -1105,7 +1104,7 @@ namespace Main.DbHistory
         {
             const string caption = "DBリストア";
 
-            if (!SpacePermissions.GetDbPermission(DbPermissionType.Backup, DbId))
+            if (!SpacePermissions.GetDbPermission(DbPermissionType.Restore, DbId))
             {
                 _uiGlobal.ShowNotPermittedMessage(caption);
                 return;

@@ -234,7 +234,7 @@ namespace Main.DbHistory
         /// </summary>
         private string GetValueString(IRecord record, IField field, bool onlyFirstElement = false, string multiValueDelimiter = null)
         {
-            if (field.DataType == DataType.Reference)
+            if (field.DataType == DataType.TableLink)
             {
                 var cell = record.GetCell(field.Id, true);
                 if (cell == null)
@@ -299,7 +299,7 @@ namespace Main.DbHistory
         /// </summary>
         private DbHistoryViewModel.DetailText GetDetailText(IField field, IRecord record)
         {
-            if (field.IsMultiValue || field.DataType == DataType.格付け)
+            if (field.IsMultiValue)
             {
                 var valueStr = GetValueString(record, field, false, "\n");
                 var detailText = CreateDetailText(field.Name, valueStr);

@@ -200,7 +200,7 @@ namespace Main.DbHistory
 					TableLayoutContent.TableContent tableContent = array[i];
 					TableId tableId = base.IdCreator.GetTableId(tableContent.Table);
 					string tableName = GetTableName(tableId);
-					using (Layer($"{i + 1} 件目", tableName, safeName: true))
+					using (Layer($"{i + 1} 件目", tableName, valueIsTitle: true))
 					{
 						TableLayoutContent.LayoutContent baseLayout = tableContent.BaseLayout;
 						// Whether a base layout was saved is shown in the layer header. Its
@@ -221,7 +221,7 @@ namespace Main.DbHistory
 						for (int j = 0; j < namedLayouts.Length; j++)
 						{
 							TableLayoutContent.LayoutContent content = namedLayouts[j];
-							using (Layer($"名前付き({j + 1})", content.Name, safeName: true))
+							using (Layer($"名前付き({j + 1})", content.Name, valueIsTitle: true))
 							{
 								FilterContent filter = content.Filter;
 								// For named layouts, the history records only whether filter,
@@ -264,7 +264,7 @@ namespace Main.DbHistory
 					TableId tableId = base.IdCreator.GetTableId(outputTemplateItemContent.Table);
 					string tableName = GetTableName(tableId, "{0}");
 					string name2 = NameAttribute.GetName(outputTemplateItemContent.MappingType);
-					using (Layer($"{i + 1} 件目", name, safeName: true))
+					using (Layer($"{i + 1} 件目", name, valueIsTitle: true))
 					{
 						Add("対象テーブル", tableName);
 						Add("種類", name2);
@@ -362,7 +362,7 @@ namespace Main.DbHistory
 			{
 				AddDbDefaultProperty(manager.DbDefault);
 			}
-			ITable[] sortedTables = Db.GetTablesBySort(null);
+			ITable[] sortedTables = Db.GetTablesBySort();
 			// The total number of layouts is counted across all tables before the loop, because
 			// the header needs it. This calls GetCardPropertyLayoutDataArray twice for each table.
 			int num = sortedTables.Sum((ITable t) => manager.GetCardPropertyLayoutDataArray(t.Id).Length);
@@ -395,10 +395,10 @@ namespace Main.DbHistory
 							Add("ラベルの配置(横)", PropertyText.GetName(cardDetailLayoutProperty.LabelHorizontalAlignment));
 							Add("ラベルの列幅", PropertyText.GetLabelColumnWidth(cardDetailLayoutProperty.LabelColumnWidthData));
 							Add("入力欄の列幅", PropertyText.GetEditorColumnWidth(cardDetailLayoutProperty.EditorColumnWidthData));
-							Add("項目間余白", PropertyText.GetMargin(cardDetailLayoutProperty.ItemGapMargin, isSpaceAdviceNeed: true));
-							Add("項目端余白", PropertyText.GetMargin(cardDetailLayoutProperty.ItemEdgeMargin, isSpaceAdviceNeed: false));
-							Add("グループ間余白", PropertyText.GetMargin(cardDetailLayoutProperty.GroupGapMargin, isSpaceAdviceNeed: true));
-							Add("グループ端余白", PropertyText.GetMargin(cardDetailLayoutProperty.GroupEdgeMargin, isSpaceAdviceNeed: false));
+							Add("項目間余白", PropertyText.GetMargin(cardDetailLayoutProperty.ItemGapMargin, is2Elements: true));
+							Add("項目端余白", PropertyText.GetMargin(cardDetailLayoutProperty.ItemEdgeMargin, is2Elements: false));
+							Add("グループ間余白", PropertyText.GetMargin(cardDetailLayoutProperty.GroupGapMargin, is2Elements: true));
+							Add("グループ端余白", PropertyText.GetMargin(cardDetailLayoutProperty.GroupEdgeMargin, is2Elements: false));
 							// A grouped layout is fully described by its groups. Continue skips
 							// the flat field listing below.
 							if (itemGroups != null)
@@ -485,9 +485,9 @@ namespace Main.DbHistory
 				Add("ラベルの配置(横)", PropertyText.GetName(cardItemGroupProperty.LabelHorizontalAlignment));
 				Add("ラベルの列幅", PropertyText.GetLabelColumnWidth(cardItemGroupProperty.LabelColumnWidthData));
 				Add("入力欄の列幅", PropertyText.GetEditorColumnWidth(cardItemGroupProperty.EditorColumnWidthData));
-				Add("項目間余白", PropertyText.GetMargin(cardItemGroupProperty.ItemGapMargin, isSpaceAdviceNeed: true));
-				Add("項目端余白", PropertyText.GetMargin(cardItemGroupProperty.ItemEdgeMargin, isSpaceAdviceNeed: false));
-				Add("グループ間余白", PropertyText.GetMargin(cardItemGroupProperty.GroupGapMargin, isSpaceAdviceNeed: false));
+				Add("項目間余白", PropertyText.GetMargin(cardItemGroupProperty.ItemGapMargin, is2Elements: true));
+				Add("項目端余白", PropertyText.GetMargin(cardItemGroupProperty.ItemEdgeMargin, is2Elements: false));
+				Add("グループ間余白", PropertyText.GetMargin(cardItemGroupProperty.GroupGapMargin, is2Elements: false));
 				AddCardItemsLayout(content.CardItems, table);
 			}
 		}
@@ -536,7 +536,7 @@ namespace Main.DbHistory
 				AddLayoutProperty(cardItemProperty);
 				Add("ラベル名", cardItemProperty.LabelName);
 				Add("ラベルの配置(横)", PropertyText.GetName(cardItemProperty.LabelHorizontalAlignment));
-				Add("項目間余白", PropertyText.GetMargin(cardItemProperty.ItemGapMargin, isSpaceAdviceNeed: false));
+				Add("項目間余白", PropertyText.GetMargin(cardItemProperty.ItemGapMargin, is2Elements: false));
 			}
 		}
 
@@ -584,7 +584,7 @@ namespace Main.DbHistory
 
 		public void DataGridFieldWidth(DataGridFieldWidthSetContent contents)
 		{
-			ITable[] tables = Db.GetTablesBySort(null);
+			ITable[] tables = Db.GetTablesBySort();
 			// The header counts every saved entry, including ids that match none of the current
 			// tables. Those entries are skipped below.
 			using (Layer("設定テーブル", ((System.Collections.Generic.Dictionary<int, DataGridFieldWidthContent>)contents).Count.ToString()))

@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Infragistics.Windows.Editors;
 
+using Main.Parts.ItemSelection;
+using UiSupporting.ComboEditor;
 using UiSupporting.UiUtilities;
 
 namespace Main.DbHistory {
@@ -136,7 +138,7 @@ namespace Main.DbHistory {
 		}
 
 		public static void SetComboValue(ComboContainer<T> combo, HistoryItemSelectionViewRecord<T>[] records) {
-			var displayText = HistoryItemSelectionManager.GetDisplayText(records, r => r.Name);
+			var displayText = ItemSelectionUtility.GetDisplayText(records, r => r.Name);
 			var valueSet = new HashSet<T>(records.Select(r => r.Value));
 			combo.SetValueSet(valueSet, displayText);
 		}

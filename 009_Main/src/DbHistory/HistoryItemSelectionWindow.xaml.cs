@@ -8,6 +8,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 
+using Main.Parts.ItemSelection;
 using UiSupporting.DataGrid;
 using UiSupporting.UiUtilities;
 using UiSupporting.UserControls;

@@ -3,9 +3,8 @@ using System.Windows;
 using DataStructure;
 using DataStructure.RecordOrdering;
 using DataStructure.Serialization;
-using DbHistoryModel;
+using static Main.DbHistory.DbHistoryModel;
 using Main.DbCreation;
-using WebApiCommon.Utilities;
 
 namespace Main.DbHistory
 {
@@ -163,7 +162,7 @@ namespace Main.DbHistory
             {
                 CheckKind(kind);
             }
-            else if(kind != _target.Kind && _target.Kind != TransactionSerializer.Kind.Local)
+            else if(kind != _target.Kind && _target.Kind != TransactionSerializer.Kind.Eof)
             {
                 Skip();
             }

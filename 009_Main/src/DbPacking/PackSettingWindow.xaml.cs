@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using DataStructure;
-using DataStructure.Packing;
 using DataStructure.Permissions;
 using Infragistics.Controls.Menus;
 using Infragistics.Windows.DataPresenter;

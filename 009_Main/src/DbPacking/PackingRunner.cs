@@ -58,7 +58,7 @@ namespace Main.DbPacking
                 return;
             }
 
-            if (DbPermissions.CanUseDbFunction(DataStructure.Permissions.DbFunctionType.DbPacking) == false)
+            if (DbPermissions.CanUseDbFunction(DataStructure.Permissions.DbFunctionType.Packing) == false)
             {
                 _uiGlobal.ShowNotPermittedMessage("DBの梱包");
                 return;

@@ -21,7 +21,7 @@ namespace Main.DbShare {
             _management = management;
             _uiLocker = new UiLocker(BasePanel, null, this);
             UsageHelpLink.SetAction(() => uiGlobal.JumpWebPage("https://www.vendor.example/_share/"));
-            NameTextBox.Text = ShareSpaceCommand.GetShareSpaceDefaultName(ShareSpaceType.TeamFreeSpace);
+            NameTextBox.Text = ShareSpaceCommand.GetShareSpaceDefaultName(ShareSpaceType.Free);
             BuyHelpLink.SetAction(() => _uiGlobal.JumpWebPage("https://www.vendor.example/_buy_option/"));
             GetButton.Click += GetButtonClick;
         }

@@ -7,7 +7,6 @@ using UiSupporting;
 using UiSupporting.UiUtilities;
 using UiSupporting.UserControls;
 using WebApiCommon.License;
-using WebApiCommon.Util;
 
 namespace Main.DbShare {
     /// <summary>

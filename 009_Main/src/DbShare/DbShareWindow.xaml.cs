@@ -10,13 +10,11 @@ using Infragistics.Controls.Menus;
 using Infragistics.Windows.Controls;
 using Infragistics.Windows.DataPresenter;
 using Main.DbShare.UserControl;
-using Main.Extensions;
 using UiSupporting;
 using UiSupporting.DataGrid;
 using UiSupporting.UiUtilities;
 using UiSupporting.UserControls;
 using UtilitiesLib.Basic;
-using UtilitiesLib.Modified.Media;
 using WebApiCommon.License;
 using WebApiCommon.ShareSpace;
 using WebApiCommon.ShareSpace.UserControl;
@@ -450,7 +448,7 @@ namespace Main.DbShare
             var spaceId = GetSelectedSpaceId();
             // Read permission is checked for the currently selected space, so dbId must belong to
             // that space.
-            if (!GetSpaceDbPermissions(spaceId, dbId, DbPermissionType.Read)) {
+            if (!GetSpaceDbPermissions(spaceId, dbId, DbPermissionType.Open)) {
                 _uiGlobal.ShowNotPermittedMessage("DBを開く");
                 return;
             }

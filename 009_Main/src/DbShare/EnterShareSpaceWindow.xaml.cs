@@ -1,5 +1,3 @@
-using Main.Basic;
-using Main.Communication;
 using System;
 using System.Windows;
 using System.Windows.Controls;

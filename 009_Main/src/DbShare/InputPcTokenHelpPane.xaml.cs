@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 namespace Main.DbShare
 {
-    public partial class InputPcTokenHelpPane : UserControl
+    public partial class InputPcTokenHelpPane : System.Windows.Controls.UserControl
     {
         /// <summary>
         /// InitializeComponent loads the XAML help content; without it the pane stays empty.

@@ -73,7 +73,7 @@ namespace Main.DbShare
         {
             if (_waitingDialog.IsCanceled) return false;
             
-            if (dbConnectionEvent.Status == DbConnectionStatus.Downloading)
+            if (dbConnectionEvent.Status == DbConnectionStatus.Progress)
             {
                 _progress?.SetValue(dbConnectionEvent.Progress);
             }

@@ -381,7 +381,7 @@ namespace Main.DbShare
         {
             // ダウンロードの時だけログインチェック
             var loginCheckData = AppData.UserLoginManager.LoginCheck(_uiGlobal, dbId, parentWindow);
-            if (loginCheckData.Result != UserCheckResult.Ok)
+            if (loginCheckData.Result != UserControl.UserLoginCheckResult.Success)
             {
                 return false;
             }
@@ -486,12 +486,12 @@ namespace Main.DbShare
 
             var param = new DbConnectionParam(e =>
             {
-                // Monitoring means the download finished; any non-OK status also lands here. Both
-                // cases ask the connection to exit, and the Exited status that follows releases
-                // the wait.
-                if (e.Status == DbConnectionStatus.Monitoring || !e.IsOk)
+                // Initialized means the first download finished; any non-OK status also lands here.
+                // Both cases ask the connection to exit, and the Finalized status that follows
+                // releases the wait.
+                if (e.Status == DbConnectionStatus.Initialized || !e.IsOk)
                 {
-                    if (e.Status == DbConnectionStatus.Monitoring && e.IsOk)
+                    if (e.Status == DbConnectionStatus.Initialized && e.IsOk)
                     {
                         var restriction = container.CheckMainRestriction();
                         if (restriction == null)
@@ -518,7 +518,7 @@ namespace Main.DbShare
                     return;
                 }
 
-                if (e.Status == DbConnectionStatus.Downloading)
+                if (e.Status == DbConnectionStatus.Progress)
                 {
                     // Cancellation is only checked while downloading; the message set here is
                     // shown to the user as the error.
@@ -532,7 +532,7 @@ namespace Main.DbShare
 
                     progress.SetValue(e.Progress);
                 }
-                else if (e.Status == DbConnectionStatus.Exited)
+                else if (e.Status == DbConnectionStatus.Finalized)
                 {
                     lock (lockObj)
                     {

@@ -49,8 +49,8 @@ namespace Main.DbShare
         /// <param name="addComment">メニュー [ファイル]-[DBの共有]-[DBを共有する] から実行するための補足文を加える。</param>
         public static void OpenDbShareWindow(UiGlobal uiGlobal, Window owner, DbShareWindow.Mode mode, bool addComment)
         {
-            // Only Create needs an open container. Other modes go straight to the dialog.
-            if (mode == DbShareWindow.Mode.Create && !uiGlobal.HasContainer) {
+            // Only ShareDb needs an open container. Other modes go straight to the dialog.
+            if (mode == DbShareWindow.Mode.ShareDb && !uiGlobal.HasContainer) {
                 var msg = "共有したいデータベースを開いてから実行して下さい。デモデータも共有出来ます。";
                 if (addComment)
                     msg += "\n※このメニューは [ファイル]-[DBの共有]-[DBを共有する] からも実行できます。";

@@ -245,7 +245,7 @@ namespace Main.DbShare
 			{
 			case ShareSpaceType.Free:
 				return "無料";
-			case ShareSpaceType.Premium:
+			case ShareSpaceType.Paid:
 				return "有料";
 			default:
 				return "";
@@ -258,7 +258,7 @@ namespace Main.DbShare
 			{
 			case ShareSpaceType.Free:
 				return Brushes.IndianRed;
-			case ShareSpaceType.Premium:
+			case ShareSpaceType.Paid:
 				return Brushes.CornflowerBlue;
 			default:
 				return Brushes.Gray;

@@ -212,7 +212,7 @@ namespace Main.DbShare
         {
             ControlUtility.SetupDataGrid(dataGrid, DataGridSettingMode.Details);
             // Single selection, because every action works on the one active record.
-            dataGrid.FieldLayoutSettings.SelectionTypeRecord = Infragistics.Windows.Controls.SelectionType.Single;
+            dataGrid.FieldLayoutSettings.SelectionTypeRecord = SelectionType.Single;
             dataGrid.AutoFit = true;
         }
 
@@ -650,7 +650,7 @@ namespace Main.DbShare
 
         private static void SetActiveRecord(XamDataGrid dataGrid, object dataItem)
         {
-            var record = dataGrid.GetRecordFromDataItem(dataItem, createIfNecessary: false);
+            var record = dataGrid.GetRecordFromDataItem(dataItem, false);
             if (record == null)
             {
                 return;
@@ -942,7 +942,7 @@ namespace Main.DbShare
                 var pcTokenItem = await _management.GetPcTokenItem(_thisTerminalId);
                 // The token dialog is created inside the lock but shown after it, so the lock is
                 // released before the modal window opens.
-                dialog = new DbSharePcTokenWindow(_uiGlobal, _management, _thisTerminalId, pcTokenItem)
+                dialog = new DbSharePcTokenWindow(_uiGlobal, _management, _thisTerminalId, pcTokenItem, false)
                 {
                     Owner = this,
                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -960,7 +960,7 @@ namespace Main.DbShare
                 return false;
             }
 
-            var dialog = new DbSharePcTokenWindow(_uiGlobal, _management, _thisTerminalId, pcTokenItem, startup: true) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            var dialog = new DbSharePcTokenWindow(_uiGlobal, _management, _thisTerminalId, pcTokenItem, showNotJoinMsg: true) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
             dialog.ShowDialog();
             // Returns true whatever the dialog result was. The caller then checks for a space on
             // the server.
@@ -1147,7 +1147,7 @@ namespace Main.DbShare
         private void OpenShareDb(DbId dbId)
         {
             var spaceId = GetSelectedSpaceId();
-            if (!GetSpaceDbPermissions(spaceId, dbId, DbPermissionType.ReadOnly))
+            if (!GetSpaceDbPermissions(spaceId, dbId, DbPermissionType.Open))
             {
                 _uiGlobal.ShowNotPermittedMessage("DBを開く");
                 return;
@@ -1175,7 +1175,7 @@ namespace Main.DbShare
             }
 
             var spaceId = GetSelectedSpaceId();
-            if (!GetSpaceDbPermissions(spaceId, viewRecord.DbId, DbPermissionType.ReadOnly))
+            if (!GetSpaceDbPermissions(spaceId, viewRecord.DbId, DbPermissionType.Open))
             {
                 _uiGlobal.ShowNotPermittedMessage("DBを開く");
                 return;
@@ -1344,7 +1344,7 @@ namespace Main.DbShare
             }
 
             var spaceId = GetSelectedSpaceId();
-            if (!GetSpaceDbPermissions(spaceId, viewRecord.DbId, DbPermissionType.downloadForNonSharedDb))
+            if (!GetSpaceDbPermissions(spaceId, viewRecord.DbId, DbPermissionType.Download))
             {
                 _uiGlobal.ShowNotPermittedMessage("DBダウンロード");
                 return;
@@ -1622,7 +1622,7 @@ namespace Main.DbShare
 
             var spaceId = GetSelectedSpaceId();
             var loginUserInfo = UserLoginManager.GetLoginUserInfo(spaceId);
-            const SpaceUserId requiredUserId = SpaceUserId.SpaceAdmin; // スペース管理者のみがこの操作を実行可能
+            var requiredUserId = SpaceUserId.SpaceAdmin; // スペース管理者のみがこの操作を実行可能
 
             // Only the space administrator passes. With no login info the comparison is false.
             return requiredUserId == loginUserInfo?.GetUserId();

@@ -307,7 +307,7 @@ namespace Main.FieldDefinition
         {
             foreach (var viewField in FieldCollection)
             {
-                if (viewField.DataType == DataType.MultiValue)
+                if (viewField.DataType == DataType.AutoLink)
                 {
                     viewField.UpdateAutoLinkMultiValue();
                 }

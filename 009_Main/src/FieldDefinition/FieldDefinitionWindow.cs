@@ -21,16 +21,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using DataStructure;
-using DataStructure.Action;
 using DataStructure.Calculation;
 using DataStructure.Config;
 using DataStructure.Conversion;
 using DataStructure.EditLock;
 using DataStructure.Permissions;
-using DataStructure.Transfer;
-using DataStructure.Utility;
 using UiSupporting;
-using UiSupporting.ActionButtons;
 using UiSupporting.Buttons;
 using UiSupporting.Converters;
 using UiSupporting.DataGrid;
@@ -40,8 +36,8 @@ using UtilitiesLib.Basic;
 using UtilitiesLib.Log;
 using UtilitiesLib.Tasks;
 using WebApiCommon.Db;
-using WebApiCommon.Entity;
 using WebApiCommon.ShareSpace;
+using UiUtilities = UiSupporting.UiUtilities;
 
 namespace Main.FieldDefinition;
 
@@ -156,6 +152,8 @@ public partial class FieldDefinitionWindow : IDataCommittable, IDataEditable
     private DefViewRootBand RootViewBand => _viewSchema!.RootViewBand;
 
     public bool IsOk => _isOk;
+
+    public ITable Table => _table;
 
     #endregion
     #region Event
@@ -462,13 +460,13 @@ public partial class FieldDefinitionWindow : IDataCommittable, IDataEditable
 
         shortTextProvider.ItemsSource = ItemCreator.CreateItemsFromEnums(DataTypeDefines.GetSupportFormats(DataType.ShortText).Cast<Enum>());
         numberProvider.ItemsSource = ItemCreator.CreateItemsFromEnums(DataTypeDefines.GetSupportFormats(DataType.Number).Cast<Enum>());
-        dateTimeProvider.ItemsSource = ItemCreator.CreateItemsFromEnums(DataTypeDefines.GetSupportFormats(DataType.Time).Cast<Enum>());
+        dateTimeProvider.ItemsSource = ItemCreator.CreateItemsFromEnums(DataTypeDefines.GetSupportFormats(DataType.DateTime).Cast<Enum>());
     }
 
     private void InitializeInitialKindItemsProvider()
     {
         var provider = (ComboBoxItemsProvider)MainGrid.Resources["InitialKindItemsDateTimeProvider"];
-        provider.ItemsSource = ItemCreator.CreateItemsFromEnums(DataTypeDefines.GetSupportInitialKinds(DataType.Time).Cast<Enum>());
+        provider.ItemsSource = ItemCreator.CreateItemsFromEnums(DataTypeDefines.GetSupportInitialKinds(DataType.DateTime).Cast<Enum>());
     }
 
     private void InitializeAllowManualInputItemsProvider()
@@ -929,7 +927,7 @@ public partial class FieldDefinitionWindow : IDataCommittable, IDataEditable
         // Band names cannot be empty. The rename is cancelled and the old name kept.
         if (string.IsNullOrEmpty(e.NewValue as string))
         {
-            var message = SchemaErrorException.GetErrorMessage(SchemaErrorType.IllegalEmptyName);
+            var message = SchemaErrorException.GetErrorMessage(SchemaErrorType.EmptyFieldName);
             if (_commitDataAsyncMode.IsOn)
             {
                 _errorMessageInCommitDataAsync = message;
@@ -1372,9 +1370,7 @@ public partial class FieldDefinitionWindow : IDataCommittable, IDataEditable
             case EditStatus.Locked:
             case EditStatus.Locking:
                 return true;
-            case EditStatus.LockingFailure:
-                return false;
-            case EditStatus.None:
+            case EditStatus.NoEdit:
                 // A null task means the client refused the lock before asking the server. Nothing
                 // is pending and the edit is rejected.
                 if (Db.EditLockAsync(_table.Id) is not {} task)
@@ -1568,7 +1564,7 @@ public partial class FieldDefinitionWindow : IDataCommittable, IDataEditable
         this._transaction = null;
         // A transaction is built and checked only when an edit was started. An untouched table
         // just closes.
-        if (_editInfo.Status != EditStatus.None)
+        if (_editInfo.Status != EditStatus.NoEdit)
             try
             {
                 using (this.Db.BeginAccessLock())
@@ -1602,7 +1598,7 @@ public partial class FieldDefinitionWindow : IDataCommittable, IDataEditable
             }
             catch (DataStructureException e)
             {
-                return EditingResult.CreateError(e.GetUiMessage(), e);
+                return EditingResult.CreateError(e.Message, e);
             }
 
         // データ型の変更でデータが失われるフィールドの確認

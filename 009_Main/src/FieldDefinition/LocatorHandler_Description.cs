@@ -12,6 +12,8 @@ using Main.FieldDefinition.Number;
 using Main.FieldDefinition.TableLink;
 using UiSupporting;
 using UiSupporting.UserControls;
+using DataFormat = DataStructure.DataFormat;
+using UiUtilities = UiSupporting.UiUtilities;
 
 namespace Main.FieldDefinition
 {
@@ -72,10 +74,10 @@ namespace Main.FieldDefinition
 			switch (viewField.DataType)
 			{
 				// テキスト
-				case DataType.Text:
+				case DataType.ShortText:
 				{
 					// 書式 == 郵便番号
-					if (viewField.DataFormat == DataFormat.ZipCodeConvertAddress)
+					if (viewField.DataFormat == DataFormat.ZipCode)
 					{
 						// The pane's button re-runs the conversion setting, and its text is the
 						// current summary.
@@ -93,7 +95,7 @@ namespace Main.FieldDefinition
 						{
 							// The type is checked before multi-value, so at most one target
 							// message is added.
-							if (addressField.DataType != DataType.Text && addressField.DataType != DataType.Memo)
+							if (addressField.DataType != DataType.ShortText && addressField.DataType != DataType.LongText)
 							{
 								conflictList.Add("郵便番号から住所を入力するには、入力先フィールドをテキスト型にして下さい。");
 							}
@@ -108,7 +110,7 @@ namespace Main.FieldDefinition
 				}
 				
 				// 数値
-				case DataType.Numeric:
+				case DataType.Number:
 				{
 					// カスタム数値の書式
 					if (viewField.DataFormat == DataFormat.CustomNumber)
@@ -130,7 +132,7 @@ namespace Main.FieldDefinition
 				}
 
 				// グループリンク
-				case DataType.Link:
+				case DataType.TableLink:
 				{
 					AddHelpLink(helpLinkList, "リンクの基本と応用", "https://help.example/_link_basic/");
 					AddHelpLink(helpLinkList, "リンクの活用法「顧客毎のデータ管理」", "https://help.example/_link_application/");
@@ -138,7 +140,7 @@ namespace Main.FieldDefinition
 				}
 
 				// データリンク
-				case DataType.AutoRecordLink:
+				case DataType.AutoLink:
 				{
 					AddHelpLink(helpLinkList, "リンクの基本と応用", "https://help.example/_link_basic/");
 					AddHelpLink(helpLinkList, "リンクの活用法「顧客毎のデータ管理」", "https://help.example/_link_application/");
@@ -221,7 +223,7 @@ namespace Main.FieldDefinition
 				childrenList.Add(pane1);
 
 				// Only text fields get the format pane.
-				if (field.DataType == DataType.Text)
+				if (field.DataType == DataType.ShortText)
 				{
 					// オートナンバー書式
 					var formulaSetting = new FormulaSetting(ExpressionType.AutoNumberFormat, autoNumberDefinition.FormulaFormat, viewField.ViewBand.Band, field, viewField.RefTableDictionary);

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using Infragistics.Windows.Editors;
 using Infragistics.Windows.Ribbon;
 using Main.Data;
+using DataStructure;
 using UiSupporting;
 using UiSupporting.UiUtilities;
 

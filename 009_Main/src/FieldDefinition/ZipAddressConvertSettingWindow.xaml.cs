@@ -81,13 +81,13 @@ namespace Main.FieldDefinition
 
 			switch (viewField.DataType)
 			{
-				case DataType.Text:
-					if (viewField.DataFormat == DataFormat.NoLimit ||
-						viewField.DataFormat == DataFormat.Sentence)
+				case DataType.ShortText:
+					if (viewField.DataFormat == DataFormat.None ||
+						viewField.DataFormat == DataFormat.Zenkaku)
 						return true;
 					break;
 
-				case DataType.RichText:
+				case DataType.LongText:
 					return true;
 			}
 			return false;

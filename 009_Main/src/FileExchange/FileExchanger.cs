@@ -12,7 +12,6 @@ using UiSupporting;
 using UiSupporting.Managers;
 using UiSupporting.UiUtilities;
 using DataStructure.Permissions;
-using Table = DataStructure.Table;
 
 namespace Main.FileExchange
 {

@@ -112,11 +112,11 @@ namespace Main.License {
 		}
 
 		private void SetupDataGrid(XamDataGrid dataGrid) {
-			ControlUtility.SetupDataGrid(dataGrid, DataGridSettingMode.Grid);
+			ControlUtility.SetupDataGrid(dataGrid, DataGridSettingMode.Base);
 			{
 				var layout = dataGrid.FieldLayoutSettings;
-				layout.SelectionTypeCell = Infragistics.Windows.Controls.SelectionType.None;
-				layout.SelectionTypeRecord = Infragistics.Windows.Controls.SelectionType.None;
+				layout.SelectionTypeCell = Infragistics.Windows.DataPresenter.SelectionType.None;
+				layout.SelectionTypeRecord = Infragistics.Windows.DataPresenter.SelectionType.None;
 				layout.RecordSelectorLocation = RecordSelectorLocation.None;
 			}
 			{
@@ -137,8 +137,8 @@ namespace Main.License {
 			_nameField = fieldSet.CreateField(e => e.Name);
 			_nameField.Width = FieldLength.Auto;
 
-			AddOptionField(fieldSet, CommonData.OptionType.CtiCount, e => e.CtiCountMax);
-			AddOptionField(fieldSet, CommonData.OptionType.DbRecords, e => e.DbRecordsMax);
+			AddOptionField(fieldSet, CommonData.OptionType.CtiCountMax, e => e.CtiCountMax);
+			AddOptionField(fieldSet, CommonData.OptionType.DbRecordsMax, e => e.DbRecordsMax);
 
 			fieldLayouts.Add(fieldLayout);
 		}
@@ -165,7 +165,7 @@ namespace Main.License {
 			}
 
 			var sendData = new WebApiCommon.License.TerminalRequest();
-			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.ApiCommonData.ApiName.TerminalInfo, sendData);
+			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.License.LicenseCommand.TerminalInfo, sendData);
 			if (receivedData == null) {
 				return null;
 			}
@@ -188,7 +188,7 @@ namespace Main.License {
 			}
 
 			var sendData = new WebApiCommon.License.TerminalRequest();
-			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.ApiCommonData.ApiName.TerminalInfo, sendData);
+			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.License.LicenseCommand.TerminalInfo, sendData);
 			if (receivedData == null) {
 				return;
 			}
@@ -212,7 +212,7 @@ namespace Main.License {
 			SetProUpgrade();
 
 			var sendData = new WebApiCommon.License.TerminalRequest();
-			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.ApiCommonData.ApiName.ReleaseTerminalLicense, sendData);
+			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.License.LicenseCommand.ReleaseTerminalLicense, sendData);
 			if (receivedData == null) {
 				return;
 			}
@@ -284,7 +284,7 @@ namespace Main.License {
 				OwnerName = window.Text
 			};
 
-			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.ApiCommonData.ApiName.ChangeOwnerName, sendData);
+			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.License.LicenseCommand.ChangeOwnerName, sendData);
 			if (receivedData == null) {
 				return;
 			}
@@ -310,7 +310,7 @@ namespace Main.License {
 				TerminalName = window.Text
 			};
 
-			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.ApiCommonData.ApiName.ChangeTerminalName, sendData);
+			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.License.LicenseCommand.ChangeTerminalName, sendData);
 			if (receivedData == null) {
 				return;
 			}
@@ -369,7 +369,7 @@ namespace Main.License {
 				OptionId = optionResult.Option
 			};
 
-			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.ApiCommonData.ApiName.ReleaseTerminalOption, sendData);
+			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.License.LicenseCommand.ReleaseTerminalOption, sendData);
 			if (receivedData == null) {
 				return;
 			}
@@ -551,7 +551,7 @@ namespace Main.License {
 				OptionId = optionResult.Option
 			};
 
-			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.ApiCommonData.ApiName.AssignOption, sendData);
+			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.License.LicenseCommand.AssignOption, sendData);
 			if (receivedData == null) {
 				return;
 			}
@@ -684,7 +684,7 @@ namespace Main.License {
 			}
 
 			var sendData = new WebApiCommon.License.TerminalRequest();
-			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.ApiCommonData.ApiName.ReissueNoAssignTokens, sendData);
+			var receivedData = await _apiHelper.ApiPostAsync(WebApiCommon.License.LicenseCommand.ReissueNoAssignTokens, sendData);
 			if (receivedData == null) {
 				return false;
 			}
@@ -718,11 +718,11 @@ namespace Main.License {
 				// Protection asks for an e-mailed code once per process. The server first sends a
 				// verification, then the code typed in is sent back with it.
 				if (_isAdminModeProtected && !_hasSwitchedAdminModeFromProtection) {
-					var receivedData = await RunLicenseAdminCommand(WebApiCommon.ApiCommonData.ApiName.ChangeToAdminMode, null);
+					var receivedData = await RunLicenseAdminCommand(WebApiCommon.License.LicenseCommand.ChangeToAdminMode, null);
 					if (receivedData == null || receivedData.HasError) {
 						return;
 					}
-					if (!VerifyCode(WebApiCommon.ApiCommonData.ApiName.ChangeToAdminMode, receivedData.Verification)) {
+					if (!VerifyCode(WebApiCommon.License.LicenseCommand.ChangeToAdminMode, receivedData.Verification)) {
 						return;
 					}
 					_hasSwitchedAdminModeFromProtection = true;
@@ -836,7 +836,7 @@ namespace Main.License {
 				}
 
 				// Turning protection off needs only the Yes answer, with no code.
-				var receivedData = await RunLicenseAdminCommand(WebApiCommon.ApiCommonData.ApiName.DisableAdminModeProtection, null);
+				var receivedData = await RunLicenseAdminCommand(WebApiCommon.License.LicenseCommand.DisableAdminModeProtection, null);
 				if (receivedData == null || receivedData.HasError) {
 					return;
 				}
@@ -848,7 +848,7 @@ namespace Main.License {
 					WindowStartupLocation = WindowStartupLocation.CenterOwner,
 					EmailTextBox = { Text = _ownerEmail },
 					RunFunc = async () => {
-						var receivedData = await RunLicenseAdminCommand(WebApiCommon.ApiCommonData.ApiName.EnableAdminModeProtection, null);
+						var receivedData = await RunLicenseAdminCommand(WebApiCommon.License.LicenseCommand.EnableAdminModeProtection, null);
 						if (receivedData == null || receivedData.HasError) {
 							return false;
 						}
@@ -861,7 +861,7 @@ namespace Main.License {
 				if (window.ShowDialog() != true) {
 					return;
 				}
-				if (!VerifyCode(WebApiCommon.ApiCommonData.ApiName.EnableAdminModeProtection, result)) {
+				if (!VerifyCode(WebApiCommon.License.LicenseCommand.EnableAdminModeProtection, result)) {
 					return;
 				}
 

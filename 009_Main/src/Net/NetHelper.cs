@@ -316,11 +316,11 @@ namespace Main.Net
 			{
 				// A forbidden response is reported as OutOfRange, which marks the shared access
 				// signature as rejected; every other storage error is reported as TryAgain.
-				throw new NetHelperException(NetHelperException.ErrorCause.OutOfRange, ex, "SASエラー");
+				throw new NetHelperException(NetHelperException.ErrorCause.AccessError, ex, "SASエラー");
 			}
 			catch (StorageException ex)
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.TryAgain, ex);
+				throw new NetHelperException(NetHelperException.ErrorCause.Unknown, ex);
 			}
 		}
 
@@ -345,11 +345,11 @@ namespace Main.Net
 			}
 			catch (StorageException ex) when (ex.IsForbidden())
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.OutOfRange, ex, "SASエラー");
+				throw new NetHelperException(NetHelperException.ErrorCause.AccessError, ex, "SASエラー");
 			}
 			catch (StorageException ex)
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.TryAgain, ex);
+				throw new NetHelperException(NetHelperException.ErrorCause.Unknown, ex);
 			}
 		}
 
@@ -362,11 +362,11 @@ namespace Main.Net
 			}
 			catch (StorageException ex) when (ex.IsForbidden())
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.OutOfRange, ex, "SASエラー");
+				throw new NetHelperException(NetHelperException.ErrorCause.AccessError, ex, "SASエラー");
 			}
 			catch (StorageException ex)
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.TryAgain, ex);
+				throw new NetHelperException(NetHelperException.ErrorCause.Unknown, ex);
 			}
 		}
 
@@ -379,11 +379,11 @@ namespace Main.Net
 			}
 			catch (StorageException ex) when (ex.IsForbidden())
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.OutOfRange, ex, "SASエラー");
+				throw new NetHelperException(NetHelperException.ErrorCause.AccessError, ex, "SASエラー");
 			}
 			catch (StorageException ex)
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.TryAgain, ex);
+				throw new NetHelperException(NetHelperException.ErrorCause.Unknown, ex);
 			}
 		}
 
@@ -397,11 +397,11 @@ namespace Main.Net
 			}
 			catch (StorageException ex) when (ex.IsForbidden())
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.OutOfRange, ex, "SASエラー");
+				throw new NetHelperException(NetHelperException.ErrorCause.AccessError, ex, "SASエラー");
 			}
 			catch (StorageException ex)
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.TryAgain, ex);
+				throw new NetHelperException(NetHelperException.ErrorCause.Unknown, ex);
 			}
 		}
 
@@ -426,11 +426,11 @@ namespace Main.Net
 			}
 			catch (StorageException ex) when (ex.IsForbidden())
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.OutOfRange, ex, "SASエラー");
+				throw new NetHelperException(NetHelperException.ErrorCause.AccessError, ex, "SASエラー");
 			}
 			catch (StorageException ex)
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.TryAgain, ex);
+				throw new NetHelperException(NetHelperException.ErrorCause.Unknown, ex);
 			}
 		}
 
@@ -444,11 +444,11 @@ namespace Main.Net
 			}
 			catch (StorageException ex) when (ex.IsForbidden())
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.OutOfRange, ex, "SASエラー");
+				throw new NetHelperException(NetHelperException.ErrorCause.AccessError, ex, "SASエラー");
 			}
 			catch (StorageException ex)
 			{
-				throw new NetHelperException(NetHelperException.ErrorCause.TryAgain, ex);
+				throw new NetHelperException(NetHelperException.ErrorCause.Unknown, ex);
 			}
 		}
 

@@ -17,7 +17,9 @@ namespace Main.Output
         public int OutputSheetIndex { get; }
 
         private string _xpsPath;
-        private XpsDocument _xps;
+        // Held as IDisposable, not XpsDocument, so that the result (and the extraction that makes
+        // it) can be used where the XPS assembly is not at hand; only the preview needs it.
+        private IDisposable _xps;
 
         public ExtractorResult(Workbook workbook, int outputSheetIndex)
         {
@@ -35,7 +37,7 @@ namespace Main.Output
                 _xps = new XpsDocument(_xpsPath, FileAccess.Read);
             }
 
-            return _xps.GetFixedDocumentSequence();
+            return ((XpsDocument)_xps).GetFixedDocumentSequence();
         }
 
         public static string GetExtractedXpsPath()
@@ -66,7 +68,7 @@ namespace Main.Output
         public void Dispose()
         {
             // The document is closed before deleting so the file is no longer held open.
-            _xps?.Close();
+            _xps?.Dispose();
             FileUtility.SafeDeleteFile(_xpsPath);
         }
     }

@@ -1,4 +1,5 @@
 using Aspose.Cells.GridDesktop;
+using Aspose.Cells.GridDesktop.Data;
 
 namespace Main.Output
 {

@@ -257,7 +257,7 @@ namespace Main.Output {
         /// <param name="getTargetRecordsFunc">対象のレコードを取得するFUNCTION。</param>
         /// <returns>作成した出力テンプレートデータ。中止した場合はnull。</returns>
         public async Task<OutputTemplateData> NewTemplate(UiGlobal uiGlobal, Window parentWindow, ITable table, Func<IList<IRootRecord>> getTargetRecordsFunc) {
-            if (!DbPermissions.CanUseDbFunction(DbFunctionType.AddOutputTemplate)) {
+            if (!DbPermissions.CanUseDbFunction(DbFunctionType.OutputTemplateAdd)) {
                 uiGlobal.ShowNotPermittedMessage("出力テンプレート追加");
                 return null;
             }
@@ -285,7 +285,7 @@ namespace Main.Output {
         /// <param name="getTargetRecordsFunc">対象のレコードを取得するFUNCTION。</param>
         /// <returns>編集後の出力テンプレートデータ。中止した場合はnull。</returns>
         public async Task<OutputTemplateData> EditTemplate(UiGlobal uiGlobal, Window parentWindow, OutputTemplateData templateData, Func<IList<IRootRecord>> getTargetRecordsFunc) {
-            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.Edit, templateData.Id)) {
+            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.OutputTemplateUpdate, templateData.Id)) {
                 uiGlobal.ShowNotPermittedMessage("「" + templateData.DisplayName + "」テンプレート更新");
                 return null;
             }
@@ -333,7 +333,7 @@ namespace Main.Output {
         /// <param name="templateData">変更する出力テンプレートデータ。</param>
         /// <returns>変更後の出力テンプレートデータ。中止した場合はnull。</returns>
         public async Task<OutputTemplateData> RenameTemplate(UiGlobal uiGlobal, Window parentWindow, OutputTemplateData templateData) {
-            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.Edit, templateData.Id)) {
+            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.OutputTemplateUpdate, templateData.Id)) {
                 uiGlobal.ShowNotPermittedMessage("「" + templateData.DisplayName + "」テンプレート更新");
                 return null;
             }

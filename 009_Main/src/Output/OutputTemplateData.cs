@@ -5,7 +5,6 @@ using DataStructure;
 using DataStructure.Keys;
 using DataStructure.Util;
 using Main.Output.Mapping;
-using UiSupporting.UiUtilities.ListControl;
 using UtilitiesLib.Basic;
 using UtilitiesLib.IO;
 

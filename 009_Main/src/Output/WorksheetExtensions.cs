@@ -1,8 +1,5 @@
 using Aspose.Cells;
 using DataStructure;
-using DataStructure.IO;
-using DataStructure.PurposeBasedModels;
-using DataStructure.Tables.PurposeBasedModels;
 using JetBrains.Annotations;
 using Main.Data;
 using Main.Output;

@@ -147,7 +147,7 @@ namespace Main.PcSetting
 			Type = browserSetting.Type;
 			switch (Type)
 			{
-				case BrowserType.Default:
+				case BrowserType.OsStandard:
 					break;
 				case BrowserType.Edge:
 					EdgeOption = option;
@@ -179,7 +179,7 @@ namespace Main.PcSetting
 			// Default has no option, so GetBrowserSetting then yields null Args.
 			switch (Type)
 			{
-				case BrowserType.Default:
+				case BrowserType.OsStandard:
 					return null;
 				case BrowserType.Edge:
 					return EdgeOption;

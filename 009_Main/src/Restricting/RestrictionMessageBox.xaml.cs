@@ -49,6 +49,10 @@ namespace Main.Restricting
             this.RecordCountHelpLink.Visibility = Visibility.Collapsed;
         }
 
+        public RestrictionMessageBox(UiGlobal uiGlobal, RestrictionException exception) : this(uiGlobal, exception, null)
+        {
+        }
+
         private RestrictionMessageBox(UiGlobal uiGlobal, RestrictionException exception, string customMessage) : this(uiGlobal)
         {
             this.Title = GetTitle(exception.RestrictionType);
@@ -56,7 +60,7 @@ namespace Main.Restricting
             this.MessageTextBlock.Text = customMessage ?? exception.Message;
 
             // Record-count help applies only to table restrictions.
-            this.RecordCountHelpLink.Visibility = (exception.RestrictionType == Restriction.Type.Table) ? Visibility.Visible : Visibility.Collapsed;
+            this.RecordCountHelpLink.Visibility = (exception.RestrictionType == Restriction.Type.TotalRecordCount) ? Visibility.Visible : Visibility.Collapsed;
             this.UpgradeHelpLink.Visibility = exception.HasAdvancedInfo ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -64,22 +68,22 @@ namespace Main.Restricting
         {
             switch(restrictionType)
             {
-                case Restriction.Type.Table:
+                case Restriction.Type.TotalRecordCount:
                     return "容量オーバー";
 
-                case Restriction.Type.Field:
+                case Restriction.Type.BandFieldCount:
                     return "定義エラー";
 
-                case Restriction.Type.Record:
+                case Restriction.Type.ChildRecordCount:
                     return "レコードエラー";
 
-                case Restriction.Type.TableRowCount:
+                case Restriction.Type.CtiPopupCount:
                     return "月間使用オーバー";
 
-                case Restriction.Type.Database:
+                case Restriction.Type.CanUpdateData:
                     return "使用エラー";
 
-                case Restriction.Type.TableColumnCount:
+                case Restriction.Type.OutputTemplateCount:
                     return "容量オーバー";
 
                 default:

@@ -11,7 +11,6 @@ using UtilitiesLib.Basic;
 
 using Main.Data;
 using Main.MainPanes.RecordList;
-using Main.CardPanes;
 
 namespace Main.Settings
 {
@@ -77,7 +76,7 @@ namespace Main.Settings
 
         public void Open(UiGlobal uiGlobal, Window owner)
         {
-            if (!DbPermissions.CanUseDbFunction(DbFunctionType.SettingChange))
+            if (!DbPermissions.CanUseDbFunction(DbFunctionType.GlobalSetting))
             {
                 _uiGlobal.ShowNotPermittedMessage("設定");
                 return;
@@ -188,7 +187,7 @@ namespace Main.Settings
             // Only long string fields are collapsed, and only when the option is on.
             if (_settingData.IsDefaultLongTextHidden)
             {
-                if (field.GetActualDataType() == DataType.LongString)
+                if (field.GetActualDataType() == DataType.LongText)
                 {
                     return Visibility.Collapsed;
                 }

@@ -14,7 +14,7 @@ namespace Main.Tools
         #region フィールド
 
         private readonly UiGlobal _uiGlobal;
-        private readonly UiUtilities.UiLocker _uiLocker;
+        private readonly UiSupporting.UiUtilities.UiLocker _uiLocker;
 
         #endregion
 

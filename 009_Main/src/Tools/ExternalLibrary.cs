@@ -28,8 +28,9 @@ namespace Main.Tools
                 var license = new Aspose.Cells.License();
                 license.SetLicense(stream);
                 // The same resource stream feeds both licenses, so it is rewound before the second
-                // read.
-                stream.Position = 0;
+                // read (the resource may be absent: no licence file ships).
+                if (stream != null)
+                    stream.Position = 0;
 
                 var license2 = new Aspose.Cells.GridDesktop.License();
                 license2.SetLicense(stream);

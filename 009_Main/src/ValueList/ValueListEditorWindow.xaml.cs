@@ -108,7 +108,7 @@ public partial class ValueListEditorWindow : Window
     {
         using var dummy = _changedBlock.Guard();
         NameTextBox.Text = data.Name;
-        TextRadioButton.IsChecked = data.DataType == DataType.String;
+        TextRadioButton.IsChecked = data.DataType == DataType.ShortText;
         NumberRadioButton.IsChecked = data.DataType == DataType.Number;
         ListTextBox.Text = string.Join("\n", data.Values.Cast<object>().Select(obj => obj.ToString()));
     }
@@ -121,11 +121,11 @@ public partial class ValueListEditorWindow : Window
     {
         data.Name = NameTextBox.Text;
         if (string.IsNullOrEmpty(data.Name)) return "名前を指定して下さい。";
-        data.DataType = DataType.String;
+        data.DataType = DataType.ShortText;
         if (NumberRadioButton.IsChecked.GetValueOrDefault()) data.DataType = DataType.Number;
         switch (data.DataType)
         {
-            case DataType.String:
+            case DataType.ShortText:
                 data.Values = GetStrings(ListTextBox.Text);
                 break;
             case DataType.Number:
@@ -173,7 +173,7 @@ public partial class ValueListEditorWindow : Window
         {
             var s = lineText.Trim();
             if (s.Length == 0) continue;
-            if (!DataUtility.Convert(s, out var x)) continue;
+            if (!DataUtility.Convert(s, out double x)) continue;
             if (hash.Contains(x)) continue;
             hash.Add(x);
             values.Add(x);
@@ -212,7 +212,7 @@ public partial class ValueListEditorWindow : Window
     {
         switch (_editInfo.Status)
         {
-            case EditStatus.Free:
+            case EditStatus.NoEdit:
                 // A null task means the request was refused on the client side before reaching the
                 // server.
                 var task = Db.EditLockAsync(_valueListId);
@@ -228,7 +228,7 @@ public partial class ValueListEditorWindow : Window
             case EditStatus.Locking:
             case EditStatus.Locked:
                 return true;
-            case EditStatus.Committing:
+            case EditStatus.Commiting:
                 return false;
             default:
                 throw new ArgumentOutOfRangeException();
@@ -319,11 +319,11 @@ public partial class ValueListEditorWindow : Window
     {
         try
         {
-            using (Db.BeginAccessLock()) transaction.Check(TransactionCheckType.Normal);
+            using (Db.BeginAccessLock()) transaction.Check(TransactionCheckType.CheckOnly);
         }
         catch (DataStructureException ex)
         {
-            _uiGlobal.ShowMessage(ex.GetUiMessage());
+            _uiGlobal.ShowMessage(ex.Message);
             return false;
         }
 

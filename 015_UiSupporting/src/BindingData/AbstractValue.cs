@@ -12,6 +12,16 @@ namespace UiSupporting.BindingData
     private string _error;
 
     /// <summary>
+    /// The value as text for the editor; the base keeps what is set.
+    /// </summary>
+    public virtual string Text { get; set; }
+
+    /// <summary>
+    /// The value as stored; the base keeps what is set.
+    /// </summary>
+    public virtual object Value { get; set; }
+
+    /// <summary>
     /// Only one error string is kept, and null or empty means no error.
     /// </summary>
     public bool HasErrors => !String.IsNullOrEmpty(_error);

@@ -84,13 +84,13 @@ namespace UiSupporting.ConditionFormula
 
 		public static CalculationPack GetCalculationPack(IDatabase db, string savingFormula)
 		{
-			return new CalculationPack(db, ExpressionType.True, savingFormula);
+			return new CalculationPack(db, ExpressionType.Conditions, savingFormula);
 		}
 
 		public bool? IsConditionMatch(IRecord record)
 		{
 			// Null when no calculation could be built or the result is not boolean.
-			return GetBool(CalculationPack?.CalculateCellValue(record));
+			return GetBool(CalculationPack?.CalculateCellValue(record, false));
 		}
 
 		private static bool? GetBool(object obj)

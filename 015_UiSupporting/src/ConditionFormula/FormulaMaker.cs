@@ -122,8 +122,8 @@ namespace UiSupporting.ConditionFormula
             DataType type = field.GetActualDataType();
             switch (type)
             {
-                case DataType.TextSingle:
-                case DataType.TextMulti:
+                case DataType.ShortText:
+                case DataType.LongText:
                     string str = value as string;
                     if(str != null)
                     {
@@ -139,7 +139,7 @@ namespace UiSupporting.ConditionFormula
                     // interpolation.
                     return $"{value}";
 
-                case DataType.Date:
+                case DataType.DateTime:
                     DateTime? dVal = value as DateTime?;
                     if (dVal != null)
                     {
@@ -152,10 +152,10 @@ namespace UiSupporting.ConditionFormula
                                 // The parts of the time that the format does not show are dropped.
                                 return $"DATE({d.Year}, {d.Month}, {d.Day})";
 
-                            case DataFormat.DateHourMin:
+                            case DataFormat.DateTime:
                                 return $"DATETIME({d.Year}, {d.Month}, {d.Day}, {d.Hour}, {d.Minute})";
 
-                            case DataFormat.DateHourMinSec:
+                            case DataFormat.DateTimeSec:
                                 return $"DATETIME({d.Year}, {d.Month}, {d.Day}, {d.Hour}, {d.Minute}, {d.Second})";
 
                             default:
@@ -164,8 +164,8 @@ namespace UiSupporting.ConditionFormula
                     }
                     break;
 
-                case DataType.RecordSingle:
-                case DataType.RecordMulti:
+                case DataType.TableLink:
+                case DataType.AutoLink:
                     RecordId? recId = value as RecordId?;
                     if (recId != null)
                     {
@@ -173,7 +173,7 @@ namespace UiSupporting.ConditionFormula
                     }
                     break;
 
-                case DataType.Query:
+                case DataType.Calculation:
                     throw new InvalidOperationException("Calculation type");
 
                 default:

@@ -33,8 +33,8 @@ namespace UiSupporting.ConditionFormula
                 case null:
                     break;
 
-                case DataType.TextSingle:
-                case DataType.TextMulti:   
+                case DataType.ShortText:
+                case DataType.LongText:   
                     this.ValueStr = value as string;
                     break;
 
@@ -42,14 +42,14 @@ namespace UiSupporting.ConditionFormula
                     this.ValueDouble = value as double?;
                     break;
 
-                case DataType.Date:
+                case DataType.DateTime:
                     // Dates are kept as DateTime ticks, and GetValue rebuilds them with new
                     // DateTime(ticks).
                     this.ValueLong = (value as DateTime?)?.Ticks;
                     break;
 
-                case DataType.RecordSingle:
-                case DataType.RecordMulti:
+                case DataType.TableLink:
+                case DataType.AutoLink:
                     int? ival = (value as RecordId?)?.Value;
                     // Record ids keep only their integer number. The table is found again from the
                     // field's link when the value is read back.
@@ -85,18 +85,18 @@ namespace UiSupporting.ConditionFormula
                 case null:
                     return null;
 
-                case DataType.TextSingle:
-                case DataType.TextMulti:
+                case DataType.ShortText:
+                case DataType.LongText:
                     return this.ValueStr;
 
                 case DataType.Number:
                     return this.ValueDouble;
 
-                case DataType.Date:
+                case DataType.DateTime:
                     return (this.ValueLong == null) ? (DateTime?)null : new DateTime(this.ValueLong.Value);
                 
-                case DataType.RecordSingle:
-                case DataType.RecordMulti:
+                case DataType.TableLink:
+                case DataType.AutoLink:
                     // If the field is gone or has no link table, the stored record number cannot
                     // be resolved, so null is returned.
                     var linkTableId = idCreator.Db.GetTable(tableId).GetField(fieldId)?.LinkInfo.LinkTableId ?? TableId.Empty;

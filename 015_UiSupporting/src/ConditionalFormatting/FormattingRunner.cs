@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using DataStructure;
+using DataStructure.Permissions;
 using UiSupporting.DataGrid;
 
 namespace UiSupporting.ConditionalFormatting {
@@ -278,7 +279,7 @@ namespace UiSupporting.ConditionalFormatting {
 
 				break;
 			case DataConditionType.CalculationError:
-				if (field.DataType == DataType.NumericCalculation) {
+				if (field.DataType == DataType.Calculation) {
 					return IsCalculationError;
 				}
 

@@ -200,7 +200,7 @@ namespace UiSupporting.DataGrid
 
             // Computed once at construction; later permission changes do not affect
             // AllowAddRecord.
-            AllowAddRecord = DbPermissions.IsRecordEditable(EditPermissionType.AddRecord, table.Id);
+            AllowAddRecord = DbPermissions.IsRecordEditable(EditPermissionType.Add, table.Id);
             CanEdit = true;
 
             if (config.InactiveWhenLostFocus)
@@ -233,7 +233,7 @@ namespace UiSupporting.DataGrid
                 }
             }
 
-            var editingType = isChildRecord ? EditPermissionType.EditRecord : EditPermissionType.DeleteRecord;
+            var editingType = isChildRecord ? EditPermissionType.Change : EditPermissionType.Delete;
             return DbPermissions.IsRecordEditable(editingType, _table.Id);
         }
 
@@ -572,7 +572,7 @@ namespace UiSupporting.DataGrid
             var schemaSetting = new SchemaSetting(_table.Schema, true);
             var viewTable = new ViewTable(_uiGlobal, _table, schemaSetting,
                 _dataGrid, _autoCommit, _helper.AggregateManager, _dataGridRefresher, _usageInfoManager,
-                failedAction: ViewTableFailingAction);
+                failingAction: ViewTableFailingAction);
             // The columns are built against the new view table before it becomes the data source.
             _helper.FieldManager.SetColumns(_dataGrid.FieldLayouts, viewTable);
             if (_viewTable != null) {
@@ -816,7 +816,7 @@ namespace UiSupporting.DataGrid
         private void ViewTableContextMenuCreated(object sender, ContextMenuCreatedEventArgs e)
         {
             var contextMenu = e.ContextMenu;
-            if (e.Type == PresentationType.CellValue) {
+            if (e.Type == ContextMenuCreatedEventArgs.ActionType.Cell) {
                 if (_dataGrid.ActiveCell == null) {
                     return; // prevent ContextMenu from being displayed
                 }
@@ -883,7 +883,7 @@ namespace UiSupporting.DataGrid
             if (_isDisposed) return;
             if (DataGridUtility.IsDiscardRunning(_dataGrid)) return;
             var cell = _dataGrid.ActiveCell;
-            if (!cell.CanChange()) return;
+            if (!DataGridFieldManager.CanChange(cell)) return;
             LogDetail.WriteLine("CellChanged: {0}", cell);
             using (var context = CellEditing(cell)) {
                 if (context.IsError) {
@@ -901,8 +901,8 @@ namespace UiSupporting.DataGrid
             InTextInput = true;
             using (new Disposer(() => InTextInput = false)) {
                 var cell = _dataGrid.ActiveCell;
-                if (!cell.CanChange()) return;
-                if (!cell.CanInputText()) return;
+                if (!DataGridFieldManager.CanChange(cell)) return;
+                if (!DataGridFieldManager.CanInputText(cell)) return;
                 LogDetail.WriteLine("PreviewTextInput: {0}", cell);
                 using (var context = CellEditing(cell)) {
                     if (context.IsError) {
@@ -1043,7 +1043,7 @@ namespace UiSupporting.DataGrid
             // Reordering child rows changes the parent record, so existing records need EditRecord
             // permission; records still being added do not.
             if (!viewRootRecord.IsNewRecord &&
-                !DbPermissions.IsRecordEditable(EditPermissionType.EditRecord, _table.Id)) {
+                !DbPermissions.IsRecordEditable(EditPermissionType.Change, _table.Id)) {
                 e.Cancel = true;
                 _uiGlobal.ShowNotPermittedMessage("レコード変更");
                 return;
@@ -1431,19 +1431,19 @@ namespace UiSupporting.DataGrid
         }
 
         /// <summary>
-        /// EditOnly rejects new records and also a missing root record (IsNewRecord != false covers
-        /// null); AddOnly rejects only existing records, so a null root record passes. The
+        /// NotAllowWhenAdd rejects new records and also a missing root record (IsNewRecord != false covers
+        /// null); NotAllowWhenUpdate rejects only existing records, so a null root record passes. The
         /// per-field permission is checked after the input type.
         /// </summary>
         public static EditingContext CheckManualInput(IField dbField, ViewRootRecord viewRootRecord,
             DbPermissionsHolder dbPermissions)
         {
             switch (dbField.AllowManualInput) {
-            case ManualInputAllowingType.EditOnly:
+            case ManualInputAllowingType.NotAllowWhenAdd:
                 if (viewRootRecord?.IsNewRecord != false)
                     return EditingContext.NotAllowManualInput();
                 break;
-            case ManualInputAllowingType.AddOnly:
+            case ManualInputAllowingType.NotAllowWhenUpdate:
                 if (viewRootRecord?.IsNewRecord == false)
                     return EditingContext.NotAllowManualInput();
                 break;

@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using DataStructure;
 using Infragistics.Windows.DataPresenter;
 using UiSupporting.UiUtilities;
 using UiSupporting.UserControls;
@@ -102,7 +103,7 @@ namespace UiSupporting.DataGrid
             var cell = cellValuePresenter.Record.Cells[cellValuePresenter.Field.Index];
             // The value is only written once the grid has put this cell into edit mode; if that
             // fails, nothing changes.
-            if (!_dataGrid.SetEditMode(cell))
+            if (!DataGridHelper.SetEditMode(_dataGrid, cell))
             {
                 return;
             }

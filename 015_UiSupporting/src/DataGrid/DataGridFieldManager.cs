@@ -747,7 +747,7 @@ namespace UiSupporting.DataGrid
         {
             // Normal format gets a plain editable XamComboEditor; every other format gets
             // ValueListComboEditor, which takes its items through its own provider property.
-            if (dataFormat == DataFormat.Normal)
+            if (dataFormat == DataFormat.None)
             {
                 uiField.Settings.EditorType = typeof(XamComboEditor);
                 return new Style(typeof(XamComboEditor))
@@ -814,7 +814,7 @@ namespace UiSupporting.DataGrid
             {
                 case ImeMode.Auto:
                     return _useImeAutoMode;
-                case ImeMode.InActive:
+                case ImeMode.ImeOff:
                     return false;
                 default:
                     return true;

@@ -444,35 +444,11 @@ public class DataGridFieldWidthController
     /// <returns>項目幅。</returns>
     public static double GetDefaultWidth(IField field)
     {
-        // Defaults in pixels: e.g. String with StringIndex or String64 gives 75, Byte with Hex
-        // 138; any other combination gives 120.
+        // Defaults in pixels: 120 for every type.
         var dt = field.GetActualDataType();
         switch (dt)
         {
-            case DataType.String:
-                switch (field.DataFormat)
-                {
-                    case DataFormat.NameString:
-                    case DataFormat.UnitString:
-                    case DataFormat.Default:
-                    case DataFormat.Warning:
-                        break;
-                    case DataFormat.StringIndex:
-                        return 75;
-                }
-                break;
-            case DataType.String64:
-                return 75;
-            case DataType.Byte:
-                switch (field.DataFormat)
-                {
-                    case DataFormat.Bit:
-                        return 100;
-                    case DataFormat.Hex:
-                        return 138;
-                    case DataFormat.HexAscii:
-                        return 160;
-                }
+            case DataType.ShortText:
                 break;
         }
         return 120;

@@ -605,7 +605,7 @@ namespace UiSupporting.DataGrid {
 			if (fieldLayoutDic.TryGetValue(band.Id, out var fieldLayout)) {
 				// Hidden fields get a menu entry too, so that their visibility can be switched
 				// back on and later resizing still sees every field.
-				var uis = fieldLayout.GetPositionSortedNormalFields(addGroup: false);
+				var uis = DataGridFieldManager.GetPositionSortedNormalFields(fieldLayout);
 				for (var i = 0; i < uis.Length; i++) {
 					var uiField = uis[i];
 					var menu = new MenuItem {
@@ -705,9 +705,9 @@ namespace UiSupporting.DataGrid {
 		public static void AddAggregateMenu(IList<object> menuList, IField field,
 			AggregateType? aggregateType, AggregateManager aggregateManager, Action<AggregateType> executeAction) {
 			var aggregateTypes = new[] {
-				AggregateType.Missing, AggregateType.Exists, AggregateType.Sum,
-				AggregateType.Count, AggregateType.Average, AggregateType.Ratio,
-				AggregateType.Max, AggregateType.Min, AggregateType.StandardDeviation,
+				AggregateType.Sum,
+				AggregateType.Count, AggregateType.Avg,
+				AggregateType.Max, AggregateType.Min, AggregateType.StDev,
 			};
 			var actualDataType = field.GetActualDataType();
 			foreach (var type in aggregateTypes) {
@@ -792,7 +792,7 @@ namespace UiSupporting.DataGrid {
 			} else {
 				// A row that is not an existing data record, such as the add row, opens an empty
 				// record of this table.
-				OpenRecords?.Invoke(this, new RecordsEventArgs(_table, RecordId.Empty));
+				OpenRecords?.Invoke(this, new RecordsEventArgs(_table, new[] { RecordId.Empty }));
 			}
 		}
 
@@ -1038,8 +1038,8 @@ namespace UiSupporting.DataGrid {
 			// 新規の時、なんらかのタイミングがONなら
 			// データ確定済は、計算する時ON
 			var timing = viewRootRecord.IsNewRecord
-				? CalculationAutoInputTiming.New
-				: CalculationAutoInputTiming.Calculation;
+				? CalculationAutoInputTiming.NewRecordEditing
+				: CalculationAutoInputTiming.ExistingRecordEditing;
 			return field.HasCalculationAutoInputTiming(timing);
 		}
 

@@ -8,7 +8,7 @@ namespace UiSupporting.DataGrid
     /// Holds per record and field state while a record is edited; keys compare records by reference
     /// and field ids with ==.
     /// </summary>
-    internal class EditingRecoredCellState
+    internal class EditingRecordCellState
     {
         private class Key
         {

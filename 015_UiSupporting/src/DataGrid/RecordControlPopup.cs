@@ -34,8 +34,8 @@ namespace UiSupporting.DataGrid
 
 			var openIconStyle = ControlUtility.FindStyle(dataGrid, "OpenIconStyle");
 			var deleteIconStyle = ControlUtility.FindStyle(dataGrid, "DeleteIconStyle");
-			OpenButton = _hoverPopup.AddButtonTool(openIconStyle, text: "開く");
-			DeleteButton = _hoverPopup.AddButtonTool(deleteIconStyle, text: "削除");
+			OpenButton = _hoverPopup.AddButtonTool(openIconStyle, null, tip: "開く");
+			DeleteButton = _hoverPopup.AddButtonTool(deleteIconStyle, null, tip: "削除");
 
 			// The popup registers with the key state only while the grid is loaded, so key changes
 			// never reach a popup whose grid is unloaded.
@@ -69,7 +69,7 @@ namespace UiSupporting.DataGrid
 
 		private void DataGridMouseLeave(object sender, MouseEventArgs e)
 		{
-			_hoverPopup.Close(keyState: false);
+			_hoverPopup.Close(forced: false);
 		}
 
 		/// <summary>
@@ -93,7 +93,7 @@ namespace UiSupporting.DataGrid
 		{
 			if (isHideKeyOn)
 			{
-				_hoverPopup.Close(keyState: true);
+				_hoverPopup.Close(forced: true);
 			}
 			else
 			{
@@ -113,7 +113,7 @@ namespace UiSupporting.DataGrid
 			var si = GetTargetPresenter(originalSource as DependencyObject);
 			if (si == null)
 			{
-				_hoverPopup.Close(keyState: false);
+				_hoverPopup.Close(forced: false);
 				return;
 			}
 			OpenFor(si);
@@ -154,7 +154,7 @@ namespace UiSupporting.DataGrid
 			// counts only when the record is a data record.
 			if (!HasValidButton(deleteButtonIsEnabled: isDataRecord))
 			{
-				_hoverPopup.Close(keyState: false);
+				_hoverPopup.Close(forced: false);
 				return;
 			}
 
@@ -198,7 +198,7 @@ namespace UiSupporting.DataGrid
 
 		public void Close()
 		{
-			_hoverPopup.Close(keyState: true);
+			_hoverPopup.Close(forced: true);
 		}
 
 		public void SetZoom(int zoom)

@@ -5,7 +5,6 @@ using DataStructure;
 using DataStructure.Util;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.DataPresenter.Events;
-using Utilities;
 using UiSupporting.UiUtilities;
 using UtilitiesLib;
 

@@ -61,9 +61,9 @@ namespace UiSupporting.DataGrid
         private DataRecordPresenter GetTargetPresenter(System.Windows.DependencyObject obj)
         {
             // Only a header record counts, and not when the pointer is over its label area.
-            var presenter = obj.GetAncestorFromType<DataRecordPresenter>(includeSelf: false);
+            var presenter = obj.GetAncestorFromType<DataRecordPresenter>(allowSubclassOfType: false);
             if (presenter?.IsHeaderRecord != true) return null;
-            if (obj.GetAncestorFromType<HeaderLabelArea>(includeSelf: false) != null) return null;
+            if (obj.GetAncestorFromType<HeaderLabelArea>(allowSubclassOfType: false) != null) return null;
             // Only the header at the grid's top edge qualifies; one whose top sits more than one
             // pixel below the grid's origin is ignored.
             if (presenter.TranslatePoint(new System.Windows.Point(0, 0), _dataGrid).Y > 1) return null;
@@ -75,7 +75,7 @@ namespace UiSupporting.DataGrid
             if (isHideKeyOn)
             {
                 // Closes without delay so the popup disappears as soon as the key goes down.
-                _hoverPopup.Close(closeImmediately: true);
+                _hoverPopup.Close(forced: true);
             }
             else
             {

@@ -88,7 +88,7 @@ namespace UiSupporting.DataGrid
                             // editing; otherwise the field falls through to null.
                             if (viewRoot.IsEditing)
                             {
-                                var editingState = viewRoot.GetEditingRecoredCellState(false);
+                                var editingState = viewRoot.GetEditingRecordCellState(false);
                                 if (DataGridHelper.IsCalculationAutoInputOn(field, record, editingState, viewRoot)) return CalculationAutoInputingForegroundBrush;
                             }
                         }

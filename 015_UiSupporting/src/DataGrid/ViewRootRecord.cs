@@ -10,10 +10,7 @@ using System.Windows.Controls;
 using DataStructure;
 using DataStructure.EditLock;
 using Infragistics.Windows.Editors;
-using UiSupporting.EditingElement;
-using UiSupporting.Grid;
 using UiSupporting.Menu;
-using UiSupporting.XamlTools;
 using UtilitiesLib.Basic;
 using UtilitiesLib.Log;
 using UtilitiesLib.Tasks;
@@ -93,7 +90,7 @@ namespace UiSupporting.DataGrid
 		/// <summary>
 		/// Events fire only on a real change. The table is told only when tableNotify is true.
 		/// </summary>
-		internal void SetIsChecked(bool isChecked, bool tableNotify)
+		internal void SetIsChecked(bool isChecked, bool tableNotify = false)
 		{
 			bool changed = _isChecked != isChecked;
 			_isChecked = isChecked;
@@ -277,7 +274,7 @@ namespace UiSupporting.DataGrid
 					var destField = band.GetField(fieldId);
 					if (destField == null)
 						continue;
-					if (destField.DataType == DataType.RecordIdList)
+					if (destField.DataType == DataType.AutoLink)
 					{
 						if (destField.LinkInfo.IsAutoInput)
 						{

@@ -310,7 +310,7 @@ namespace UiSupporting.DataGrid {
             EditStatusChanged(this, EventArgs.Empty);
         }
 
-        internal void NotifyRefreshed(IViewRecord viewRecord, FieldId[] fieldIds, bool endEditModeOfTarget) {
+        internal void NotifyRefreshed(IViewRecord viewRecord, FieldId[] fieldIds, bool endEditModeOfTarget = false) {
             Refreshed(this, new RefreshEventArgs(viewRecord, fieldIds, endEditModeOfTarget));
         }
 
@@ -721,11 +721,11 @@ namespace UiSupporting.DataGrid {
             }
 
             if (viewRootRecord == null || viewRootRecord.IsNewRecord) {
-                if (!DbPermissions.IsRecordEditable(EditPermissionType.AddRows, _table.Id)) {
+                if (!DbPermissions.IsRecordEditable(EditPermissionType.Add, _table.Id)) {
                     return EditingContext.NotPermitted();
                 }
             } else {
-                if (!DbPermissions.IsRecordEditable(EditPermissionType.EditAndDeleteRows, _table.Id)) {
+                if (!DbPermissions.IsRecordEditable(EditPermissionType.Change, _table.Id)) {
                     return EditingContext.NotPermitted();
                 }
             }

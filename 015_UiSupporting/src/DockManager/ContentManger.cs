@@ -173,12 +173,12 @@ namespace UiSupporting.DockManager
                 SizeChangedEventHandler sizeChangedHandler = (sender, args) =>
                 {
                     var paneWin = contentPane.FindWindow();
-                    paneWin?.AdjustWindowSizeLocation(ignorePos: true, ignoreWidth: true, ignoreHeight: true);
+                    paneWin?.AdjustWindowSizeLocation();
                 };
                 RoutedEventHandler loadedHandler = (sender, args) =>
                 {
                     var paneWin = contentPane.FindWindow();
-                    paneWin?.AdjustWindowSizeLocation(ignorePos: true, ignoreWidth: true, ignoreHeight: true);
+                    paneWin?.AdjustWindowSizeLocation();
                     contentPane.SizeChanged += sizeChangedHandler;
                 };
 

@@ -47,7 +47,7 @@ namespace UiSupporting.Managers
             /// </summary>
             private static long GetKey(IField field)
             {
-                IBaseTable table = field.GetTable();
+                ITable table = field.GetTable();
                 // If the field id is negative it sign-extends before the OR and overwrites the
                 // table bits, so distinct keys assume non-negative field ids.
                 return ((long)table.Id.Value << 32) | field.Id.Value;
@@ -191,7 +191,7 @@ namespace UiSupporting.Managers
             // resizing.
             Action layoutEndAction = delegate
             {
-                _window.SetWindowLocation(targetElement, selectScreen: false, allowOverlap: false, allowLocationCover: false, onlyRight: true);
+                _window.SetWindowLocation(targetElement);
                 _multiEditor.SetDataCellWidth(double.NaN);
             };
             // On a reused window SizeToContent must be re-run; on first show positioning waits for
@@ -234,7 +234,7 @@ namespace UiSupporting.Managers
             // user drag-resize.
             if (_window.IsLoaded && _window.IsVisible && System.Windows.Forms.Control.MouseButtons == System.Windows.Forms.MouseButtons.None)
             {
-                _window.AdjustWindowSizeLocation(invokeLater: false, e.WidthChanged, e.HeightChanged);
+                _window.AdjustWindowSizeLocation(false, e.WidthChanged, e.HeightChanged);
             }
         }
 

@@ -43,7 +43,7 @@ namespace UiSupporting.UiUtilities
             }
         }
 
-        public static Style NewStyle<T>(Application currentApp)
+        public static Style NewStyle<T>(this Application currentApp)
         {
             var style = new Style(typeof(T));
             if (currentApp?.Resources[typeof(T)] is Style baseStyle)
@@ -54,7 +54,7 @@ namespace UiSupporting.UiUtilities
             return style;
         }
 
-        public static T GetDescendantFromType<T>(DependencyObject dependent, bool allowSubclassOfType = false)
+        public static T GetDescendantFromType<T>(this DependencyObject dependent, bool allowSubclassOfType = false)
             where T : class
         {
             if (dependent == null)
@@ -71,7 +71,7 @@ namespace UiSupporting.UiUtilities
             return Utilities.GetDescendantFromType(dependent, typeof(T), allowSubclassOfType) as T;
         }
 
-        public static T GetAncestorFromType<T>(DependencyObject dependent, bool allowSubclassOfType = false)
+        public static T GetAncestorFromType<T>(this DependencyObject dependent, bool allowSubclassOfType = false)
             where T : class
         {
             if (dependent == null)
@@ -87,7 +87,7 @@ namespace UiSupporting.UiUtilities
             return Utilities.GetAncestorFromType(dependent, typeof(T), allowSubclassOfType) as T;
         }
 
-        public static void TraverseElement<T>(UIElement element, Action<T> action)
+        public static void TraverseElement<T>(this UIElement element, Action<T> action)
             where T : UIElement
         {
             // Recursion goes only through Panel children and ContentControl content; matched
@@ -187,12 +187,12 @@ namespace UiSupporting.UiUtilities
             }
         }
 
-        public static Window FindWindow(DependencyObject obj)
+        public static Window FindWindow(this DependencyObject obj)
         {
             return Window.GetWindow(obj);
         }
 
-        public static void ActivateWindow(Window window)
+        public static void ActivateWindow(this Window window)
         {
             if (window == null)
             {
@@ -251,7 +251,7 @@ namespace UiSupporting.UiUtilities
         }
 
         // 値の変更を広範囲に通知するのを抑止する；Dispose()で戻す
-        public static IDisposable BeginUpdate(object obj)
+        public static IDisposable BeginUpdate(this object obj)
         {
             if (obj == null)
             {
@@ -387,7 +387,7 @@ namespace UiSupporting.UiUtilities
         }
 
         /// <summary>WPF表示でなく実表示サイズを得る</summary>
-        public static Point GetVisualFactor(Visual visual, bool errorThrow = false)
+        public static Point GetVisualFactor(this Visual visual, bool errorThrow = false)
         {
             var presentationSource = PresentationSource.FromVisual(visual);
             if (presentationSource == null)
@@ -420,7 +420,7 @@ namespace UiSupporting.UiUtilities
             return new Point(dx, dy);
         }
 
-        public static Point GetMouseCursorPosition(Visual visual)
+        public static Point GetMouseCursorPosition(this Visual visual)
         {
             var factor = GetVisualFactor(visual);
             var point  = System.Windows.Forms.Cursor.Position;
@@ -471,7 +471,7 @@ namespace UiSupporting.UiUtilities
         }
 
         // 表示领域内に収める位置・幅・高さを表示领域内に調整する
-        public static void AdjustWindowSizeLocation(Window window,
+        public static void AdjustWindowSizeLocation(this Window window,
                                                     bool   offsetWindowFrame = false,
                                                     bool   horizontal        = true,
                                                     bool   vertical          = true)
@@ -542,7 +542,7 @@ namespace UiSupporting.UiUtilities
         }
 
         /// <summary>baseElement の下に窓を表示する</summary>
-        public static void SetWindowLocation(Window window,
+        public static void SetWindowLocation(this Window window,
                                              UIElement baseElement,
                                              bool      setMaxWidth       = false,
                                              bool      setMaxHeight      = false,
@@ -804,12 +804,12 @@ namespace UiSupporting.UiUtilities
             }
         }
 
-        public static Infragistics.Controls.Editors.Primitives.SpecializedTextBox GetInnerTextBox(XamComboEditor comboEditor)
+        public static Infragistics.Controls.Editors.Primitives.SpecializedTextBox GetInnerTextBox(this XamComboEditor comboEditor)
         {
             return Utilities.GetDescendantFromName(comboEditor, "TextBoxPresenter") as Infragistics.Controls.Editors.Primitives.SpecializedTextBox;
         }
 
-        public static string GetText(XamComboEditor comboEditor)
+        public static string GetText(this XamComboEditor comboEditor)
         {
             return GetInnerTextBox(comboEditor)?.Text;
         }
@@ -828,7 +828,7 @@ namespace UiSupporting.UiUtilities
             return editor.ActualWidth < formatted.Width + paddingSum;
         }
 
-        public static void SetupTextBlock(TextBlock textBlock)
+        public static void SetupTextBlock(this TextBlock textBlock)
         {
             var opacity = textBlock.Opacity;
             textBlock.IsEnabledChanged += (sender, args)
@@ -886,7 +886,7 @@ namespace UiSupporting.UiUtilities
             }
         }
 
-        public static void SetupCheckBox(ToggleButton checkBoxOrRadioButton)
+        public static void SetupCheckBox(this ToggleButton checkBoxOrRadioButton)
         {
             if (checkBoxOrRadioButton.IsLoaded)
             {
@@ -957,7 +957,7 @@ namespace UiSupporting.UiUtilities
             input.SpinButtonDisplayMode = SpinButtonDisplayMode.Always;
         }
 
-        public static void SetupSelectComboEditor(XamComboEditor comboEditor,
+        public static void SetupSelectComboEditor(this XamComboEditor comboEditor,
                                                   string         selectedValuePropertyName = null,
                                                   IValueConverter converter                = null)
         {
@@ -1061,7 +1061,7 @@ namespace UiSupporting.UiUtilities
                 };
         }
 
-        public static void SetupDataGrid(XamDataGrid dataGrid, DataGridSettingMode mode = DataGridSettingMode.Base)
+        public static void SetupDataGrid(this XamDataGrid dataGrid, DataGridSettingMode mode = DataGridSettingMode.Base)
         {
             dataGrid.GroupByAreaLocation = GroupByAreaLocation.None;
             dataGrid.ScrollingMode      = ScrollingMode.DeferredWithScrollTips;
@@ -1115,7 +1115,7 @@ namespace UiSupporting.UiUtilities
                     // In View mode the click action set here is later replaced by
                     // EnterEditModeIfAllowed; since editing is disabled, that click does not start
                     // editing.
-                    settingsG.SelectionTypeCell    = Infragistics.Windows.Controls.SelectionType.None;
+                    settingsG.SelectionTypeCell    = Infragistics.Windows.DataPresenter.SelectionType.None;
                     settingsF.AllowEdit = false;
                     settingsF.CellClickAction     = CellClickAction.SelectCell;
 
@@ -1124,7 +1124,7 @@ namespace UiSupporting.UiUtilities
                         break;
                     }
 
-                    settingsG.SelectionTypeRecord  = Infragistics.Windows.Controls.SelectionType.None;
+                    settingsG.SelectionTypeRecord  = Infragistics.Windows.DataPresenter.SelectionType.None;
                     settingsG.RecordSelectorLocation = RecordSelectorLocation.None;
                     settingsG.FixedFieldUIType     = FixedFieldUIType.None;
                     settingsF.CellClickAction     = CellClickAction.EnterEditModeIfAllowed;

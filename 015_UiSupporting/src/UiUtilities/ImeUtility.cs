@@ -31,7 +31,7 @@ namespace UiSupporting.UiUtilities {
         /// </summary>
         public static void SetImeProperty(DependencyObject obj, IField field, IImeOptionSetting option) {
             // With Default mode and auto IME control turned off, the element is left untouched.
-            if (field.ImeMode == ImeMode.Default && option != null && !option.UseImeAutoMode) {
+            if (field.ImeMode == ImeMode.Auto && option != null && !option.UseImeAutoMode) {
                 // IME制御設定が有効でない
                 return;
             }
@@ -56,7 +56,7 @@ namespace UiSupporting.UiUtilities {
         /// <summary>
         /// IMEの設定をスタイルに追加します。
         /// </summary>
-        public static void SetImeStyle(Style style, IField field) {
+        public static void SetImeStyle(this Style style, IField field) {
             // Same mapping as SetImeProperty, but as style setters, so it applies to every element
             // using the style.
             Action<DependencyProperty, object> action = (prop, value) => style.Setters.Add(new Setter(prop, value));
@@ -69,37 +69,37 @@ namespace UiSupporting.UiUtilities {
             // Each mode sets the IME state, and the conversion mode too where one is needed;
             // Default and Inherit set nothing; any other value throws.
             switch (mode) {
-            case ImeMode.Active:
+            case ImeMode.ImeOn:
                 action(InputMethod.PreferredImeStateProperty, InputMethodState.On);
                 break;
-            case ImeMode.Disable:
+            case ImeMode.ImeOff:
                 action(InputMethod.PreferredImeStateProperty, InputMethodState.Off);
                 break;
             case ImeMode.Hiragana:
                 action(InputMethod.PreferredImeStateProperty, InputMethodState.On);
                 action(InputMethod.PreferredImeConversionModeProperty, ImeConversionModeValues.Native | ImeConversionModeValues.FullShape);
                 break;
-            case ImeMode.FullKatakana:
+            case ImeMode.ZenkakuKatakana:
                 action(InputMethod.PreferredImeStateProperty, InputMethodState.On);
                 action(InputMethod.PreferredImeConversionModeProperty, ImeConversionModeValues.Katakana | ImeConversionModeValues.FullShape);
                 break;
             // Half-width katakana uses Native without FullShape, unlike the full-width modes.
-            case ImeMode.HalfKatakana:
+            case ImeMode.HankakuKatakana:
                 action(InputMethod.PreferredImeStateProperty, InputMethodState.On);
                 action(InputMethod.PreferredImeConversionModeProperty, ImeConversionModeValues.Native);
                 break;
-            case ImeMode.FullAlphanumeric:
+            case ImeMode.ZenkakuAlphanumeric:
                 action(InputMethod.PreferredImeStateProperty, InputMethodState.On);
                 action(InputMethod.PreferredImeConversionModeProperty, ImeConversionModeValues.FullShape | ImeConversionModeValues.Alphanumeric);
                 break;
-            case ImeMode.HalfAlphanumeric:
+            case ImeMode.HankakuAlphanumeric:
                 action(InputMethod.PreferredImeStateProperty, InputMethodState.On);
                 action(InputMethod.PreferredImeConversionModeProperty, ImeConversionModeValues.Alphanumeric);
                 break;
             default:
                 throw new ArgumentOutOfRangeException();
-            case ImeMode.Default:
-            case ImeMode.Inherit:
+            case ImeMode.Auto:
+            case ImeMode.None:
                 // 何もしない
                 break;
             }

@@ -105,7 +105,7 @@ namespace UiSupporting.UserControls
                 case FunctionButtonType.Browser:
                     uiGlobal.OpenBrowser(str);
                     break;
-                case FunctionButtonType.Application:
+                case FunctionButtonType.App:
                     uiGlobal.OpenApp(str);
                     break;
                 case FunctionButtonType.Mailer:
@@ -128,7 +128,7 @@ namespace UiSupporting.UserControls
                     return "地図を開く";
                 case FunctionButtonType.Browser:
                     return "ブラウザで開く";
-                case FunctionButtonType.Application:
+                case FunctionButtonType.App:
                     return "アプリで開く";
                 case FunctionButtonType.Mailer:
                     return "メーラーを起動";
@@ -173,7 +173,7 @@ namespace UiSupporting.UserControls
             }
             catch (CalculationRuntimeException ex)
             {
-                uiGlobal.ShowMessage("エラー：" + ex.GetUiMessage(), linkTable?.Name + "レコードを開く", MessageBoxButton.OK, null);
+                uiGlobal.ShowMessage("エラー：" + ex.UserMsg, linkTable?.Name + "レコードを開く", MessageBoxButton.OK, null);
                 return;
             }
 
@@ -273,7 +273,7 @@ namespace UiSupporting.UserControls
                     return OpenCardTableLinkAction();
                 case DataType.AutoLink:
                     return OpenCardAutoLinkAction();
-                case DataType.CalculatedLink:
+                case DataType.Calculation:
                     return OpenCardCalculatedLinkAction();
                 default:
                     throw new ArgumentOutOfRangeException(nameof(dataType), dataType, null);
@@ -304,7 +304,7 @@ namespace UiSupporting.UserControls
                         return;
                     }
 
-                    if (!_dataGrid.SetEditMode(cell))
+                    if (!DataGridHelper.SetEditMode(_dataGrid, cell))
                     {
                         return;
                     }
@@ -335,7 +335,7 @@ namespace UiSupporting.UserControls
                 {
                     // 空白セルでボタンを押すと、登録済カードが開いてしまい、「開く」ボタンが押されたことが分かりにくいので、セルを編集モードにする
                     // 登録済カードが編集中で内容がよく見えないため、編集終了を試みて、登録済カードを隠す
-                    _dataGrid.SetActive(_cell);
+                    DataGridHelper.SetActive(_dataGrid, _cell);
                 }
 
                 // リンクレコードの未登録判定のリンクフィールドへの反映はレコードコピーにより自動で行われる
@@ -588,7 +588,7 @@ namespace UiSupporting.UserControls
                     BrowserButton.Visibility = Visibility.Visible;
                     FunctionPanel.IsEnabled = GetStringParams(value).Length != 0;
                     return;
-                case FunctionButtonType.Application:
+                case FunctionButtonType.App:
                     AppButton.Visibility = Visibility.Visible;
                     FunctionPanel.IsEnabled = GetStringParams(value).Length != 0;
                     return;

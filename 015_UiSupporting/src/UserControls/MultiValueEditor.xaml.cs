@@ -95,7 +95,7 @@ namespace UiSupporting.UserControls
             var canChange = field.IsReadOnly(isAdd, dbPermissions) == false
                            && dbPermissions.IsRecordEditable(isAdd 
                                                                  ? EditPermissionType.Add 
-                                                                 : EditPermissionType.Update, 
+                                                                 : EditPermissionType.Change, 
                                                              field.GetTable().Id);
             return canChange == false;
         }
@@ -113,7 +113,7 @@ namespace UiSupporting.UserControls
             _isReadOnly = field.IsReadOnly(isAdd, DbPermissions);
             var canChange = DbPermissions.IsRecordEditable(isAdd 
                                                                ? EditPermissionType.Add 
-                                                               : EditPermissionType.Update, 
+                                                               : EditPermissionType.Change, 
                                                           field.GetTable().Id);
             SetupDataGrid(DataGrid.FieldLayoutSettings, !_isReadOnly && canChange);
             if (_setBackground)
@@ -335,7 +335,7 @@ namespace UiSupporting.UserControls
 
         private void DataGridEditModeStarted(object sender, EditModeStartedEventArgs e)
         {
-            if (_dbField.DataType == DataType.Date)
+            if (_dbField.DataType == DataType.DateTime)
                 DataGridHelper.StartDateTimeEdit(e.Editor);
         }
 
@@ -528,7 +528,7 @@ namespace UiSupporting.UserControls
             {
                 var field = _field;
 
-                if (field.DataType == DataType.String)
+                if (field.DataType == DataType.ShortText)
                     return (T) (object) NormalizeShortText(field, value as string);
 
                 return value;

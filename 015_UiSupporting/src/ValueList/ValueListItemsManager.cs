@@ -183,7 +183,7 @@ namespace UiSupporting.ValueList
         /// </summary>
         public static ComboBoxDataItem[] CreateDataItems(IValueList valueList, IField? field) {
             switch (valueList.Data.DataType) {
-                case DataType.String: {
+                case DataType.ShortText: {
                     Func<string, string> getShortTextFunc = (field == null ? null : valueList.Db.GetDisplayShortTextFunc(field.DataFormat)) ?? (str => str);
                     return valueList.Data.StringValues.Cast<string>().Select(str =>
                         new ComboBoxDataItem(str, getShortTextFunc.Invoke(str))

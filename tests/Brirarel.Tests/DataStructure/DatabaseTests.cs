@@ -14,14 +14,51 @@ namespace Brirarel.Tests.DataStructure
         {
             using var t = new TestDb();
             var table = t.AddTable("顧客", ("名前", DataType.ShortText, null), ("金額", DataType.Number, null));
-            t.AddRecords(table, new[] { "名前", "金額" }, new object[] { "山田", 1200d }, new object[] { "佐藤", 80d });
+            t.AddRecords(table, new[] { "名前", "金額" }, new object[] { "山田", 1200d }, new object[] { "佐藤", 80d }, new object[] { "田中", 5d });
+            // As ViewRootRecord edits a copy of a stored record and commits it as an update.
+            t.Edit(transaction =>
+            {
+                var stored = t.Db.FindTable("顧客");
+                var ids = stored.GetAllRecordIdList();
+                var record = stored.GetRecord(ids[1]).Edit();
+                record.SetCell(stored.FindRootField("金額").Id, 90d);
+                transaction.UpdatingRecord(stored.Id, record);
+                transaction.DeletingRecords(stored.Id, new[] { ids[2] });
+            });
 
             t.Reopen();
 
             Assert.Equal(new object[] { "山田", "佐藤" }, t.Column(table, "名前"));
-            Assert.Equal(new object[] { 1200d, 80d }, t.Column(table, "金額"));
+            Assert.Equal(new object[] { 1200d, 90d }, t.Column(table, "金額"));
         }
-            [Fact]
+
+        [Fact]
+        public void FieldAddedToATableKeepsItsRecords()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("顧客", ("名前", DataType.ShortText, null));
+            t.AddRecords(table, new[] { "名前" }, new object[] { "山田" });
+
+            // As FieldDefinitionWindow edits a copy of an existing table's schema and commits it.
+            t.Edit(transaction =>
+            {
+                var schema = t.Db.FindTable("顧客").Schema.Edit();
+                var field = schema.Table.CreateField();
+                field.Name = "金額";
+                field.DataType = DataType.Number;
+                schema.RootBand.SetFields(schema.RootBand.GetFields().Concat(new[] { field }).ToList());
+                schema.ClearCalculationProperty();
+                schema.SetCalculationProperty(null);
+                transaction.UpdatingSchema(schema);
+            });
+            t.AddRecords(table, new[] { "名前", "金額" }, new object[] { "佐藤", 5d });
+            t.Reopen();
+
+            Assert.Equal(new object[] { "山田", "佐藤" }, t.Column(table, "名前"));
+            Assert.Equal(new object[] { null, 5d }, t.Column(table, "金額"));
+        }
+
+        [Fact]
         public void CalculationFieldComputesFromItsFormula()
         {
             using var t = new TestDb();
@@ -69,6 +106,19 @@ namespace Brirarel.Tests.DataStructure
 
             Assert.Equal(Restriction.Type.TotalRecordCount, e.RestrictionType);
             Assert.Equal(restriction.TotalRecordCount, t.Db.FindTable("顧客").GetAllRecordIdList().Count);
+        }
+
+        [Fact]
+        public void UniqueFieldRefusesADuplicateValue()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("注文", (table, fields) => fields[0].IsUniq = true, ("番号", DataType.Number, null));
+            t.AddRecords(table, new[] { "番号" }, new object[] { 1d });
+
+            var e = Assert.Throws<UniqErrorException>(() => t.AddRecords(table, new[] { "番号" }, new object[] { 1d }));
+
+            Assert.Equal(1d, e.ErrorValue);
+            Assert.Single(t.Db.FindTable("注文").GetAllRecordIdList());
         }
 
         [Fact]

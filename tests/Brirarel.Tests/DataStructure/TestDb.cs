@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DataStructure;
@@ -17,11 +18,23 @@ namespace Brirarel.Tests.DataStructure
         public IDatabase Db { get; private set; }
 
         public TestDb(Restriction restriction = null)
+            : this(Path.Combine(Path.GetTempPath(), "ds-test-" + Guid.NewGuid().ToString("N")), restriction, false)
         {
-            Dir = Path.Combine(Path.GetTempPath(), "ds-test-" + Guid.NewGuid().ToString("N"));
+        }
+
+        private TestDb(string dir, Restriction restriction, bool load)
+        {
+            Dir = dir;
             Directory.CreateDirectory(Dir);
             Db = Open(restriction);
-            Db.CompleteLoad(true);
+            if (load) Assert(Db.Load());
+            Db.CompleteLoad(!load);
+        }
+
+        /// <summary>Opens the database already stored in the "db" folder under <paramref name="dir"/>.</summary>
+        public static TestDb OpenAt(string dir)
+        {
+            return new TestDb(dir, null, true);
         }
 
         private IDatabase Open(Restriction restriction)
@@ -54,21 +67,25 @@ namespace Brirarel.Tests.DataStructure
         /// <summary>Adds a table whose root band holds the given fields (name, type, formula).</summary>
         public ITable AddTable(string name, params (string Name, DataType Type, string Formula)[] fields)
         {
+            return AddTable(name, null, fields);
+        }
+
+        /// <summary>
+        /// Adds a table as DbCreator does with its FieldCreator; <paramref name="extend"/> (like its final
+        /// actions) may set more on the root fields and add child bands (<see cref="AddBand"/>) before the
+        /// formulas are set up.
+        /// </summary>
+        public ITable AddTable(string name, Action<ITable, IList<IField>> extend, params (string Name, DataType Type, string Formula)[] fields)
+        {
             var transaction = Begin();
             ITable table;
             using (Db.BeginAccessLock())
             {
                 table = transaction.Db.CreateTable();
                 table.Name = name;
-                var list = fields.Select(f =>
-                {
-                    var field = table.CreateField();
-                    field.Name = f.Name;
-                    field.DataType = f.Type;
-                    if (f.Formula != null) field.CalculationFormula = f.Formula;
-                    return field;
-                }).ToList();
+                var list = CreateFields(table, fields);
                 table.GetRootBand().SetFields(list);
+                extend?.Invoke(table, list);
                 table.Schema.CaptionFieldId = list[0].Id;
                 table.Schema.ClearCalculationProperty();
                 table.Schema.SetCalculationProperty(null);
@@ -78,11 +95,46 @@ namespace Brirarel.Tests.DataStructure
             return Db.FindTable(name);
         }
 
-        /// <summary>Adds one record per row; each row gives the values of the named fields.</summary>
-        public void AddRecords(ITable table, string[] fieldNames, params object[][] rows)
+        /// <summary>Adds a child band under the root band, as ChildFieldCreator.AddBand does.</summary>
+        public static IBand AddBand(ITable table, string name, params (string Name, DataType Type, string Formula)[] fields)
+        {
+            var band = table.CreateBand();
+            band.Name = name;
+            table.Schema.AddBand(band);
+            table.GetRootBand().AddChild(band);
+            band.SetFields(CreateFields(table, fields));
+            return band;
+        }
+
+        private static IList<IField> CreateFields(ITable table, (string Name, DataType Type, string Formula)[] fields)
+        {
+            return fields.Select(f =>
+            {
+                var field = table.CreateField();
+                field.Name = f.Name;
+                field.DataType = f.Type;
+                if (f.Formula != null) field.CalculationFormula = f.Formula;
+                return field;
+            }).ToList();
+        }
+
+        /// <summary>Runs <paramref name="edit"/> in one locked transaction, checks and commits it.</summary>
+        public void Edit(Action<ITransaction> edit)
         {
             var transaction = Begin();
             using (Db.BeginAccessLock())
+            {
+                edit(transaction);
+                // As DemoData and the record editors do before committing.
+                transaction.Check();
+            }
+            Db.Commit(transaction);
+        }
+
+        /// <summary>Adds one record per row; each row gives the values of the named fields.</summary>
+        public void AddRecords(ITable table, string[] fieldNames, params object[][] rows)
+        {
+            Edit(transaction =>
             {
                 foreach (var row in rows)
                 {
@@ -93,10 +145,7 @@ namespace Brirarel.Tests.DataStructure
                         record.AddValueAuto(table.FindRootField(fieldNames[i]), row[i]);
                     }
                 }
-                // As DemoData and the record editors do before committing.
-                transaction.Check();
-            }
-            Db.Commit(transaction);
+            });
         }
 
         public object[] Column(ITable table, string fieldName)

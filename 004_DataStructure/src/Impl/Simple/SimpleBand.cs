@@ -12,7 +12,7 @@ namespace DataStructure.Impl.Simple
 	/// In-memory band: field slots indexed by field id, with slot 0 never used, and an ordered list
 	/// of child band ids.
 	/// </summary>
-	internal class SimpleBand : IImplBand
+	internal class SimpleBand : IImplBand, DataStructure.Util.IDuplicatable
 	{
 		public ISchema Schema => _schema;
 		private SimpleSchema _schema;

@@ -12,7 +12,7 @@ namespace DataStructure.Impl.Simple
 	/// <summary>
 	/// Holds the records of one child band under a parent record, keeping their order.
 	/// </summary>
-	internal class SimpleChildTable : IChildTable
+	internal class SimpleChildTable : IChildTable, DataStructure.Util.IDuplicatable
 	{
 		private IBand _band;
 		public IBand Band => _band;

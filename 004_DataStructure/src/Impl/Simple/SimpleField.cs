@@ -10,7 +10,7 @@ namespace DataStructure.Impl.Simple
     /// A field definition within a band; for calculation fields, format, multi-value and link
     /// settings come from the parsed CalculationProperty instead of the stored fields.
     /// </summary>
-    internal class SimpleField : IImplField
+    internal class SimpleField : IImplField, DataStructure.Util.IDuplicatable
     {
         private SimpleBand _band;
         private string _name;

@@ -13,7 +13,7 @@ namespace DataStructure.Impl.Simple
     /// A row of one band: cell values plus one child table for each child band. Serialized as a
     /// field index and value per cell, child tables behind markers, and a terminator.
     /// </summary>
-    internal class SimpleRecord : IImplRecord
+    internal class SimpleRecord : IImplRecord, DataStructure.Util.IDuplicatable
     {
         /// <summary>
         /// Field indexes are never negative, so negative values can serve as stream markers.

@@ -27,7 +27,7 @@ namespace Main.Card.Item
         /// Same lookup as FindProperty but skips the element's own setting, giving the value it
         /// would inherit; returns null instead of throwing.
         /// </summary>
-        internal static T FindParentProperty<T, TProperty>(ICardElement element, CardItemManager manager, bool useCardCommon, Func<TProperty, T> getFunc) where T : class where TProperty : class, IInheritableCardProperty
+        internal static T FindParentProperty<T, TProperty>(this ICardElement element, CardItemManager manager, bool useCardCommon, Func<TProperty, T> getFunc) where T : class where TProperty : class, IInheritableCardProperty
         {
             foreach (TProperty prop in GetProperties<TProperty>(element, manager, useCardCommon).Skip(1))
             {
@@ -40,7 +40,7 @@ namespace Main.Card.Item
             return null;
         }
 
-        internal static T FindProperty<T, TProperty>(ICardElement element, CardItemManager manager, bool useCardCommon, Func<TProperty, T> getFunc) where T : class where TProperty : class, IInheritableCardProperty
+        internal static T FindProperty<T, TProperty>(this ICardElement element, CardItemManager manager, bool useCardCommon, Func<TProperty, T> getFunc) where T : class where TProperty : class, IInheritableCardProperty
         {
             foreach (TProperty prop in GetProperties<TProperty>(element, manager, useCardCommon))
             {

@@ -686,7 +686,7 @@ namespace Main.Card.Item
 				return false;
 			}
 
-			return this.DbPermissions.IsTableVisible(accessor.TableId, DataStructure.Permissions.RecordDisplayFormat.AsCard);
+			return this.DbPermissions.IsTableVisible(accessor.TableId, DataStructure.Permissions.RecordDisplayFormat.Card);
 		}
 
 		/// <summary>

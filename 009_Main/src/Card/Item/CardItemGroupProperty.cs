@@ -1,17 +1,15 @@
 using System.Linq;
 using DataStructure.Permissions;
-using DataStructure.Persistence;
 using UiSupporting.Managers;
 using UiSupporting.UserControls;
 using UtilitiesLib.Basic;
-using UtilitiesLib.Logger;
 
 namespace Main.Card.Item
 {
     /// <summary>
     /// カードグループを編集するプロパティ情報を内包します．
     /// </summary>
-    internal class CardItemGroupProperty : ICardGroupInheritedProperties, ICardItemInheritedProperties
+    internal class CardItemGroupProperty : ICardGroupInheritedProperties, ICardItemInheritedProperties, IItemPlacementProperty
     {
         public GroupPosition Position { get; set; }
         public ItemHorizontalAlignment? LabelHorizontalAlignment { get; set; }

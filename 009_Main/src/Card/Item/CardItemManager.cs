@@ -6,13 +6,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using DataStructure;
-using DataStructure.DataStorages;
 using DataStructure.Permissions;
-using DataStructure.Persistence;
 using Main.Card.Item.Layouter;
 using CsvHelper;
-using DataStructure.Addons;
-using DataStructure.Find;
 using Main.Data;
 using UiSupporting;
 using UiSupporting.DataGrid;
@@ -21,7 +17,6 @@ using UiSupporting.UiUtilities;
 using UiSupporting.UserControls;
 using UtilitiesLib;
 using UtilitiesLib.Basic;
-using UtilitiesLib.Logger;
 
 namespace Main.Card.Item
 {
@@ -288,7 +283,7 @@ namespace Main.Card.Item
             {
                 switch (dataType)
                 {
-                    case DataType.Text:
+                    case DataType.ShortText:
                     case DataType.Number:
                     case DataType.DateTime:
                         return new MultiValueCardItem(_uiGlobal, this, field, content);
@@ -303,8 +298,8 @@ namespace Main.Card.Item
 
             switch (dataType)
             {
-                case DataType.Text:
-                case DataType.TextLink:
+                case DataType.ShortText:
+                case DataType.LongText:
                     return new TextCardItem(this, field, content, rootVisibleFieldIds);
                 case DataType.Number:
                     return new NumberCardItem(this, field, content);

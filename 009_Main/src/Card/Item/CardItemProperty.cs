@@ -1,7 +1,5 @@
 using System;
 using DataStructure;
-using DataStructure.Addons;
-using DataStructure.Persistence;
 using UiSupporting.UserControls;
 
 namespace Main.Card.Item
@@ -114,14 +112,14 @@ namespace Main.Card.Item
         public static int GetDefaultColumnSpan(IField field)
         {
             // Text link fields span the whole width by default; all other fields span one column.
-            return field.GetActualDataType() == DataType.TextLink ? ColumnSpanWhole : ColumnSpanMin;
+            return field.GetActualDataType() == DataType.LongText ? ColumnSpanWhole : ColumnSpanMin;
         }
 
         public static int GetDefaultRowSpan(IField field)
         {
             // Text link fields default to 5 rows and multi-value non-link fields to 3; this
             // matches IsHeightVariable.
-            if (field.GetActualDataType() == DataType.TextLink)
+            if (field.GetActualDataType() == DataType.LongText)
                 return 5;
             if (field.IsMultiValue && !field.IsLink(true)) // 自動リンクに行スペースは不要です．
                 return 3;
@@ -131,7 +129,7 @@ namespace Main.Card.Item
         private static bool IsHeightVariable(IField field)
         {
             // マルチID も含んでいるため上と同じ仕分けです．
-            if (field.GetActualDataType() == DataType.TextLink)
+            if (field.GetActualDataType() == DataType.LongText)
                 return true;
             if (field.IsMultiValue && !field.IsLink(true)) // 自動リンクに行スペースは不要です． 
                 return true;
@@ -144,7 +142,7 @@ namespace Main.Card.Item
         /// </summary>
         public bool IsHeightExpandable(IField field)
         {
-            if (field.GetActualDataType() == DataType.TextLink)
+            if (field.GetActualDataType() == DataType.LongText)
             {
                 // 文章リンクやテキストエリア型は行数に応じて縦幅が増える．指定してあったら，そのまま．
                 if (EditorLineCount == null) return true;

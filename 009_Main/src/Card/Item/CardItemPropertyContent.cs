@@ -1,4 +1,3 @@
-using DataStructure.Persistence;
 using UiSupporting.UserControls;
 
 namespace Main.Card.Item

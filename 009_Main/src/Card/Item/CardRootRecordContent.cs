@@ -39,7 +39,7 @@ namespace Main.Card.Item
             // Hidden fields are recorded only for layout placement in database-definition order;
             // otherwise HiddenFields stays null, which IsDbDefinitionOrder reads as "not that
             // order".
-            if (cardItems != null && cardCommonProperty.PlacementType == ItemPlacementType.Layout && cardCommonProperty.PlacementOrder == ItemPlacementOrder.DbDefinition)
+            if (cardItems != null && cardCommonProperty.PlacementType == ItemPlacementType.Fix && cardCommonProperty.PlacementOrder == ItemPlacementOrder.DbDefinition)
             {
                 // Starts from every field of the root band and removes those that have a field
                 // card item, so what remains are the fields with no item on the card.

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using DataStructure;
 using Main.Card.Item.Layouter;
 using Main.Card.LayoutManagement;
-using Main.Card.LightGrid;
 using UiSupporting;
 
 namespace Main.Card.Item

@@ -1,12 +1,13 @@
+using DataStructure;
 using System;
 using System.Collections.Generic;
 using Infragistics.Controls.Editors;
+using XamComboEditor = Infragistics.Controls.Editors.XamComboEditor;
 using Infragistics.Controls.Editors.Primitives;
 using Infragistics.Windows.Editors;
 using UiSupporting;
 using UiSupporting.BindingData;
 using JetBrains.Annotations;
-using UiSupporting.Infragistics;
 using UiSupporting.UiUtilities;
 using System.Windows;
 using System.Windows.Controls;

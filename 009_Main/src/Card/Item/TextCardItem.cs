@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using DataStructure;
 using Infragistics.Controls.Editors;
+using XamComboEditor = Infragistics.Controls.Editors.XamComboEditor;
 using Infragistics.Controls.Editors.Primitives;
 using Infragistics.Windows;
 using Infragistics.Windows.Editors;
@@ -281,13 +282,13 @@ namespace Main.Card.Item
                 case FunctionButtonType.Map:
                     return CreateButton("MapIconStyle", functionName, RunFunction, column);
 
-                case FunctionButtonType.InternetBrowser:
+                case FunctionButtonType.Browser:
                     return CreateButton("BrowserIconStyle", functionName, RunFunction, column);
 
-                case FunctionButtonType.Window:
+                case FunctionButtonType.App:
                     return CreateButton("WindowIconStyle", functionName, RunFunction, column);
 
-                case FunctionButtonType.Mail:
+                case FunctionButtonType.Mailer:
                     return CreateButton("MailIconStyle", functionName, RunFunction, column);
             }
         }

@@ -6,7 +6,6 @@ using Main.Card.Item.Layouter;
 using UiSupporting;
 using UiSupporting.Menu;
 using UiSupporting.UiUtilities;
-using UiSupporting.Utilities;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;

@@ -42,7 +42,7 @@ namespace Main.Card.ItemLayout {
 		private void Draw() {
 			// The lines are added to the canvas directly, so their stroke settings are overwritten
 			// here.
-			var lineList = _layouter.GetItemPartitionLines();
+			var lineList = _layouter.GetItemPartitionLines(true);
 			foreach (var lineInfo in lineList) {
 				var line = lineInfo.Line;
 				line.StrokeThickness = 1;

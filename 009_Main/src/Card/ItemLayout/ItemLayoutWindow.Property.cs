@@ -3,17 +3,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using DataStructure;
 using Infragistics.Windows.Ribbon;
-using Infragistics.Windows.Ribbon.Events;
-using Main.Card.Edit;
 using Main.Card.Item;
-using Main.Card.Preview;
-using Main.Card.Preview.EasyPreview;
-using Main.Card.Printer;
-using Main.Card.Span;
 using UiSupporting;
 using UiSupporting.UiUtilities;
-using UiSupporting.Utilities;
-using Main.Card.ViewModel;
 
 namespace Main.Card.ItemLayout {
 	/// <summary>

@@ -61,8 +61,8 @@ namespace Main.Card.ItemLayout
 
 		private readonly GridLineDrawer _gridLineDrawer;
 
-		private readonly UiUtilities.NonReentrantBlock _cellChangedBlock = new UiUtilities.NonReentrantBlock();
-		private readonly UiUtilities.NonReentrantBlock _propertyChangedBlock = new UiUtilities.NonReentrantBlock();
+		private readonly UiSupporting.UiUtilities.NonReentrantBlock _cellChangedBlock = new UiSupporting.UiUtilities.NonReentrantBlock();
+		private readonly UiSupporting.UiUtilities.NonReentrantBlock _propertyChangedBlock = new UiSupporting.UiUtilities.NonReentrantBlock();
 
 		private TargetItem _targetItem;
 
@@ -76,10 +76,10 @@ namespace Main.Card.ItemLayout
 		internal CardCommonProperty CommonProperty => _cardItemManager.CardCommonProperty;
 
 		/// <summary>
-		/// DB definition order needs both the placement type and the order set to AsDbDefinition,
+		/// DB definition order needs fixed placement with the order set to DbDefinition,
 		/// and no groups under the root.
 		/// </summary>
-		internal bool IsDbDefinitionOrder => CommonProperty.PlacementType == ItemPlacementType.AsDbDefinition && CommonProperty.PlacementOrder == ItemPlacementOrder.AsDbDefinition && !_rootViewNode.HasGroup();
+		internal bool IsDbDefinitionOrder => CommonProperty.PlacementType == ItemPlacementType.Fix && CommonProperty.PlacementOrder == ItemPlacementOrder.DbDefinition && !_rootViewNode.HasGroup();
 
 		internal LayoutKeeper LayoutKeeper => Main.LayoutKeeper;
 
@@ -193,8 +193,8 @@ namespace Main.Card.ItemLayout
 			this.OperationCanvas.MouseLeftButtonUp += OperationCanvasMouseUp;
 			this.OperationCanvas.MouseLeave += OperationCanvasMouseLeave;
 
-			this.CardItemDataTree.ActiveNodeChanged += UiUtilities.NonReentrant.Get<ActiveNodeChangedEventArgs>(CardItemDataTreeActiveNodeChanged, _propertyChangedBlock); // 非ぼう化しないと、コントロールの Value プロパティのバインディングが切れてしまう
-			this.PropertyPane.PropertyChanged += UiUtilities.NonReentrant.Get<NodePropertyEventArgs>(PropertyPanePropertyChanged, _propertyChangedBlock); // 非ぼう化しないと、コントロールの Value プロパティのバインディングが切れてしまう
+			this.CardItemDataTree.ActiveNodeChanged += UiSupporting.UiUtilities.NonReentrant.Get<ActiveNodeChangedEventArgs>(CardItemDataTreeActiveNodeChanged, _propertyChangedBlock); // 非ぼう化しないと、コントロールの Value プロパティのバインディングが切れてしまう
+			this.PropertyPane.PropertyChanged += UiSupporting.UiUtilities.NonReentrant.Get<NodePropertyEventArgs>(PropertyPanePropertyChanged, _propertyChangedBlock); // 非ぼう化しないと、コントロールの Value プロパティのバインディングが切れてしまう
 
 			this.OkButton.Click += OkButtonClick;
 			this.Closed += WindowClosed;
@@ -1378,7 +1378,7 @@ namespace Main.Card.ItemLayout
 				var newNode = CreateGroupViewNode(cardItems1);
 				var newGroupProperty = newNode.CardItemGroup?.CardItemGroupProperty;
 				newGroupProperty.PlacementType = this.CommonProperty.PlacementType;
-				newGroupProperty.Position = new GroupPosition(arrayOrientation);
+				newGroupProperty.Position = new GroupPosition(arrayOrientation, 0);
 				_rootViewNode.AddChild(newNode, null);
 
 				var newNode2 = CreateGroupViewNode(cardItems2);
@@ -1819,7 +1819,7 @@ namespace Main.Card.ItemLayout
 		{
 			// Layer 2 gives the prefix "| | ".
 			var indent = string.Join("", Enumerable.Repeat("| ", layer));
-			Debug.WriteLine(indent + node.Text + ": " + node.NodeType + "(" + (node.CardElement?.GetType().Name ?? "null") + ")" );
+			Debug.WriteLine(indent + node.Name + ": " + node.NodeType + "(" + (node.CardElement?.GetType().Name ?? "null") + ")" );
 
 			var children = node.Children;
 			if (children == null)

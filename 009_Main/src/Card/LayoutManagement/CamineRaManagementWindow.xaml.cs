@@ -14,7 +14,6 @@ using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.DataPresenter.Events;
 using Main.Data;
 using Main.LayoutKeeping;
-using Main.Update;
 using UiSupporting;
 using UiSupporting.DataGrid;
 using UiSupporting.DataGrid.Sort;
@@ -80,7 +79,7 @@ namespace Main.Card.LayoutManagement
 
 			DataTree.SelectionSettings.NodeSelection = Infragistics.Controls.Menus.TreeSelectionType.Single;
 
-			ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.VirtualizedWithoutRecordSelector);
+			ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.Select);
 			DataGrid.FieldLayoutSettings.SelectionTypeRecord = SelectionType.Single;
 			DataGrid.FieldLayoutSettings.DataRecordPresenterStyle = GetRecordPresenterStyle(DataGrid);
 

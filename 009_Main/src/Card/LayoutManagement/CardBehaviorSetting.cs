@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using UiSupporting.DataGrid;
-using UiSupporting.DataGridPane;
 
 namespace Main.Card.LayoutManagement
 {

@@ -1,5 +1,4 @@
 using UiSupporting.DataGrid;
-using UiSupporting.DataGridPane;
 
 namespace Main.Card.LayoutManagement
 {

@@ -104,7 +104,7 @@ namespace Main.Card.LayoutManagement {
 		}
 
 		private bool CanDisplayLayout(TableId tableId, int layoutIndex) {
-			return DbPermissions.CanUseCamineRaFunction(CamineRaFunctionType.View, tableId, layoutIndex);
+			return DbPermissions.CanUseCamineRaFunction(CamineRaFunctionType.Display, tableId, layoutIndex);
 		}
 
 		private void SwitchLayout(int layoutIndex) {
@@ -115,7 +115,7 @@ namespace Main.Card.LayoutManagement {
 		}
 
 		private async Task AddLayout() {
-			if (!DbPermissions.CanUseDbFunction(DbFunctionType.CreateCamineRa)) {
+			if (!DbPermissions.CanUseDbFunction(DbFunctionType.CamineRaEdit)) {
 				_uiGlobal.ShowNotPermittedMessage("レイアウト追加");
 				return;
 			}
@@ -123,7 +123,7 @@ namespace Main.Card.LayoutManagement {
 		}
 
 		private async Task EditLayout(int layoutIndex) {
-			if (!DbPermissions.CanUseCamineRaFunction(CamineRaFunctionType.Manage, TableId, layoutIndex)) {
+			if (!DbPermissions.CanUseCamineRaFunction(CamineRaFunctionType.Edit, TableId, layoutIndex)) {
 				_uiGlobal.ShowNotPermittedMessage("レイアウト編集");
 				return;
 			}
@@ -140,7 +140,7 @@ namespace Main.Card.LayoutManagement {
 				layoutIndex = await ManageLayoutInternal(layoutIndex, caption) ?? 0;
 				// The card window was closed for editing, so it is always reopened here, even when
 				// editing was cancelled or the save failed.
-				_uiGlobal.CardManager.Open(_cardWindow.Table, _cardWindow.RecordId, layoutIndex: layoutIndex);
+				_uiGlobal.CardManager.Open(_cardWindow.Table, _cardWindow.RecordId, layoutIndexRequest: layoutIndex);
 			}
 			catch (Exception ex) {
 				App.WriteErrorLog(caption, ex);
@@ -250,7 +250,7 @@ namespace Main.Card.LayoutManagement {
 			var bundle = new CamineRaEditingBundle();
 			// Editing runs in a separate modal card window; the result comes back through the
 			// bundle, whose SharedContent is null when nothing was produced.
-			var window = new CardWindow(_uiGlobal, table, recordId, param, isContent: false, cardBinder: null, editingBundle: bundle) {
+			var window = new CardWindow(_uiGlobal, table, recordId, param, setLocation: false, initialContentRecord: null, layoutEditingBundle: bundle) {
 				WindowStartupLocation = System.Windows.WindowStartupLocation.Manual,
 				Left = _cardWindow.Left,
 				Top = _cardWindow.Top

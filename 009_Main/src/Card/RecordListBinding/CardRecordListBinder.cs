@@ -1,6 +1,5 @@
 using DataStructure;
 using UiSupporting.DataGrid;
-using UiSupporting.DataGridPane;
 using UiSupporting.Managers;
 using UiSupporting.UiUtilities;
 

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using JetBrains.Annotations;
 using Main.PcSetting;
-using UiSupporting.DataGrid.TablePage;
+using static UiSupporting.DataGrid.TablePage;
 
 namespace Main.Card.RecordListBinding
 {

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DataStructure;
 using JetBrains.Annotations;
-using UiSupporting.DataGridPane;
 using UiSupporting.UiUtilities;
 using UtilitiesLib.Basic;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Media;
 using CommonData;
 using Cti;
-using Infragistics.Windows.Utilities;
 using UiSupporting;
 using UiSupporting.Mvvm;
 using UtilitiesLib.Basic;

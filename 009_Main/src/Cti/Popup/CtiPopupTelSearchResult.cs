@@ -3,7 +3,6 @@ using System.Windows.Threading;
 using CommonData;
 using DataStructure;
 using UiSupporting;
-using UiSupporting.DataGrid.SpecialFields;
 
 namespace Main.Cti.Popup
 {

@@ -20,12 +20,7 @@ using UiSupporting.Managers;
 using UiSupporting.UserControls;
 using UtilitiesLib.Basic;
 using Cti;
-using Cti.DisplayData;
-using CtiRecords.DisplayData;
-using CtiTables;
-using CtiTables.DisplayData;
 using Main.Cti.Setting;
-using Record = DataStructure.Record;
 
 // ReSharper disable VirtualMemberCallInConstructor
 

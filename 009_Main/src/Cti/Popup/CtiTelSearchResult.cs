@@ -7,8 +7,6 @@ namespace Main.Cti.Popup
 
     using DataStructure;
 
-    using Utilities;
-
     /// <summary>
     /// CTI全体結果。
     /// </summary>
@@ -49,9 +47,9 @@ namespace Main.Cti.Popup
                     }
 
                     // Each used setting is looked up by its table and field index with the
-                    // caller's number; nullableSearch is passed as true.
+                    // caller's number; the found records come in table order.
                     RecordId[] recordIds = db.GetTable(setting.SearchTableId)
-                        .GetRecordIdsFromIndex(setting.SearchFieldId, telInfo.TelNo, nullableSearch: true);
+                        .GetRecordIdsFromIndex(setting.SearchFieldId, telInfo.TelNo, sort: true);
                     // Only settings that found at least one record produce an item, so every item
                     // holds a non-empty RecordIds array.
                     if (recordIds.Length > 0)

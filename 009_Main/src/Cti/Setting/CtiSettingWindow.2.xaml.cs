@@ -1,11 +1,7 @@
 using System.Windows;
 using CommonData;
 using DataStructure;
-using Main.Cti.Setting.Brirarel;
-using Main.Cti.Setting.Option.Setting;
-using Main.Cti.Setting.Option.Setting.Display;
 using Main.Cti.Setting.Popup;
-using Main.Cti.Setting.Popup.Custom;
 using Main.Cti.Setting.Popup.Search;
 using UiSupporting;
 

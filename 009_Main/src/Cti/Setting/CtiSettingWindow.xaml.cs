@@ -41,15 +41,15 @@ namespace Main.Cti.Setting
             // the default selection is kept.
             if (MainInfo.IsBrirarel)
             {
-                if (!DbPermissions.CanUseDbFunction(DbFunctionType.CtiDevices))
+                if (!DbPermissions.CanUseDbFunction(DbFunctionType.CtiDeviceSetting))
                 {
                     CtiDeviceTabItem.IsEnabled = _deviceSettingTab.IsEnabled = false;
                 }
-                if (!DbPermissions.CanUseDbFunction(DbFunctionType.CtiPopup))
+                if (!DbPermissions.CanUseDbFunction(DbFunctionType.CtiPopupSetting))
                 {
                     CallingPopupTabItem.IsEnabled = _popupSettingTab.IsEnabled = false;
                 }
-                if (!DbPermissions.CanUseDbFunction(DbFunctionType.CustomNotice))
+                if (!DbPermissions.CanUseDbFunction(DbFunctionType.CtiCustomSetting))
                 {
                     CustomNoticeTabItem.IsEnabled = _customSettingTab.IsEnabled = false;
                 }

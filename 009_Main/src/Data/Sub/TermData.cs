@@ -1,8 +1,5 @@
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
-using WebApiCommon.Constant.Client.WebRes;
-using WebApiCommon.RmConnect.Request;
-using WebApiCommon.File;
 using UtilitiesLib.Basic;
 using UtilitiesLib.Log;
 using WebApiCommon.License;

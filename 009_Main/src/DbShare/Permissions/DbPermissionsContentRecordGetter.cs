@@ -103,10 +103,10 @@ class DbPermissionsContentRecordGetter {
 					var listId = valueList.Id.Value;
 					if (dbContent.ValueLists.TryGetValue(listId, out var content)) {
 						list.Add(
-							nameOrText: $"「{valueList.Data.Name}」リスト",
-							changeArray: new bool?[] { content.Update },
-							itemNameArray: ["更新"],
-							outerContent: outerContent);
+							itemName: $"「{valueList.Data.Name}」リスト",
+							permissions: new bool?[] { content.Update },
+							subNames: ["更新"],
+							parentPermissions: outerContent);
 					}
 				}
 			}

@@ -5,7 +5,7 @@ using Themes;
 
 namespace Main.DbShare.Permissions
 {
-    public partial class GroupLayerPane : UserControl
+    public partial class GroupLayerPane : System.Windows.Controls.UserControl
     {
         public GroupLayerPane()
         {

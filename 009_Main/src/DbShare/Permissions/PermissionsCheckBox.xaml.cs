@@ -7,7 +7,7 @@ using UiSupporting.UiUtilities;
 namespace Main.DbShare.Permissions;
 
 [System.Windows.Markup.ContentProperty("Text")]
-public partial class PermissionsCheckBox : UserControl
+public partial class PermissionsCheckBox : System.Windows.Controls.UserControl
 {
     public static readonly DependencyProperty TextProperty =
         DependencyProperty.RegisterAttached("Text", typeof(string), typeof(PermissionsCheckBox), new PropertyMetadata("", OnTextChanged));

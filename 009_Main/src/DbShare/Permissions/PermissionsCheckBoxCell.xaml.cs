@@ -4,7 +4,7 @@ using Infragistics.Windows;
 
 namespace Main.DbShare.Permissions;
 
-public partial class PermissionsCheckBoxCell : UserControl
+public partial class PermissionsCheckBoxCell : System.Windows.Controls.UserControl
 {
     public static readonly DependencyProperty CellValueProperty = DependencyProperty.RegisterAttached(
         "CellValue", typeof(PermissionsViewCell), typeof(PermissionsCheckBoxCell),

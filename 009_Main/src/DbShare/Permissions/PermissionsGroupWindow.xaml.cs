@@ -12,6 +12,8 @@ using Infragistics.Controls.Menus;
 using Infragistics.DragDrop;
 using Infragistics.Windows.DataPresenter;
 using Main.Data;
+using DataStructure;
+using DataStructure.Net;
 using Main.Net;
 using UiSupporting;
 using UiSupporting.DataGrid;
@@ -202,8 +204,7 @@ namespace Main.DbShare.Permissions
 
         /// <summary>
         /// Loads the permissions, then the space property and the users, all while the UI is
-        /// locked. A network failure closes the window; any other exception shuts the application
-        /// down.
+        /// locked. A network failure closes the window.
         /// </summary>
         private async void WindowLoaded(object sender, RoutedEventArgs e)
         { 
@@ -211,93 +212,41 @@ namespace Main.DbShare.Permissions
             {
                 using (this._uiLocker.Lock())
                 {
-                    string idToken = await this._uiGlobal.UserFactory.GetIdToken();
-
-                    PermissionsContent permissions;
-
+                    var request = new ShareSpaceRequest { TargetSpace = this._spaceId.Value };
+                    ShareSpaceResponse response = await _apiHelper.RunAsync(ShareSpaceCommand.GetPermissions, request);
+                    if (!_uiGlobal.ProcessResponse(response, "アクセス権"))
                     {
-                        var cookies = this.Main.NetOption.GetCookies();
-
-                        using (IWebMessenger msg = _apiHelper.CreateWebMessenger(cookies, idToken, this._uiGlobal.UiSetting.SupportsDynamicCompressionByGZip))
-                        {
-                            ShareSpaceResponse response = await msg.gshwspods_get_permissions_async(this._spaceId.Id);
-
-                            if (!_apiHelper.IsStatusOK(response))
-                            {
-                                _apiHelper.OutputMessage(_uiGlobal, response);
-                                this.ShowError(ErrorType.NotUserControl);
-                                return;
-                            }
-
-                            // The service may still be building the permissions when first asked;
-                            // while it answers ProcessStarted it is asked again every 500 ms until
-                            // Ready. Any other status ends loading with the error view. There is
-                            // no retry limit, so the loop runs as long as the server keeps
-                            // answering ProcessStarted.
-                            for (;;)
-                            {
-                                if (response.Status == ShareSpaceApiStatus.Ready)
-                                {
-                                    break;
-                                }
-
-                                if (response.Status == ShareSpaceApiStatus.ProcessStarted)
-                                {
-                                    await Task.Delay(500);
-                                    response = await msg.gshwspods_get_permissions_async(this._spaceId.Id);
-                                    continue;
-                                }
-
-                                _apiHelper.OutputMessage(_uiGlobal, response);
-                                this.ShowError(ErrorType.NotUserControl);
-                                return;
-                            }
-
-                            permissions = response.hCatalog.restoreFromGetPermissionsResponse();
-                        }
+                        this.ShowError(ErrorType.NotUserControl);
+                        return;
                     }
 
                     // The tree must be built before the user dictionary, because
                     // UpdateUserDictionary walks _nodeList to find which groups are still alive.
-                    this.Setup(permissions);
+                    this.Setup(response.Permissions);
 
                     // The property and users are fetched only when they are not yet known; on the
                     // first load all three are null.
                     if (_spaceProperty == null || _usersInfo == null || _userDic == null)
                     {
-                        using (IWebMessenger msg = _apiHelper.CreateWebMessenger(null, idToken, this._uiGlobal.UiSetting.SupportsDynamicCompressionByGZip))
+                        var response_prop = await _apiHelper.RunAsync(ShareSpaceCommand.GetInfo);
+                        var response_user = await _apiHelper.RunAsync(ShareSpaceCommand.GetUsersInfo, new ShareSpaceRequest { TargetSpace = this._spaceId.Value });
+
+                        if (_uiGlobal.ProcessResponse(response_prop, "取得失敗"))
                         {
-                            var response_prop = await msg.gshspods_get_property_async(this._spaceId.Id); 
-                            var response_user = await msg.gshuods_get_users_async(this._spaceId.Id); 
+                            _spaceProperty = ShareSpacePropertyExtensions.FindShareSpaceProperty(response_prop.Result?.ShareSpaces, this._spaceId);
 
-                            _apiHelper.ProcessResponse(_uiGlobal, response_prop, () =>
+                            // Users can only be listed with admin rights. Without them
+                            // _usersInfo and _userDic stay null, so member lists show as empty
+                            // while rights can still be edited.
+                            if (response_user?.Users != null && !response_user.HasError)
                             {
-                                _spaceProperty = response_prop.hCatalog.restoreFromGetPropertyResponse();
-
-                                // Users can only be listed with admin rights. Without them
-                                // _usersInfo and _userDic stay null, so member lists show as empty
-                                // while rights can still be edited.
-                                if (response_user.HasAdmin())
-                                {
-                                    _usersInfo = response_user.restoreFromGetUsersResponse();
-                                    this.UpdateUserDictionary();
-                                }
-                                else
-                                {
-                                    // The status text comes from a non-public method,
-                                    // GetStatusMessage, found by reflection. If that method is
-                                    // renamed or removed, methodInfo is null and Invoke throws.
-                                    System.Reflection.MethodInfo methodInfo = response_user.status.GetType().GetMethod("GetStatusMessage",
-                                        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-
-                                    string message =
-                                        response_user.HasAccountError()
-                                            ? "ユーザー情報を取得出来ませんでした。ユーザー管理機能の状態や利用者数を確認してください。"
-                                            : $"ユーザー情報を取得出来ませんでした。{methodInfo.Invoke(response_user.status, new object[] { "" })}";
-
-                                    this._uiGlobal.ShowMessage(message, "取得失敗", MessageBoxButton.OK);
-                                }
-                            });
+                                _usersInfo = response_user.Users;
+                                this.UpdateUserDictionary();
+                            }
+                            else
+                            {
+                                this._uiGlobal.ShowMessage("ユーザー情報を取得出来ませんでした。ユーザー管理機能の状態や利用者数を確認してください。", "取得失敗", MessageBoxButton.OK);
+                            }
                         }
                     }
 
@@ -307,14 +256,10 @@ namespace Main.DbShare.Permissions
                     this.ContentsTabControl.Visibility = Visibility.Visible;
                 }
             }
-            catch (NetException ne)
+            catch (NetHelperException ne)
             {
                 this._uiGlobal.ShowMessage(ne.Message + "\r\n\r\nネットワーク状態を確認して下さい。", "取得失敗", MessageBoxButton.OK);
                 this.Close();
-            }
-            catch (Exception ex)
-            {
-                this._uiGlobal.ExceptionShutdown(ex);
             }
         }
 
@@ -784,22 +729,11 @@ namespace Main.DbShare.Permissions
 
             using (this._uiLocker.Lock())
             {
-                string idToken = await this._uiGlobal.UserFactory.GetIdToken();
+                var request = new ShareSpaceRequest { TargetSpace = this._spaceId.Value, Permissions = permissions };
+                ShareSpaceResponse response = await _apiHelper.RunAsync(ShareSpaceCommand.UpdatePermissions, request);
 
-                var cookies = this.Main.NetOption.GetCookies();
-                using (IWebMessenger msg = _apiHelper.CreateWebMessenger(cookies, idToken, this._uiGlobal.UiSetting.SupportsDynamicCompressionByGZip))
-                {
-                    ShareSpaceResponse response = await msg.psods_set_permissions_async(
-                        this._spaceId.Id, permissions);
-
-                    bool result = false;
-
-                    // result stays false unless the response is accepted, so a rejected save keeps
-                    // the window open.
-                    _apiHelper.ProcessResponse(_uiGlobal, response, () => result = true);
-
-                    return result;
-                }
+                // A rejected save keeps the window open.
+                return _uiGlobal.ProcessResponse(response, "アクセス権");
             }
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UiSupporting.UiUtilities;
 using UtilitiesLib.Basic;
-using WebApiCommon.DbShareCommon;
 using WebApiCommon.ShareSpace;
 using WebApiCommon.ShareSpace.Permissions;
 using UiGlobal = UiSupporting.UiGlobal;

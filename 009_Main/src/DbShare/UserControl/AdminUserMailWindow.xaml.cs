@@ -5,7 +5,7 @@ using UiSupporting;
 using UiSupporting.UiUtilities;
 using WebApiCommon.ShareSpace;
 using WebApiCommon.ShareSpace.UserControl;
-using WebApiCommon.WebApiVerification;
+using static WebApiCommon.WebApiVerification;
 
 namespace Main.DbShare.UserControl {
   public partial class AdminUserMailWindow {
@@ -32,18 +32,15 @@ namespace Main.DbShare.UserControl {
 
     async void WindowLoaded(object sender, RoutedEventArgs e) {
       using (_uiLocker.Lock()) {
-        var res = await _apiHelper.RunCommand("GetAdminUserEmail", _spaceId, new WebApiAuthenticator(_userId, null, null), new SpaceUserIdRequest() { PurposeUserId = _userId });
+        var request = new ShareSpaceRequest { TargetSpace = _spaceId.Value, User = new SpaceUser { User = _userId.Value } };
+        var res = await _apiHelper.RunAsync(ShareSpaceCommand.GetAdminUserEmail, request);
+        if (!_uiGlobal.ProcessResponse(res, Title)) {
+          res = null;
+        }
         // Kept for the later code step, which sends its Id and Pass back; null when the call fails
         // or returns no verification.
         Result = res?.Verification;
-        if (string.IsNullOrEmpty(Result?.OriginalValue)) {
-          EmailTextBox.Text = "";
-        } else {
-          // The stored value is overwritten with the decrypted text, so OriginalValue holds plain
-          // text from here on.
-          Result.OriginalValue = VerificationUtility.DecryptToString(Result.OriginalValue);
-          EmailTextBox.Text = Result.OriginalValue;
-        }
+        EmailTextBox.Text = res?.Email ?? "";
       }
     }
 
@@ -75,43 +72,35 @@ namespace Main.DbShare.UserControl {
 
     async Task<bool> ChangeEmail(string email, int? code) {
       using (_uiLocker.Lock()) {
-        var request = new ChangeAdminEmailRequest { PurposeUserId = _userId, Verification = GetVerification(code) };
-        var res = await _apiHelper.RunCommand("ChangeAdminUserEmail", _spaceId, new WebApiAuthenticator(_userId, null, null), request);
-        if (res == null) {
-          // エラーは ShareSpaceUiHelper.GetResponse(Post) の内で表示済み
+        var request = new ShareSpaceRequest {
+          TargetSpace = _spaceId.Value,
+          TargetName = email,
+          User = new SpaceUser { User = _userId.Value },
+          Verification = GetVerification(code),
+        };
+        var res = await _apiHelper.RunAsync(ShareSpaceCommand.UpdateAdminUserEmail, request);
+        // The error (and a wrong code) is shown here; false keeps the calling dialog open.
+        if (!_uiGlobal.ProcessResponse(res, "メール変更")) {
           return false;
         }
-        switch (res.Result) {
-        default:
-          // Unknown results fall through to return false, so the calling dialog stays open.
-          MessageBox.Show("未定義エラーです", res.Result.ToString());
-          break;
-        case ShareSpaceResult.ErrorAlreadyExists:
-          _uiGlobal.ShowErrorMessage("入力されたメールアドレスは、すでに他のアカウントに登録されています", "メール変更");
-          return false;
-        case ShareSpaceResult.SaveSuccess:
-          _uiGlobal.ShowInformationMessage("管理者のメールアドレスを変更しました", Title);
-          return true;
-        case ShareSpaceResult.ErrorInvalidCode1:
-        case ShareSpaceResult.ErrorInvalidCode2:
-          _uiGlobal.ShowErrorMessage("確認用コードが正しくありません。");
-          return true; // false だと修正画面が閉じてしまうので、ここでは ture で通す
-        case ShareSpaceResult.VerificationCodeSent:
-          _uiGlobal.ShowInformationMessage("確認コードをメールで送信しました。");
+        if (code == null) {
+          // The code step sends back the Id and Pass of this request.
+          Result = res.Verification ?? Result;
+          _uiGlobal.ShowMessage("確認コードをメールで送信しました。", Title);
           return true;
         }
-
-        return false;
+        _uiGlobal.ShowMessage("管理者のメールアドレスを変更しました", Title);
+        return true;
       }
     }
 
     Request GetVerification(int? code) {
       if (code == null) {
-        return VerificationUtility.GetRequestCode();
+        return GetRequestCode();
       } else {
         // Needs Result from the load step; if that load gave no verification, this dereferences
         // null.
-        return new Request { Type = RequestType.CodeAndPass, Id = Result.Id, Pass = Result.Pass, Code = code.Value };
+        return new Request { Type = RequestType.VerifyCode, Id = Result.Id, Pass = Result.Pass, Code = code.Value };
       }
     }
   }

@@ -4,7 +4,6 @@ using UiSupporting;
 using UiSupporting.UiUtilities;
 using UtilitiesLib.Basic;
 using WebApiCommon.ShareSpace;
-using WebApiCommon.WebApiVerification;
 
 namespace Main.DbShare.UserControl {
   public partial class DetermineUserControlWindow {

@@ -3,7 +3,8 @@ using UiSupporting;
 using UiSupporting.UiUtilities;
 using UtilitiesLib.Basic;
 using WebApiCommon.ShareSpace;
-using WebApiCommon.WebApiVerification;
+using WebApiCommon.ShareSpace.UserControl;
+using static WebApiCommon.WebApiVerification;
 
 namespace Main.DbShare.UserControl {
   public partial class EnableUserControlWindow {
@@ -74,11 +75,24 @@ namespace Main.DbShare.UserControl {
 
     Request GetVerification(int? code) {
       if (code == null) {
-        return VerificationUtility.GetRequestCode();
+        return GetRequestCode();
       } else {
         // Valid only after a successful first call has set Result.
-        return new Request { Type = RequestType.CodeAndPass, Id = Result.Id, Pass = Result.Pass, Code = code.Value };
+        return new Request { Type = RequestType.VerifyCode, Id = Result.Id, Pass = Result.Pass, Code = code.Value };
       }
+    }
+
+    /// <summary>
+    /// The request for "EnableUserControl": the administrator's login, the mail address (sent as
+    /// TargetName) and the verification step (code null: send a code; otherwise check it).
+    /// </summary>
+    internal ShareSpaceRequest GetRequest(int? code) {
+      return new ShareSpaceRequest {
+        TargetSpace = _spaceId.Value,
+        TargetName = Email,
+        User = new SpaceUser { LoginId = LoginId, LoginPass = Password1 },
+        Verification = GetVerification(code),
+      };
     }
   }
 }

@@ -86,10 +86,15 @@ namespace Main.DbShare.UserControl
             {
                 var password = GetNewPassword();
 
-                var url = ShareSpaceApiUrlHolder.CreateChangeLoginPassUrl(_spaceId, _loginId);
-                var response = await _apiHelper.ChangeLoginPassAsync(url, CurrentPassword, password);
+                var request = new ShareSpaceRequest
+                {
+                    TargetSpace = _spaceId.Value,
+                    OrgUser = new SpaceUser { User = _userId.Value, LoginId = _loginId, LoginPass = CurrentPassword },
+                    NewPass = password,
+                };
+                var response = await _apiHelper.RunAsync(ShareSpaceCommand.ChangeUserPassword, request);
 
-                if (!_uiGlobal.ShowProcessResult(response, "パスワード変更")) return;
+                if (!_uiGlobal.ProcessResponse(response, "パスワード変更")) return;
             }
 
             // Set after the lock is released, so the panel is unlocked before the window closes.

@@ -9,7 +9,7 @@ using UiSupporting.UiUtilities;
 using WebApiCommon;
 using WebApiCommon.ShareSpace;
 using WebApiCommon.ShareSpace.UserControl;
-using WebApiCommon.WebApiVerification;
+using static WebApiCommon.WebApiVerification;
 
 namespace Main.DbShare.UserControl
 {
@@ -89,9 +89,8 @@ namespace Main.DbShare.UserControl
 
         private async Task<ShareSpaceResponse> RunInternal(int? code)
         {
-            var url = ShareSpaceApiUrlHolder.CreateResetAdminPassUrl(_spaceId, code);
-            var verification = GetVerification(code);
-            return await _apiHelper.ResetAdminPassAsync(url, verification);
+            var request = new ShareSpaceRequest { TargetSpace = _spaceId.Value, Verification = GetVerification(code) };
+            return await _apiHelper.RunAsync(ShareSpaceCommand.ResetAdminUserPassword, request);
         }
 
         /// <summary>

@@ -94,30 +94,24 @@ namespace Main.DbShare.UserControl
                     // brackets and arrow.
                     return $"「{content.A?.S}」→「{content.A?.S2}」";
 
-                case UserControlType.ResetSpaceStockData:
-                    return $"「{content.A?.D}」→「{content.A?.D2}」";
-
-                case UserControlType.RestoreSpaceData:
+                case UserControlType.RestoreDb:
                     DateTime? dateTime = content.A?.GetLocalTime();
                     // With no restore point in content.A, the row shows no note (null) rather than
                     // a partial string.
                     if (!dateTime.HasValue) return null;
                     return $"{dateTime.Value:yyyy/MM/dd HH:mm:ss} 時点にリストア";
 
-                case UserControlType.AddSpaceUser:
+                case UserControlType.AddUser:
                     return $"「{targetUserName}」を追加";
 
-                case UserControlType.EditSpaceUser:
+                case UserControlType.UpdateUser:
                     return $"「{targetUserName}」を更新";
 
-                case UserControlType.RemoveSpaceUser:
+                case UserControlType.DeleteUser:
                     return $"「{targetUserName}」を削除";
 
-                case UserControlType.ResetSpaceUserPassword:
+                case UserControlType.ResetUserPassword:
                     return $"「{targetUserName}」のパスワードをリセット";
-
-                case UserControlType.ChangeUserPcIdentityStatus:
-                    return $"「{content.A?.E}」に変更";
 
                 // Login and any other type not listed here start with a null note; for logins it
                 // is filled in later by SetEndDateTime or SetLoginDescription.

@@ -16,13 +16,6 @@ using Infragistics.Windows.Controls;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.Ribbon;
 using JetBrains.Annotations;
-using Main.DbShare.ViewTool;
-using Main.DbShare.WebApi;
-using Main.DbShare.WebApi.Helper;
-using Main.DbShare.WebApi.RequestParameter;
-using Main.DbShare.WebApi.Response;
-using Main.DbShare.WebApi.Response.License;
-using Main.DbShare.WebApi.Response.ShareSpace.UserControl;
 using Main.Net;
 using Main.Parts.Filter;
 using Main.Parts.ItemSelection;
@@ -40,7 +33,7 @@ namespace Main.DbShare.UserControl
 {
     public partial class UserControlHistoryWindow : Window, IItemSelectionEventListener
     {
-        private static readonly UserControlType[] SelectableControlTypes = { UserControlType.Login, UserControlType.Logoff };
+        private static readonly UserControlType[] SelectableControlTypes = { UserControlType.Login, UserControlType.Logout };
 
         // Common
         [NotNull]
@@ -178,7 +171,7 @@ namespace Main.DbShare.UserControl
             dateTimeInput.Setup(Application.Current, true, true);
 
             // 入力規制と項目サイズ
-            const DataFormat format = DataFormat.DateTime;
+            const DataStructure.DataFormat format = DataStructure.DataFormat.DateTime;
 
             dateTimeInput.Width = ConditionPane.GetDateTimeInputWidth(format);
             dateTimeInput.Mask = DataFormatDefines.GetMask(format);
@@ -430,8 +423,8 @@ namespace Main.DbShare.UserControl
         }
 
         /// <summary>
-        /// Turns raw history items into grid rows by pairing each login with its session-end by
-        /// session id. Session-end items never become rows of their own.
+        /// Turns raw history items into grid rows; logins are kept by session id so that the ones
+        /// whose session is still alive are marked.
         /// </summary>
         [NotNull]
         private UserControlHistoryViewRecord[] GetViewRecords([NotNull] UserControlHistoryItemContent[] items, [NotNull] UserControlHistoryNameInfo nameInfo, [NotNull] long[] aliveSessions)
@@ -444,26 +437,6 @@ namespace Main.DbShare.UserControl
             {
                 UserControlType controlType = item.GetControlType();
                 long sessionId = item.GetSessionId();
-
-                // A session-end item only closes its login row. Only the first end time is kept,
-                // and the entry leaves the dictionary, so a later session-end with the same id
-                // finds no login and is dropped. A session-end that arrives before its login is
-                // also dropped, so this relies on items coming in time order.
-                if (controlType == UserControlType.SessionEnd)
-                {
-                    // セッション終了：対応するログインの終了日時を設定し、この記録自体は表示しない
-                    if (sessionDic.TryGetValue(sessionId, out UserControlHistoryViewRecord loginRecord))
-                    {
-                        if (!loginRecord.EndDateTime.HasValue)
-                        {
-                            loginRecord.SetEndDateTime(item.GetLocalTime());
-                        }
-
-                        sessionDic.Remove(sessionId);
-                    }
-
-                    continue;
-                }
 
                 var viewRecord = new UserControlHistoryViewRecord(item, nameStore);
 
@@ -495,6 +468,40 @@ namespace Main.DbShare.UserControl
             _nameStore = nameStore;
 
             return viewRecordList.ToArray();
+        }
+
+        /// <summary>
+        /// Runs off the UI thread: asks the server for the history blobs of the space, downloads
+        /// every blob and builds the rows. A failure is left in context.Error.
+        /// </summary>
+        private void LoadRecords([NotNull] LoadContext context)
+        {
+            var request = new ShareSpaceRequest { TargetSpace = _spaceId.Value };
+            var response = RunSync(_apiHelper.RunAsync(ShareSpaceCommand.GetUserControlHistory, request));
+            if (response == null)
+            {
+                context.Error = "通信エラーです。しばらくしてから再度実行して下さい。";
+                return;
+            }
+            if (response.HasError)
+            {
+                context.Error = "エラーです。" + response.Error;
+                return;
+            }
+
+            var info = response.UserHistory;
+            var items = new List<UserControlHistoryItemContent>();
+            foreach (var blobName in info?.BlobNames ?? new string[0])
+            {
+                var content = RunSync(_apiHelper.DownloadBlobAsync<UserControlHistoryContent>(info.ContainerUri, blobName));
+                if (content?.Items != null)
+                {
+                    items.AddRange(content.Items);
+                }
+            }
+
+            context.Records = GetViewRecords(items.OrderBy(item => item.I).ToArray(),
+                info?.NameInfo ?? new UserControlHistoryNameInfo(), info?.AliveSessions ?? new long[0]);
         }
 
         /// <summary>

@@ -90,7 +90,7 @@ namespace Main.DbShare.UserControl
 				if (!dbId.IsEmpty)
 				{
 					this._historyDbIdSet.Add(dbId);
-					if (item.Control?.GetLastDbName() is string dbName && !string.IsNullOrEmpty(dbName))
+					if (item.A?.GetLastDbName() is string dbName && !string.IsNullOrEmpty(dbName))
 						this._dbNameDic[dbId] = dbName;
 				}
 			}

@@ -177,7 +177,7 @@ namespace Main.DbShare.UserControl
             }
             return dataSet;
         }
-        public UserLoginContent[] GetUserLoginContent(bool includeNoAutoLoginData)
+        public UserLoginContent[] GetUserLoginContent(bool includeNoAutoLoginData = false)
         {
             return GetUserLoginDataContent(includeNoAutoLoginData).Select(c => c.Content).ToArray();
         }

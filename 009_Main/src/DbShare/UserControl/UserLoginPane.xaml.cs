@@ -70,12 +70,12 @@ namespace Main.DbShare.UserControl
 			// Any other error type leaves focus unchanged.
 			switch (errorType)
 			{
-				case UserLoginErrorType.NoId:
+				case UserLoginErrorType.UserId:
 					IdTextBox.Focus();
 					// Put the caret after the pre-filled ID so typing continues it.
 					IdTextBox.CaretIndex = IdTextBox.Text.Length;
 					break;
-				case UserLoginErrorType.NoPass:
+				case UserLoginErrorType.UserPass:
 					PassBox.Focus();
 					break;
 			}

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using Main.Data;
 using Main.Net;
-using Main.Util;
 using UiSupporting;
 using UiSupporting.Menu;
 using UiSupporting.UiUtilities;

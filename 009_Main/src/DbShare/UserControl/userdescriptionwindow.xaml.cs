@@ -51,7 +51,7 @@ namespace Main.DbShare.UserControl
 		/// <summary>
 		/// 接続中スペースID
 		/// </summary>
-		private readonly SpaceId _spaceId = null;
+		private readonly SpaceId _spaceId;
 
 		/// <summary>
 		/// API操作補助
@@ -353,11 +353,10 @@ namespace Main.DbShare.UserControl
 				var user = this.GetUser();
 				// The UI stays locked across the await, which stops a second OK from sending
 				// twice.
-				var response = await this._apiHelper.UpdateUser(uri: this._spaceId.Uri, spaceId: this._spaceId.SpaceId, user);
-				if (!response.IsSucceeded(out var error))
+				var command = this.IsNew ? ShareSpaceCommand.AddUser : ShareSpaceCommand.UpdateUser;
+				var response = await this._apiHelper.RunAsync(command, new ShareSpaceRequest { TargetSpace = this._spaceId.Value, User = user });
+				if (!this._uiGlobal.ProcessResponse(response, this.IsNew ? "ユーザーの登録" : "ユーザーの変更"))
 				{
-					var message = (this.IsNew ? "ユーザーの登録に失敗しました。" : "ユーザーの変更に失敗しました。");
-					this._uiGlobal.ShowErrorMessage(message, error);
 					// On failure the window stays open with its input kept, so the user can retry.
 					return;
 				}

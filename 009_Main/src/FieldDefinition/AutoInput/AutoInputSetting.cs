@@ -16,7 +16,8 @@ namespace Main.FieldDefinition.AutoInput
 		public double? AutoNumberIncremental { get; set; }
 		public DataType DataType { get; }
 		public ValueListId ValueListId { get; }
-		public bool IsInvalidLink => DataType == DataType.Link && LinkTableId.IsEmpty;
+		public TableId LinkTableId => _linkInfo.LinkTableId;
+		public bool IsInvalidLink => DataType == DataType.TableLink && LinkTableId.IsEmpty;
 		public FormulaSetting FormulaSetting { get; }
 
 		public bool SupportsCalculationAutoInput => DataTypeDefines.SupportsCalculationAutoInput(DataType);
@@ -44,7 +45,7 @@ namespace Main.FieldDefinition.AutoInput
 		/// </summary>
 		public void SetTo(IField field, IDatabase db)
 		{
-			var formula = GetAutoInputFormula(ExpressionFormat.JsonFormat);
+			var formula = GetAutoInputFormula(ExpressionFormat.Save);
 
 			field.InitialValue = this.InitialValue;
 			field.InitialKind = this.InitialKind;
@@ -74,7 +75,7 @@ namespace Main.FieldDefinition.AutoInput
 				return $"初期値({initialText})";
 			}
 
-			if (InitialKind != ValueKind.Empty)
+			if (InitialKind != ValueKind.None)
 			{
 				var kindName = NameAttribute.GetName(InitialKind);
 				return $"初期値({kindName})";
@@ -86,7 +87,7 @@ namespace Main.FieldDefinition.AutoInput
 				// access lock.
 				using (_db.BeginAccessLock())
 				{
-					var formulaText = GetAutoInputFormula(ExpressionFormat.ViewFormat);
+					var formulaText = GetAutoInputFormula(ExpressionFormat.Display);
 					return $"計算({formulaText})";
 				}
 			}
@@ -111,11 +112,11 @@ namespace Main.FieldDefinition.AutoInput
 		{
 			switch (DataType)
 			{
-				case DataType.Text:
+				case DataType.ShortText:
 				case DataType.LongText:
-				case DataType.Numeric:
+				case DataType.Number:
 					return $"{initialValue}";
-				case DataType.Link:
+				case DataType.TableLink:
 					// A value that is not a RecordId falls back to RecordId.Empty, which is still
 					// looked up for its caption.
 					var recordId = initialValue as RecordId? ?? RecordId.Empty;

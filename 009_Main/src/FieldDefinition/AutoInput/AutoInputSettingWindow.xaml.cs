@@ -44,7 +44,7 @@ namespace Main.FieldDefinition.AutoInput
 
 			SetRadioButton(setting);
 			SetInitValue(setting);
-			CalcTextBox.Text = setting.GetAutoInputFormula(ExpressionFormat.ViewFormat);
+			CalcTextBox.Text = setting.GetAutoInputFormula(ExpressionFormat.Display);
 			AutoNumberTextBox.Text = $"{setting.AutoNumberIncremental ?? 1}";
 
 			this.CalcGrid.IsEnabled = setting.SupportsCalculationAutoInput;
@@ -83,7 +83,7 @@ namespace Main.FieldDefinition.AutoInput
 		/// </summary>
 		private void SetRadioButton(AutoInputSetting setting)
 		{
-			if (setting.InitialValue != null || setting.InitialKind != ValueKind.Empty)
+			if (setting.InitialValue != null || setting.InitialKind != ValueKind.None)
 			{
 				this.InitRadioButton.IsChecked = true;
 				return;
@@ -110,30 +110,30 @@ namespace Main.FieldDefinition.AutoInput
 
 			switch (setting.DataType)
 			{
-				case DataType.Text:
+				case DataType.ShortText:
 					break;
 
-				case DataType.Numeric:
+				case DataType.Number:
 					// Numeric input is narrowed to 100 and left-aligned; the text type keeps the
 					// full column.
 					InitComboEditor.Width = InitTextBox.Width = 100;
 					InitTextBox.HorizontalAlignment = InitComboEditor.HorizontalAlignment = HorizontalAlignment.Left;
 					break;
 
-				case DataType.Date:
+				case DataType.DateTime:
 					InitTextBox.Visibility = Visibility.Collapsed;
 					InitComboEditor.IsEditable = false;
 					InitComboEditor.ItemsSource =
 						ItemCreator.CreateItemsFromEnums(
-							DataTypeDefines.GetSupportInitialKinds(DataType.Date)
-							.Where(kind => kind != ValueKind.Empty)
+							DataTypeDefines.GetSupportInitialKinds(DataType.DateTime)
+							.Where(kind => kind != ValueKind.None)
 							.Cast<Enum>());
 					// With nothing stored, the list starts on Missing, because Empty is filtered
 					// out of the items.
-					InitComboEditor.SelectedValue = initialValue == null || Equals(initialValue, ValueKind.Empty) ? ValueKind.Missing : initialValue;
+					InitComboEditor.SelectedValue = initialValue == null || Equals(initialValue, ValueKind.None) ? ValueKind.None : initialValue;
 					return;
 
-				case DataType.Link:
+				case DataType.TableLink:
 					InitTextBox.Visibility = Visibility.Collapsed;
 					InitComboEditor.IsEditable = false;
 					var linkTableId = setting.LinkTableId;
@@ -298,7 +298,7 @@ namespace Main.FieldDefinition.AutoInput
 			var currentSetting = _autoInputSetting.FormulaSetting;
 			// Built from the last accepted result, so cancelling the formula editor leaves the
 			// dialog state unchanged.
-			return new FormulaSetting(_lastExpressionResult, ExpressionType.Value,
+			return new FormulaSetting(_lastExpressionResult, ExpressionType.CalculationAutoInput,
 				currentSetting.Band, currentSetting.Field, currentSetting.RefTableDictionary);
 		}
 
@@ -307,7 +307,7 @@ namespace Main.FieldDefinition.AutoInput
 			// Defaults describe "none"; every field is written below, so choosing one mode clears
 			// the others.
 			object initValue = null;
-			var initKind = ValueKind.Empty;
+			var initKind = ValueKind.None;
 			double? autoNumberIncremental = null;
 			ExpressionResult formulaSetting = null;
 
@@ -317,10 +317,11 @@ namespace Main.FieldDefinition.AutoInput
 				{
 					switch (_autoInputSetting.DataType)
 					{
-						case DataType.Text:
-						case DataType.Numeric:
+						case DataType.ShortText:
+						case DataType.Number:
 							{
 								var initText = GetInitText();
+								double initNumeric;
 
 								if (string.IsNullOrEmpty(initText))
 								{
@@ -328,12 +329,12 @@ namespace Main.FieldDefinition.AutoInput
 									return;
 								}
 
-								if (_autoInputSetting.DataType == DataType.Text)
+								if (_autoInputSetting.DataType == DataType.ShortText)
 								{
 									initValue = initText;
 									break;
 								}
-								else if (double.TryParse(initText, out var initNumeric) == false)
+								else if (double.TryParse(initText, out initNumeric) == false)
 								{
 									ShowMessage("初期値には数値を指定して下さい。");
 									return;
@@ -348,10 +349,10 @@ namespace Main.FieldDefinition.AutoInput
 								break;
 							}
 
-						case DataType.Date:
-							initKind = (ValueKind?)InitComboEditor.SelectedValue ?? ValueKind.Empty;
+						case DataType.DateTime:
+							initKind = (ValueKind?)InitComboEditor.SelectedValue ?? ValueKind.None;
 
-							if (initKind == ValueKind.Empty)
+							if (initKind == ValueKind.None)
 							{
 								ShowMessage("初期値を選択して下さい。");
 								return;
@@ -359,7 +360,7 @@ namespace Main.FieldDefinition.AutoInput
 
 							break;
 
-						case DataType.Link:
+						case DataType.TableLink:
 							// Safe to unbox because the link combo's items hold only RecordId
 							// values.
 							var id = (RecordId)InitComboEditor.SelectedValue;

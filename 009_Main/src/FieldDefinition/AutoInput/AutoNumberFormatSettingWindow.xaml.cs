@@ -87,7 +87,7 @@ namespace Main.FieldDefinition.AutoInput {
         FormulaSetting GetFormulaSetting() {
             // Band, Field 情報は外部で計算式を作成して渡されているため、記述は必須 (正確でなくても大丈夫)
             var f = _formulaSetting;
-            return new FormulaSetting(_lastExpressionResult, ExpressionType.AutoNumber, f.Band, f.Field, f.RefTableDictionary);
+            return new FormulaSetting(_lastExpressionResult, ExpressionType.AutoNumberFormat, f.Band, f.Field, f.RefTableDictionary);
         }
 
         private AutoNumberDefinition GetAutoNumber(out string error) {
@@ -122,7 +122,7 @@ namespace Main.FieldDefinition.AutoInput {
                 }
             }
 
-            var expression = _lastExpressionResult.GetExpression(ExpressionFormat.AutoNumber);
+            var expression = _lastExpressionResult.GetExpression(ExpressionFormat.Save);
             return new AutoNumberDefinition(_incremental, Db, expression, resetEnable, initValue);
         }
 

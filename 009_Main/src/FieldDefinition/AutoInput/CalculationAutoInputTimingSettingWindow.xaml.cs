@@ -14,19 +14,19 @@ namespace Main.FieldDefinition.AutoInput {
         /// </summary>
         public CalculationAutoInputTiming InputTiming {
             get {
-                return Flag(InitialValueCheckBox, CalculationAutoInputTiming.Initial) |
+                return Flag(InitialValueCheckBox, CalculationAutoInputTiming.InitialValue) |
                     Flag(NewRecordEditingCheckBox, CalculationAutoInputTiming.NewRecordEditing) |
                     Flag(ExistingRecordEditingCheckBox, CalculationAutoInputTiming.ExistingRecordEditing);
             }
             set {
-                InitialValueCheckBox.IsChecked = IsOn(value, CalculationAutoInputTiming.Initial);
+                InitialValueCheckBox.IsChecked = IsOn(value, CalculationAutoInputTiming.InitialValue);
                 NewRecordEditingCheckBox.IsChecked = IsOn(value, CalculationAutoInputTiming.NewRecordEditing);
                 ExistingRecordEditingCheckBox.IsChecked = IsOn(value, CalculationAutoInputTiming.ExistingRecordEditing);
             }
         }
 
         private static CalculationAutoInputTiming Flag(CheckBox checkBox, CalculationAutoInputTiming timing) 
-            => (checkBox.IsChecked ?? false) ? timing : CalculationAutoInputTiming.Non;
+            => (checkBox.IsChecked ?? false) ? timing : CalculationAutoInputTiming.None;
 
         /// <summary>
         /// True only when every bit of flag is set in value, so a multi-bit flag needs all of its

@@ -40,13 +40,11 @@ namespace Main.FieldDefinition.Calculation
         {
             switch (type)
             {
-                case InfoElementType.CurrentPage:
-                case InfoElementType.TotalPage:
-                case InfoElementType.PageName:
-                    return CalcValueDisplayType.IntegerNumber;
+                case InfoElementType.Template:
+                    return CalcValueDisplayType.Number;
 
-                case InfoElementType.CurrentFormOrLabel:
-                case InfoElementType.TotalFormOrLabel:
+                case InfoElementType.OutputRecordNo:
+                case InfoElementType.OutputRecordCount:
                     return CalcValueDisplayType.Text;
 
                 default:

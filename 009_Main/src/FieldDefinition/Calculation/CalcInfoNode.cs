@@ -55,14 +55,12 @@ namespace Main.FieldDefinition.Calculation
             if (_nodes == null)
             {
                 var result = new List<CalcItemNode>();
-                result.Add(new CalcInfoItemNode(this, InfoElementType.CurrentPage));
-                result.Add(new CalcInfoItemNode(this, InfoElementType.TotalPage));
                 if (_option.ShowTemplateItem)
                 {                   
                     var mappingType = _option.TemplateMappingType;
-                    result.Add(new CalcInfoItemNode(this, InfoElementType.PageName, GetDisplayName(InfoElementType.PageName, mappingType)));
-                    result.Add(new CalcInfoItemNode(this, InfoElementType.CurrentFormOrLabel, GetDisplayName(InfoElementType.CurrentFormOrLabel, mappingType)));
-                    result.Add(new CalcInfoItemNode(this, InfoElementType.TotalFormOrLabel, GetDisplayName(InfoElementType.TotalFormOrLabel, mappingType)));
+                    result.Add(new CalcInfoItemNode(this, InfoElementType.Template, GetDisplayName(InfoElementType.Template, mappingType)));
+                    result.Add(new CalcInfoItemNode(this, InfoElementType.OutputRecordNo, GetDisplayName(InfoElementType.OutputRecordNo, mappingType)));
+                    result.Add(new CalcInfoItemNode(this, InfoElementType.OutputRecordCount, GetDisplayName(InfoElementType.OutputRecordCount, mappingType)));
                 }
 
                 _nodes = result;
@@ -86,7 +84,7 @@ namespace Main.FieldDefinition.Calculation
             {
                 // A Form mapping adds a page-number suffix and a Label mapping adds a label-number
                 // suffix. Any other mapping value returns the base name unchanged.
-                case InfoElementType.CurrentFormOrLabel:
+                case InfoElementType.OutputRecordNo:
                     if (mappingType.HasValue)
                     {
                         switch (mappingType.Value)
@@ -97,7 +95,7 @@ namespace Main.FieldDefinition.Calculation
                     }
                     return result;
 
-                case InfoElementType.TotalFormOrLabel:
+                case InfoElementType.OutputRecordCount:
                     if (mappingType.HasValue)
                     {
                         switch (mappingType.Value)

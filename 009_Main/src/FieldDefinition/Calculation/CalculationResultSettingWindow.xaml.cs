@@ -5,6 +5,7 @@ using System.Linq;
 using DataStructure;
 using Main.FieldDefinition.Number;
 using UiSupporting.ComboEditor;
+using DataFormat = DataStructure.DataFormat;
 
 namespace Main.FieldDefinition.Calculation
 {
@@ -35,13 +36,13 @@ namespace Main.FieldDefinition.Calculation
 
             SetupCombo(FormatComboEditor);
             var formatItems = ComboEditorItem<DataFormat>.GetEnumItems(DataTypeDefines.GetSupportFormats(actualDataType));
-            // The manual section is enabled only when some format other than Standard is
+            // The manual section is enabled only when some format other than None is
             // supported. Otherwise the format combo stays empty and the whole manual grid is
             // disabled.
-            if(formatItems.Any(item => item.Value != DataFormat.Standard))
+            if(formatItems.Any(item => item.Value != DataFormat.None))
             {
                 FormatComboEditor.ItemsSource = formatItems;
-                var selectedFormat = cellValueFormatDirect?.DataFormat ?? DataFormat.Standard;
+                var selectedFormat = cellValueFormatDirect?.DataFormat ?? DataFormat.None;
                 var selectedFormatItem = formatItems.FirstOrDefault(item => item.Value == selectedFormat);
                 // Falls back to the first item when the saved format is not in the supported list.
                 FormatComboEditor.SelectedItem = selectedFormatItem ?? formatItems.First();
@@ -54,7 +55,7 @@ namespace Main.FieldDefinition.Calculation
             SetupCombo(ButtonComboEditor);
             // The function button can be chosen only for String data. For any other type the combo
             // is disabled and has no items, so GetFunctionButton returns None.
-            if(actualDataType == DataType.String)
+            if(actualDataType == DataType.ShortText)
             {
                 ButtonComboEditor.IsEnabled = true;
                 var buttonItems = ComboEditorItem<FunctionButtonType>.GetEnumItems();
@@ -92,7 +93,7 @@ namespace Main.FieldDefinition.Calculation
         }
 
         /// <summary>
-        /// Only NumberOfDigits has further settings. Any DataFormat value not listed here throws.
+        /// Only CustomNumber has further settings. Any DataFormat value not listed here throws.
         /// </summary>
         private void UpdateSettingButton()
         {
@@ -101,18 +102,18 @@ namespace Main.FieldDefinition.Calculation
                 var selectedType = (DataFormat)FormatComboEditor.SelectedValue;
                 switch (selectedType)
                 {
-                    case DataFormat.Standard:
-                    case DataFormat.Numeric:
-                    case DataFormat.Accounting:
+                    case DataFormat.None:
+                    case DataFormat.Date:
                     case DataFormat.DateTime:
-                    case DataFormat.ReiwaDate:
-                    case DataFormat.ReiwaDateTime:
-                    case DataFormat.Degree:
-                    case DataFormat.FileSize:
+                    case DataFormat.DateTimeSec:
+                    case DataFormat.Tel:
+                    case DataFormat.ZipCode:
+                    case DataFormat.Hankaku:
+                    case DataFormat.Zenkaku:
                         SettingButton.IsEnabled = false;
                         break;
 
-                    case DataFormat.NumberOfDigits:
+                    case DataFormat.CustomNumber:
                         SettingButton.IsEnabled = true;
                         break;
 
@@ -138,17 +139,17 @@ namespace Main.FieldDefinition.Calculation
             var selectedType = (DataFormat)FormatComboEditor.SelectedValue;
             switch(selectedType)
             {
-                case DataFormat.Standard:
-                case DataFormat.Numeric:
-                case DataFormat.Accounting:
+                case DataFormat.None:
+                case DataFormat.Date:
                 case DataFormat.DateTime:
-                case DataFormat.ReiwaDate:
-                case DataFormat.ReiwaDateTime:
-                case DataFormat.Degree:
-                case DataFormat.FileSize:
+                case DataFormat.DateTimeSec:
+                case DataFormat.Tel:
+                case DataFormat.ZipCode:
+                case DataFormat.Hankaku:
+                case DataFormat.Zenkaku:
                     break;
 
-                case DataFormat.NumberOfDigits:
+                case DataFormat.CustomNumber:
                     OpenCustomNumberFormatSetting(); break;
 
                 default:
@@ -204,16 +205,16 @@ namespace Main.FieldDefinition.Calculation
             {
                 return (DataFormat)FormatComboEditor.SelectedValue;
             }
-            return DataFormat.Standard;
+            return DataFormat.None;
         }
 
         /// <summary>
-        /// The custom number format is returned only for NumberOfDigits, and it may still be null
+        /// The custom number format is returned only for CustomNumber, and it may still be null
         /// if it was never set.
         /// </summary>
         private CustomNumberFormat GetCustomNumberFormat(DataFormat dataFormat)
         {
-            if(dataFormat != DataFormat.NumberOfDigits)
+            if(dataFormat != DataFormat.CustomNumber)
             {
                 return null;
             }

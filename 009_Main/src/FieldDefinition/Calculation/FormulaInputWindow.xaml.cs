@@ -73,7 +73,7 @@ public partial class FormulaInputWindow
         _functionNodesDic = GetFunctionNodesDic(_functionNodes);
 
         // A null ExpressionResult (no formula yet) leaves the box empty rather than showing text.
-        var formula = formulaSetting.ExpressionResult?.GetExpression();
+        var formula = formulaSetting.ExpressionResult?.GetExpression(ExpressionFormat.Input);
         FormulaTextBox.Text = formula ?? "";
         ResultPane.Hide();
 

@@ -74,6 +74,6 @@ public class FormulaSetting(
         // The absolute-path form of the expression is built from database names, so it is produced
         // under the access lock.
         using var dba = Db.BeginAccessLock();
-        return ExpressionResult.GetExpression(ExpressionFormat.AbsolutePath);
+        return ExpressionResult.GetExpression(ExpressionFormat.Save);
     }
 }

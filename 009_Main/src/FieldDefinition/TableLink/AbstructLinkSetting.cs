@@ -110,6 +110,26 @@ namespace Main.FieldDefinition.TableLink
 		/// <summary>
 		/// The current table is left out; linking to it goes through the self-link option instead.
 		/// </summary>
+		/// <summary>
+		/// Fields of the link table that a link can search by: indexable, not links themselves and
+		/// single-valued. <paramref name="accessLock"/> takes the access lock for callers that
+		/// don't hold it.
+		/// </summary>
+		internal T[] SettableLinkFields<T>(Func<IField, T> func, bool accessLock)
+		{
+			using (accessLock ? Db.BeginAccessLock() : null)
+			{
+				var table = GetLinkTable();
+				if (table == null)
+					return new T[0];
+
+				return table.GetRootFields()
+					.Where(field => !field.IsMultiValue && CanBeLinked(field.DataType))
+					.Select(func)
+					.ToArray();
+			}
+		}
+
 		internal T[] SettableLinkTables<T>(Func<ITable, T> func)
 		{
 			var thisTable = ViewSchema.Table;

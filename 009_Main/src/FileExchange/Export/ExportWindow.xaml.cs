@@ -604,7 +604,6 @@ namespace Main.FileExchange.Export
                             throw new ArgumentOutOfRangeException();
                     }
 
-                    cw.Configuration.Encoding = encoding;
                     // Rows carry their own header line, so the library must not add one; comment
                     // handling is off so a field starting with '#' is written as data.
                     cw.Configuration.HasHeaderRecord = false;

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DacLib;
 using DataStructure;
-using InfoBaseLib.ImportHelper;
-using StringTable;
 using UtilitiesLib.Basic;
 
 namespace Main.FileExchange.Import

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using CsvHelper;
-using InfoBaseLib.ImportHelper;
-using StringTable;
 using UtilitiesLib.Basic;
 using UtilitiesLib.Collections;
 using UtilitiesLib.IO;
@@ -112,7 +110,7 @@ namespace Main.FileExchange.Import
             using (var reader = OpenCsvReader(path, format, encoding)) {
                 // The post-increment makes readRecords 1 for the first record read.
                 while (readRecords++ < CheckRecordMax && reader.Read()) {
-                    var items = reader.CurrentRecord;
+                    var items = reader.Context.Record;
                     if (readRecords == 1) {
                         firstItems = items;
                     }

@@ -47,7 +47,7 @@ namespace Main.FileExchange.TableMaking
             {
                 while(reader.Read())
                 {
-                    var items = reader.CurrentRecord;
+                    var items = reader.Context.Record;
                     // Records may have different lengths. The widest one sets ColumnCount, e.g.
                     // records of 3, 5 and 4 fields give 5.
                     maxColumn = Math.Max(maxColumn, items.Length);

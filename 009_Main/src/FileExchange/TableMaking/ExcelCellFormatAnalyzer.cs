@@ -26,8 +26,8 @@ namespace Main.FileExchange.TableMaking
 
         private bool IsTextType()
         {
-            return _dataType == DataType.Text ||
-                _dataType == DataType.MemoText;
+            return _dataType == DataType.ShortText ||
+                _dataType == DataType.LongText;
         }
 
         private bool IsAnotherType(DataType dataType)
@@ -40,10 +40,10 @@ namespace Main.FileExchange.TableMaking
         private void SetNormalShortText()
         {
             // MemoText is never downgraded back to short text.
-            if (_dataType == DataType.MemoText)
+            if (_dataType == DataType.LongText)
                 return;
 
-            _dataType = DataType.Text;
+            _dataType = DataType.ShortText;
             _shortTextFormatProcessor.SetNoneFormat();
         }
 
@@ -65,60 +65,60 @@ namespace Main.FileExchange.TableMaking
                     break;
                 // Once the column is text, a date cell only clears any short-text format guess and
                 // does not change the type.
-                case CellValueType.IsDateTime:
+                case Aspose.Cells.CellValueType.IsDateTime:
                     if (!IsTextType())
                     {
-                        if (IsAnotherType(DataType.Date))
+                        if (IsAnotherType(DataType.DateTime))
                         {
                             SetNormalShortText();
                             break;
                         }
 
-                        _dataType = DataType.Date;
+                        _dataType = DataType.DateTime;
                         DateTimeFormatProcess(cell);
                     }
 
                     _shortTextFormatProcessor.SetNoneFormat();
                     break;
-                case CellValueType.IsNumeric:
+                case Aspose.Cells.CellValueType.IsNumeric:
                     if (!IsTextType())
                     {
-                        if (IsAnotherType(DataType.FloatingPoint))
+                        if (IsAnotherType(DataType.Number))
                         {
                             SetNormalShortText();
                             break;
                         }
 
-                        _dataType = DataType.FloatingPoint;
+                        _dataType = DataType.Number;
                         NumberFormatProcess(cell);
                     }
 
                     _shortTextFormatProcessor.SetNoneFormat();
                     break;
-                case CellValueType.IsBool:
+                case Aspose.Cells.CellValueType.IsBool:
                     if (!IsTextType())
                         SetNormalShortText();
                     else
                         _shortTextFormatProcessor.SetNoneFormat();
                     break;
-                case CellValueType.IsString:
-                    if (_dataType != DataType.MemoText)
+                case Aspose.Cells.CellValueType.IsString:
+                    if (_dataType != DataType.LongText)
                     {
                         // A line break in a string makes the column MemoText, and no later cell
                         // can change that.
                         if (cell.DisplayStringValue?.Contains("\n") ?? false)
                         {
-                            _dataType = DataType.MemoText;
+                            _dataType = DataType.LongText;
                             break;
                         }
 
-                        _dataType = DataType.Text;
+                        _dataType = DataType.ShortText;
                         ShortTextFormatProcess(cell);
                     }
                     break;
-                case CellValueType.IsError:
-                case CellValueType.IsNull:
-                case CellValueType.IsUnknown:
+                case Aspose.Cells.CellValueType.IsError:
+                case Aspose.Cells.CellValueType.IsNull:
+                case Aspose.Cells.CellValueType.IsUnknown:
                     break;
             }
         }
@@ -197,11 +197,11 @@ namespace Main.FileExchange.TableMaking
             if (hasYear)
             {
                 if (hasSecond)
-                    UpdateDateTimeFormat(DataFormat.DateTimeYSecond);
+                    UpdateDateTimeFormat(DataFormat.DateTimeSec);
                 else if (hasHour)
-                    UpdateDateTimeFormat(DataFormat.DateTimeYMinutes);
+                    UpdateDateTimeFormat(DataFormat.DateTime);
                 else
-                    UpdateDateTimeFormat(DataFormat.DateTimeY);
+                    UpdateDateTimeFormat(DataFormat.Date);
             }
             else
             {
@@ -311,14 +311,14 @@ namespace Main.FileExchange.TableMaking
 
             switch (_dataType.Value)
             {
-                case DataType.Text:
+                case DataType.ShortText:
                     field.DataFormat = _shortTextFormatProcessor.GetShortTextFormat();
                     break;
 
-                case DataType.FloatingPoint:
+                case DataType.Number:
                     if (_hasNumberFormat)
                     {
-                        field.DataFormat = DataFormat.Custom;
+                        field.DataFormat = DataFormat.CustomNumber;
                         field.CustomNumberFormat = new CustomNumberFormat(
                             _numberFormatFloatingPointNumber,
                             _numberFormatPrefixSymbol,
@@ -328,13 +328,13 @@ namespace Main.FileExchange.TableMaking
                     }
                     break;
 
-                case DataType.Date:
+                case DataType.DateTime:
                     // A date column with no recorded format gets the most detailed format, down to
                     // seconds.
-                    field.DataFormat = _dateTimeFormat ?? DataFormat.DateTimeYSecond;
+                    field.DataFormat = _dateTimeFormat ?? DataFormat.DateTimeSec;
                     break;
 
-                case DataType.MemoText:
+                case DataType.LongText:
                 default:
                     break;
             }

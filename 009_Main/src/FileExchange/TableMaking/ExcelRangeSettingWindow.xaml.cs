@@ -9,6 +9,7 @@ using Aspose.Cells.GridDesktop;
 using UiSupporting;
 using BorderType = Aspose.Cells.GridDesktop.BorderType;
 using Style = Aspose.Cells.GridDesktop.Style;
+using UiUtilities = UiSupporting.UiUtilities;
 
 namespace Main.FileExchange.TableMaking {
     public partial class ExcelRangeSettingWindow {

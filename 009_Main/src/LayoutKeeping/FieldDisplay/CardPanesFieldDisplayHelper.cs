@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using UiSupporting;
 using UiSupporting.DataGrid;
 using Infragistics.Windows.DockManager;
-using UiSupporting.MainPanes;
 
 /// <summary>
 /// Builds one tree node for each visible card tab that holds a records pane. Panes with other

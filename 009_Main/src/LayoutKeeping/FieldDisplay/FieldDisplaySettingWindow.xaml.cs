@@ -64,7 +64,7 @@ public partial class FieldDisplaySettingWindow
         DataTree.CheckBoxSettings.CheckBoxMode        = TreeCheckBoxMode.Auto;
         DataTree.CheckBoxSettings.IsCheckBoxThreeState = false;
 
-        DataGridSetting.SetupDataGrid(DataGrid, DataGridSettingMode.View);
+        ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.View);
         DataGrid.FieldSettings.LabelClickAction         = LabelClickAction.Nothing;
         DataGrid.AutoFit                                = true;
         SetupLayout(DataGrid.FieldLayouts);

@@ -40,7 +40,7 @@ internal class RecordListPaneFieldDisplayHelper : FieldDisplayHelper
     {
         var nodeName = Table.Name ?? "";
         var content = ReduceContent(_recordListPane.GetLayoutContent(false, false, false, true,
-            true, false, false, RecordPosition.Unspecified));
+            true, false, false, RecordPosition.None));
         // A root node with no band content gives null, and the next line would then fail.
         var viewNode = GetViewNodeCheck<FieldDisplayViewNodeNoCheck>(nodeName, Table, Table.GetRootBand(), true, content.FieldLayout);
         // Runs only after the dialog returns OK. It writes the reduced content back into the pane,

@@ -105,7 +105,7 @@ public class FieldLabelData : AbstractViewModel {
     /// </summary>
     private static string GetWidthTypeName( DataGridFieldWidthType type ) =>
         type switch {
-            DataGridFieldWidthType.System     => "システム値",
+            DataGridFieldWidthType.SystemDefault     => "システム値",
             DataGridFieldWidthType.DbShared   => "DB共有値",
             DataGridFieldWidthType.TableCommon=> "テーブル共通値",
             DataGridFieldWidthType.Individual => "個別値",

@@ -129,7 +129,7 @@ internal class FieldWidthManager : IFieldWidthManager {
             return width1;
         }
 
-        resultType = DataGridFieldWidthType.System;
+        resultType = DataGridFieldWidthType.SystemDefault;
         return DataGridFieldWidthController.GetDefaultWidth( field );
     }
 
@@ -139,7 +139,7 @@ internal class FieldWidthManager : IFieldWidthManager {
         if( targetType.HasValue ){
             switch( targetType.Value ){
 
-            case DataGridFieldWidthType.System:
+            case DataGridFieldWidthType.SystemDefault:
             case DataGridFieldWidthType.Individual:
                 break;
 
@@ -173,7 +173,7 @@ internal class FieldWidthManager : IFieldWidthManager {
         if( targetType.HasValue ){
             switch( targetType.Value ){
 
-            case DataGridFieldWidthType.System:
+            case DataGridFieldWidthType.SystemDefault:
             case DataGridFieldWidthType.Individual:
                 // The cache entry is dropped so the next read resolves again through the levels.
                 _cacheDic.Remove( cacheKey );
@@ -181,11 +181,11 @@ internal class FieldWidthManager : IFieldWidthManager {
 
             case DataGridFieldWidthType.DbShared:
                 _dbSharedContents.SetWidth( tableId, field.Id, width );
-                goto case DataGridFieldWidthType.System;
+                goto case DataGridFieldWidthType.SystemDefault;
 
             case DataGridFieldWidthType.TableCommon:
                 _tableCommonContents.SetWidth( tableId, field.Id, width );
-                goto case DataGridFieldWidthType.System;
+                goto case DataGridFieldWidthType.SystemDefault;
 
             default:
                 throw new ArgumentOutOfRangeException();

@@ -93,7 +93,7 @@ namespace Main.LayoutKeeping.FieldWidth
 				EditCommonButton.Visibility = Visibility.Collapsed;
 			}
 			SetLayout(DataTree.GlobalNodeLayouts);
-			DataGrid.SetupDataGrid(DataGridSettingMode.FieldHeaderWithNameAndDataset);
+			DataGrid.SetupDataGrid(DataGridSettingMode.View);
 			DataGrid.FieldLayoutSettings.AddNewRecordLocation = AddNewRecordLocation.OnBottom;
 			DataGrid.FieldLayoutSettings.AllowAddNew = true;
 			DataGrid.FieldLayoutSettings.SelectionTypeField = SelectionType.Extended;
@@ -450,7 +450,7 @@ namespace Main.LayoutKeeping.FieldWidth
 				return;
 			}
 			// System default widths are shown but never edited here.
-			bool enabled = targetType != DataGridFieldWidthType.System;
+			bool enabled = targetType != DataGridFieldWidthType.SystemDefault;
 			WidthTextBox.IsEnabled = enabled;
 			WidthUpdateButton.IsEnabled = enabled;
 			WidthAutoButton.IsEnabled = enabled && HasNonAutoWidthField(_currentSelection.UiFields);
@@ -578,7 +578,7 @@ namespace Main.LayoutKeeping.FieldWidth
 		{
 			if (SystemTypeRadioButton.IsChecked==true)
 			{
-				return DataGridFieldWidthType.System;
+				return DataGridFieldWidthType.SystemDefault;
 			}
 
 			if (DbSharedTypeRadioButton.IsChecked == true)

@@ -5,12 +5,11 @@ using Main.DbHistory;
 using Main.LayoutKeeping;
 using Main.LayoutKeeping.FieldDisplay;
 using Main.LayoutKeeping.FieldWidth;
-using Main.LayoutKeeping.TableLayoutContent;
+using static Main.LayoutKeeping.TableLayoutContent;
 using Main.Output;
 using Main.Parts.Aggregate;
 using Main.Parts.Filter;
 using Main.PcSetting;
-using Main.RecordOrdering;
 using DataStructure;
 using UiSupporting;
 using UiSupporting.DataGrid;
@@ -156,7 +155,7 @@ namespace Main.MainPanes.RecordList {
 			var hideCardCreation = !dbPermissions.IsTableVisible(table.Id,
 					DataStructure.Permissions.RecordDisplayFormat.Card)
 				|| !dbPermissions.IsRecordEditable(
-					DataStructure.Permissions.EditPermissionType.Table, table.Id);
+					DataStructure.Permissions.EditPermissionType.Change, table.Id);
 			if (hideCardCreation) {
 				NewCardButton.Visibility = Visibility.Collapsed;
 				DuplicateButton.Visibility = Visibility.Collapsed;
@@ -718,7 +717,7 @@ namespace Main.MainPanes.RecordList {
 		public XamDataGrid GetPrintingDataGrid(DataGridParam param = null) {
 			using (Db.BeginAccessLock()) {
 				var dataGrid = new XamDataGrid();
-				ControlUtility.SetupDataGrid(dataGrid, UiSupporting.UiUtilities.DataGridSettingMode.Print);
+				ControlUtility.SetupDataGrid(dataGrid, UiSupporting.UiUtilities.DataGridSettingMode.View);
 
 				var schemaSetting = _controller.GetSchemaSetting();
 				var viewTable =
@@ -855,7 +854,7 @@ namespace Main.MainPanes.RecordList {
 			// _controller 破棄後にアップデートが行われると落ちるから
 			var info = _usageInfoManager?.Info;
 			_mainWindow.SetStatusMessage(
-				StatusMessageType.RecordCount, info?.Message, info?.Action, false);
+				StatusMessageType.MainPaneInfo, info?.Message, info?.Action, false);
 			return true;
 		}
 

@@ -47,6 +47,40 @@ public partial class ShortcutMakingWindow
         return sb.ToString();
     }
 
+    /// <summary>
+    /// Makes the shortcut on the desktop and closes the window; a failure is logged and told.
+    /// </summary>
+    private void Make(UiGlobal uiGlobal, string? name, string dbPath)
+    {
+        if (string.IsNullOrEmpty(name))
+        {
+            uiGlobal.ShowMessage("名前を入力して下さい。", Title, MessageBoxButton.OK, this);
+            return;
+        }
+
+        var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+        var shortcutPath = System.IO.Path.Combine(desktop, ValidName(name) + ".lnk");
+        if (System.IO.File.Exists(shortcutPath)
+            && uiGlobal.ShowMessage("同じ名前のショートカットがあります。上書きしますか？", Title, MessageBoxButton.OKCancel, this) != MessageBoxResult.OK)
+        {
+            return;
+        }
+
+        try
+        {
+            MakeInternal(shortcutPath, dbPath, AppData.IsShareDbPath(dbPath));
+        }
+        catch (UnexpectedException e)
+        {
+            App.WriteErrorLog(e.Operation, e);
+            uiGlobal.ShowMessage("ショートカットを作成出来ませんでした。", Title, MessageBoxButton.OK, this);
+            return;
+        }
+
+        uiGlobal.ShowMessage("デスクトップにショートカットを作成しました。", Title, MessageBoxButton.OK, this);
+        Close();
+    }
+
     private static void MakeInternal(string shortcutPath, string dbPath, bool isShareDb)
     {
         // Shared databases are not opened directly; the shortcut runs the launcher with the app

@@ -1,6 +1,5 @@
 using Infragistics.Controls.Editors;
 using JetBrains.Annotations;
-using Main._MainWindow;
 using Main.DbCreation;
 using Main.Net;
 using Main.Resident;
@@ -138,7 +137,7 @@ namespace Main.MainPanes.Start
             UsagePartPane.FixHeightGroupBox.MinHeight = height;
         }
 
-        public void Initialize(UiGlobal uiGlobal, MainWindow mainWindow, ITable table)
+        public void Initialize(UiGlobal uiGlobal, MainWindow mainWindow, ITable table = null)
         {
             _uiGlobal = uiGlobal;
             _mainWindow = mainWindow;

@@ -31,7 +31,7 @@ namespace Main.MainPanes.TableSelector {
         private MainContainer Main => this._uiGlobal.Container<MainContainer>();
 
         public void Initialize(UiGlobal uiGlobal, MainWindow mainWindow,
-            ITable table) { // null 可
+            ITable table = null) { // null 可
             this._uiGlobal = uiGlobal;
             this._mainWindow = mainWindow;
 

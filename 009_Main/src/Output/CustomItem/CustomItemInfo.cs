@@ -13,7 +13,7 @@ namespace Main.Output.CustomItem {
 		/// <summary>
 		/// 作成される項目の式の種類。
 		/// </summary>
-		internal const ExpressionType FormulaExpressionType = ExpressionType.All;
+		internal const ExpressionType FormulaExpressionType = ExpressionType.CustomText;
 
 		/// <summary>
 		/// 短い表示名のバイト数を数えるのに使用するエンコーディング。

@@ -394,7 +394,7 @@ namespace Main.Output.CustomItem
             }
 
             // A null ExpressionResult gives a null formula, which clears CustomItemInfo.
-            var newFormula = formulaSetting.ExpressionResult?.GetExpression(ExpressionFormat.CommaSeparatedNameWithBrackets);
+            var newFormula = formulaSetting.ExpressionResult?.GetExpression(ExpressionFormat.Save);
             UpdateFromFormula(newFormula);
         }
 
@@ -412,7 +412,7 @@ namespace Main.Output.CustomItem
             using (Db.BeginAccessLock())
             {
                 var formula = CustomItemInfo?.CalculationFormula;
-                return new FormulaSetting(ExpressionType.Value, formula, _band, null,
+                return new FormulaSetting(ExpressionType.CustomText, formula, _band, null,
                     new RefTableDictionary(_band.GetTable()));
             }
         }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DataStructure;
-using DataStructure.Extensions;
 using Main.Output.Mapping;
 using UiSupporting.Mvvm;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
-using Common.Data;
 using JetBrains.Annotations;
 using UtilitiesLib.Collections;
 

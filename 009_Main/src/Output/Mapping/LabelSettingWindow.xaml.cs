@@ -54,11 +54,11 @@ namespace Main.Output.Mapping
 
             ControlUtility.SetupSelectComboEditor(StartColumnComboEditor);
             StartColumnComboEditor.ItemsSource = Enumerable.Range(0, ComboItemCount)
-                .Select(i => new ComboEditor.ComboEditorItem<int>(i, $"{(char) ('A' + i)}"));
+                .Select(i => new UiSupporting.ComboEditor.ComboEditorItem<int>(i, $"{(char) ('A' + i)}"));
 
             ControlUtility.SetupSelectComboEditor(StartRowComboEditor);
             StartRowComboEditor.ItemsSource = Enumerable.Range(0, ComboItemCount)
-                .Select(i => new ComboEditor.ComboEditorItem<int>(i, $"{i + 1}"));
+                .Select(i => new UiSupporting.ComboEditor.ComboEditorItem<int>(i, $"{i + 1}"));
 
             LabelCountHorizontalInput.ValueType = typeof(int);
             LabelCountVerticalInput.ValueType = typeof(int);

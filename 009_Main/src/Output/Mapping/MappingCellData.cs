@@ -75,8 +75,8 @@ namespace Main.Output.Mapping
                 case DataType.DateTime:
                     _cellFormatter = FormatDateTime;
                     break;
-                case DataType.SingleChoice:
-                case DataType.MultiChoice:
+                case DataType.TableLink:
+                case DataType.AutoLink:
                     // The link table is looked up once and reused for every entry of a
                     // multi-choice value.
                     var linkTable = _record.GetDatabase().GetTable(_linkTableId);
@@ -104,15 +104,17 @@ namespace Main.Output.Mapping
         }
 
         /// <summary>
-        /// Choice and id fields come back as display strings, while numbers and dates stay raw so
-        /// the cell keeps its type; other types yield null.
+        /// Text, link and id fields come back as display strings, while numbers and dates stay raw
+        /// so the cell keeps its type; other types yield null.
         /// </summary>
         private object GetRecordCell(IRecord record, IField field)
         {
             switch (field.GetActualDataType())
             {
-                case DataType.ExternalSourceId:
-                case DataType.RecordId:
+                case DataType.ShortText:
+                case DataType.LongText:
+                case DataType.AutoLink:
+                case DataType.TableLink:
                     return record.GetCellDisplayStrings(field.Id);
 
                 case DataType.Number:
@@ -122,9 +124,6 @@ namespace Main.Output.Mapping
                     _cellFormatter = FormatDateTime;
                     return record.GetCell(field.Id);
 
-                case DataType.SingleChoice:
-                case DataType.MultiChoice:
-                    return record.GetCellDisplayStrings(field.Id);
                 default:
                     return null;
             }

@@ -7,7 +7,6 @@ using Main.Output.CustomItem;
 using UiSupporting;
 using UiSupporting.UiUtilities;
 using UiSupporting.UserControls;
-using UiSupporting.WindowServices;
 
 namespace Main.Output.Mapping
 {
@@ -103,7 +102,7 @@ namespace Main.Output.Mapping
             SetNode(null);
         }
 
-        private readonly UiUtilities.NonReentrantBlock _updateNodeBlock = new UiUtilities.NonReentrantBlock();
+        private readonly NonReentrantBlock _updateNodeBlock = new NonReentrantBlock();
 
         /// <summary>
         /// Copies editor values into the selected group, then asks the owner to redraw; skipped

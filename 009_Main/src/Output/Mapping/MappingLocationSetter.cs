@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Aspose.Cells;
-using Aspose.Cells.Drawing;
 using Microsoft.VisualBasic;
 using DataStructure;
-using EnumUtilities = Utilities.EnumUtilities;
 
 namespace Main.Output.Mapping
 {
@@ -224,7 +222,7 @@ namespace Main.Output.Mapping
                     item.SheetIndex = sheetIndex;
                     item.Row = comment.Row;
                     item.Column = comment.Column;
-                    viewNode.AssignItem();
+                    viewNode.AssignItem(true);
                 }
                 else
                 {

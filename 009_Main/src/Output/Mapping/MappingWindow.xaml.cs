@@ -60,8 +60,8 @@ namespace Main.Output.Mapping
 		/// True while the desktop menu holds _desktopNormalContextMenus.
 		/// </summary>
 		private bool _useNormalMenu;
-		private readonly UiUtilities.NonReentrantBlock _activeBlock = new UiUtilities.NonReentrantBlock();
-		private readonly UiUtilities.NonReentrantBlock _desktopInitializingBlock = new UiUtilities.NonReentrantBlock();
+		private readonly NonReentrantBlock _activeBlock = new NonReentrantBlock();
+		private readonly NonReentrantBlock _desktopInitializingBlock = new NonReentrantBlock();
 		private bool _isInitialize;
 
 		public MappingWindow(TemplateOperatingContext context)
@@ -436,7 +436,7 @@ namespace Main.Output.Mapping
 					_useNormalMenu = false;
 
 					var menu = new MenuItem(viewNode.Name,
-					                        (sender, args) => viewNode.AssignItem(isAssigned: false, isActive: true))
+					                        (sender, args) => viewNode.AssignItem(isAssigned: false, notify: true))
 					           {
 						           Checked = true
 					           };
@@ -469,7 +469,7 @@ namespace Main.Output.Mapping
 		private void AssignItem([NotNull] MappingViewNode viewNode)
 		{
 			SetTreeItemActive(viewNode);
-			viewNode.AssignItem(isAssigned: true, isActive: true);
+			viewNode.AssignItem(isAssigned: true, notify: true);
 		}
 
 		private void LabelSettingButtonClick(object sender, RoutedEventArgs e)
@@ -539,7 +539,7 @@ namespace Main.Output.Mapping
 			var layerItem = FindContent(layerItemList, group)
 			             ?? layerItemList.FirstOrDefault();
 
-			var window = new CustomItemSettingWindow(UiGlobal, _mappingData.MappingType, layerItem: layerItem,
+			var window = new CustomItemSettingWindow(UiGlobal, _mappingData.MappingType, customItemInfo: null, targetLayerItem: layerItem,
 			                                         layerItemList: layerItemList)
 			             {
 				             Owner                 = this,
@@ -931,7 +931,7 @@ namespace Main.Output.Mapping
 
 		private void SetTreeItemActive([NotNull] MappingViewNode viewNode)
 		{
-			var targetNode = DataTree.GetNodesFromItems(new[] { viewNode }, findFirstOnly: true)?.FirstOrDefault();
+			var targetNode = DataTree.GetNodesFromItems(new[] { viewNode }, true)?.FirstOrDefault();
 			if (targetNode == null) return;
 
 			using (_activeBlock.Guard()) {
@@ -1008,7 +1008,7 @@ namespace Main.Output.Mapping
 				return;
 			}
 
-			_context.OpenOutputPreviewWindow(window: null);
+			_context.OpenOutputPreviewWindow(option: null);
 		}
 
 		/// <summary>
@@ -1048,7 +1048,7 @@ namespace Main.Output.Mapping
 						viewNode            = viewNode.ParentNode;
 					}
 				} catch (InvalidOperationException) {
-					var targetNode = DataTree.GetNodesFromItems(new[] { viewNode }, findFirstOnly: true)?.FirstOrDefault();
+					var targetNode = DataTree.GetNodesFromItems(new[] { viewNode }, true)?.FirstOrDefault();
 					if (targetNode != null) {
 						targetNode.IsActive   = true;
 						targetNode.IsSelected = true;

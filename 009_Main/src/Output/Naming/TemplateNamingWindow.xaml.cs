@@ -54,8 +54,8 @@ public partial class TemplateNamingWindow : Window {
         CustomNameButton.Click += CustomNameButtonClick;
 
         // 属性情報要素名
-        var tableItem = InfoElementNames.GetItem(InfoElementType.Database);
-        var recordItem = InfoElementNames.GetItem(InfoElementType.Table);
+        var tableItem = InfoElementNames.GetItem(InfoElementType.Table);
+        var recordItem = InfoElementNames.GetItem(InfoElementType.Record);
         var templateItem = InfoElementNames.GetItem(InfoElementType.Template);
 
         CustomNameTextBox.MouseEnter += CustomNameTextBoxMouseEnter;
@@ -152,7 +152,7 @@ public partial class TemplateNamingWindow : Window {
     }
 
     private string GetCustomNameSavingFormula() {
-        return _customNameFormula.ExpressionResult?.GetExpression(ExpressionFormat.Saving);
+        return _customNameFormula.ExpressionResult?.GetExpression(ExpressionFormat.Save);
     }
 
     private void CustomNameButtonClick(object sender, RoutedEventArgs e) {
@@ -176,7 +176,7 @@ public partial class TemplateNamingWindow : Window {
         using (Db.BeginAccessLock()) {
             var table = _context.Table;
             return new FormulaSetting(
-                ExpressionType.String,
+                ExpressionType.CustomText,
                 savingFormula,
                 table.GetRootBand(),
                 null,

@@ -15,7 +15,6 @@ using Themes;
 using UiSupporting;
 using UiSupporting.ComboEditor;
 using UiSupporting.UiUtilities;
-using WpfUtility;
 
 namespace Main.Output.NewTemplate {
 // ReSharper disable once RedundantExtendsListEntry
@@ -261,11 +260,11 @@ public partial class NewTemplateWindow : Window {
             if (setter.HasMappingLocation()) {
                 var m = "項目の位置情報が見つかりましたが、新規登録では無視されます。";
                 UiGlobal.ShowMessage(m, Title);
-                (workbook, _) = setter.GetLocation();
+                (workbook, _) = setter.GetLocation(null);
             }
 
             var mappingData = MappingData.Create(type, 0,
-                mappingFieldElements: null, labelSettingData: null
+                elements: null, labelSetting: null
             );
             _context.SetTemplateData(new WorkbookData(workbook, path), mappingData);
             _context.OpenMappingWindow();

@@ -71,7 +71,7 @@ namespace Main.Output.Starting
                 // templates this user can list. Per-template rights are checked again when Delete
                 // is run.
                 var templateIds = OutputManager.GetTemplateDataList(_table, DbPermissions).Select(t => t.Id).ToArray();
-                if (!DbPermissions.IsVisibleOutputFunction(templateIds, OutputFunctionType.Template))
+                if (!DbPermissions.IsVisibleOutputFunction(templateIds, OutputFunctionType.OutputTemplateUpdate))
                 {
                     EditTemplateButton.Visibility = Visibility.Collapsed;
                     DeleteTemplateButton.Visibility = Visibility.Collapsed;
@@ -388,7 +388,7 @@ namespace Main.Output.Starting
 
             // Deleting requires the template permission for this specific template, not just the
             // visibility checked at startup.
-            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.Template, data.Id))
+            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.OutputTemplateUpdate, data.Id))
             {
                 _uiGlobal.ShowNotPermittedMessage($"「{data.DisplayName}」テンプレート更新");
                 return;
@@ -475,7 +475,7 @@ namespace Main.Output.Starting
                 return;
             }
 
-            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.Run, data.Id))
+            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.OutputRun, data.Id))
             {
                 _uiGlobal.ShowNotPermittedMessage("出力実行");
                 return;
@@ -551,7 +551,7 @@ namespace Main.Output.Starting
                 return;
             }
 
-            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.Run, data.Id))
+            if (!DbPermissions.CanUseOutputFunction(OutputFunctionType.OutputRun, data.Id))
             {
                 _uiGlobal.ShowNotPermittedMessage("出力実行");
                 return;
@@ -703,7 +703,7 @@ namespace Main.Output.Starting
             {
                 data.OutputCountUp();
                 return true;
-            }, withoutLog: false);
+            }, saveNew: false);
         }
 
         private async Task<CellDataExtractor> CreateExtractor(OutputTemplateData data)

@@ -10,7 +10,7 @@ namespace Main.Output.Starting
         public string QueueFullName {get;}
         public PrintTicket Ticket {get;}
 
-        public PrinterInfo(string queueFullName, PrintTicket ticket)
+        public PrinterInfo(string queueFullName, PrintTicket ticket = null)
         {
             QueueFullName = queueFullName;
             Ticket = ticket;

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Infragistics.Controls.Editors;
-using Main.Common.Value;
-using Main.Popups;
 using Main.Print;
 using UiSupporting.ComboEditor;
 using UiSupporting.UiUtilities;

@@ -51,7 +51,7 @@ namespace Main.Output.Starting
             {
                 if (progress.IsCanceled) return false;
                 var record = _records[i];
-                Debug.AssertIsChild<IEffectiveRootRecord>(record);
+                System.Diagnostics.Debug.Assert(record is IRootRecord);
                 ExtractorResult result;
                 CalculationContextInfo contextInfo;
                 // The database lock is held only during extraction. Output runs without it.

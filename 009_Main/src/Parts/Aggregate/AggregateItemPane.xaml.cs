@@ -5,7 +5,6 @@ using DataStructure.Serialization;
 using Infragistics.Windows.Ribbon;
 using Main.Data;
 using Main.FieldDefinition.Number;
-using Main.Parts.Keeper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +16,7 @@ using UiSupporting.Menu;
 using UiSupporting.UiUtilities;
 using UiSupporting.UserControls;
 using UtilitiesLib;
+using DataFormat = DataStructure.DataFormat;
 
 namespace Main.Parts.Aggregate
 {
@@ -334,8 +334,8 @@ namespace Main.Parts.Aggregate
         private void AddNumberFormatMenu(ContextMenu menu)
         {
             menu.AddItems(
-                CreateMenuItem("標準書式", DataFormat.Default),
-                CreateMenuItem("カスタム書式...", DataFormat.Custom, OpenCustomNumberDialog));
+                CreateMenuItem("標準書式", DataFormat.None),
+                CreateMenuItem("カスタム書式...", DataFormat.CustomNumber, OpenCustomNumberDialog));
         }
 
         private void AddDateTimeFormatMenu(ItemCollection items)
@@ -377,7 +377,7 @@ namespace Main.Parts.Aggregate
             }
 
             _valueFormat.CustomNumberFormat = window.CustomNumberFormat;
-            SetFormat(DataFormat.Custom);
+            SetFormat(DataFormat.CustomNumber);
         }
     }
 }

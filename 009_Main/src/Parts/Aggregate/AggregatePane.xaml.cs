@@ -2,7 +2,6 @@ using DataStructure;
 using DataStructure.Aggregate;
 using DataStructure.Util;
 using Main.Data;
-using Main.Parts.Keeper;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;

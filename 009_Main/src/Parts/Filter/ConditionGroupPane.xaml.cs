@@ -57,7 +57,7 @@ namespace Main.Parts.Filter
 
         // 結合条件
         public FilterMatchMode MatchMode
-        { get { return _matchMode ?? FilterMatchMode.Some; } }
+        { get { return _matchMode ?? FilterMatchMode.Any; } }
 
         // [空行はデータ無し扱い] フラグ
         public bool IncludeNoRecord
@@ -394,8 +394,8 @@ namespace Main.Parts.Filter
         {
             // 選択メニュー表示
             var contextMenu = new ContextMenu();
-            AddMenu(contextMenu, "条件を満たす行が1行以上あること", FilterMatchMode.Some);
-            AddMenu(contextMenu, "すべての行が条件を満たすこと", FilterMatchMode.Every);
+            AddMenu(contextMenu, "条件を満たす行が1行以上あること", FilterMatchMode.Any);
+            AddMenu(contextMenu, "すべての行が条件を満たすこと", FilterMatchMode.All);
             contextMenu.Items.Add(new Separator());
 
             AddMenu(contextMenu, "空行を含む（行がなくても条件一致）", null, true);
@@ -491,7 +491,7 @@ namespace Main.Parts.Filter
             // 条件が無い場合
             //                   or 肯定条件または結合条件 Some の子グループがある場合 → 結合条件＝Some
             // それ以外の場合 → 結合条件＝Every
-            var mode = FilterMatchMode.Every;
+            var mode = FilterMatchMode.All;
             // No conditions, any positive condition, or any child group in Some mode gives Some.
             // Otherwise the result is Every.
             if (!HasConditionPane() ||
@@ -499,14 +499,14 @@ namespace Main.Parts.Filter
                         .Any(pane => pane.IsPositiveCondition)
                  ||
                  ChildGroupPanel.Children.OfType<ConditionGroupPane>()
-                        .Any(pane => pane.MatchMode == FilterMatchMode.Some)))
-                mode = FilterMatchMode.Some;
+                        .Any(pane => pane.MatchMode == FilterMatchMode.Any)))
+                mode = FilterMatchMode.Any;
 
             // Every の場合、子グループがすべて空行を含むなら空行を含む
             var checkIncludeNoRecord = false;
             // All is true on an empty collection. So Every with no child groups also sets "include
             // no rows" to true.
-            if (mode == FilterMatchMode.Every &&
+            if (mode == FilterMatchMode.All &&
                  ChildGroupPanel.Children.OfType<ConditionGroupPane>()
                         .All(pane => pane.IncludeNoRecord))
                 checkIncludeNoRecord = true;
@@ -593,9 +593,9 @@ namespace Main.Parts.Filter
         static string GetFilterMatchModeWord(FilterMatchMode? matchMode)
         {
             // Null gives no tooltip. Any value other than Some, Every or null throws.
-            if (matchMode == FilterMatchMode.Some)
+            if (matchMode == FilterMatchMode.Any)
                 return "条件を満たす行が1行以上";
-            else if (matchMode == FilterMatchMode.Every)
+            else if (matchMode == FilterMatchMode.All)
                 return "すべての行が条件を満たす";
             else if (matchMode == null)
                 return null;
@@ -764,7 +764,7 @@ namespace Main.Parts.Filter
         internal bool AddTextContainsCondition(IField field, string text)
         {
             // Only text fields are accepted. Any other type returns false and adds nothing.
-            if (field.GetActualDataType() != DataType.Text) return false;
+            if (field.GetActualDataType() != DataType.ShortText) return false;
 
             var pane = AddCondition(ConditionPanel, field);
             pane.UpdateCondition(FilterOperator.Contains, false);
@@ -778,10 +778,10 @@ namespace Main.Parts.Filter
         // =============================================
         internal bool AddTextEmptyCondition(IField field)
         {
-            if (field.GetActualDataType() != DataType.Text) return false;
+            if (field.GetActualDataType() != DataType.ShortText) return false;
 
             var pane = AddCondition(ConditionPanel, field);
-            pane.UpdateCondition(FilterOperator.Empty, false);
+            pane.UpdateCondition(FilterOperator.Equals, false);
             pane.SetEmptyTextComboItem();
 
             return true;

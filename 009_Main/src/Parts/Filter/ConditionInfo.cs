@@ -48,21 +48,21 @@ namespace Main.Parts.Filter
 
         static ConditionInfo()
         {
-            Add(FilterOperator.Equal, "＝", null, "一致", "指定の値と一致");
-            Add(FilterOperator.NotEqual, "≠", null, "不一致", "指定の値と不一致");
-            Add(FilterOperator.Contain, "：", null, "含む", "指定の値を含む");
-            Add(FilterOperator.NotContain, "－", null, "含まない", "指定の値を含まない");
-            Add(FilterOperator.Start, "→", null, "始まる", "指定の値で始まる");
-            Add(FilterOperator.End, "←", null, "終わる", "指定の値で終わる");
-            Add(FilterOperator.Large, "＞", null, "超える", "指定の値を超える", DataType.Numeric);
-            Add(FilterOperator.LargeEqual, "≧", null, "以上", "指定の値以上", DataType.Numeric);
-            Add(FilterOperator.Small, "＜", null, "未満", "指定の値未満", DataType.Numeric);
-            Add(FilterOperator.SmallEqual, "≦", null, "以下", "指定の値以下", DataType.Numeric);
-            Add(FilterOperator.Range, "～", null, "範囲内", "指定の範囲内", DataType.Numeric);
-            Add(FilterOperator.Large, "＞", null, "より後", "指定の値より後", DataType.DateTime);
-            Add(FilterOperator.LargeEqual, "≧", null, "以降", "指定の値以降", DataType.DateTime);
-            Add(FilterOperator.Small, "＜", null, "より前", "指定の値より前", DataType.DateTime);
-            Add(FilterOperator.SmallEqual, "≦", null, "以前", "指定の値以前", DataType.DateTime);
+            Add(FilterOperator.Equals, "＝", null, "一致", "指定の値と一致");
+            Add(FilterOperator.NotEquals, "≠", null, "不一致", "指定の値と不一致");
+            Add(FilterOperator.Contains, "：", null, "含む", "指定の値を含む");
+            Add(FilterOperator.NotContains, "－", null, "含まない", "指定の値を含まない");
+            Add(FilterOperator.StartsWith, "→", null, "始まる", "指定の値で始まる");
+            Add(FilterOperator.EndsWith, "←", null, "終わる", "指定の値で終わる");
+            Add(FilterOperator.GreaterThan, "＞", null, "超える", "指定の値を超える", DataType.Number);
+            Add(FilterOperator.GreaterEqual, "≧", null, "以上", "指定の値以上", DataType.Number);
+            Add(FilterOperator.LessThan, "＜", null, "未満", "指定の値未満", DataType.Number);
+            Add(FilterOperator.LessEqual, "≦", null, "以下", "指定の値以下", DataType.Number);
+            Add(FilterOperator.Range, "～", null, "範囲内", "指定の範囲内", DataType.Number);
+            Add(FilterOperator.GreaterThan, "＞", null, "より後", "指定の値より後", DataType.DateTime);
+            Add(FilterOperator.GreaterEqual, "≧", null, "以降", "指定の値以降", DataType.DateTime);
+            Add(FilterOperator.LessThan, "＜", null, "より前", "指定の値より前", DataType.DateTime);
+            Add(FilterOperator.LessEqual, "≦", null, "以前", "指定の値以前", DataType.DateTime);
             Add(FilterOperator.Range, "～", null, "期間内", "指定の期間内", DataType.DateTime);
         }
 

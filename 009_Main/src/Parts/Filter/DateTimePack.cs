@@ -16,7 +16,7 @@ namespace Main.Parts.Filter {
 				case DataFormat.Date:
 					return true;
 				case DataFormat.DateTime:
-				case DataFormat.Timestamp:
+				case DataFormat.DateTimeSec:
 					return false;
 				default:
 					return false;

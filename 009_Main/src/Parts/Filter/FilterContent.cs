@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using DataStructure;
 using DataStructure.Filter;
@@ -28,7 +29,7 @@ namespace Main.Parts.Filter {
 				IsFilterOpened = true,
 				BaseDateSerial = 0,
 				Root = new ConditionGroupContent {
-					GroupType = GroupType.And,
+					GroupType = GroupType.Root,
 					Conditions = conditions
 				},
 			};
@@ -133,6 +134,55 @@ namespace Main.Parts.Filter {
 			// Record indexes belong to the link target table, so they resolve there, not in Table.
 			int linkTable = field.LinkInfo.LinkTableId.Value;
 			return Records.Select(index => idCreator.GetRecordId(linkTable, index)).ToArray();
+		}
+
+		/// <summary>
+		/// The filter condition this content stands for on <paramref name="field"/>, or null when
+		/// it has no value to filter by (an empty text box, a number that can't be read, a date
+		/// not set).
+		/// </summary>
+		[CanBeNull]
+		public FilterCondition CreateFilterCondition([NotNull] IField field, [NotNull] FilterContentParam param) {
+			var dataType = field.GetActualDataType();
+			switch (dataType) {
+			case DataType.ShortText:
+			case DataType.LongText:
+				if (ComboStrings != null && ComboStrings.Length > 0)
+					return FilterCondition.CreateMultiText(field.Id, Operator, AcceptingNull, ComboStrings);
+				if (string.IsNullOrEmpty(Text))
+					return null;
+				return FilterCondition.CreateText(field.Id, dataType, Operator, AcceptingNull, Text);
+			case DataType.Number:
+				if (ComboDoubles != null && ComboDoubles.Length > 0)
+					return FilterCondition.CreateMultiDouble(field.Id, Operator, AcceptingNull || ComboDoubles.Contains(null),
+						ComboDoubles.Where(d => d.HasValue).Select(d => d.Value).ToArray());
+				if (!DataUtility.Convert(Text, out double number))
+					return null;
+				if (Operator != FilterOperator.Range)
+					return FilterCondition.CreateNumber(field.Id, Operator, AcceptingNull, number);
+				if (!DataUtility.Convert(TextSub, out double numberSub))
+					return null;
+				return FilterCondition.CreateNumberRange(field.Id, AcceptingNull, number, numberSub);
+			case DataType.DateTime:
+				var ticks = GetDateTimeTicks(param);
+				if (ticks <= 0)
+					return null;
+				var isDateOnly = field.DataFormat == DataFormat.Date;
+				if (Operator != FilterOperator.Range)
+					return FilterCondition.CreateDateTime(field.Id, Operator, AcceptingNull, new DateTime(ticks), isDateOnly);
+				var ticksSub = GetDateTimeTicksSub(param);
+				if (ticksSub <= 0)
+					return null;
+				return FilterCondition.CreateDateTimeRange(field.Id, AcceptingNull, new DateTime(ticks), new DateTime(ticksSub), isDateOnly);
+			case DataType.TableLink:
+			case DataType.AutoLink:
+				var recordIds = GetRecordIds(param.IdCreator);
+				if (recordIds.Length == 0 && !AcceptingNull)
+					return null;
+				return FilterCondition.CreateMultiLink(field.Id, dataType, Operator, AcceptingNull, recordIds);
+			default:
+				return null;
+			}
 		}
 	}
 }

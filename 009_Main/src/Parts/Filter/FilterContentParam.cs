@@ -2,7 +2,6 @@ using System;
 using DataStructure;
 using DataStructure.Util;
 using Brirarel;
-using Brirarel.Bases;
 using JetBrains.Annotations;
 using UtilitiesLib.Basic;
 

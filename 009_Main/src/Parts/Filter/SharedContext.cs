@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DataStructure;
 using DataStructure.Filter;
-using Brirarel.Bases;
 using Main.Data;
 using UiSupporting;
 using UiSupporting.DragMove;
@@ -73,12 +72,12 @@ namespace Main.Parts.Filter {
 		/// </summary>
 		private void SetupPopup(bool isGroup) {
 			if (isGroup) {
-				_hoverPopup.SetArrow(PopupArrow.Collapse);
+				_hoverPopup.SetArrow(PopupArrow.Left);
 				_menuButton.Visibility = Visibility.Collapsed;
 				_clearButton.Visibility = Visibility.Collapsed;
 				_deleteButton.Visibility = Visibility.Visible;
 			} else {
-				_hoverPopup.SetArrow(PopupArrow.Expand);
+				_hoverPopup.SetArrow(PopupArrow.Right);
 				_menuButton.Visibility = Visibility.Visible;
 				_clearButton.Visibility = Visibility.Visible;
 				_deleteButton.Visibility = Visibility.Visible;
@@ -116,9 +115,9 @@ namespace Main.Parts.Filter {
 		private static string GetFilterMatchModeIconStyleName(FilterMatchMode? matchMode) {
 			if (matchMode != null) {
 				switch (matchMode.Value) {
-				case FilterMatchMode.SomeOf:
+				case FilterMatchMode.Any:
 					return "OneIconStyle";
-				case FilterMatchMode.AllOf:
+				case FilterMatchMode.All:
 					return "AllIconStyle";
 				default:
 					throw new ArgumentOutOfRangeException(nameof(matchMode));

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using Main.Parts.ItemSelection;
 using UiSupporting.ComboEditor;
 using UiSupporting.UiUtilities;
-using Utilities;
 
 namespace Main.Parts.ItemSelection
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using UiSupporting.Mvvm;
 using DataStructure;
 
-using Main.LayoutKeeping.TableLayoutContent;
+using static Main.LayoutKeeping.TableLayoutContent;
 
 namespace Main.Sidebars.TableList
 {

@@ -229,7 +229,7 @@ namespace UiSupporting.DataGrid.FieldIdSelection
 			// the grid sees one complete list.
 			ListDataGrid.DataSource = null;
 
-			using (_viewList.Begin())
+			using (ControlUtility.BeginUpdate(_viewList))
 			{
 				_viewList.ResetItems(table, selectedFieldIds);
 			}

@@ -24,6 +24,25 @@ namespace UiSupporting.DataGrid.FieldIdSelection
 			return this.Where(item => item.IsChecked).Select(item => item.FieldId).ToArray();
 		}
 
+		/// <summary>
+		/// Lists the root fields of the table: the selected ones first, in the given order, then
+		/// the others in table order. Ids that are no root field of the table are skipped.
+		/// </summary>
+		public void ResetItems(ITable table, FieldId[] selectedFieldIds)
+		{
+			Clear();
+			var fields = table.GetRootFields();
+			var selected = selectedFieldIds ?? FieldId.EmptyArray;
+			foreach (var fieldId in selected)
+			{
+				var field = fields.FirstOrDefault(f => f.Id == fieldId);
+				if (field != null)
+					Add(CreateSelectedItem(field));
+			}
+			foreach (var field in fields.Where(f => !selected.Contains(f.Id)))
+				Add(CreateUnSelectedItem(field));
+		}
+
 		//
 		// プライベート関数群
 		//

@@ -158,7 +158,7 @@ namespace UiSupporting.DataGrid.Sort
 
                 // Removing from the highest index down keeps lower indexes valid; each removal
                 // above the target shifts the target up by one.
-                foreach (var index in sourceIndexes.Reverse())
+                foreach (var index in Enumerable.Reverse(sourceIndexes))
                 {
                     var src = list[index];
                     items.Add(src);

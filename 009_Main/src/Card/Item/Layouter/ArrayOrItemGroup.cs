@@ -1,6 +1,5 @@
 using JetBrains.Annotations;
 using UtilitiesLib;
-using Main.Card.Published;
 
 namespace Main.Card.Item.Layouter {
   /// <summary>

@@ -420,7 +420,7 @@ namespace Main.Card.Item.Layouter
 			[NotNull] Grid itemsGrid)
 		{
 			double max = 0;
-			foreach (ColumnDefinition columnDefinition in itemsGrid.GetLabelColumnDefinitions())
+			foreach (ColumnDefinition columnDefinition in MarginGrid.GetLabelColumnDefinitions(itemsGrid))
 			{
 				max = Math.Max(max, columnDefinition.ActualWidth);
 			}

@@ -6,7 +6,6 @@ using System.Windows.Data;
 using JetBrains.Annotations;
 using UtilitiesLib;
 using UtilitiesLib.Collections;
-using Main.Card.Published;
 
 namespace Main.Card.Item.Layouter {
   /// <summary>

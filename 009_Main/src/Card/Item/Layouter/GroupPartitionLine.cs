@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using UtilitiesLib;
-using Main.Card.Published;
+using UtilitiesLib.Collections;
 
 namespace Main.Card.Item.Layouter {
   /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Annotations;
 using UtilitiesLib;
-using Main.Card.Published;
 
 namespace Main.Card.Item.Layouter {
   /// <summary>

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using JetBrains.Annotations;
-using Main.Card.Published;
 
 namespace Main.Card.Item.Layouter {
   /// <summary>

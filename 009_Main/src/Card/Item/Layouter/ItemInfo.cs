@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Windows;
 using UtilitiesLib;
-using Main.Card.Published;
 
 namespace Main.Card.Item.Layouter {
   /// <summary>

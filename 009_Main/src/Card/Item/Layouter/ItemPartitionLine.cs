@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using UtilitiesLib;
-using Main.Card.Published;
 
 namespace Main.Card.Item.Layouter {
   /// <summary>

@@ -81,7 +81,7 @@ namespace Main.Card.ItemLayout.Modes {
 			if (headerBlock != null) {
 				// Uses the group's property when the header belongs to a group, otherwise the
 				// card's common property.
-				IItemPlacementProperty placementProperty = (headerBlock.CardItemGroup?.CardItemGroupProperty ??
+				IItemPlacementProperty placementProperty = ((IItemPlacementProperty)headerBlock.CardItemGroup?.CardItemGroupProperty ??
 				                                            ModeParam.ItemLayoutWindow.CardItemManager.CardCommonProperty);
 				if (placementProperty.IsColumnCountAuto()) {
 					MessageBox.Show("幅を個別に変更するには「配置列数」を「指定」にして下さい。");
@@ -226,7 +226,7 @@ namespace Main.Card.ItemLayout.Modes {
 			while (loop) {
 				initialColumn++;
 				double columnOffset;
-				var columnIndex = MarginGrid.GetRealColumnEnd(initialColumn);
+				var columnIndex = MarginGrid.GetRealColumnEnd(cardItem.Column(), initialColumn - cardItem.Column());
 				if (columnIndex < columnDefinitions.Count) {
 					columnOffset = columnDefinitions[columnIndex].Offset;
 				} else {
@@ -271,7 +271,7 @@ namespace Main.Card.ItemLayout.Modes {
 			while (loop) {
 				initialRow++;
 				double rowOffset;
-				var rowIndex = MarginGrid.GetRealRowEnd(initialRow);
+				var rowIndex = MarginGrid.GetRealRowEnd(cardItem.Row(), initialRow - cardItem.Row());
 				if (rowIndex < rowDefinitions.Count) {
 					rowOffset = rowDefinitions[rowIndex].Offset;
 				} else {

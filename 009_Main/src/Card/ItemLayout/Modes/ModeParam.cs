@@ -18,7 +18,7 @@ namespace Main.Card.ItemLayout.Modes {
 		/// Stays active while capture is being released, so handlers can check
 		/// IsMouseEventSuppressed and ignore the capture-loss events that the release raises.
 		/// </summary>
-		private readonly UiUtilities.NonReentrantBlock _mouseEventBlock = new UiUtilities.NonReentrantBlock();
+		private readonly UiSupporting.UiUtilities.NonReentrantBlock _mouseEventBlock = new UiSupporting.UiUtilities.NonReentrantBlock();
 		private readonly List<UIElement> _uiElementList = new List<UIElement>();
 		//------------------------------------------------------------
 		public ModeParam(Canvas operationCanvas, CardItemLayouter layouter, ItemLayoutWindow itemLayoutWindow) {

@@ -59,7 +59,7 @@ public partial class EditorColumnWidthPart: IViewNodePropertyPart, IGridColumnPr
             // that.
             InheritanceCheckBox.IsChecked = (definition is null ? property.EditorColumnWidthData : definition.EditorColumnWidthData) is null;
             // Column nodes cannot inherit, so the inheritance checkbox is hidden for them.
-            InheritancePanel.Visibility = viewNode.NodeType is CardNodeType.Column ? Visibility.Collapsed : Visibility.Visible;
+            InheritancePanel.Visibility = viewNode.NodeType is NodeType.DbCommon ? Visibility.Collapsed : Visibility.Visible;
             var data = GetEditorColumnWidthData(viewNode, definition);
             ColumnWidthTextBox.Text = GetWidthText(data.Width);
             StretchableCheckBox.IsChecked = data.CanStretch;
@@ -80,7 +80,7 @@ public partial class EditorColumnWidthPart: IViewNodePropertyPart, IGridColumnPr
     private static EditorColumnWidthData GetEditorColumnWidthData(CardViewNode viewNode, GridColumnDefinition definition)
     {
         // The last argument is true only for nodes that are not Column nodes.
-        return GridColumnDefinition.GetEditorColumnWidthData(definition, viewNode.CardItemGroup, viewNode.CardItemManager, viewNode.NodeType is not CardNodeType.Column);
+        return GridColumnDefinition.GetEditorColumnWidthData(definition, viewNode.CardItemGroup, viewNode.CardItemManager, viewNode.NodeType is not NodeType.DbCommon);
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ namespace Main.Card.ItemLayout.Properties
                     (property.LabelColumnWidthData == null);
 
                 // The common group never offers inheritance.
-                InheritancePanel.Visibility = (viewNode.NodeType == CardViewNode.CardViewNodeType.CommonGroup) ?
+                InheritancePanel.Visibility = (viewNode.NodeType == NodeType.DbCommon) ?
                     Visibility.Collapsed : Visibility.Visible;
 
                 var data = GetLabelColumnWidthData(viewNode, definition);
@@ -92,7 +92,7 @@ namespace Main.Card.ItemLayout.Properties
             // The last argument is false only for the common group node.
             return GridColumnDefinition.GetLabelColumnWidthData(definition, viewNode.CardItemGroup,
                 viewNode.CardItemManager,
-                viewNode.NodeType != CardViewNode.CardViewNodeType.CommonGroup);
+                viewNode.NodeType != NodeType.DbCommon);
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace Main.Card.ItemLayout.Properties
         InheritanceCheckBox.IsChecked = !property.LabelHorizontalAlignment.HasValue;
         // Hidden rather than collapsed keeps the column width; a card node has nothing to inherit
         // from.
-        InheritanceCheckBox.Visibility = viewNode.NodeType == DataTreeNodeType.Card ? Visibility.Hidden : Visibility.Visible;
+        InheritanceCheckBox.Visibility = viewNode.NodeType == NodeType.DbCommon ? Visibility.Hidden : Visibility.Visible;
         this.Visibility = Visibility.Visible;
       }
       else
@@ -67,7 +67,7 @@ namespace Main.Card.ItemLayout.Properties
     /// The flag asks for inheritance to be resolved for every node except the card itself.
     /// </summary>
     static ItemHorizontalAlignment GetLabelHorizontalAlignment(CardViewNode viewNode)
-      => viewNode.CardElement.GetLabelHorizontalAlignment(viewNode.CardItemManager, viewNode.NodeType != DataTreeNodeType.Card);
+      => viewNode.CardElement.GetLabelHorizontalAlignment(viewNode.CardItemManager, viewNode.NodeType != NodeType.DbCommon);
 
     public void UpdateViewNodeProperty(CardViewNode viewNode)
     {

@@ -173,12 +173,15 @@ namespace Main.Cti.Setting.Device {
 
 		void AddDeviceButtonClick(object sender, RoutedEventArgs e) {
 			var menu = new ContextMenu();
-			// Uninitialized and Other are never offered in the menu. Only concrete device types
+			// Uninitialized, Other and the kinds no manager connects (Monitoring,
+			// TapiServerExtention) are never offered in the menu. Only concrete device types
 			// can be added by hand.
 			foreach (var ctiType in SignAttribute.GetOrderdEnums<CtiType>()) {
 				switch (ctiType) {
 					case CtiType.Uninitialized:
 					case CtiType.Other:
+					case CtiType.Monitoring:
+					case CtiType.TapiServerExtention:
 						continue;
 					default:
 						menu.Items.Add(CreateCtiTypeMenu(ctiType));

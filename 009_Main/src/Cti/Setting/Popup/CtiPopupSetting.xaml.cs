@@ -141,9 +141,9 @@ namespace Main.Cti.Setting.Popup
 
 			var item = e.Cell.Record.DataItem as DisplayItem;
 			var kind = item.Kind;
-			// The history item is listed here and in CheckSetting too. It requires the search
-			// checkbox, not the history checkbox.
-			if (kind != CtiDisplayKind.SearchResult && kind != CtiDisplayKind.SearchResultDisplayField && kind != CtiDisplayKind.History) return;
+			// The operation button item is listed here and in CheckSetting too. It requires the
+			// search checkbox.
+			if (kind != CtiDisplayKind.SearchResult && kind != CtiDisplayKind.SearchResultDisplayField && kind != CtiDisplayKind.OperationButton) return;
 			// A null (indeterminate) check state counts as not off, so the warning appears only
 			// when the box is explicitly unchecked.
 			if (SearchCheckBox.IsChecked != false) return;
@@ -327,7 +327,7 @@ namespace Main.Cti.Setting.Popup
 				if (!item.IsShown) continue;
 
 				var kind = item.Kind;
-				if (kind != CtiDisplayKind.SearchResult && kind != CtiDisplayKind.SearchResultDisplayField && kind != CtiDisplayKind.History) continue;
+				if (kind != CtiDisplayKind.SearchResult && kind != CtiDisplayKind.SearchResultDisplayField && kind != CtiDisplayKind.OperationButton) continue;
 				if (!setting.UseSearch)
 				{
 					var msg = $"{NameAttribute.GetName(item.Kind)}を表示するには「{SearchCheckBox.Content}」をONにして下さい。";

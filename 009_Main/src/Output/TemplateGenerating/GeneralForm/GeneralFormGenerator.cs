@@ -251,7 +251,7 @@ namespace Main.Output.TemplateGenerating.GeneralForm
 
             // Multi-value fields repeat downward, so the height is the value count.
             int height = column.ValueInfo.MultiValueInfo?.CountMax ?? 1;
-            if (fieldItem.Field.GetActualDataType() == DataType.Text)
+            if (fieldItem.Field.GetActualDataType() == DataType.ShortText)
             {
                 // Text fields always get 3 merged rows, whatever the value count, with top aligned
                 // and wrapped text.

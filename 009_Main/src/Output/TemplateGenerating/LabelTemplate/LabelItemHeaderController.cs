@@ -7,9 +7,7 @@ using Media = System.Windows.Media;
 
 using System.Windows; 
 using System.Windows.Controls;
-using Utilities;
 
-using Utilities.Parsing;
 
 namespace Main.Output.TemplateGenerating.LabelTemplate
 {

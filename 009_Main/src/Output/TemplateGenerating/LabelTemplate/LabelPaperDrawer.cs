@@ -7,10 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Main.Setting.Kakaku.DataProcessing;
-using Main.Setting.Kakaku.SettingFileMaintenance.BusinessSetting;
-using Utilities.Misc;
-using Utilities.Parsing;
 using Application = System.Windows.Application;
 
 namespace Main.Output.TemplateGenerating.LabelTemplate

@@ -247,7 +247,7 @@ namespace Main.Output.TemplateGenerating.LabelTemplate
                         Cell sc = srcCells[srcRow + r, srcCol + c];
                         Cell dc = dstCells[dstRow + r, dstCol + c];
 
-                        Style st = sc.GetStyle();
+                        Aspose.Cells.Style st = sc.GetStyle();
                         dc.SetStyle(st);
                     }
                 }

@@ -43,7 +43,7 @@ namespace Main.Output.TemplateGenerating.LabelTemplate
         private readonly DataMatrix<LabelItemSetting> _itemMatrix = new DataMatrix<LabelItemSetting>();
 
         // 処理
-        private readonly UiUtilities.NonReentrantBlock _updateControlsBlock = new UiUtilities.NonReentrantBlock();
+        private readonly NonReentrantBlock _updateControlsBlock = new NonReentrantBlock();
         private readonly LabelItemHeaderController _labelItemHeaderController;
         private readonly CellStyleController _cellStyleController;
         private readonly LabelTemplateError _error;
@@ -372,7 +372,7 @@ namespace Main.Output.TemplateGenerating.LabelTemplate
             worksheet.ColumnsCount = columnCount;
 
             // 行列数が減っている場合はセルの罫線、左右上下分割を削除する
-            _cellStyleController.InitializeCells(worksheet, oldColumns: oldColumnsCount, oldRows: oldRowsCount, newColumns: columnCount, newRows: rowCount);
+            _cellStyleController.InitializeCells(worksheet, oldColumnCount: oldColumnsCount, oldRowCount: oldRowsCount, newColumnCount: columnCount, newRowCount: rowCount);
 
             // デスクトップのセルを更新する
             UpdateDesktopColumns();
@@ -580,7 +580,7 @@ namespace Main.Output.TemplateGenerating.LabelTemplate
             ItemSizeHeightComboEditor.SelectedValue = commonHeight.Unit;
 
             // セル情報
-            _cellStyleController.UpdateControls(selected, columns: _itemMatrix.Columns, rows: _itemMatrix.Rows);
+            _cellStyleController.UpdateControls(selected, maxColumns: _itemMatrix.Columns, maxRows: _itemMatrix.Rows);
         }
 
         /// <summary>
@@ -1002,9 +1002,8 @@ namespace Main.Output.TemplateGenerating.LabelTemplate
             CustomItemSettingWindow window = new(
                 uiGlobal: _uiGlobal,
                 mappingType: MappingType.Label,
-                itemInfo: itemSetting.CustomItemInfo,
-                layerItem: layerItem,
-                addPartConcatType: null)
+                customItemInfo: itemSetting.CustomItemInfo,
+                targetLayerItem: layerItem)
             {
                 Owner = ControlUtility.FindWindow(this),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,

@@ -192,7 +192,7 @@ namespace Main.Output.TemplateGenerating.LabelTemplate
             
             // Spacing becomes a spacer column or row, so it cannot exceed the largest column width
             // or row height the sheet allows.
-            if (LabelSpacing.Width > CellColumnWidthSetter.GetMaxWidthMm())
+            if (LabelSpacing.Width > CellColumnWidthSetter.GetMaxWidthMm(1))
                 throw Error("ラベル間隔(横)が大き過ぎます。");
 
             if (LabelSpacing.Height > CellRowHeightSetter.MaxHeightMm)

@@ -54,7 +54,7 @@ namespace Main.Parts.Filter.ComboItems
                 // Values repeated across rows collapse to one entry.
                 var valueSet = new HashSet<TValue>();
 
-                var traverseAction = field.IsMultiValue.CreateCellValueAction((object? value) => valueSet.Add((TValue)value!));
+                var traverseAction = DataUtility.CreateCellValueAction<object?>(field.IsMultiValue, value => valueSet.Add((TValue)value!));
                 TraverseAllValues(this._table, field, traverseAction);
 
                 var valueList = valueSet.ToArray();

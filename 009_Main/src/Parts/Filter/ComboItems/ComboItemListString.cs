@@ -22,7 +22,7 @@ namespace Main.Parts.Filter.ComboItems
         /// </summary>
         protected override bool CheckField(IField field)
         {
-            return field.GetActualDataType() == DataType.String;
+            return field.GetActualDataType() == DataType.ShortText;
         }
 
         protected override IDictionary<string, ComboItemString> GetNullableDictionary(IEnumerable<ComboItemString> items)

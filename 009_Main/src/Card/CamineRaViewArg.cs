@@ -1,0 +1,18 @@
+namespace Main.Card
+{
+    /// <summary>
+    /// What a layout pass of the card's record part applies: a zoom (null keeps the current one)
+    /// and whether the items are laid out for editing.
+    /// </summary>
+    internal class CamineRaViewArg
+    {
+        public int? Zoom { get; }
+        public bool EditMode { get; }
+
+        public CamineRaViewArg(int? zoom, bool editMode)
+        {
+            Zoom = zoom;
+            EditMode = editMode;
+        }
+    }
+}

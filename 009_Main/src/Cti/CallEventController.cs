@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using Cti;
+
+namespace Main.Cti
+{
+    /// <summary>
+    /// Drops the repeats of one call: a device that reports the same call again (each ring, or
+    /// after reconnecting) within DuplicateSeconds gives one pop-up.
+    /// </summary>
+    public class CallEventController
+    {
+        private const int DuplicateSeconds = 10;
+
+        private readonly Dictionary<string, DateTime> _lastEvents = new Dictionary<string, DateTime>();
+        private readonly object _lock = new object();
+
+        public bool IsAvailableEvent(string portOrHostName, TelInfo telInfo)
+        {
+            var key = string.Join("\t", portOrHostName, (int)telInfo.CtiType, telInfo.TelNo, telInfo.TelNoTo, telInfo.TelPort, telInfo.CallType);
+            var now = DateTime.Now;
+            lock (_lock)
+            {
+                if (_lastEvents.TryGetValue(key, out var last) && now - last < TimeSpan.FromSeconds(DuplicateSeconds))
+                {
+                    return false;
+                }
+                _lastEvents[key] = now;
+                return true;
+            }
+        }
+    }
+}

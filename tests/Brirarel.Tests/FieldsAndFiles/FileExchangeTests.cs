@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Brirarel.Tests.DataStructure;
+using CsvHelper;
+using DataStructure;
+using Main.FileExchange.Export;
+using Main.FileExchange.Import;
+using Main.FileExchange.TableMaking;
+using Xunit;
+
+namespace Brirarel.Tests.FieldsAndFiles
+{
+    /// <summary>Importing a delimited file into a table, exporting records and making a table from a file.</summary>
+    public class FileExchangeTests
+    {
+        private static readonly Encoding ShiftJis = Encoding.GetEncoding(932);
+
+        private static string WriteFile(TestDb t, string name, string text, Encoding encoding)
+        {
+            var path = Path.Combine(t.Dir, name);
+            File.WriteAllText(path, text, encoding);
+            return path;
+        }
+
+        [Fact]
+        public void CsvImportedIntoATableIsExportedBackTheSame()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("顧客", ("名前", DataType.ShortText, null), ("住所", DataType.ShortText, null), ("金額", DataType.Number, null));
+            const string csv = "名前,住所,金額\r\n山田,\"東京都千代田区1-1, ビル\",1200\r\n佐藤,大阪市北区,80\r\n";
+            // Shift-JIS with no mark: the encoding and the CSV format are detected from the file.
+            var path = WriteFile(t, "顧客.csv", csv, ShiftJis);
+
+            var setting = new ImportSettingModel { Path = path, TableId = table.Id };
+            var fieldNames = new[] { "名前", "住所", "金額" };
+            for (var i = 0; i < fieldNames.Length; i++) setting.Assign(i, table.FindRootField(fieldNames[i]).Id);
+            var importer = new Importer(t.Db);
+            Assert.Null(importer.Import(setting));
+            Assert.Empty(importer.GetErrorMessages());
+            t.Edit(importer.AddTo);
+
+            Assert.Equal(new object[] { "東京都千代田区1-1, ビル", "大阪市北区" }, t.Column(table, "住所"));
+            Assert.Equal(new object[] { 1200d, 80d }, t.Column(table, "金額"));
+
+            // Exported as ExportWindow.WriteDirect does: the item name line, then one line per record.
+            table = t.Db.FindTable("顧客");
+            var items = fieldNames.Select(name => new ExportFieldItem
+            {
+                Output = true, FieldId = table.FindRootField(name).Id, DbField = name, Band = table.GetRootBand(),
+            }).ToArray();
+            var model = new ExportSettingModel { CharCode = ExportCharCode.ShiftJis };
+            var exportPath = Path.Combine(t.Dir, "出力.csv");
+            using (var writer = new StreamWriter(exportPath, false, model.GetEncoding()))
+            using (var csvWriter = new CsvWriter(writer))
+            using (t.Db.BeginAccessLock())
+            {
+                csvWriter.Configuration.HasHeaderRecord = false;
+                var exporter = new Exporter(model, table, items);
+                exporter.GetLabelRecord().Write(csvWriter);
+                foreach (var record in table.GetRecords(null))
+                foreach (var row in exporter.Convert(record))
+                    row.Write(csvWriter);
+            }
+
+            Assert.Equal(csv, File.ReadAllText(exportPath, ShiftJis));
+        }
+
+        [Fact]
+        public void ImportReportsValuesThatDoNotFitTheFieldAndUpdatesByKey()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("顧客", ("名前", DataType.ShortText, null), ("金額", DataType.Number, null));
+            t.AddRecords(table, new[] { "名前", "金額" }, new object[] { "山田", 1d });
+            var path = WriteFile(t, "顧客.tsv", "山田\t1200\n田中\tたくさん\n", new UTF8Encoding(false));
+
+            var setting = new ImportSettingModel { Path = path, TableId = table.Id, FirstLineIsItemName = false };
+            setting.Assign(0, table.FindRootField("名前").Id);
+            setting.Assign(1, table.FindRootField("金額").Id);
+            setting.KeyFieldIds.Add(table.FindRootField("名前").Id);
+            var importer = new Importer(t.Db);
+            Assert.Null(importer.Import(setting));
+            t.Edit(importer.AddTo);
+
+            // The line whose key matches updates that record; the other is added, without the bad number.
+            Assert.Equal(new[] { "2行目：「たくさん」は、フィールド「金額」の値に出来ません。" }, importer.GetErrorMessages());
+            Assert.Equal(new object[] { "山田", "田中" }, t.Column(table, "名前"));
+            Assert.Equal(new object[] { 1200d, null }, t.Column(table, "金額"));
+            Assert.NotNull(new Importer(t.Db).Import(new ImportSettingModel { Path = path + ".none", TableId = table.Id }));
+        }
+
+        [Fact]
+        public void TableMadeFromAFileGuessesFieldTypesAndFormats()
+        {
+            using var t = new TestDb();
+            var path = WriteFile(t, "会員.csv",
+                "名前,郵便番号,金額,登録日,更新,備考,混在,\r\n" +
+                "山田,100-0001,\"1,200\",2024/01/15,2024/01/15 10:30,\"一行目\r\n二行目\",12,\r\n" +
+                "佐藤,530-0001,80,2024/02/01,2024/02/01 08:00:05,なし,十二,\r\n", new UTF8Encoding(true));
+
+            ITable made;
+            using (t.Db.BeginAccessLock())
+            {
+                var exchangeTable = CsvExchangeTable.Read(path, CsvExchangeTable.Format.Csv, TableFileReader.GetFileEncoding(path));
+                made = ExchangeTableMaker.CreateTable(t.Db, exchangeTable, "会員");
+                // As TableConfirmWindow does on OK, once the fields are settled.
+                ExchangeTableMaker.AddRecords(made, exchangeTable);
+            }
+            t.Edit(transaction => transaction.AddingTable(made));
+
+            var table = t.Db.FindTable("会員");
+            var fields = table.GetRootFields();
+            Assert.Equal(new[] { "名前", "郵便番号", "金額", "登録日", "更新", "備考", "混在", "フィールド8" }, fields.Select(f => f.Name));
+            Assert.Equal("ShortText/None ShortText/ZipCode Number/None DateTime/Date DateTime/DateTimeSec LongText/None ShortText/None ShortText/None",
+                string.Join(" ", fields.Select(f => $"{f.DataType}/{f.DataFormat}")));
+            Assert.Equal(table.FindRootField("名前").Id, table.Schema.CaptionFieldId);
+            Assert.Equal(new object[] { 1200d, 80d }, t.Column(table, "金額"));
+            Assert.Equal(new object[] { new DateTime(2024, 1, 15), new DateTime(2024, 2, 1) }, t.Column(table, "登録日"));
+            Assert.Equal(new object[] { "12", "十二" }, t.Column(table, "混在"));
+        }
+    }
+}
