@@ -23,7 +23,10 @@ namespace Main
 
         public static string UserDataMutexName => $"{AppInfo.CompanyName}.{AppFolderName}.UserData-mutex";
 
-        public static string CtiConnectMutexName => $"{AppInfo.CompanyName}.{AppFolderName}.CtiConnect-mutex";
+        /// <summary>
+        /// The same name in Brirarel and the CTI connector, so that they take turns connecting the same devices.
+        /// </summary>
+        public static string CtiConnectMutexName => AppInfo.CtiConnectMutexName;
 
         public static string GetProgramDataDir(string programData)
         {

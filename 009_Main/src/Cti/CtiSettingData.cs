@@ -12,6 +12,7 @@ using CommonData;
 using DataStructure;
 using DataStructure.Storing;
 using JetBrains.Annotations;
+using UiSupporting;
 using UtilitiesLib.Basic;
 using WebApiCommon.License;
 
@@ -572,13 +573,13 @@ namespace Main.Cti
         public string NormalizedDetail => NormalizeDetail(Detail);
 
         /// <summary>
-        /// ARGB of the pop-up colour.
+        /// The pop-up colour as UiExtentions.GetColorCode saves it.
         /// </summary>
         public uint PopupColorCode { get; set; }
 
         public bool SaveHistory { get; set; }
 
-        public Color PopupColor => Color.FromArgb((byte)(PopupColorCode >> 24), (byte)(PopupColorCode >> 16), (byte)(PopupColorCode >> 8), (byte)PopupColorCode);
+        public Color PopupColor => PopupColorCode.GetColor();
 
         public Brush PopupBrush => GetPopupBrush(PopupColor);
 

@@ -9,12 +9,10 @@ namespace UiSupporting.DataGrid
 {
 	/// <summary>
 	/// The zoom of a data grid: a small box beside the grid's horizontal scroll bar shows the
-	/// percentage and opens the zoom choices; the zoom scales the grid and is kept by the keeper.
+	/// percentage and opens the zoom dialog; the zoom scales the grid and is kept by the keeper.
 	/// </summary>
 	public class DataGridZoomBox : UserControl
 	{
-		private static readonly int[] ZoomChoices = { 50, 75, 90, 100, 110, 125, 150, 175, 200 };
-
 		private readonly IZoomValueKeeper _zoomValueKeeper;
 		private readonly Button _button;
 		private XamDataGrid _dataGrid;
@@ -51,27 +49,18 @@ namespace UiSupporting.DataGrid
 			ZoomChanged?.Invoke(this, EventArgs.Empty);
 		}
 
-		/// <summary>Opens the zoom choices (and, where the keeper allows, "apply to all").</summary>
+		/// <summary>
+		/// Opens the zoom dialog; the zoom follows it at once and stays on OK (for all tables too
+		/// when chosen and the keeper allows it).
+		/// </summary>
 		public void ShowZoomWindow()
 		{
-			var menu = new ContextMenu { PlacementTarget = _button };
-			if (_zoomValueKeeper?.ZoomTitle != null)
-				menu.Items.Add(new MenuItem { Header = _zoomValueKeeper.ZoomTitle, IsEnabled = false });
-			foreach (var zoom in ZoomChoices)
+			var window = new DataGridZoomWindow(Zoom, SetZoom, _zoomValueKeeper?.ZoomTitle, _zoomValueKeeper?.SupportsSetAll == true)
 			{
-				var value = zoom;
-				var item = new MenuItem { Header = value + "%", IsCheckable = true, IsChecked = value == Zoom };
-				item.Click += (_, __) => SetZoom(value);
-				menu.Items.Add(item);
-			}
-			if (_zoomValueKeeper?.SupportsSetAll == true)
-			{
-				menu.Items.Add(new Separator());
-				var all = new MenuItem { Header = "すべてのテーブルに適用" };
-				all.Click += (_, __) => _zoomValueKeeper.SetZoomAll(Zoom);
-				menu.Items.Add(all);
-			}
-			menu.IsOpen = true;
+				Owner = Window.GetWindow(_dataGrid ?? (DependencyObject)this),
+			};
+			if (window.ShowDialog() == true && window.IsAll)
+				_zoomValueKeeper?.SetZoomAll(window.Zoom);
 		}
 
 		private void ApplyZoom()

@@ -12,11 +12,8 @@ namespace Main.FileExchange.TableMaking
     /// Starts making a table (or a database) from a CSV/TSV file or an Excel file: picks the file,
     /// then opens the window that shows its contents, which leads on to TableConfirmWindow.
     /// </summary>
-    public class TableMakingController
+    public partial class TableMakingController
     {
-        private static readonly string[] CsvExtensions = { ".csv", ".tsv", ".tab", ".txt" };
-        private static readonly string[] ExcelExtensions = { ".xlsx", ".xls", ".xlsm" };
-
         private const string CsvFilter = "CSV,TSVファイル (*.txt;*.csv;*.tab;*.tsv)|*.txt;*.csv;*.tab;*.tsv|すべてのファイル (*.*)|*.*";
         private const string ExcelFilter = "Excelファイル (*.xlsx;*.xls;*.xlsm)|*.xlsx;*.xls;*.xlsm|すべてのファイル (*.*)|*.*";
 
@@ -25,27 +22,6 @@ namespace Main.FileExchange.TableMaking
         public TableMakingController(UiGlobal uiGlobal)
         {
             _uiGlobal = uiGlobal;
-        }
-
-        /// <summary>
-        /// Whether a table can be made from the file, judged by its extension.
-        /// </summary>
-        public static bool IsDbMakingFilePath(string path)
-        {
-            return IsCsvFilePath(path) || IsExcelFilePath(path);
-        }
-
-        private static bool IsCsvFilePath(string path) => HasExtension(path, CsvExtensions);
-
-        private static bool IsExcelFilePath(string path) => HasExtension(path, ExcelExtensions);
-
-        private static bool HasExtension(string path, string[] extensions)
-        {
-            if (string.IsNullOrEmpty(path))
-                return false;
-
-            var ext = Path.GetExtension(path);
-            return extensions.Any(e => string.Equals(e, ext, StringComparison.OrdinalIgnoreCase));
         }
 
         public void StartFromCsvFile(WindowTransitionStack windowTransitionStack)

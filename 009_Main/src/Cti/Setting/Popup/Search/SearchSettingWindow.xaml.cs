@@ -14,7 +14,6 @@ using UiSupporting.Converters;
 using UiSupporting.DataGrid;
 using UiSupporting.DataGrid.FieldIdSelection;
 using UiSupporting.DataGrid.Sort;
-using UiSupporting.UiExtentions;
 using UiSupporting.UiUtilities;
 using DataStructure;
 using DataStructure.Keys;
