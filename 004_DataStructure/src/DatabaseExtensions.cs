@@ -285,6 +285,17 @@ namespace DataStructure
 
 		//----------------------------------------
 
+		/// <summary>
+		/// Runs <paramref name="func"/> under the access lock and returns its result.
+		/// </summary>
+		public static T GetUsing<T>( this IDatabase db, Func<IDatabase, T> func )
+		{
+			using( db.BeginAccessLock() )
+			{
+				return func( db );
+			}
+		}
+
 		public static void CompleteLoad( this IDatabase db, bool convertCalculationFormula = false )
 		{
 			using( db.AccessLock.Lock() )

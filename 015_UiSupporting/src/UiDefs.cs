@@ -20,10 +20,13 @@ namespace UiSupporting {
 
 		public static XmlLanguage CurrentXmlLanguage => XmlLanguage.GetLanguage(CurrentUICulture.IetfLanguageTag);
 
-		/// <summary>Foreground of place-holder text in empty boxes.</summary>
-		public static readonly Brush EmptyTextBrush = CreateFrozenBrush(Colors.Gray);
+		// Kept as object so the type holds no WPF-typed field (it loads where WPF does not exist).
+		private static object _emptyTextBrush;
 
-		public static readonly Color ReadOnlyBackgroundColor = Color.FromRgb(0xF0, 0xF0, 0xF0);
+		/// <summary>Foreground of place-holder text in empty boxes.</summary>
+		public static Brush EmptyTextBrush => (Brush)(_emptyTextBrush ??= CreateFrozenBrush(Colors.Gray));
+
+		public static Color ReadOnlyBackgroundColor => Color.FromRgb(0xF0, 0xF0, 0xF0);
 
 		public static bool LengthEquals(double length1, double length2) {
 			return Math.Abs(length1 - length2) < LengthTolerance;

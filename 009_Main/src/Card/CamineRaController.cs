@@ -32,6 +32,7 @@ namespace Main.Card
         private bool _heightAdjustRequested;
         private Size _pendingRootSize = Size.Empty;
         private double _lastWindowWidth = double.NaN;
+        private bool _isSizeKnown;
 
         /// <summary>
         /// False keeps the window size as the user sets it (the layout editor).
@@ -124,6 +125,7 @@ namespace Main.Card
             var size = GetRootSize();
             if (size.Width > 0 && size.Height > 0)
             {
+                _isSizeKnown = true;
                 _layouter.Rearrange(size, _zoomHelper);
             }
         }
@@ -202,12 +204,21 @@ namespace Main.Card
             var windowWidthChanged = !double.IsNaN(_lastWindowWidth) && Math.Abs(windowWidth - _lastWindowWidth) >= 0.5;
             _lastWindowWidth = windowWidth;
 
+            // Until the first layout is done the items are laid out from scratch: Resize would
+            // skip a size equal to the one already handed over by SetRootScrollViewerSize.
+            _isSizeKnown = true;
+            if (!_layouter.IsInitialized)
+            {
+                _layouter.Rearrange(GetRootSize(), _zoomHelper);
+                return;
+            }
             _layouter.Resize(GetRootSize(), _zoomHelper, windowWidthChanged);
         }
 
         private void RootGridLayoutUpdated(object sender, EventArgs e)
         {
-            if (_isClosed || !_layouter.IsLayouting)
+            // Before the record area has a size the layouter has nothing to finish.
+            if (_isClosed || !_isSizeKnown || !_layouter.IsLayouting)
                 return;
 
             var result = _layouter.LayoutUpdated();

@@ -822,7 +822,7 @@ namespace Main.Card
       /// <summary>
       /// テーブルが更新された場合のViewTableのイベントハンドラ
       /// </summary>
-      private void ViewTableRefreshed(object sender, RefreshEventArgs e)
+      private void ViewTableRefreshed(object sender, UiSupporting.DataGrid.RefreshEventArgs e)
       {
          using (Db.BeginAccessLock())
          {
@@ -886,9 +886,9 @@ namespace Main.Card
       private void ViewTableContextMenuCreated(object sender, ContextMenuCreatedEventArgs e)
       {
          var menu = e.ContextMenu;
-         // Only the ExceptRow menu type is supported, and it is placed to the right of the focused
+         // Only the cell menu type is supported, and it is placed to the right of the focused
          // element.
-         if (e.Type == ContextMenuCreatedEventArgs.ActionType.ExceptRow)
+         if (e.Type == ContextMenuCreatedEventArgs.ActionType.Cell)
          {
             var target = Keyboard.FocusedElement as UIElement;
             if (target == null)
@@ -2435,7 +2435,7 @@ namespace Main.Card
 
       private IEnumerable<T> GetSubPanes<T>()
       {
-         foreach (var pane in DockManager.GetContentPanes())
+         foreach (var pane in ContentManger.GetContentPanes(DockManager))
          {
             var paneContent = pane.Content;
             if (paneContent is T result1)
@@ -2461,7 +2461,7 @@ namespace Main.Card
       {
          var actionList = new List<Action>();
 
-         foreach (var pane in dockManager.GetContentPanes())
+         foreach (var pane in ContentManger.GetContentPanes(dockManager))
          {
             if (pane.PaneLocation == PaneLocation.Floating)
             {
@@ -2547,7 +2547,7 @@ namespace Main.Card
          var topMenuItem = MenuData.MenuBranch(text);
          var hasChild = false;
 
-         foreach (var pane in DockManager.GetContentPanes())
+         foreach (var pane in ContentManger.GetContentPanes(DockManager))
          {
             var childMenuItem = MenuData.MenuLeaf($"{pane.Header}",
                                                   () => SwitchTabVisible(pane),
@@ -2572,7 +2572,7 @@ namespace Main.Card
          var topMenuItem = MenuData.MenuBranch(text);
          var hasChild = false;
 
-         foreach (var pane in DockManager.GetContentPanes())
+         foreach (var pane in ContentManger.GetContentPanes(DockManager))
          {
             // Hidden panes appear as disabled entries.
             var childMenuItem = pane.IsVisible ? CreateShownFieldsMenu(pane.Content) : new MenuItem() { IsEnabled = false };
@@ -2617,7 +2617,7 @@ namespace Main.Card
          var topMenuItem = MenuData.MenuBranch(text);
          var hasChild = false;
 
-         foreach (var pane in DockManager.GetContentPanes())
+         foreach (var pane in ContentManger.GetContentPanes(DockManager))
          {
             var tabName = $"{pane.Header}";
             var childMenuItem = MenuData.MenuLeaf(tabName, () => ManageFieldWidth(pane.Content, tabName));
@@ -2683,7 +2683,7 @@ namespace Main.Card
          var topMenuItem = MenuData.MenuBranch(text);
          var hasChild = false;
 
-         foreach (var pane in DockManager.GetContentPanes())
+         foreach (var pane in ContentManger.GetContentPanes(DockManager))
          {
             if (!(pane.Content is ICardRecordsPane cardRecordsPane))
                continue;

@@ -100,7 +100,7 @@ namespace Main.Data
         public bool Delete(string path, bool localDataOnly, bool ignoreLock)
         {
             var shareInfo = ShareDbInfo.ParseStartUpFilePath(path);
-            if (!ignoreLock && shareInfo == null && !DataFileLock.Check(path))
+            if (!ignoreLock && !DataFileLock.Check(path))
             {
                 InvokeErrorOccurred("データベースは使用中のため、削除出来ません。\n" + path);
                 return false;

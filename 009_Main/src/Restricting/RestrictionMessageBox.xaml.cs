@@ -97,7 +97,7 @@ namespace Main.Restricting
             if(e.Key == Key.C && Keyboard.Modifiers == ModifierKeys.Control)
             {
                 var infoText = this.UpgradeHelpLink.Visibility == Visibility.Visible ? this.UpgradeHelpLink.Text : null;
-                _uiGlobal.SetClipboardForMessageDialog(Title, this.MessageTextBlock.Text, infoText);
+                _uiGlobal.SetClipboardForMessageDialog(Title, this.MessageTextBlock.Text, infoText, this.OkButton.Content?.ToString());
             }
         }
     }

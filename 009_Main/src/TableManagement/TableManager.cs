@@ -35,7 +35,7 @@ namespace Main.TableManagement
                 return;
             }
 
-            _managementWindow = new TableManagementWindow(_uiGlobal, this) {Owner = _uiGlobal.MainWindow};
+            _managementWindow = new TableManagementWindow(_uiGlobal, this) {Owner = _uiGlobal.MainWindow as Window};
             _managementWindow.Closed += (a, b) => _managementWindow = null;
             _managementWindow.Show();
         }
@@ -94,7 +94,7 @@ namespace Main.TableManagement
             if (table == null)
                 return null;
 
-            window = new FieldDefinitionWindow(_uiGlobal, table) {Owner = _uiGlobal.MainWindow};
+            window = new FieldDefinitionWindow(_uiGlobal, table) {Owner = _uiGlobal.MainWindow as Window};
             window.Closed += (a, b) => FieldDefinitionWindowRemoved(window);
             FieldDefinitionWindowAdded(window);
             window.Show();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using CommonData;
@@ -41,10 +42,18 @@ namespace UiSupporting.ComboEditor {
 		/// The item of the combo editor's items whose value equals value, or null.
 		/// </summary>
 		public static object FindItem(XamComboEditor comboEditor, object value) {
-			if (value == null) {
+			return FindItem(comboEditor.Items, value);
+		}
+
+		public static object FindItem(Infragistics.Controls.Editors.XamComboEditor comboEditor, object value) {
+			return FindItem(comboEditor.ItemsSource, value);
+		}
+
+		private static object FindItem(IEnumerable items, object value) {
+			if (value == null || items == null) {
 				return null;
 			}
-			return comboEditor.Items.Cast<object>()
+			return items.Cast<object>()
 				.FirstOrDefault(item => item is ComboEditorItem<T> comboItem && Equals(comboItem.Value, value));
 		}
 	}

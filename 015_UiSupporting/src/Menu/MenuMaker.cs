@@ -41,6 +41,11 @@ namespace UiSupporting.Menu {
 			return item;
 		}
 
+		/// <summary>A context menu of the items (nulls are skipped).</summary>
+		public static ContextMenu ContextMenu(this MenuItem[] items) {
+			return ContextMenu((object[])items);
+		}
+
 		public static ContextMenu ContextMenu(params object[] items) {
 			var menu = new ContextMenu();
 			AddItems(menu, items);

@@ -58,6 +58,26 @@ namespace Brirarel.Tests.DataStructure
             Assert.Equal(new object[] { null, 5d }, t.Column(table, "金額"));
         }
 
+        public class StoredSetting
+        {
+            public string Name { get; set; }
+            public int[] Widths { get; set; }
+        }
+
+        [Fact]
+        public void SettingsStoredInTheDataStoreSurviveReopen()
+        {
+            using var t = new TestDb();
+
+            // As MainContainerContent saves the layouts and filters of a database.
+            t.Db.GetDataStore().SetContent("main", 10, new StoredSetting { Name = "一覧", Widths = new[] { 80, 120 } });
+            t.Reopen();
+
+            var setting = t.Db.GetDataStore().GetContent<StoredSetting>("main", 10);
+            Assert.Equal("一覧", setting.Name);
+            Assert.Equal(new[] { 80, 120 }, setting.Widths);
+        }
+
         [Fact]
         public void CalculationFieldComputesFromItsFormula()
         {

@@ -91,6 +91,55 @@ namespace Brirarel.Tests.FieldsAndFiles
         }
 
         [Fact]
+        public void ExportGivesOneLinePerChildRecordAndSpreadsMultiValues()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("注文", (tbl, fields) =>
+                {
+                    fields[1].IsMultiValue = true;
+                    TestDb.AddBand(tbl, "明細", ("品名", DataType.ShortText, null));
+                },
+                ("名前", DataType.ShortText, null), ("タグ", DataType.ShortText, null));
+            t.Edit(transaction =>
+            {
+                var band = table.FindBand("明細");
+                foreach (var (name, tags, items) in new[] { ("山田", new[] { "a", "b", "c" }, new[] { "机", "椅子" }), ("佐藤", new[] { "d" }, new string[0]) })
+                {
+                    var record = table.CreateRecord();
+                    transaction.AddingRecord(table.Id, record);
+                    record.AddValueAuto(table.FindRootField("名前"), name);
+                    foreach (var tag in tags) record.AddValueAuto(table.FindRootField("タグ"), tag);
+                    foreach (var item in items)
+                    {
+                        var row = band.CreateRecord();
+                        record.GetChildTable(band.Id).AddRecord(row, true);
+                        row.AddValueAuto(band.FindField("品名"), item);
+                    }
+                }
+            });
+
+            table = t.Db.FindTable("注文");
+            var childBand = table.FindBand("明細");
+            var items = new[]
+            {
+                new ExportFieldItem { Output = true, FieldId = table.FindRootField("名前").Id, DbField = "名前", Band = table.GetRootBand() },
+                // All the values of a multi-value field: as many columns as the record with the most.
+                new ExportFieldItem { Output = true, FieldId = table.FindRootField("タグ").Id, DbField = "タグ", Band = table.GetRootBand(), IsMultiValue = true, MultiValueCount = -1 },
+                new ExportFieldItem { Output = true, FieldId = childBand.FindField("品名").Id, DbField = "明細/品名", Band = childBand },
+            };
+            using (t.Db.BeginAccessLock())
+            {
+                var exporter = new Exporter(new ExportSettingModel(), table, items);
+                using (exporter.MultiValueOutputCountCalcurating())
+                    foreach (var record in table.GetRecords(null)) exporter.CalcurateMultiValueOutputCount(record);
+                var lines = new[] { exporter.GetLabelRecord() }.Concat(table.GetRecords(null).SelectMany(exporter.Convert))
+                    .Select(row => string.Join(",", Enumerable.Range(0, row.ItemCount).Select(i => row[i])));
+
+                Assert.Equal(new[] { "名前,タグ(1),タグ(2),タグ(3),明細/品名", "山田,a,b,c,机", "山田,a,b,c,椅子", "佐藤,d,,," }, lines);
+            }
+        }
+
+        [Fact]
         public void TableMadeFromAFileGuessesFieldTypesAndFormats()
         {
             using var t = new TestDb();

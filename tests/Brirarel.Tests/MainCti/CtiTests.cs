@@ -122,5 +122,23 @@ namespace Brirarel.Tests.MainCti
             Assert.Same(ownDevices, updated.Devices);
             Assert.True(updated.AutoConnect);
         }
+
+        [Fact]
+        public void SavedSettingLoadsBackFromTheDataStore()
+        {
+            using var t = new TestDb();
+            t.AddTable("顧客", ("名前", DataType.ShortText, null), ("電話番号", DataType.ShortText, null));
+            var setting = SearchSetting(t, t.Db.FindTable("顧客"));
+            setting.AutoConnect = true;
+            setting.Devices = new[] { new DeviceSetting { ComInfo = new global::Cti.Com.ComInfo { CtiType = CtiType.AlohaND5, PortName = "COM3" } } };
+
+            // As CtiManager.SaveSetting and the next start's LoadCtiSettingData do.
+            setting.Save(t.Db.GetDataStore());
+            var loaded = CtiSettingData.Load(t.Db.GetDataStore(), t.Db);
+
+            Assert.True(loaded.AutoConnect);
+            Assert.Equal("COM3", Assert.Single(loaded.Devices).ComInfo.PortName);
+            Assert.Equal(setting.Popup.Search[0].SearchFieldId, Assert.Single(loaded.Popup.GetValidSearchSettings()).SearchFieldId);
+        }
     }
 }

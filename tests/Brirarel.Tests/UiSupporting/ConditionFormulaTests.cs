@@ -67,6 +67,22 @@ namespace Brirarel.Tests.UiSupporting
         }
 
         [Fact]
+        public void SimpleConditionIsShownInWords()
+        {
+            using var t = new TestDb();
+            var table = Items(t);
+            var band = table.GetRootBand();
+            string Text(SimpleConditionCompareType type, object value) =>
+                new ConditionBundle(t.Db, null, new SimpleCondition { FieldId = table.FindRootField("名前").Id, CompareType = type, Value = value }, band)
+                    .GetDisplayText(band);
+
+            Assert.Equal("名前が「ab」で始まる", Text(SimpleConditionCompareType.StartsWith, "ab"));
+            Assert.Equal("名前が空白と一致", Text(SimpleConditionCompareType.Equals, null));
+            // No formula can be made for an empty value with other comparisons, so nothing is shown.
+            Assert.Null(Text(SimpleConditionCompareType.Contains, null));
+        }
+
+        [Fact]
         public void DateOnlyFieldComparesByDay()
         {
             using var t = new TestDb();

@@ -1,3 +1,4 @@
+using System.Linq;
 using Main.Card.Item;
 using Main.Card.Item.Layouter;
 

@@ -91,7 +91,7 @@ namespace Main.Card.LayoutManagement
         {
             // Batches notifications so the bound list sees a single reset instead of one event per
             // Clear or Add.
-            using (this.Begin())
+            using (UiSupporting.UiUtilities.ControlUtility.BeginUpdate(this))
             {
                 // Rows are reused only when the same table is shown again, so existing bindings
                 // and selection survive a refresh; switching tables builds every row anew.

@@ -85,7 +85,7 @@ namespace Main.Card.LayoutManagement
         private static string GetPanesInfo(CardWindow cardWindow, List<string> panesList, List<string> hiddenPanesList)
         {
             string selectedPane = null;
-            foreach (var pane in cardWindow.DockManager.GetContentPanes())
+            foreach (var pane in ContentManger.GetContentPanes(cardWindow.DockManager))
             {
                 var name = pane.Name;
                 if (name != null)
@@ -374,7 +374,10 @@ namespace Main.Card.LayoutManagement
             var array = splitPane.Panes.ToArray();
             splitPane.Panes.Clear();
             var subSplitPane = new SplitPane();
-            subSplitPane.Panes.AddRange(array);
+            foreach (var pane in array)
+            {
+                subSplitPane.Panes.Add(pane);
+            }
             XamDockManager.SetInitialLocation(subSplitPane, location);
             return subSplitPane;
         }

@@ -70,7 +70,7 @@ namespace Main.Cti.DestGroup
             }
 
             this.ErrorPane.IsShown = false;
-            this.DataGrid.SetupDataGrid(DataGridSettingMode.RowMove);
+            this.DataGrid.SetupDataGrid(DataGridSettingMode.Change);
             this.SetupFieldsLayout(this.DataGrid.FieldLayouts);
             this.DataGrid.FieldLayoutSettings.RecordSelectorLocation = RecordSelectorLocation.None; // レコードセレクタ
             this.DataGrid.AutoFit = true;

@@ -90,7 +90,7 @@ namespace Main.Cti.DestGroup
                                "\n" +
                                "着信グループの例：東京本店、大阪支店、注文用番号、採用用番号など";
       AboutHelpLink.SetHelp(aboutText);
-      ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.MultiSelect);
+      ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.Select);
       // ReSharper disable once ObjectCreationAsStatement
       new SortHelper(DataGrid, true, true, false, null, false);
       // SetupFieldsLayout returns how much width the hidden columns would have taken. For example,

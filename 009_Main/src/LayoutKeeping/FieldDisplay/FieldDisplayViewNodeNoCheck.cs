@@ -1,5 +1,4 @@
 using DataStructure;
-using Table = DataStructure.Table;
 
 namespace Main.LayoutKeeping.FieldDisplay
 {

@@ -676,7 +676,7 @@ namespace Main.MainPanes.RecordList {
 
 		private System.Collections.Generic.IList<DataStructure.IRootRecord> GetSelectedRecords() {
 			return GetRootRecords(
-				_controller.Helper.GetSelectedRecords(includeUnselectedRows: false)
+				_controller.Helper.GetSelectedRecords(false, false)
 			);
 		}
 
@@ -723,7 +723,7 @@ namespace Main.MainPanes.RecordList {
 				var viewTable =
 						new ViewTable(_uiGlobal, _table, schemaSetting, dataGrid, false);
 				var viewRecordId = _controller.GetViewOrderedRecordIds();
-				viewTable.UpdateRecords(viewRecordId);
+				viewTable.UpdateRecords(viewRecordId, Db.Age);
 
 				var fieldManager = new DataGridFieldManager(_uiGlobal.ValueListItemsManager);
 				fieldManager.SetColumns(dataGrid.FieldLayouts, viewTable);
@@ -876,7 +876,7 @@ namespace Main.MainPanes.RecordList {
 		#region ツールボタン処理
 
 		public void DuplicateRecords(string caption) {
-			ViewRootRecord[] viewRootRecords = _controller.Helper.GetSelectedRecords(includeUnselectedRows: false);
+			ViewRootRecord[] viewRootRecords = _controller.Helper.GetSelectedRecords(false, false);
 			// An empty selection shows a message and opens no cards.
 			if (viewRootRecords.Length == 0) {
 				_uiGlobal.ShowMessage("複製するレコードを選択して下さい。", caption);

@@ -229,7 +229,7 @@ namespace UiSupporting.DataGrid.FieldIdSelection
 			// the grid sees one complete list.
 			ListDataGrid.DataSource = null;
 
-			using (ControlUtility.BeginUpdate(_viewList))
+			using (_viewList.Begin())
 			{
 				_viewList.ResetItems(table, selectedFieldIds);
 			}

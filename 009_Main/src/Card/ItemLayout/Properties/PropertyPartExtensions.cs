@@ -22,7 +22,7 @@ namespace Main.Card.ItemLayout.Properties
     /// <summary>
     /// Items run from start upward, one per number: start 1 and count 3 give "1", "2", "3".
     /// </summary>
-    public static void SetupIntEditComboEditor(XamComboEditorTextBox comboEditor, int start, int count)
+    public static void SetupIntEditComboEditor(this XamComboEditorTextBox comboEditor, int start, int count)
     {
       SetupEditComboEditor(comboEditor);
       comboEditor.ItemsSource = GetCountItems(start, count);

@@ -51,7 +51,7 @@ namespace Main.Cti.Setting.Popup
 
 
 			// 項目
-			ControlUtility.SetupDataGrid(DisplayItemGrid, DataGridSettingMode.Disable);
+			ControlUtility.SetupDataGrid(DisplayItemGrid, DataGridSettingMode.View);
 			SetupLayout(DisplayItemGrid.FieldLayouts);
 
 

@@ -11,6 +11,7 @@ using Infragistics.Collections;
 using Infragistics.Controls.Editors;
 using UiSupporting;
 using UiSupporting.ComboEditor;
+using UiSupporting.UiUtilities;
 
 namespace Main.Cti.Setting.Popup.History
 {
@@ -206,7 +207,7 @@ namespace Main.Cti.Setting.Popup.History
 
         private void UpdateComboItems()
         {
-            using (_historyTableItems.Begin())
+            using (ControlUtility.BeginUpdate(_historyTableItems))
             {
                 // Existing items are kept by table id so the selected object stays in the list
                 // after a rebuild; a duplicate id would throw here.
@@ -275,19 +276,19 @@ namespace Main.Cti.Setting.Popup.History
         {
             // Callers hold the database lock around this.
             var table = Db.GetTable(HistoryTableId);
-            using (_dateTimeFieldItems.Begin())
+            using (ControlUtility.BeginUpdate(_dateTimeFieldItems))
             {
                 UpdateFieldItems(_dateTimeFieldItems,
                     table.GetRootFields().Where(IsDateTime), renew);
             }
 
-            using (_telFieldItems.Begin())
+            using (ControlUtility.BeginUpdate(_telFieldItems))
             {
                 UpdateFieldItems(_telFieldItems,
                     table.GetRootFields().Where(CanBeTelHistory), renew);
             }
 
-            using (_destGroupFieldItems.Begin())
+            using (ControlUtility.BeginUpdate(_destGroupFieldItems))
             {
                 UpdateFieldItems(_destGroupFieldItems,
                     table.GetRootFields().Where(CanBeDestGroupInput), renew, hasEmpty: true);

@@ -120,7 +120,7 @@ namespace Main.Cti.Setting.Popup.Search
 			var childFieldIdConverter = new FieldIdDisplayConverter(Db, GetTableIdByChild);
 
 			// DataGrid 初期化
-			ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.SkipControl);
+			ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.Base);
 			DataGrid.FieldLayoutSettings.ExpansionIndicatorDisplayMode = ExpansionIndicatorDisplayMode.CheckOnExpand;
 			DataGrid.FieldSettings.DataItemUpdateTrigger = DataItemUpdateTrigger.OnCellValueChange;
 			new SortHelper(DataGrid, true, true);
@@ -331,7 +331,7 @@ namespace Main.Cti.Setting.Popup.Search
 			}
 
 			// 反映する
-			using (_searchTableItems.Begin())
+			using (ControlUtility.BeginUpdate(_searchTableItems))
 			{
 				_searchTableItems.ReInitialize(order);
 			}
@@ -394,7 +394,7 @@ namespace Main.Cti.Setting.Popup.Search
 			}
 
 			// 全て反映する
-			using (parent.ChildItems.Begin())
+			using (ControlUtility.BeginUpdate(parent.ChildItems))
 			{
 				parent.ChildItems.ReInitialize(order);
 			}
