@@ -391,6 +391,7 @@ namespace Infragistics.Windows.DataPresenter
     public class DataRecordPresenter : RecordPresenter
     {
         public RecordManager GetRecordManager() => Record?.RecordManager;
+        public bool IsHeaderRecord => false;
     }
 
     public class RecordSelector : Control { }

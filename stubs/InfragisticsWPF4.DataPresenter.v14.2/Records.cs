@@ -160,6 +160,8 @@ namespace Infragistics.Windows.DataPresenter
 
         public object DataItem { get; internal set; }
         public bool IsAddRecord { get; internal set; }
+        /// <summary>Drops a value kept for the cell, so it is read from the data item again.</summary>
+        public void RefreshCellValue(Field field) => UnboundValues.Remove(field);
         public override bool IsDataRecord => true;
         public override bool IsSpecialRecord => IsAddRecord;
         public bool IsFilteredOut => FieldLayout?.RecordFilters.Any(f => !f.Conditions.IsMatch((f.Field ?? FieldLayout.Fields[f.FieldName])?.GetValue(DataItem))) == true;

@@ -115,6 +115,7 @@ namespace Infragistics.Windows.DataPresenter
         public double LabelMaxWidth { get; set; } = double.NaN;
         public double LabelMinWidth { get; set; } = double.NaN;
         public Style LabelPresenterStyle { get; set; }
+        public System.Collections.IComparer SortComparer { get; set; }
     }
 
     public class FieldLayoutSettings : DependencyObject
@@ -292,7 +293,10 @@ namespace Infragistics.Windows.DataPresenter
         public ListSortDirection Direction { get; set; }
     }
 
-    public class FieldSortDescriptionCollection : ObservableCollection<FieldSortDescription> { }
+    public class FieldSortDescriptionCollection : ObservableCollection<FieldSortDescription>
+    {
+        public int IndexOf(Field field) => this.ToList().FindIndex(d => d.Field == field || (d.Field == null && d.FieldName == field?.Name));
+    }
 
     public class RecordFilter
     {

@@ -20,7 +20,7 @@ namespace Infragistics.Windows.Reporting
     {
         public HorizontalPaginationMode HorizontalPaginationMode { get; set; }
         public Thickness Margin { get; set; }
-        public string PageRange { get; set; }
+        public System.Windows.Controls.PageRange PageRange { get; set; }
         public PrintQueue PrintQueue { get; set; }
         public RepeatType RepeatType { get; set; }
     }

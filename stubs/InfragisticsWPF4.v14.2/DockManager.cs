@@ -117,7 +117,7 @@ namespace Infragistics.Windows.DockManager
         public ContentPane Pane { get; set; }
     }
 
-    public class PaneToolWindow : ContentControl { }
+    public class PaneToolWindow : ContentControl { public SplitPane Pane => Content as SplitPane; }
 
     public class DocumentContentHost : Control
     {

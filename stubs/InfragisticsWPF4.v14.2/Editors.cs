@@ -16,6 +16,7 @@ namespace Infragistics.Windows.Editors
     {
         int SelectionStart { get; set; }
         int SelectionLength { get; set; }
+        int TextLength { get; }
         void SelectAll();
     }
 
@@ -164,6 +165,7 @@ namespace Infragistics.Windows.Editors
 
     public abstract class TextEditorBase : ValueEditor, ISupportsSelectableText
     {
+        public int TextLength => Text?.Length ?? 0;
         public static readonly DependencyProperty DisplayTextProperty = DependencyProperty.Register(nameof(DisplayText), typeof(string), typeof(TextEditorBase));
         public string DisplayText { get => (string)GetValue(DisplayTextProperty); protected set => SetValue(DisplayTextProperty, value); }
 

@@ -266,10 +266,10 @@ namespace Infragistics.Controls.Menus
             set => ActiveNode = AllNodes().FirstOrDefault(n => Equals(n.Data, value));
         }
 
-        public IEnumerable<XamDataTreeNode> GetNodesFromItems(IEnumerable items, bool searchAllNodes)
+        public XamDataTreeNode[] GetNodesFromItems(IEnumerable items, bool searchAllNodes)
         {
             var wanted = items.Cast<object>().ToList();
-            return (searchAllNodes ? AllNodes() : Nodes).Where(n => wanted.Contains(n.Data)).ToList();
+            return (searchAllNodes ? AllNodes() : Nodes).Where(n => wanted.Contains(n.Data)).ToArray();
         }
 
         public XamDataTreeNode FindNode<T>(Func<T, bool> match, bool searchAllNodes)

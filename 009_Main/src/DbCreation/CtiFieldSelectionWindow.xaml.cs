@@ -97,7 +97,7 @@ namespace Main.DbCreation
 			{
 				SearchTable = _table,
 				SearchFieldId = searchFieldId,
-				DisplayFieldIds = GetFieldIds( DisplayFieldsComboEditor.SelectedValues )
+				DisplayFieldIds = GetFieldIds( DisplayFieldsComboEditor.SelectedValues?.Cast<object>().ToArray() )
 			};
 
 			Close();

@@ -221,10 +221,9 @@ namespace Main.DbShare
             var fieldLayout = new FieldLayout();
             var fields = fieldLayout.Fields;
             fields.Add(CreateField(nameof(ShareDbInfoViewRecord.Name)));
-            fields.Add(CreateField(nameof(ShareDbInfoViewRecord.RecordCountString), autoWidth: true).Set(c =>
-            {
-                c.HorizontalContentAlignment = HorizontalAlignment.Right;
-            }));
+            var countField = CreateField(nameof(ShareDbInfoViewRecord.RecordCountString), autoWidth: true);
+            countField.HorizontalContentAlignment = HorizontalAlignment.Right;
+            fields.Add(countField);
 
             fieldLayouts.Add(fieldLayout);
         }

@@ -9,6 +9,7 @@ using DataStructure.Calculation;
 using Main.FieldDefinition.AutoInput;
 using Main.FieldDefinition.Calculation;
 using Main.FieldDefinition.TableLink;
+using UtilitiesLib.Basic;
 using ExpressionType = DataStructure.Calculation.ExpressionType;
 
 namespace Main.FieldDefinition
@@ -355,8 +356,7 @@ namespace Main.FieldDefinition
         /// </summary>
         public static string GetPropertyName<T>(Expression<Func<DefViewField, T>> e)
         {
-            var body = e.Body is UnaryExpression unary ? unary.Operand : e.Body;
-            return ((MemberExpression)body).Member.Name;
+            return ObjectUtility.GetMemberName(e);
         }
 
         /// <summary>
@@ -372,9 +372,7 @@ namespace Main.FieldDefinition
         /// </summary>
         private static string GetDisplayName(Property property)
         {
-            var info = typeof(DefViewField).GetProperty(property.ToString());
-            var attribute = (DisplayNameAttribute)Attribute.GetCustomAttribute(info, typeof(DisplayNameAttribute));
-            return attribute?.DisplayName ?? property.ToString();
+            return ObjectUtility.GetDisplayName(typeof(DefViewField).GetProperty(property.ToString()));
         }
 
         #endregion

@@ -41,7 +41,7 @@ namespace Main.FileExchange
 			if ( GetTableCount() == 0 )
 			{
 				_uiGlobal.ShowMessage( "インポート先のテーブルがありません。\nまず、テーブルを作成して下さい。" );
-				TableManager.NewTable( _uiGlobal.MainWindow );
+				TableManager.NewTable( _uiGlobal.GetWindow() );
 				return;
 			}
 

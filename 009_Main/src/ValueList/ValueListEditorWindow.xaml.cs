@@ -262,7 +262,7 @@ public partial class ValueListEditorWindow : Window
     }
 
     private void ShowErrorMessage(EditingResult result) =>
-        _uiGlobal.ShowError(result, Title, ownerWin: this);
+        _uiGlobal.ShowError(result, Title, owner: this);
 
     [SuppressMessage("Style", "VSTHRD100:非同期メソッドのシグネチャで async void メソッドを避ける")]
     private async void OkProcess()
@@ -292,7 +292,7 @@ public partial class ValueListEditorWindow : Window
             if (age < 0)
             {
                 var result = EditingResult.CommitError(transaction);
-                _uiGlobal.ShowError(result, ownerWin: this);
+                _uiGlobal.ShowError(result, owner: this);
                 return;
             }
 

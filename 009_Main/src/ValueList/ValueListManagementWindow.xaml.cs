@@ -233,7 +233,7 @@ public partial class ValueListManagementWindow : Window
     }
 
     private void ShowErrorMessage(EditingResult result) =>
-        _uiGlobal.ShowError(result, Title, ownerWin: this);
+        _uiGlobal.ShowError(result, Title, owner: this);
 
     /// <summary>
     /// Adds the active record to the selection, so a row that is only focused still counts as

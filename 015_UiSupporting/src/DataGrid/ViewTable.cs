@@ -321,7 +321,7 @@ namespace UiSupporting.DataGrid {
         // ----------------------------------------------------------------------
         // 初期化
 
-        public ViewTable(UiGlobal uiGlobal, ITable table, SchemaSetting setting, DataPresenterBase dataPresenter, bool autoCommit = false,
+        public ViewTable(UiGlobal uiGlobal, ITable table, SchemaSetting setting, DataPresenterBase dataPresenter = null, bool autoCommit = false,
                 AggregateManager aggregateManager = null, DataGridRefresher refresher = null, DataGridUsageInfoManager usageInfoManager = null, 
                 bool isViewMode = false, Action<EditingResult> failingAction = null) {
             _uiGlobal = uiGlobal;
@@ -488,7 +488,7 @@ namespace UiSupporting.DataGrid {
         // ----------------------------------------------------------------------
         // 内部API
 
-        public void UpdateRecords(IList<RecordId> recordIds, long lastAge, XamDataGrid filterdDataGrid = null) {
+        public void UpdateRecords(IList<RecordId> recordIds, long lastAge = long.MaxValue, XamDataGrid filterdDataGrid = null) {
             _recordIdList.Clear();
             // Ids whose deletion is not yet committed stay out of the list even when the data
             // source still returns them. Without this, deleted rows would reappear before the

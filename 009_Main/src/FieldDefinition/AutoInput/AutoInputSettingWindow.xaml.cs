@@ -250,7 +250,7 @@ namespace Main.FieldDefinition.AutoInput
 			var currentRecordId = InitComboEditor.SelectedValue as RecordId? ?? RecordId.Empty;
 
 			var currentRecordIds = currentRecordId.IsEmpty ? null : new[] { currentRecordId };
-			await recordSelectionWindow.ShowPopup(InitComboEditor, currentRecordIds);
+			await recordSelectionWindow.ShowPopup(InitComboEditor, currentRecordIds, false);
 		}
 
 		private bool HasLinkRecord()

@@ -947,8 +947,8 @@ namespace Main.Parts.Filter
             {
                 // This runs inside its own change scope, so the removals and the notification form
                 // one change.
-                ConditionPanel.Children.RemoveItems<ConditionPane>();
-                ChildGroupPanel.Children.RemoveItems<ConditionGroupPane>();
+                ObjectUtility.RemoveItems<ConditionPane>(ConditionPanel.Children);
+                ObjectUtility.RemoveItems<ConditionGroupPane>(ChildGroupPanel.Children);
                 _sharedContext.NotifyConditionChanged(this);
             }
         }

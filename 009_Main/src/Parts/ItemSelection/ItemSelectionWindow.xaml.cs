@@ -319,7 +319,7 @@ namespace Main.Parts.ItemSelection
                 do
                 {
                     _retrySetWindowLocation = false;
-                    ControlUtility.SetWindowLocation(this, TargetElement, verticalMovable : verticalMovable, useWindowSize : true);
+                    ControlUtility.SetWindowLocation(this, TargetElement, leftOnly: !verticalMovable);
                 } while (_retrySetWindowLocation);
             }
         }

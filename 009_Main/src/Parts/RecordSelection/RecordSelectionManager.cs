@@ -133,7 +133,7 @@ namespace Main.Parts.RecordSelection
 				// Walks the open stack from the top down and hides popups only on pickers stacked
 				// above the destination; if the destination is not in the stack, every open
 				// picker's popup is hidden.
-				foreach (var window in _windowList.ToArray().Reverse())
+				foreach (var window in Enumerable.Reverse(_windowList.ToArray()))
 				{
 					if (object.Equals(window,destWindow))
 					{
