@@ -38,8 +38,9 @@ namespace DataStructure.Calculation
 			return new ComparingOperator
 			{
 				RunFunc = GetComparingRunFunc(opName, isStringCompare),
-				LeftFunc = left.GetCalcFunc(cellType),
-				RightFunc = right.GetCalcFunc(cellType)
+				// A record is compared by its id, which its Number gives, so it is taken as it is.
+				LeftFunc = left.GetCalcFunc(left.CalcType == CalcValueType.Record ? null : cellType),
+				RightFunc = right.GetCalcFunc(right.CalcType == CalcValueType.Record ? null : cellType)
 			};
 		}
 

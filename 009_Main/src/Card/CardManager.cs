@@ -53,10 +53,12 @@ namespace Main.Card
 		/// </summary>
 		/// <param name="layoutIndexRequest">レイアウトインデックス指定（nullならユーザ設定による）</param>
 		public ICard? Open(
-					ITable table, RecordId recordId, Action<ICard>? initializeAction = null,
+					ITable table, RecordId? recordIdRequest, Action<ICard>? initializeAction = null,
 					FieldId? fieldId = null, IRootRecord? contentRecord = null,
 					ICardBinder? binder = null, int? layoutIndexRequest = null)
 		{
+			// No record id means a new record.
+			var recordId = recordIdRequest ?? RecordId.Empty;
 			if(!DbPermissions.IsTableVisible(table.Id, DataStructure.Permissions.RecordDisplayFormat.Card)) {
 				_uiGlobal.ShowNotPermittedMessage(OpeningCaption);
 				return null;

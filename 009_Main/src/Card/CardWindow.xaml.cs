@@ -22,6 +22,7 @@ using Infragistics.Windows.DockManager.Events;
 using Infragistics.Windows.Ribbon;
 using Main.Card.Item;
 using Main.Card.Item.Layouter;
+using CardItemLayouter = Main.Card.Item.Layouter.CardItemLayouter;
 using Main.Card.ItemLayout;
 using Main.Card.LayoutManagement;
 using Main.Card.RecordListBinding;

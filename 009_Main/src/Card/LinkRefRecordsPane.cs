@@ -17,6 +17,7 @@ using UiSupporting.Managers;
 using UiSupporting.Menu;
 using UiSupporting.UiUtilities;
 using Infragistics.Windows.DockManager;
+using RecordEventArgs = UiSupporting.DataGrid.RecordEventArgs;
 
 namespace Main.Card
 {

@@ -93,7 +93,7 @@ namespace Main.ConditionFormula
 
 		private void SetupValueListComboInnerTextBoxInternal()
 		{
-			this._comboInnerTextBox = GetInnerTextBox(this.ValueListComboEditor);
+			this._comboInnerTextBox = this.ValueListComboEditor.GetInnerTextBox();
 			// A value set before the inner text box existed is applied now and then dropped, so it
 			// is applied only once.
 			if (this._pendingValue != null)

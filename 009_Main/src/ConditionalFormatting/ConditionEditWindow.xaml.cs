@@ -54,7 +54,7 @@ namespace Main.ConditionalFormatting {
 			SetFixedComboItems();
 			// The pane gets delegates, not values, so it always sees the target band and field
 			// currently selected.
-			ConditionFormulaPane.Setup(uiGlobal, table, GetTargetBandId, GetSelectedFieldId, allowFormatFunction: true);
+			ConditionFormulaPane.Setup(uiGlobal, table, GetTargetBandId, GetSelectedFieldId);
 			_formatControlSet						=
 				new FormatControlSet(
 					FormatTexBlock,

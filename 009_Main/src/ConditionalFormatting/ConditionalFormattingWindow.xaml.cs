@@ -73,7 +73,7 @@ public partial class ConditionalFormattingWindow
 
         OrderHelpLink.SetContent(new OrderHelpPane());
 
-        ControlUtility.SetupDataGrid(TableDataGrid, DataGridSettingMode.General);
+        ControlUtility.SetupDataGrid(TableDataGrid, DataGridSettingMode.Base);
         TableDataGrid.FieldLayoutSettings.SelectionTypeRecord = SelectionType.Single;
         TableDataGrid.FieldLayoutSettings.AllowDelete = true;
         TableDataGrid.FieldLayoutSettings.AutoFitMode = AutoFitMode.OnlyWithVisibleDefaultFieldLayout;
@@ -100,7 +100,7 @@ public partial class ConditionalFormattingWindow
         var conditionRecords = GetConditionViewRecords(set, table);
         TableDataGrid.DataSource = (_conditionRecords = new(conditionRecords));
 
-        ControlUtility.SetupDataGrid(DbDataGrid, DataGridSettingMode.General);
+        ControlUtility.SetupDataGrid(DbDataGrid, DataGridSettingMode.Base);
         DbDataGrid.FieldLayoutSettings.SelectionTypeRecord = SelectionType.Single;
         // There is no record selector column, so the only way to select a row is by clicking it.
         DbDataGrid.FieldLayoutSettings.RecordSelectorLocation = RecordSelectorLocation.None; //未使用レコードなしで力技の選択

@@ -55,13 +55,13 @@ namespace Main.DbHistory
         [NotNull]
         MainWindow MainWindow => _uiGlobal.GetWindow<MainWindow>(true);
 
-        readonly ComboContainer<SpaceUserId> _userCombo;
-        readonly ComboContainer<TerminalId> _pcCombo;
-        readonly ComboContainer<EditType> _editTypeCombo;
-        readonly ComboContainer<int> _tableCombo;
-        readonly ComboContainer<int> _recordCombo;
-        readonly ComboContainer<int> _valueListCombo;
-        readonly ComboContainer<string> _settingCombo;
+        readonly UiSupporting.ComboEditor.ComboContainer<SpaceUserId> _userCombo;
+        readonly UiSupporting.ComboEditor.ComboContainer<TerminalId> _pcCombo;
+        readonly UiSupporting.ComboEditor.ComboContainer<EditType> _editTypeCombo;
+        readonly UiSupporting.ComboEditor.ComboContainer<int> _tableCombo;
+        readonly UiSupporting.ComboEditor.ComboContainer<int> _recordCombo;
+        readonly UiSupporting.ComboEditor.ComboContainer<int> _valueListCombo;
+        readonly UiSupporting.ComboEditor.ComboContainer<string> _settingCombo;
 
         readonly HistoryGridControlBox _controlBox;
 
@@ -132,7 +132,7 @@ namespace Main.DbHistory
             _settingCombo = SetupSelectionCombo<string>(SettingComboEditor, HistoryItemSelectionManager.ItemType.Setting, GetSettingViewRecords);
 
 
-            ControlUtility.SetupDataGrid(ListDataGrid, DataGridSettingMode.ForExplorer);
+            ControlUtility.SetupDataGrid(ListDataGrid, DataGridSettingMode.Select);
 
             var listFieldLayoutSettings = ListDataGrid.FieldLayoutSettings;
             listFieldLayoutSettings.SelectionTypeRecord = SelectionType.Single;
@@ -143,7 +143,7 @@ namespace Main.DbHistory
             _controlBox = new HistoryGridControlBox(ListDataGrid);
 
 
-            ControlUtility.SetupDataGrid(DetailDataGrid, DataGridSettingMode.ForDetail);
+            ControlUtility.SetupDataGrid(DetailDataGrid, DataGridSettingMode.View);
             DataGridUtility.SetNonDecorationCellAreaStyle(DetailDataGrid);
             DetailDataGrid.AutoFit = true;
             DetailDataGrid.FieldLayoutSettings.RecordSelectorLocation = RecordSelectorLocation.None;
@@ -353,7 +353,7 @@ namespace Main.DbHistory
             }
         }
 
-        static void SetComboValue<T>(ComboContainer<T> combo, DbHistoryManager.FilterItem<T> filterItem)
+        static void SetComboValue<T>(UiSupporting.ComboEditor.ComboContainer<T> combo, DbHistoryManager.FilterItem<T> filterItem)
         {
             // A null filter item clears that combo, so SetFilterParam replaces all seven filters
             // rather than merging them.
@@ -380,12 +380,12 @@ namespace Main.DbHistory
             dateTimeInput.SetDateTimeChangedHandler((input, time) => { RunFilter(); });
         }
 
-        ComboContainer<T> SetupSelectionCombo<T>(XamComboEditor comboEditor, HistoryItemSelectionManager.ItemType itemType, Action<HashSet<T>, ItemSelectionViewTable<T>> getRecordsAction)
+        UiSupporting.ComboEditor.ComboContainer<T> SetupSelectionCombo<T>(XamComboEditor comboEditor, HistoryItemSelectionManager.ItemType itemType, Action<HashSet<T>, ItemSelectionViewTable<T>> getRecordsAction)
         {
             comboEditor.IsEditable = false;
             comboEditor.DisplayMemberPath = nameof(Infragistics.Windows.Editors.ComboBoxDataItem.DisplayText);
             comboEditor.SelectedValuePath = "Value";
-            var combo = new ComboContainer<T>(comboEditor);
+            var combo = new UiSupporting.ComboEditor.ComboContainer<T>(comboEditor);
 
             comboEditor.DropDownOpening += (sender, args) =>
             {
@@ -538,7 +538,7 @@ namespace Main.DbHistory
 
                 var isShare = OpenedDb?.IsShare() == true;
                 viewTable.HelpMessageItem =
-                    new HelpMessageItem()
+                    new Main.Parts.ItemSelection.HelpMessageItem()
                     {
                         Label = "レコードの指定方法",
                         Message =

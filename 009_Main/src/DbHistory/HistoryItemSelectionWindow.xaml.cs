@@ -54,7 +54,7 @@ namespace Main.DbHistory {
 
 			this.ShowInTaskbar = false;
 
-			this.ListDataGrid.SetupDataGrid(DataGridSettingMode.CanNotDelete);
+			this.ListDataGrid.SetupDataGrid(DataGridSettingMode.Select);
 			this.ListDataGrid.AutoFit = true;
 			var name = CommonData.NameAttribute.GetName(itemType);
 			SetupLayout(ListDataGrid.FieldLayouts, name);

@@ -2,6 +2,7 @@ using DataStructure;
 using Infragistics.Collections;
 using UiSupporting;
 using UiSupporting.Mvvm;
+using UiSupporting.UiUtilities;
 using UtilitiesLib.Basic;
 using System;
 using System.Collections.Generic;
@@ -47,7 +48,7 @@ namespace Main.DbShare
 			}
 			// Begin batches the changes so the view is notified once for the clear and refill
 			// rather than per item.
-			using ( items.Begin() )
+			using ( ControlUtility.BeginUpdate( items ) )
 			{
 				// ToDictionary throws on duplicate SpaceIds; the rebuild below always leaves them
 				// unique unless the inputs themselves repeat a space.
@@ -294,7 +295,7 @@ namespace Main.DbShare
 				Clear();
 				return;
 			}
-			using ( this.Begin() )
+			using ( ControlUtility.BeginUpdate( this ) )
 			{
 				// Keyed by DbId to keep existing records; duplicate DbIds in the current list
 				// would throw here.
@@ -374,7 +375,7 @@ namespace Main.DbShare
 				Clear();
 				return;
 			}
-			using ( this.Begin() )
+			using ( ControlUtility.BeginUpdate( this ) )
 			{
 				// Same reuse-by-id scheme as the database list, keyed by TerminalId.
 				var dic = this.ToDictionary( record => record.TerminalId );

@@ -210,7 +210,7 @@ namespace Main.DbShare
         //================================================================================
         internal static void SetupDataGrid(XamDataGrid dataGrid)
         {
-            ControlUtility.SetupDataGrid(dataGrid, DataGridSettingMode.Details);
+            ControlUtility.SetupDataGrid(dataGrid, DataGridSettingMode.View);
             // Single selection, because every action works on the one active record.
             dataGrid.FieldLayoutSettings.SelectionTypeRecord = SelectionType.Single;
             dataGrid.AutoFit = true;

@@ -41,7 +41,7 @@ namespace Main.DbShare {
     }
 
     static void SetupDataGrid(XamDataGrid dataGrid) {
-      ControlUtility.SetupDataGrid(dataGrid, DataGridSettingMode.ReadOnly);
+      ControlUtility.SetupDataGrid(dataGrid, DataGridSettingMode.View);
       // Single selection keeps the selected row and the active row the same record, which the
       // restore step reads.
       dataGrid.FieldLayoutSettings.SelectionTypeRecord = SelectionType.Single;

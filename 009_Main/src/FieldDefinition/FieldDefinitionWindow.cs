@@ -201,13 +201,13 @@ public partial class FieldDefinitionWindow : IDataCommittable, IDataEditable
 
         this.RefTablePane.Setup(uiGlobal);
 
-        UiUtilities.ControlUtility.SetupDataGrid(FieldsDataGrid, UiUtilities.DataGridSettingMode.EntryLogChange);
+        UiUtilities.ControlUtility.SetupDataGrid(FieldsDataGrid, UiUtilities.DataGridSettingMode.Edit);
 
         // Reordering fields needs the lock, so it is blocked when BeginEdit fails. Table-making
         // mode does not hook reordering.
         if (_mode != Mode.TableMaking) new SortHelper(FieldsDataGrid).OrderChanging += FieldsSortHelperOrderChanging;
 
-        UiUtilities.ControlUtility.SetupDataGrid(DescriptionDataGrid, UiUtilities.DataGridSettingMode.EntryLogChange);
+        UiUtilities.ControlUtility.SetupDataGrid(DescriptionDataGrid, UiUtilities.DataGridSettingMode.Change);
         DataGridUtility.SetNonDecorationCellAreaStyle(DescriptionDataGrid);
         DataGridUtility.SetupCheckEditor(DescriptionDataGrid);
         DescriptionDataGrid.ViewSettings.Orientation = Orientation.Horizontal;

@@ -42,7 +42,7 @@ public partial class ValueListManagementWindow : Window
         InitializeComponent();
         _uiGlobal = uiGlobal;
 
-        DataGrid.SetupDataGrid(DataGridSettingMode.Normal);
+        DataGrid.SetupDataGrid(DataGridSettingMode.Base);
         DataGrid.AutoFit = true;
         SetupFieldsLayout(DataGrid.FieldLayouts);
 

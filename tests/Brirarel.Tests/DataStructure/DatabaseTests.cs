@@ -39,18 +39,7 @@ namespace Brirarel.Tests.DataStructure
             var table = t.AddTable("顧客", ("名前", DataType.ShortText, null));
             t.AddRecords(table, new[] { "名前" }, new object[] { "山田" });
 
-            // As FieldDefinitionWindow edits a copy of an existing table's schema and commits it.
-            t.Edit(transaction =>
-            {
-                var schema = t.Db.FindTable("顧客").Schema.Edit();
-                var field = schema.Table.CreateField();
-                field.Name = "金額";
-                field.DataType = DataType.Number;
-                schema.RootBand.SetFields(schema.RootBand.GetFields().Concat(new[] { field }).ToList());
-                schema.ClearCalculationProperty();
-                schema.SetCalculationProperty(null);
-                transaction.UpdatingSchema(schema);
-            });
+            t.AddField("顧客", "金額", DataType.Number);
             t.AddRecords(table, new[] { "名前", "金額" }, new object[] { "佐藤", 5d });
             t.Reopen();
 

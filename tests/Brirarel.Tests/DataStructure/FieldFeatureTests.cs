@@ -113,6 +113,40 @@ namespace Brirarel.Tests.DataStructure
         }
 
         [Fact]
+        public void FormulaComparesLinkedRecordsWithTheCurrentRecord()
+        {
+            using var t = new TestDb();
+            var products = t.AddTable("商品", ("名前", DataType.ShortText, null));
+            t.AddRecords(products, new[] { "名前" }, new object[] { "りんご" }, new object[] { "みかん" });
+            var ids = t.Db.FindTable("商品").GetAllRecordIdList();
+            var orders = t.AddTable("注文", (table, fields) =>
+                TestDb.AddBand(table, "明細", ("商品", DataType.TableLink, null), ("数量", DataType.Number, null))
+                    .FindField("商品").LinkInfo = new LinkFieldInfo { LinkTableId = products.Id },
+                ("名前", DataType.ShortText, null));
+            t.Edit(transaction =>
+            {
+                var band = orders.FindBand("明細");
+                foreach (var rows in new[] { new[] { (ids[0], 2d), (ids[1], 4d) }, new[] { (ids[0], 3d) } })
+                {
+                    var record = orders.CreateRecord();
+                    transaction.AddingRecord(orders.Id, record);
+                    foreach (var (product, count) in rows)
+                    {
+                        var row = band.CreateRecord();
+                        record.GetChildTable(band.Id).AddRecord(row, true);
+                        row.AddValueAuto(band.FindField("商品"), product);
+                        row.AddValueAuto(band.FindField("数量"), count);
+                    }
+                }
+            });
+
+            // As DbCreator's 在庫 of the product table: the rows of the orders naming this product.
+            t.AddField("商品", "売数", DataType.Calculation, "SUM(IF([records:注文!商品/明細/商品]=[/], [records:注文!商品/明細/数量], 0))");
+
+            Assert.Equal(new object[] { 5d, 4d }, t.Column(products, "売数"));
+        }
+
+        [Fact]
         public void AutoNumbersAdvanceAcrossTransactions()
         {
             using var t = new TestDb();

@@ -118,6 +118,20 @@ namespace Brirarel.Tests.DataStructure
             }).ToList();
         }
 
+        /// <summary>Adds a field to a stored table, as FieldDefinitionWindow edits a copy of its schema and commits it.</summary>
+        public void AddField(string tableName, string name, DataType type, string formula = null)
+        {
+            Edit(transaction =>
+            {
+                var schema = Db.FindTable(tableName).Schema.Edit();
+                var field = CreateFields(schema.Table, new[] { (name, type, formula) })[0];
+                schema.RootBand.SetFields(schema.RootBand.GetFields().Concat(new[] { field }).ToList());
+                schema.ClearCalculationProperty();
+                schema.SetCalculationProperty(null);
+                transaction.UpdatingSchema(schema);
+            });
+        }
+
         /// <summary>Runs <paramref name="edit"/> in one locked transaction, checks and commits it.</summary>
         public void Edit(Action<ITransaction> edit)
         {

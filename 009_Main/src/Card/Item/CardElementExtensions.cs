@@ -13,7 +13,7 @@ namespace Main.Card.Item
             return GetLabelHorizontalAlignment(element, element.CardItemManager, true);
         }
 
-        public static ItemHorizontalAlignment GetLabelHorizontalAlignment(ICardElement element, CardItemManager manager, bool useCardCommon)
+        public static ItemHorizontalAlignment GetLabelHorizontalAlignment(this ICardElement element, CardItemManager manager, bool useCardCommon)
         {
             return FindPropertyValue<ItemHorizontalAlignment, ILabelAlignmentProperty>(element, manager, useCardCommon, prop => prop.LabelHorizontalAlignment);
         }

@@ -12,6 +12,12 @@ namespace Main.Card.Item
 	/// </summary>
 	internal class CardItemGroup : ICardElement
 	{
+		// Sizes that CardItemGroupPane.xaml reads with x:Static.
+		public static readonly double DefaultLabelRowHeight = CardItemLayouter.RowHeightMin;
+		public static readonly GridLength MarginBetErrorMsgRow = new GridLength(2);
+		public static readonly GridLength ErrorMsgRowHeight = GridLength.Auto;
+		public static readonly GridLength MarginBetweenRows = new GridLength(4);
+
 		/// <summary>
 		/// The pane is created once in the constructor. Element and ContentGrid always refer to it.
 		/// </summary>

@@ -27,7 +27,7 @@ namespace Main.Card.Item
     internal class CardItemManager
     {
         /// <summary>カード項目のレイアウトを行います．</summary>
-        public CardItemLayouter Layouter { get; }
+        public global::Main.Card.Item.Layouter.CardItemLayouter Layouter { get; }
 
         /// <summary>カード項目の要素を保持します．</summary>
         private readonly Dictionary<FieldId, CardItem> _cardItemDic = new Dictionary<FieldId, CardItem>();
@@ -95,7 +95,7 @@ namespace Main.Card.Item
             DbDefaultProperty = dbDefaultProperty ?? new DbDefaultProperty(null);
             CardCommonProperty = cardCommonProperty ?? new CardCommonProperty(null);
 
-            Layouter = new CardItemLayouter(rootScrollViewer, rootGrid, this, layouterContent);
+            Layouter = new global::Main.Card.Item.Layouter.CardItemLayouter(rootScrollViewer, rootGrid, this, layouterContent);
 
             _cellChangedBlock = cellChangedBlock;
         }

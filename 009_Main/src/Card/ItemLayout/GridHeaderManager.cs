@@ -3,6 +3,7 @@ using System.Collections;
 using System.Linq;
 using Main.Card.Item;
 using Main.Card.Item.Layouter;
+using CardItemLayouter = Main.Card.Item.Layouter.CardItemLayouter;
 using UiSupporting;
 using UiSupporting.Menu;
 using UiSupporting.UiUtilities;

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Main.Card.Item.Layouter;
+using CardItemLayouter = Main.Card.Item.Layouter.CardItemLayouter;
 
 namespace Main.Card.ItemLayout {
 	internal class GridLineDrawer {

@@ -16,6 +16,7 @@ using Infragistics.Windows.DockManager;
 using Infragistics.Windows.Ribbon;
 using Main.Card.Item;
 using Main.Card.Item.Layouter;
+using CardItemLayouter = Main.Card.Item.Layouter.CardItemLayouter;
 using Main.Card.ItemLayout.Modes;
 using Main.Data;
 using Main.LayoutKeeping;
@@ -721,7 +722,7 @@ namespace Main.Card.ItemLayout
 			var contextMenu = new ContextMenu();
 			this.ProcessAllCardItem((cardItem, assigned) =>
 			{
-				var menuItem = UiSupporting.Menu.MenuMaker.Leaf(cardItem.ItemName, () => AddFieldItem(cardItem, assigned), assigned: () => assigned);
+				var menuItem = UiSupporting.Menu.MenuMaker.Leaf(cardItem.ItemName, () => AddFieldItem(cardItem, assigned), isChecked: () => assigned);
 				contextMenu.Items.Add(menuItem);
 			});
 			

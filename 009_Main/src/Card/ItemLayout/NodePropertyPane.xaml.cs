@@ -586,15 +586,5 @@ namespace Main.Card.ItemLayout
         #endregion
     }
 
-    #region 連携クラス
 
-    /// <summary>
-    /// ShouldLayout carries the flag that was passed to ProcessEvent.
-    /// </summary>
-    public class NodePropertyEventArgs(bool shouldLayout) : EventArgs
-    {
-        public bool ShouldLayout { get; } = shouldLayout;
-    }
-
-    #endregion
 }

@@ -109,10 +109,10 @@ namespace Main.DbShare.Permissions
 
             SetLayout(this.DataTree.GlobalNodeLayouts);
 
-            ControlUtility.SetupDataGrid(this.SpaceDataGrid, DataGridSettingMode.WindowBorder);
+            ControlUtility.SetupDataGrid(this.SpaceDataGrid, DataGridSettingMode.Base);
             SetupLayout(this.SpaceDataGrid.FieldLayouts);
 
-            ControlUtility.SetupDataGrid(this.DbDataGrid, DataGridSettingMode.WindowBorder);
+            ControlUtility.SetupDataGrid(this.DbDataGrid, DataGridSettingMode.Base);
             SetupLayout(this.DbDataGrid.FieldLayouts);
 
             // Without a shared database the database tab is covered by a note, because database

@@ -11,7 +11,7 @@ namespace Main.DbShare.Permissions {
         public PermissionsSettingDetailWindow(UiGlobal uiGlobal, PermissionsViewInfo viewInfo) {
             InitializeComponent();
             this._uiGlobal = uiGlobal;
-            this.DataGrid.SetupDataGrid(DataGridSettingMode.Prototype);
+            this.DataGrid.SetupDataGrid(DataGridSettingMode.View);
             this.SetupLayout(this.DataGrid.FieldLayouts, viewInfo);
             this.TitleTextBlock.Text = viewInfo.Title;
             this.DataGrid.DataSource = viewInfo.Records;

@@ -128,7 +128,7 @@ namespace Main.DbShare.UserControl
             DescriptionTextBox.TextChanged += (_, _) => RunFilter();
 
             // Data Grid
-            ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.BulkSelectRows);
+            ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.Select);
             DataGrid.FieldSettings.LabelClickAction = LabelClickAction.Default;
             SetupLayout(DataGrid.FieldLayouts);
             _controlBox = new UserControlHistoryGridControlBox(DataGrid);

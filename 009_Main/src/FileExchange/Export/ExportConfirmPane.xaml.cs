@@ -19,7 +19,7 @@ namespace Main.FileExchange.Export
             InitializeComponent();
             _controlBox = new SimpleGridControlBox(DataGrid, false);
             _zoomBox = new DataGridZoomBox(null);
-            ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.ExportView);
+            ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.View);
             SetSetting(DataGrid.FieldSettings, DataGrid.FieldLayoutSettings);
             DataGrid.Loaded += DataGridLoaded;
         }

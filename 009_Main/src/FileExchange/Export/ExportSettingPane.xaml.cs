@@ -150,14 +150,14 @@ namespace Main.FileExchange.Export
         {
             if (dataGrid.FieldLayoutSettings != null)
             {
-                dataGrid.SetupDataGrid(DataGridSettingMode.Simple | DataGridSettingMode.ForSelection);
+                dataGrid.SetupDataGrid(DataGridSettingMode.Select);
                 // Containers are generated up front rather than virtualized, so every record and
                 // label presenter exists for visibility changes and width matching.
                 dataGrid.RecordContainerGenerationMode = Infragistics.Windows.Controls.ItemContainerGenerationMode.PreLoad;
                 dataGrid.CellContainerGenerationMode = CellContainerGenerationMode.PreLoad;
                 new SortHelper(dataGrid, sortableOnlyDisplayField: true, resetSortByRepopulate: true);
                 var settings = dataGrid.FieldLayoutSettings;
-                settings.SelectionTypeRecord = Infragistics.Windows.Controls.SelectionType.Single;
+                settings.SelectionTypeRecord = Infragistics.Windows.DataPresenter.SelectionType.Single;
                 settings.RecordSelectorLocation = RecordSelectorLocation.AboveCellArea;
                 settings.ExpansionIndicatorDisplayMode = ExpansionIndicatorDisplayMode.CheckOnExpand;
             }

@@ -62,7 +62,7 @@ namespace Main.FileExchange.Import
 			_controlBox.FirstButtonAction = ControlBoxFirstButtonAction;
 			_controlBox.LastButtonAction = ControlBoxLastButtonAction;
 
-			ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.WithRenderOptimization);
+			ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.Base);
 			SetSetting(DataGrid.FieldSettings, DataGrid.FieldLayoutSettings);
 
 			_tableControlPopup = new TableControlPopup(DataGrid, uiGlobal.HoverPopupKeyState,
@@ -95,7 +95,7 @@ namespace Main.FileExchange.Import
 			// Enabled only when a controller exists and the table has layers. The check runs
 			// inside Db.GetUsing.
 			var mi = MenuMaker.Leaf("階層を展開", () => _recordExpansionController?.SetDefaultExpanded(!_recordExpansionController.IsDefaultExpanded),
-				() => _recordExpansionController != null && Db.GetUsing(_ => _recordExpansionController?.View.Table.HasLayer() ?? false),
+				() => _recordExpansionController != null && Db.GetUsing(_ => _viewTable?.Table.HasLayer() ?? false),
 				() => _recordExpansionController?.IsDefaultExpanded ?? false);
 
 			MenuMaker.AddItems(menu, mi);

@@ -47,7 +47,7 @@ namespace Main.Output.Mapping
             if (fieldIds.Length > 0)
                 _defaultFieldId = fieldIds[0];
 
-            ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.RecordFilter);
+            ControlUtility.SetupDataGrid(DataGrid, DataGridSettingMode.Select);
             DataGrid.FieldLayoutSettings.AutoFitMode = AutoFitMode.Never;
 
             var fieldIdItems = CreateFieldIdItems(band, fieldIds);

@@ -28,7 +28,7 @@ namespace Main.Parts.ItemSelection
             InitializeComponent();
             ShowInTaskbar = false;
 
-            ControlUtility.SetupDataGrid(ListDataGrid, DataGridSettingMode.CommonWithExtend);
+            ControlUtility.SetupDataGrid(ListDataGrid, DataGridSettingMode.Base);
             ListDataGrid.AutoFit = true;
 
             SetupLayout(ListDataGrid.FieldLayouts, itemTypeName);

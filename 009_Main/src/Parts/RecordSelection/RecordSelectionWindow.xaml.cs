@@ -131,7 +131,7 @@ namespace Main.Parts.RecordSelection
 			_manager = manager;
 			_initialLayoutContent = layoutContent;
 
-			ControlUtility.SetupDataGrid(ListDataGrid, DataGridSettingMode.MultiSort | DataGridSettingMode.SortByDisplayString);
+			ControlUtility.SetupDataGrid(ListDataGrid, DataGridSettingMode.Select);
 			ListDataGrid.FieldLayoutSettings.SelectionTypeRecord = SelectionType.Single;
 			ListDataGrid.FieldLayoutSettings.AllowFieldMoving = AllowFieldMoving.WithinLogicalRow;
 

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Main.Card.Item;
 using Main.Card.Item.Layouter;
+using CardItemLayouter = Main.Card.Item.Layouter.CardItemLayouter;
 
 namespace Main.Card.ItemLayout.Modes;
 

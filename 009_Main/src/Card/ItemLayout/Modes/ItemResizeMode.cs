@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Main.Card.Item;
 using Main.Card.Item.Layouter;
+using CardItemLayouter = Main.Card.Item.Layouter.CardItemLayouter;
 
 namespace Main.Card.ItemLayout.Modes {
 	//==============================================================================

@@ -22,7 +22,7 @@ namespace Main.Card.ItemLayout.Properties
     {
       InitializeComponent();
 
-      SetupSelectComboEditor(ValueComboEditor, null, null);
+      ValueComboEditor.SetupSelectComboEditor(null, null);
       ValueComboEditor.ItemsSource = CreateItemsFromEnum(typeof(ItemHorizontalAlignment));
 
       // Selection changes do not force a layout pass, since alignment alone does not change the
