@@ -99,5 +99,19 @@ namespace Brirarel.Tests.Card
             Assert.True(position.IsMatch(other, 0));
             Assert.False(position.IsMatch(other, 1));
         }
+
+        [Fact]
+        public void UnsetSettingIsTakenFromTheLevelAbove()
+        {
+            var dbDefault = new DbDefaultProperty(new DbDefaultPropertyContent { LabelColumnWidthData = new LabelColumnWidthDataContent { MinWidth = 10, MaxWidth = 60 } });
+            var root = new CardRootRecordProperty { DbDefault = dbDefault, CardCommon = new CardCommonProperty(null) };
+
+            // Nothing on the card: the database default, then the built-in one.
+            Assert.Equal(60, CardRootRecordProperty.GetLabelColumnWidthData(root).MaxWidth);
+            Assert.Same(EditorColumnWidthData.Default, CardRootRecordProperty.GetEditorColumnWidthData(root));
+
+            root.CardCommon.LabelColumnWidthData = new LabelColumnWidthData(0, 120);
+            Assert.Equal(120, CardRootRecordProperty.GetLabelColumnWidthData(root).MaxWidth);
+        }
     }
 }
