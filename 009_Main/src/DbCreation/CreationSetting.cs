@@ -18,6 +18,11 @@ namespace Main.DbCreation
 		public int TableCount => _tableDic.Count;
 		public int ValueListCount => _valueListDic.Count;
 
+		/// <summary>
+		/// Formulas put off by FieldCreator because they refer to a table not made yet.
+		/// </summary>
+		internal List<(ITable Table, FieldId FieldId, string Formula)> DeferredFormulas { get; } = new();
+
 		private readonly SortedDictionary<CreationTable, TableItem> _tableDic = new();
 		private readonly SortedDictionary<CreationValueList, ValueListItem> _valueListDic = new();
 

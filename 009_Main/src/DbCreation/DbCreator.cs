@@ -1782,6 +1782,19 @@ namespace Main.DbCreation
             }
             db.Commit( transaction );
          }
+
+         // Formulas that referred to a table made later are set now that every table exists.
+         foreach ( var group in setting.DeferredFormulas.GroupBy( deferred => deferred.Table.Name ) ) {
+            var transaction = CreateTransaction( db );
+            using ( db.BeginAccessLock() ) {
+               var schema = db.FindTable( group.Key ).Schema.Edit();
+               foreach ( var deferred in group ) schema.GetField( deferred.FieldId ).CalculationFormula = deferred.Formula;
+               schema.ClearCalculationProperty();
+               schema.SetCalculationProperty( null );
+               transaction.UpdatingSchema( schema );
+            }
+            db.Commit( transaction );
+         }
       }
 
       /// <summary>

@@ -87,6 +87,15 @@ namespace Main.DbCreation {
             // action, so formulas see the complete schema.
             _table.Schema.ClearCalculationProperty();
             _table.Schema.SetCalculationProperty(null);
+            // A formula that refers to a table made later cannot resolve yet: it is put off with a
+            // blank formula, and CreateTables sets it once every table exists.
+            _table.Schema.ProcessFields(field => {
+                if(field.GetCalculationFormulaError() == null) return;
+                _setting.DeferredFormulas.Add((_table, field.Id, field.CalculationFormula));
+                field.CalculationFormula = "\"\"";
+            });
+            _table.Schema.ClearCalculationProperty();
+            _table.Schema.SetCalculationProperty(null);
         }
     }
 }
