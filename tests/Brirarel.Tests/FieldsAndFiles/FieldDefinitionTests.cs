@@ -45,6 +45,8 @@ namespace Brirarel.Tests.FieldsAndFiles
 
                 amount.CalculationFormula = new FormulaSetting(ExpressionType.CalculationDataType, "[単価]*[数量]", viewSchema.RootViewBand.Band, amount.Field, viewSchema.RefTableDictionary);
                 Assert.Null(viewSchema.Check(null));
+                // The field list describes the formula by field names, not by their ids.
+                Assert.Contains("[単価]*[数量]", amount.Description);
                 // Two fields of one level may not share a name.
                 count.Name = "単価";
                 Assert.Equal("フィールド名「単価」が重複しています。", viewSchema.Check(null).Message);

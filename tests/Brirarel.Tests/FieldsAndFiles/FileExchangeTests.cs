@@ -5,6 +5,7 @@ using System.Text;
 using Brirarel.Tests.DataStructure;
 using CsvHelper;
 using DataStructure;
+using Main.Data;
 using Main.FileExchange.Export;
 using Main.FileExchange.Import;
 using Main.FileExchange.TableMaking;
@@ -88,6 +89,26 @@ namespace Brirarel.Tests.FieldsAndFiles
             Assert.Equal(new object[] { "山田", "田中" }, t.Column(table, "名前"));
             Assert.Equal(new object[] { 1200d, null }, t.Column(table, "金額"));
             Assert.NotNull(new Importer(t.Db).Import(new ImportSettingModel { Path = path + ".none", TableId = table.Id }));
+        }
+
+        [Fact]
+        public void ImportedPhoneNumberIsStoredWithoutHyphens()
+        {
+            using var t = new TestDb();
+            // As MainContainer.CreateDatabase sets it; normalizing needs no splitter.
+            t.Db.ShortTextFormatter = new ShortTextFormatter(null);
+            var table = t.AddTable("顧客", (_, fields) => fields[1].DataFormat = DataFormat.Tel, ("名前", DataType.ShortText, null), ("電話番号", DataType.ShortText, null));
+            var path = WriteFile(t, "顧客.csv", "山田,03-5555-6666\n", new UTF8Encoding(false));
+
+            var setting = new ImportSettingModel { Path = path, TableId = table.Id, FirstLineIsItemName = false };
+            setting.Assign(0, table.FindRootField("名前").Id);
+            setting.Assign(1, table.FindRootField("電話番号").Id);
+            var importer = new Importer(t.Db);
+            Assert.Null(importer.Import(setting));
+            t.Edit(importer.AddTo);
+
+            // Stored as the grid stores it, so the caller search (an exact match) finds 0355556666.
+            Assert.Equal(new object[] { "0355556666" }, t.Column(table, "電話番号"));
         }
 
         [Fact]

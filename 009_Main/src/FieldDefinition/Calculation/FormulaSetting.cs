@@ -71,9 +71,9 @@ public class FormulaSetting(
             return $"{ErrorExpressionString}: {ExpressionResult.Errors[0].Message}";
         }
 
-        // The absolute-path form of the expression is built from database names, so it is produced
-        // under the access lock.
+        // The display form of the expression is built from field names, so it is produced under the
+        // access lock.
         using var dba = Db.BeginAccessLock();
-        return ExpressionResult.GetExpression(ExpressionFormat.Save);
+        return ExpressionResult.GetExpression(ExpressionFormat.Display);
     }
 }

@@ -176,6 +176,8 @@ namespace Main.FileExchange.Import
                 switch (Field.DataType)
                 {
                     case DataType.ShortText:
+                        // Stored as the grid stores it, e.g. a phone number without hyphens.
+                        return Field.GetNormalizeShortText(text);
                     case DataType.LongText:
                         return text;
                     case DataType.Number:
