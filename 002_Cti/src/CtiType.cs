@@ -89,6 +89,11 @@ namespace Cti
         /// </summary>
         TapiServerExtention = 11,
 
+        /// <summary>
+        /// その他 (機器の追加メニューに出さない。どの機器・設定も使わない値)
+        /// </summary>
+        Other = 12,
+
         // Names the callers use for members above. The value is what settings store, so each
         // keeps the value (and the attributes) of the member it stands for.
 
@@ -107,9 +112,5 @@ namespace Cti
         [Name("シミュレータ")]
         [Sign("*")]
         Tel = Simulator,
-
-        [Name("シミュレータ")]
-        [Sign("*")]
-        Other = Simulator,
     }
 }

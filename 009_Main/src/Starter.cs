@@ -189,10 +189,6 @@ namespace Main {
 
 			StringUtility.ContentsDir = AppData.ContentsDir;
 			var custom = GetCustomObj(AppData.CustomCodeName);
-			// The Hikari router address comes from the setting (the device's default otherwise).
-			if (!string.IsNullOrEmpty(AppData.AppSetting?.HikariRouterIp)) {
-				global::Cti.Sip.SipCtiManager.GetInstance().HikariRouterIp = AppData.AppSetting.HikariRouterIp;
-			}
 
 			// --------
 			var browserAccess = GetBrowserAccess(startedAction);

@@ -6,7 +6,8 @@ namespace Main.Cti
 {
     /// <summary>
     /// Drops the repeats of one call: a device that reports the same call again (each ring, or
-    /// after reconnecting) within DuplicateSeconds gives one pop-up.
+    /// after reconnecting) within DuplicateSeconds of its last report gives one pop-up, however
+    /// long it keeps ringing.
     /// </summary>
     public class CallEventController
     {
@@ -15,18 +16,16 @@ namespace Main.Cti
         private readonly Dictionary<string, DateTime> _lastEvents = new Dictionary<string, DateTime>();
         private readonly object _lock = new object();
 
-        public bool IsAvailableEvent(string portOrHostName, TelInfo telInfo)
+        public bool IsAvailableEvent(string portOrHostName, TelInfo telInfo) => IsAvailableEvent(portOrHostName, telInfo, DateTime.Now);
+
+        internal bool IsAvailableEvent(string portOrHostName, TelInfo telInfo, DateTime now)
         {
             var key = string.Join("\t", portOrHostName, (int)telInfo.CtiType, telInfo.TelNo, telInfo.TelNoTo, telInfo.TelPort, telInfo.CallType);
-            var now = DateTime.Now;
             lock (_lock)
             {
-                if (_lastEvents.TryGetValue(key, out var last) && now - last < TimeSpan.FromSeconds(DuplicateSeconds))
-                {
-                    return false;
-                }
+                var isRepeat = _lastEvents.TryGetValue(key, out var last) && now - last < TimeSpan.FromSeconds(DuplicateSeconds);
                 _lastEvents[key] = now;
-                return true;
+                return !isRepeat;
             }
         }
     }

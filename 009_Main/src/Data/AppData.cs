@@ -228,6 +228,12 @@ namespace Main.Data
         public static void SetAppSetting(AppSetting appSetting)
         {
             AppSetting = appSetting;
+            // The Hikari router address comes from the setting (the device's default otherwise),
+            // for the program and the CTI connector alike.
+            if (!string.IsNullOrEmpty(appSetting.HikariRouterIp))
+            {
+                global::Cti.Sip.SipCtiManager.GetInstance().HikariRouterIp = appSetting.HikariRouterIp;
+            }
 
             
             // The term data and pc property paths include the setting suffix, so each named

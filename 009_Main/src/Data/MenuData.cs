@@ -163,7 +163,13 @@ namespace Main.Data
         private MenuItem CreateToolMenu()
         {
             var ctiMenu = MenuBranch("CTI",
+                MenuLeaf("CTI利用", () => Main.CtiManager.SwitchFunction(), isChecked: () => Main.CtiManager.IsFunctionEnabled()),
                 MenuLeaf("CTI設定...", () => Main.CtiManager.OpenSetting()),
+                MenuLeaf("CTIシミュレーション...", () => Main.CtiManager.OpenSimulator()),
+                new Separator(),
+                MenuLeaf("複数の電話番号を扱う", () => Main.CtiManager.SwitchMultiTelNo(), isChecked: () => Main.CtiManager.IsMultiTelNoEnabled()),
+                MenuLeaf("着信グループ指定...", () => Main.CtiManager.OpenDestGroupDef()),
+                MenuLeaf("引き継ぎ先グループ指定...", () => Main.CtiManager.OpenDestGroupAssign()),
                 new Separator());
             if (HasDb)
                 Main.CtiManager.AddModeMenu(ctiMenu);

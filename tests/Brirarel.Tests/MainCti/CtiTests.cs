@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Brirarel.Tests.DataStructure;
 using Cti;
@@ -5,6 +6,7 @@ using DataStructure;
 using DataStructure.Config;
 using Main.Cti;
 using Main.Cti.Popup;
+using UtilitiesLib.Basic;
 using WebApiCommon.VerInfo;
 using Xunit;
 
@@ -83,6 +85,27 @@ namespace Brirarel.Tests.MainCti
             Assert.False(controller.IsAvailableEvent("COM3", new TelInfo(CtiType.AlohaND5, "0311111111")));
             Assert.True(controller.IsAvailableEvent("COM3", new TelInfo(CtiType.AlohaND5, "0622222222")));
             Assert.True(controller.IsAvailableEvent("COM4", new TelInfo(CtiType.AlohaND5, "0311111111")));
+        }
+
+        [Fact]
+        public void CallReportedOnEveryRingGivesOnePopup()
+        {
+            // A mobile reports the caller (+CLIP) every 3 s while it rings.
+            var controller = new CallEventController();
+            var start = DateTime.Now;
+            var popups = new[] { 0, 3, 6, 9, 12 }.Count(s => controller.IsAvailableEvent("COM3", new TelInfo(CtiType.Keitai, "09011112222"), start.AddSeconds(s)));
+
+            Assert.Equal(1, popups);
+            Assert.True(controller.IsAvailableEvent("COM3", new TelInfo(CtiType.Keitai, "09011112222"), start.AddSeconds(23)));
+        }
+
+        [Fact]
+        public void AddDeviceMenuOffersTheSimulator()
+        {
+            // As CtiDeviceSetting's add-device menu walks the types, skipping Other.
+            var offered = SignAttribute.GetOrderdEnums<CtiType>().Where(t => t != CtiType.Other);
+
+            Assert.Single(offered, t => t == CtiType.Simulator);
         }
 
         [Fact]

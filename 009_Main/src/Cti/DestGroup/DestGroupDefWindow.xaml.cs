@@ -37,11 +37,11 @@ namespace Main.Cti.DestGroup
   {
     private const string EmptyItemLabel = "(指定なし)";
     /// <summary>
-    /// TapiServerExtention is left out of both the device combo and the set a new record may keep;
+    /// TapiServerExtention and Other are left out of both the device combo and the set a new record may keep;
     /// any other type a new record arrives with falls back to None.
     /// </summary>
     private static readonly CtiType[] AvailableCtiTypes = SignAttribute.GetOrderdEnums<CtiType>()
-                                                                       .Where(c => c != CtiType.TapiServerExtention)
+                                                                       .Where(c => c != CtiType.TapiServerExtention && c != CtiType.Other)
                                                                        .ToArray();
     private readonly UiGlobal _uiGlobal;
     private readonly CtiManager _ctiManager;
