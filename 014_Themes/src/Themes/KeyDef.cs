@@ -42,6 +42,8 @@ namespace Themes
         public const string FindIconStyle = "FindIconStyle";
         /// <summary>openIconスタイルディクショナリキー</summary>
         public const string OpenIconStyle = "OpenIconStyle";
+        /// <summary>openCardIconスタイルディクショナリキー</summary>
+        public const string OpenCardIconStyle = "OpenCardIconStyle";
         /// <summary>closeIconスタイルディクショナリキー</summary>
         public const string CloseIconStyle = "CloseIconStyle";
         /// <summary>connectIconスタイルディクショナリキー</summary>
