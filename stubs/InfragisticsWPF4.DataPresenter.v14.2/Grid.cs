@@ -45,6 +45,29 @@ namespace Infragistics.Windows.DataPresenter
         private FieldLayoutSettings _fieldLayoutSettings;
         private FieldSettings _fieldSettings;
 
+        /// <summary>The commands the program executes on a grid, bound to the grid's own work.</summary>
+        static DataPresenterBase()
+        {
+            void Bind(RoutedCommand command, Action<DataPresenterBase> work)
+                => CommandManager.RegisterClassCommandBinding(typeof(DataPresenterBase), new CommandBinding(command, (sender, e) => work((DataPresenterBase)sender)));
+            Bind(DataPresenterCommands.EndEditModeAndAcceptChanges, g => g.EndEditModeAndAcceptChanges());
+            Bind(DataPresenterCommands.StartEditMode, g => { if (g.ActiveCell != null) g.StartEditMode(g.ActiveCell); });
+            Bind(DataPresenterCommands.DiscardChangesToActiveRecord, g => g.EndEditModeAndDiscardChanges());
+            Bind(DataPresenterCommands.DeleteSelectedDataRecords, g => g.DeleteRecords(g.SelectedItems.Records.OfType<DataRecord>().ToList()));
+            Bind(DataPresenterCommands.RecordFirstOverall, g => g.ActiveRecord = g.ViewableRecords.FirstOrDefault() ?? g.ActiveRecord);
+            Bind(DataPresenterCommands.RecordLastOverall, g => g.ActiveRecord = g.ViewableRecords.LastOrDefault() ?? g.ActiveRecord);
+            Bind(DataPresenterCommands.CellFirstInRecord, g => g.ActiveCell = EdgeCell(g.ActiveRecord, true) ?? g.ActiveCell);
+            Bind(DataPresenterCommands.CellLastInRecord, g => g.ActiveCell = EdgeCell(g.ActiveRecord, false) ?? g.ActiveCell);
+            Bind(DataPresenterCommands.CellFirstOverall, g => g.ActiveCell = EdgeCell(g.ViewableRecords.FirstOrDefault(r => r is DataRecord), true) ?? g.ActiveCell);
+            Bind(DataPresenterCommands.CellLastOverall, g => g.ActiveCell = EdgeCell(g.ViewableRecords.LastOrDefault(r => r is DataRecord), false) ?? g.ActiveCell);
+        }
+
+        private static Cell EdgeCell(Record record, bool first)
+        {
+            var cells = (record as DataRecord)?.Cells.Where(c => c.Field.Visibility == Visibility.Visible).ToList();
+            return first ? cells?.FirstOrDefault() : cells?.LastOrDefault();
+        }
+
         protected DataPresenterBase()
         {
             ScrollInfo = new ScrollContentPresenter();
@@ -178,6 +201,18 @@ namespace Infragistics.Windows.DataPresenter
             var args = new EditModeEndingEventArgs(cell, null, false, true);
             EditModeEnding?.Invoke(this, args);
             EditingCell = null;
+        }
+
+        /// <summary>Leaves edit mode keeping the edited value, unless EditModeEnding cancels.</summary>
+        private void EndEditModeAndAcceptChanges()
+        {
+            var cell = EditingCell;
+            if (cell == null)
+                return;
+            var args = new EditModeEndingEventArgs(cell, null, true, false);
+            EditModeEnding?.Invoke(this, args);
+            if (!args.Cancel)
+                EditingCell = null;
         }
 
         /// <summary>Starts editing the cell unless EditModeStarting cancels; true when it is in edit mode.</summary>
