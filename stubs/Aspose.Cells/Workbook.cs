@@ -103,7 +103,8 @@ namespace Aspose.Cells
         private MemoryStream SaveXlsx()
         {
             var buffer = new MemoryStream();
-            Book.SaveAs(buffer);
+            // The file caches each formula's value, as ClosedXML evaluates it.
+            Book.SaveAs(buffer, new SaveOptions { EvaluateFormulasBeforeSaving = true });
             return new MemoryStream(buffer.ToArray());
         }
 
@@ -127,7 +128,8 @@ namespace Aspose.Cells
                 {
                     try
                     {
-                        // Reading the value evaluates the formula; one ClosedXML does not know is left for Excel.
+                        // Reading the value evaluates the formula and ClosedXML keeps it: Cell gives it, saving caches
+                        // it. One ClosedXML does not know is left for Excel.
                         var value = cell.Value;
                     }
                     catch (Exception)

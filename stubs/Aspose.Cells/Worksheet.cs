@@ -236,7 +236,8 @@ namespace Aspose.Cells
             get
             {
                 if (XLCell.IsEmpty() && !XLCell.HasFormula) return CellValueType.IsNull;
-                switch (XLCell.DataType)
+                // ClosedXML leaves a formula cell's DataType as it was: its type is that of the value it evaluates to.
+                switch (XLCell.HasFormula ? GetDataType(XLCell.Value) : XLCell.DataType)
                 {
                     case XLDataType.Number: return CellValueType.IsNumeric;
                     case XLDataType.DateTime: return CellValueType.IsDateTime;
@@ -247,6 +248,9 @@ namespace Aspose.Cells
                 }
             }
         }
+
+        private static XLDataType GetDataType(object value) => value is string ? XLDataType.Text
+            : value is bool ? XLDataType.Boolean : value is DateTime ? XLDataType.DateTime : XLDataType.Number;
 
         public bool IsErrorValue => Type == CellValueType.IsError;
 

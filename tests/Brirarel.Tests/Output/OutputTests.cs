@@ -1,11 +1,9 @@
-// Not compiled yet (file name ends in .pending): CellDataExtractor and ExtractorResult are still left out of Main
-// (ExtractorResult needs Main.Data.AppData, which waits for UiSupporting.UiGlobal). Rename to OutputTests.cs once they
-// build; both tests pass under Mono against these sources (checked in a scratch project).
 using System;
 using System.IO;
 using System.Linq;
 using Aspose.Cells;
 using Brirarel.Tests.DataStructure;
+using ClosedXML.Excel;
 using DataStructure;
 using DataStructure.Calculation;
 using Main.Output;
@@ -35,30 +33,38 @@ namespace Brirarel.Tests.Output
         }
 
         [Fact]
-        public void FormOutputOfTwoRecordsIsSavedWithTheValuesInTheMappedCells()
+        public void FormOutputOfTwoRecordsIsSavedWithTheValuesInTheMappedCellsAndTheTemplatesFormulasComputed()
         {
             using var t = new TestDb();
             var records = AddCustomers(t, new object[] { "山田", 1200d }, new object[] { "佐藤", 80d });
             var table = t.Db.FindTable("顧客");
-            // A template with its own labels in column A; the fields go to column B.
-            var template = WorkbookManipulator.NewWorkbook();
-            template.Worksheets[0].Cells[0, 0].PutValue("お名前");
-            template.Worksheets[0].Cells[1, 0].PutValue("ご請求額");
             var mapping = MappingData.Create(MappingType.Form, 0, new IMappingElement[] { Item(table, "名前", 0, 1), Item(table, "金額", 1, 1) });
             var dir = Path.Combine(Path.GetTempPath(), "output-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             try
             {
+                // A template .xlsx with its own labels in column A and a formula in B4; the fields go to column B.
+                using (var book = new XLWorkbook())
+                {
+                    var sheet = book.AddWorksheet("Sheet1");
+                    sheet.Cell("A1").SetValue("お名前");
+                    sheet.Cell("A2").SetValue("ご請求額");
+                    sheet.Cell("B4").SetFormulaA1("B2*1.1");
+                    book.SaveAs(Path.Combine(dir, "template.xlsx"));
+                }
+                var template = WorkbookManipulator.ReadWorkbook(Path.Combine(dir, "template.xlsx"));
                 CellDataExtractor extractor;
                 using (t.Db.BeginAccessLock()) extractor = new CellDataExtractor(template, mapping, table, "請求書");
                 for (int i = 0; i < records.Length; i++)
                 {
-                    // As RecordOutputHelper.ProcessForm and RecordOutputRunner.Run do for Excel output.
+                    // As RecordOutputHelper.ProcessForm and RecordOutputRunner.Run do for Excel and HTML output (the runner
+                    // itself holds System.Printing types, which Mono lacks).
                     using (t.Db.BeginAccessLock())
                     using (var result = extractor.ExtractFormRecord(records[i], new CalculationContextInfo { OutputRecordNo = i + 1, OutputRecordCount = 2 },
                                new CellDataExtractor.ExtractorArgs { HideUnnecessarySheets = false, AdjustPaperSize = false }))
                     {
                         result.Workbook.Save(Path.Combine(dir, $"{i}.xlsx"), WorkbookData.GetSaveFormat(false));
+                        result.Workbook.Save(Path.Combine(dir, $"{i}.html"), SaveFormat.Html);
                     }
                 }
 
@@ -66,6 +72,13 @@ namespace Brirarel.Tests.Output
                 Assert.Equal(new[] { "山田", "佐藤" }, cells.Select(c => c[0, 1].DisplayStringValue));
                 Assert.Equal(new[] { 1200d, 80d }, cells.Select(c => c[1, 1].DoubleValue));
                 Assert.All(cells, c => Assert.Equal("ご請求額", c[1, 0].DisplayStringValue));
+                // B4 gives 1.1 times B2; the file keeps the formula and caches its value; the HTML shows it.
+                Assert.Equal(new[] { 1320d, 88d }, cells.Select(c => Math.Round(c[3, 1].DoubleValue, 9)));
+                var saved = Enumerable.Range(0, 2).Select(i => new XLWorkbook(Path.Combine(dir, $"{i}.xlsx")).Worksheet(1).Cell("B4")).ToArray();
+                Assert.All(saved, cell => Assert.Equal("B2*1.1", cell.FormulaA1));
+                Assert.Equal(new[] { "1320", "88" }, saved.Select(cell => cell.CachedValue.ToString()));
+                Assert.Contains("<tr><td></td><td>1320</td></tr>", File.ReadAllText(Path.Combine(dir, "0.html")));
+                Assert.Contains("<tr><td></td><td>88</td></tr>", File.ReadAllText(Path.Combine(dir, "1.html")));
                 // The template itself is left as it was.
                 Assert.Equal(Aspose.Cells.CellValueType.IsNull, template.Worksheets[0].Cells[0, 1].Type);
             }
