@@ -1,6 +1,7 @@
 // Stand-in for the Infragistics WPF reporting (a paid product that can't be had): a report of visual sections,
 // its settings, and the preview and progress controls, as plain WPF classes with the members the program calls.
-// Printing goes to WPF's own document paginator; no preview rendering, no theme.
+// Printing hands each section's visual to WPF's PrintDialog.PrintVisual (one page each, the settings' page range and
+// pagination unread); no preview rendering, no theme.
 using System;
 using System.Collections.ObjectModel;
 using System.Printing;
