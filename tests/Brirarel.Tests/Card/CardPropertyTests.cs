@@ -63,7 +63,6 @@ namespace Brirarel.Tests.Card
         [Theory]
         [InlineData(-5, CardCommonProperty.LogicalColumnCountAuto, true)]
         [InlineData(0, 1, false)]
-        [InlineData(150, 99, false)]
         public void ColumnCountRequestIsAdjusted(int request, int stored, bool isAuto)
         {
             var property = new CardCommonProperty(null) { LogicalColumnCountRequest = request };

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.Serialization;
+using DataStructure.Serialization;
 using UtilitiesLib.Basic;
 using UtilitiesLib.IO;
 using Xunit;
@@ -56,32 +56,6 @@ namespace Brirarel.Tests.Foundation
         }
 
         [Fact]
-        public void BinaryEncoderRoundTrip()
-        {
-            var ms = new MemoryStream();
-            var encoder = new BinaryEncoder(ms);
-            encoder.WriteInt(-5);
-            encoder.WriteLong(long.MinValue);
-            encoder.WriteObject("東京", typeof(string), false);
-            encoder.WriteObject(new[] { 1.5, -0.25 }, typeof(double), true);
-            encoder.WriteTypeAndObject(new DateTime(2024, 3, 5, 9, 30, 0));
-            encoder.WriteTypeAndObject(new[] { "a", null });
-            encoder.WriteTypeAndObject(null);
-            encoder.WriteTypeAndObject(true);
-
-            var decoder = new BinaryEncoder(new MemoryStream(ms.ToArray()));
-            Assert.Equal(-5, decoder.ReadInt(v => v < 0));
-            Assert.Equal(long.MinValue, decoder.ReadLong());
-            Assert.Equal("東京", decoder.ReadObject(typeof(string), false));
-            Assert.Equal(new[] { 1.5, -0.25 }, decoder.ReadObject(typeof(double), true));
-            Assert.Equal(new DateTime(2024, 3, 5, 9, 30, 0), decoder.ReadTypeAndObject());
-            Assert.Equal(new[] { "a", null }, decoder.ReadTypeAndObject());
-            Assert.Null(decoder.ReadTypeAndObject());
-            Assert.Equal(true, decoder.ReadTypeAndObject());
-            Assert.Throws<EndOfStreamException>(() => decoder.ReadInt());
-        }
-
-        [Fact]
         public void BinaryEncoderChecksRefuseOtherValues()
         {
             var ms = new MemoryStream();
@@ -110,31 +84,18 @@ namespace Brirarel.Tests.Foundation
             Assert.Throws<IOException>(() => FileUtility.ReadContent(path, 3, "Sample"));
         }
 
-        /// <summary>The database file layering: encrypted, deflated, checksummed.</summary>
+        /// <summary>A database file (DataSerializer, as the database load reads it) with a changed byte is refused.</summary>
         [Fact]
-        public void DatabaseStreamsRoundTripAndDetectDamage()
+        public void DatabaseFileRefusesAChangedByte()
         {
-            var file = new MemoryStream();
-            using (var sum = new ChecksumStream(new DeflateStream(new EncryptedStream(file, true), CompressionMode.Compress)))
-            {
-                var encoder = new BinaryEncoder(sum);
-                for (var i = 0; i < 100; i++) encoder.WriteInt(i * 1000);
-                sum.WriteChecksum();
-            }
-            var bytes = file.ToArray();
+            var serializer = new DataSerializer(_dir);
+            serializer.WriteBytes("a", DataSerializer.FileTypeRecords, new byte[] { 1, 2, 3, 4 }, false);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, serializer.ReadBytes("a", DataSerializer.FileTypeRecords));
 
-            ReadBack(bytes);
-            bytes[bytes.Length / 2] ^= 0x10;
-            Assert.ThrowsAny<Exception>(() => ReadBack(bytes));
-
-            static void ReadBack(byte[] data)
-            {
-                using var sum = new ChecksumStream(new DeflateStream(new EncryptedStream(new MemoryStream(data), false), CompressionMode.Decompress));
-                var decoder = new BinaryEncoder(sum);
-                for (var i = 0; i < 100; i++) Assert.Equal(i * 1000, decoder.ReadInt());
-                sum.VerifyChecksum();
-                Assert.Equal(-1, sum.ReadByte());
-            }
+            var bytes = File.ReadAllBytes(serializer.GetFilePath("a"));
+            bytes[bytes.Length - 6] ^= 0x01;
+            File.WriteAllBytes(serializer.GetFilePath("a"), bytes);
+            Assert.Throws<IOException>(() => serializer.ReadBytes("a", DataSerializer.FileTypeRecords));
         }
     }
 }

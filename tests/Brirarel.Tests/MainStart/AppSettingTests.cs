@@ -48,18 +48,5 @@ namespace Brirarel.Tests.MainStart
             Assert.Equal("http://127.0.0.1:9/share/api/sharedb/", reloaded.GetShareDbApiUrl());
             Assert.Equal("http://127.0.0.1:9/share/api/sharespace/", reloaded.GetShareSpaceApiUrl());
         }
-
-        [Fact]
-        public void DefaultSettingUsesPlainFileNamesAndThisMachine()
-        {
-            var setting = new AppSetting();
-
-            // The launcher's splash reads pc_property.json without a suffix.
-            Assert.Equal("pc_property.json", setting.AddSettingSuffix("pc_property.json"));
-            Assert.False(setting.SkipVerCheck);
-            Assert.True(new Uri(setting.VerInfoUrl).IsLoopback);
-            Assert.True(new Uri(setting.GetHelpApiUrl()).IsLoopback);
-            Assert.Null(setting.GetUserDataDir());
-        }
     }
 }

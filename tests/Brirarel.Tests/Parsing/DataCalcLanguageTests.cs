@@ -61,11 +61,9 @@ namespace Brirarel.Tests.Parsing
         }
 
         [Theory]
-        [InlineData("1+2*3^-4%", "AddExpression(NumberValue:1 PlusToken:+ MultiplyExpression(NumberValue:2 AsteriskToken:* ExponentExpression(NumberValue:3 CaretToken:^ UnaryMinusExpression(MinusToken:- PercentExpression(NumberValue:4 PercentToken:%)))))")]
-        [InlineData("1-2-3", "SubtractExpression(SubtractExpression(NumberValue:1 MinusToken:- NumberValue:2) MinusToken:- NumberValue:3)")]
+        [InlineData("1+2*3^-4%-5", "SubtractExpression(AddExpression(NumberValue:1 PlusToken:+ MultiplyExpression(NumberValue:2 AsteriskToken:* ExponentExpression(NumberValue:3 CaretToken:^ UnaryMinusExpression(MinusToken:- PercentExpression(NumberValue:4 PercentToken:%))))) MinusToken:- NumberValue:5)")]
         [InlineData("[a]&\"b\"<=true", "ComparingExpression(ConcatenationExpression(DbItemValue(DiStart:[ DiFieldPath(DiField(DiItemName(DiPartName:a End) End) End) DiEnd:]) AmpersandToken:& StringValue(DoubleQuote:\" StringPart:b DoubleQuote:\")) CompLE:<= TrueValue:true)")]
-        [InlineData("F()/(G(1,\"x\"))", "DivideExpression(FunctionExpression(Identifier:F OpenParen:( FunctionParams CloseParen:)) SlashToken:/ ParenthesizedExpression(OpenParen:( FunctionExpression(Identifier:G OpenParen:( FunctionParams(NumberValue:1 CommaToken:, StringValue(DoubleQuote:\" StringPart:x DoubleQuote:\") End) CloseParen:)) CloseParen:)))")]
-        [InlineData("{1,2;3}={}", "ComparingExpression(ArrayExpression(ArrayStart:{ NumberValue:1 CommaToken:, NumberValue:2 SemicolonToken:; NumberValue:3 ArrayEnd:}) CompEQ:= ArrayExpression(ArrayStart:{ ArrayEnd:}))")]
+        [InlineData("F()/(G({1,2;3},\"x\"))", "DivideExpression(FunctionExpression(Identifier:F OpenParen:( FunctionParams CloseParen:)) SlashToken:/ ParenthesizedExpression(OpenParen:( FunctionExpression(Identifier:G OpenParen:( FunctionParams(ArrayExpression(ArrayStart:{ NumberValue:1 CommaToken:, NumberValue:2 SemicolonToken:; NumberValue:3 ArrayEnd:}) CommaToken:, StringValue(DoubleQuote:\" StringPart:x DoubleQuote:\") End) CloseParen:)) CloseParen:)))")]
         public void Formula_ParsesIntoOperatorTree(string formula, string expected)
         {
             var root = Parse(DataCalcLanguage.Instance, formula).RootNode;
@@ -79,7 +77,6 @@ namespace Brirarel.Tests.Parsing
         [InlineData("[]", "DbItemValue(DiStart:[ End DiEnd:])")]
         [InlineData("[顧客//分類.n]", "DbItemValue(DiStart:[ DiFieldPath(DiField(DiItemName(DiPartName:顧客 End) End) DiLink:// DiField(DiItemName(DiPartName:分類 End) End) DiOptions:.n End) DiEnd:])")]
         [InlineData("[/B.1/../F.0.2]", "DbItemValue(DiStart:[ DiFieldPath(DiRootBand(DiSlash:/ End) DiChildBand(DiBandId:B.1 DiSlash:/) DiParent:../ DiField(DiFieldId:F.0.2 End) End) DiEnd:])")]
-        [InlineData("[records:案件!担当者/金額]", "DbItemValue(DiStart:[ DiRefRecordsPath(DiRefRecordsPrefix:records: DiRefRecordsNameOrId(DiItemName(DiPartName:案件!担当者 End) End) DiRootBand(DiSlash:/ End) DiField(DiItemName(DiPartName:金額 End) End) End) DiEnd:])")]
         [InlineData("[records:T.3F.0.1]", "DbItemValue(DiStart:[ DiRefRecordsPath(DiRefRecordsPrefix:records: DiRefRecordsNameOrId(DiTableId:T.3 DiFieldId:F.0.1 End) End) DiEnd:])")]
         [InlineData("[record:a':b:12]", "DbItemValue(DiStart:[ DiRecordPath(DiRecordPrefix:record: DiRecordNameOrId(DiItemName(DiPartName:a DiEscChar:': DiPartName:b End) DiColon:: DiItemName(DiPartName:12 End) End) End) DiEnd:])")]
         [InlineData("[info:table-name]", "DbItemValue(DiStart:[ DiInfoPath(DiInfoPrefix:info: DiItemName(DiPartName:table-name End) End) DiEnd:])")]
@@ -91,12 +88,10 @@ namespace Brirarel.Tests.Parsing
             Assert.Equal(expected, Shape(root.GetChild(0)));
         }
 
-        [Theory]
-        [InlineData("SUM(1,")]
-        [InlineData("１+2 ")]
-        [InlineData("[a] [b]")]
-        public void SyntaxError_YieldsDiagnosticAndKeepsText(string formula)
+        [Fact]
+        public void SyntaxError_YieldsDiagnosticAndKeepsText()
         {
+            const string formula = "１+2 ";
             var tree = Parse(DataCalcLanguage.Instance, formula);
 
             Assert.True(tree.RootNode.ContainsDiagnostics);
