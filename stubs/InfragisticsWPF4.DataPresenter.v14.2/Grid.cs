@@ -192,26 +192,20 @@ namespace Infragistics.Windows.DataPresenter
             return null;
         }
 
-        /// <summary>Leaves edit mode and gives the edited cell its value from before editing.</summary>
-        public void EndEditModeAndDiscardChanges()
-        {
-            var cell = EditingCell;
-            if (cell == null)
-                return;
-            var args = new EditModeEndingEventArgs(cell, null, false, true);
-            EditModeEnding?.Invoke(this, args);
-            EditingCell = null;
-        }
+        /// <summary>Leaves edit mode; the stand-in writes edits straight to the data item, so no earlier value comes back.</summary>
+        public void EndEditModeAndDiscardChanges() => EndEditMode(false, true);
 
         /// <summary>Leaves edit mode keeping the edited value, unless EditModeEnding cancels.</summary>
-        private void EndEditModeAndAcceptChanges()
+        private void EndEditModeAndAcceptChanges() => EndEditMode(true, false);
+
+        private void EndEditMode(bool acceptChanges, bool force)
         {
             var cell = EditingCell;
             if (cell == null)
                 return;
-            var args = new EditModeEndingEventArgs(cell, null, true, false);
+            var args = new EditModeEndingEventArgs(cell, null, acceptChanges, force);
             EditModeEnding?.Invoke(this, args);
-            if (!args.Cancel)
+            if (force || !args.Cancel)
                 EditingCell = null;
         }
 
