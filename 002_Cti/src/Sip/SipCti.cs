@@ -12,7 +12,7 @@ namespace Cti.Sip
 {
 	/// <summary>
 	/// Owns one SIP client at a time; _client being non-null means a session is open or being
-	/// started, and Stop is the only place that clears it.
+	/// started; it is cleared by Stop or when Start fails after setting it.
 	/// </summary>
 	internal class SipCti : ISipCti
 	{
@@ -132,9 +132,9 @@ namespace Cti.Sip
 
 				var result = SipConnection.Register( client , sipInfo );
 				var response = result.Response;
-				// On a failed register the disconnect happens but _client keeps the value set
-				// above.
+				// On a failed register the client is disconnected and _client is cleared again.
 				if( SipConnection.IsRegistered( response ) == false ) {
+					_client = null;
 					SafeDisconnect( client );
 					return CreateRegisterError( sipInfo , response );
 				}
@@ -143,6 +143,7 @@ namespace Cti.Sip
 				_connection = new SipConnection( sipInfo , client , expires , ConnectionErrorAction , _taskRunner );
 			}
 			catch( Exception ex ) {
+				_client = null;
 				SafeDisconnect( client );
 				return CreateRegisterError( sipInfo , ex );
 			}

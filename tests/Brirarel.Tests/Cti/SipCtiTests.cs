@@ -55,6 +55,17 @@ namespace Brirarel.Tests.Cti
             Assert.False(cti.IsOpened);
         }
 
+        [Fact]
+        public void StartCanBeRetriedAfterARefusedRegistration()
+        {
+            using var peer = new SipTestPeer("secret");
+            using var cti = SipCtiManager.GetInstance().CreateCti(CtiType.Hikari);
+            Assert.NotNull(cti.Start(peer.CreateSipInfo("wrong")));
+
+            Assert.Null(cti.Start(peer.CreateSipInfo("secret")));
+            Assert.True(cti.IsOpened);
+        }
+
         /// <summary>
         /// A SIP server on 127.0.0.1: REGISTER gets 401 with a digest challenge, then 200 when the
         /// digest matches its password. Every other message is kept for the test.
