@@ -62,7 +62,7 @@ namespace DataStructure.Calculation.Function {
             // Fractional input is effectively floored, because the loop stops at the last integer
             // not above d. Both 0 and any value below 2 give 1.
             double result = 1;
-            for (int i = 2; i <= d; i++) {
+            for (int i = 2; i <= d && !double.IsInfinity(result); i++) {
                 result *= i;
             }
             return result;
