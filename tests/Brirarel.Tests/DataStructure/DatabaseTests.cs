@@ -84,6 +84,18 @@ namespace Brirarel.Tests.DataStructure
         }
 
         [Fact]
+        public void Atan2TakesXThenY()
+        {
+            using var t = new TestDb();
+            // As the usage text of ATAN2 gives it: x first, then y.
+            var table = t.AddTable("点", ("x", DataType.Number, null), ("y", DataType.Number, null),
+                ("角度", DataType.Calculation, "DEGREES(ATAN2([x], [y]))"));
+            t.AddRecords(table, new[] { "x", "y" }, new object[] { 0d, 2d });
+
+            Assert.Equal(90d, (double)t.Column(table, "角度").Single(), 9);
+        }
+
+        [Fact]
         public void BadFormulaReportsItsSyntaxError()
         {
             using var t = new TestDb();

@@ -30,9 +30,9 @@ namespace DataStructure.Calculation.Function {
 		[Function(ParamCount = 2)]
 		[FunctionUsage("逆正接(x,y座標)", "x座標*, y座標*", "数値*", "指定された x 座標と y 座標の逆正接(アークタンジェント)を返します。", true)]
 		public static ParseResult Atan2(FunctionArgs args) {
-			// Arguments are passed to Math.Atan2 in order, so the first formula argument becomes
-			// Math.Atan2's y parameter.
-			return FunctionHelper.ParseMathFunc2(args, Math.Atan2);
+			// The first formula argument is x and the second is y, so they are passed to
+			// Math.Atan2 in (y, x) order.
+			return FunctionHelper.ParseMathFunc2(args, (x, y) => Math.Atan2(y, x));
 		}
 
 		[Function(ParamCount = 1)]
