@@ -150,7 +150,7 @@ namespace DataStructure.Calculation
 
         private void AddItems(ITable table, IEnumerable<IField> fields)
         {
-            foreach (IField field in fields.OrderBy(f => f.Name))
+            foreach (IField field in fields.OrderBy(f => f?.Name))
             {
                 AddItem(table, field);
             }
@@ -162,8 +162,11 @@ namespace DataStructure.Calculation
             string shortName = string.Format("{0}", _shortNameList.Count + 1);
             _shortNameList.Add(shortName);
 
-            string idText = GetIdText(table.Id, field.Id);
-            _shortNameDic[idText] = shortName;
+            if (field != null)
+            {
+                string idText = GetIdText(table.Id, field.Id);
+                _shortNameDic[idText] = shortName;
+            }
             _refTableAndFieldDic[shortName] = new RefTableAndField(table, field, this);
         }
 

@@ -726,6 +726,7 @@ namespace Main.Parts.Filter
                             var title = refTable.Name;
 
                             var refField = refTable.GetField(fieldId);
+                            if (refField == null) continue;
                             // The referencing field's name is added only when that table has
                             // several fields referring here. This matches the group title built in
                             // InitializeLinkRefTable.

@@ -475,7 +475,7 @@ namespace Main.Cti.Setting.Popup.Search
 		private static Dictionary<TableId, HashSet<FieldId>> GetLinkRefDictionary(ITable table)
 		{
 			// Only string-typed fields count as links to a reference table.
-			return table.GetLinkRefDictionary(field => field.DataType == DataType.ShortText);
+			return table.GetLinkRefDictionary(field => field?.DataType == DataType.ShortText);
 		}
 
 		/// <summary>
