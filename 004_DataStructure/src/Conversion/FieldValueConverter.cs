@@ -59,9 +59,12 @@ namespace DataStructure.Conversion
 						for(int i = 0 ; i < length ; ++i)
 						{
 							var elm = arr.GetValue(i);
-							// Each element goes through singleFunc, so an element that cannot be
-							// converted is stored as null in the destination array.
+							// Each element goes through singleFunc; an element that cannot be
+							// converted is stored as null, or makes the whole value null when the
+							// destination array holds a value type.
 							elm = singleFunc(elm);
+							if(elm == null && destElementType.IsValueType)
+								return null;
 							destMulti.SetValue(elm, i);
 						}
 
@@ -75,10 +78,13 @@ namespace DataStructure.Conversion
 							return null;
 
 						// A single value becomes a one-element array; a value that converts to
-						// null still gives an array of length 1.
+						// null still gives an array of length 1, or null when the array holds a
+						// value type.
 						var destMulti = Array.CreateInstance(destElementType, 1);
 						if(singleFunc != null)
 							val = singleFunc(val);
+						if(val == null && destElementType.IsValueType)
+							return null;
 
 						destMulti.SetValue(val, 0);
 						return destMulti;

@@ -47,6 +47,34 @@ namespace Brirarel.Tests.DataStructure
             Assert.Equal(new object[] { null, 5d }, t.Column(table, "金額"));
         }
 
+        [Fact]
+        public void FieldTypeChangeEmptiesAMultiValueThatCannotBeConverted()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("顧客", (tbl, fields) => fields[1].IsMultiValue = true, ("名前", DataType.ShortText, null), ("点数", DataType.ShortText, null));
+            t.Edit(transaction =>
+            {
+                foreach (var (name, points) in new[] { ("山田", new[] { "10", "20" }), ("佐藤", new[] { "30", "未定" }) })
+                {
+                    var record = table.CreateRecord();
+                    transaction.AddingRecord(table.Id, record);
+                    record.AddValueAuto(table.FindRootField("名前"), name);
+                    foreach (var point in points) record.AddValueAuto(table.FindRootField("点数"), point);
+                }
+            });
+
+            // As FieldDefinitionWindow changes the type of a field in a copy of the schema.
+            t.Edit(transaction =>
+            {
+                var schema = t.Db.FindTable("顧客").Schema.Edit();
+                schema.RootBand.GetFields().Single(f => f.Name == "点数").DataType = DataType.Number;
+                transaction.UpdatingSchema(schema);
+            });
+            t.Reopen();
+
+            Assert.Equal(new object[] { new[] { 10d, 20d }, null }, t.Column(table, "点数"));
+        }
+
         public class StoredSetting
         {
             public string Name { get; set; }
