@@ -580,12 +580,14 @@ namespace DataStructure.EditLock {
         }
 
         /// <summary>
-        /// This reads _lockInfoDic without taking _lock, unlike the other public readers. It
+        /// This reads _lockInfoDic under _lock, like the other public readers. It
         /// returns null for an unknown number.
         /// </summary>
         public LockInfo GetLockInfo(EditLockNo lockNo) {
-            _lockInfoDic.TryGetValue(lockNo, out var info);
-            return info;
+            lock (_lock) {
+                _lockInfoDic.TryGetValue(lockNo, out var info);
+                return info;
+            }
         }
 
         private static LockOwner GetLockOwner(long[] sessionIds, int[] userIds, int i) {
