@@ -481,7 +481,7 @@ namespace DataStructure.Filter
             hashCode = (hashCode*397) ^ (_text?.GetHashCode() ?? 0);
             // Summing element hashes ignores order. Only the lengths of _nums and _recordIds are
             // used, which keeps equal conditions on equal hashes at the cost of more collisions.
-            hashCode = (hashCode*397) ^ (_texts == null ? 0 : _texts.Sum(t => t.GetHashCode()));
+            hashCode = (hashCode*397) ^ (_texts == null ? 0 : _texts.Aggregate(0, (h, t) => unchecked(h + (t?.GetHashCode() ?? 0))));
             hashCode = (hashCode*397) ^ _num.GetHashCode();
             hashCode = (hashCode*397) ^ _num2.GetHashCode();
             hashCode = (hashCode*397) ^ (_nums?.Length ?? 0);

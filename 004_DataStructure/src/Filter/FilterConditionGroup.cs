@@ -392,8 +392,8 @@ namespace DataStructure.Filter
                 hashCode = (hashCode * 397) ^ _refFieldId.GetHashCode();
                 // Summing makes this part independent of element order. Reordered arrays give the
                 // same hash, which is allowed whether or not they compare equal.
-                hashCode = (hashCode * 397) ^ (_conditions?.Sum(c => c.GetHashCode()) ?? 0);
-                hashCode = (hashCode * 397) ^ (_childGroups?.Sum(g => g.GetHashCode()) ?? 0);
+                hashCode = (hashCode * 397) ^ (_conditions?.Aggregate(0, (h, c) => h + c.GetHashCode()) ?? 0);
+                hashCode = (hashCode * 397) ^ (_childGroups?.Aggregate(0, (h, g) => h + g.GetHashCode()) ?? 0);
                 hashCode = (hashCode * 397) ^ (int)_matchMode;
                 hashCode = (hashCode * 397) ^ _includeNoRecord.GetHashCode();
                 return hashCode;
