@@ -78,6 +78,11 @@ namespace DataStructure.Impl
                         // タイムアウト＆警告通知が完了したらキャンセルする。
                         if (!doAction)
                         {
+                            while (_lockInfo.RunningId > 0)
+                            {
+                                Monitor.Wait(_lockInfo);
+                            }
+                            _lockInfo.RunningId = suspendTarget;
                             return false;
                         }
                         waitTime *= 2;
