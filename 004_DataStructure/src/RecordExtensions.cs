@@ -323,9 +323,9 @@ namespace DataStructure {
                 return false;
             }
             RecordId recordId = root.Id;
-            // Bound only when the table returns this same instance for the root's id, so an edited
-            // copy reads as unbound.
-            return ReferenceEquals(record,table.GetRecord(recordId));
+            // Bound only when the table returns this same root instance for the root's id, so an
+            // edited copy reads as unbound.
+            return ReferenceEquals(root,table.GetRecord(recordId));
         }
         public static bool IsRoot(this IRecord record)
             => record.Parent == null;
