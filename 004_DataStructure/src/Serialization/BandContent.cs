@@ -65,7 +65,7 @@ namespace DataStructure.Serialization
             if (fs == null) return;
             foreach (var f in fs)
             {
-                f.SetContext(context);
+                f?.SetContext(context);
             }
         }
 
@@ -75,8 +75,7 @@ namespace DataStructure.Serialization
             if (fields is null) return;
             foreach (var f in fields)
             {
-                // Null entries in the field array are skipped here, but TraverseSettingContext
-                // does not skip them.
+                // Null entries in the field array are skipped here, as in TraverseSettingContext.
                 f?.GetFunctionVersion(context, tableId);
             }
         }

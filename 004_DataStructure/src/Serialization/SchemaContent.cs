@@ -92,7 +92,7 @@ namespace DataStructure.Serialization
 			}
 			foreach (var band in Bands)
 			{
-				band.SetContext(context);
+				band?.SetContext(context);
 			}
 		}
 
