@@ -260,10 +260,13 @@ namespace UtilitiesLib.Basic
             catch (ArgumentOutOfRangeException)
             {
                 // TimeSpanの最大値がTaskの引数にした時の最大値より大きい場合の対策
-                int d = (int)delay.TotalMilliseconds;
-                if (d > 0)
+                double remaining = delay.TotalMilliseconds;
+                int d = (int)Math.Min(remaining, int.MaxValue);
+                while (d > 0)
                 {
                     await Task.Delay(d);
+                    remaining -= d;
+                    d = (int)Math.Min(remaining, int.MaxValue);
                 }
             }
         }

@@ -63,5 +63,11 @@ namespace Brirarel.Tests.Foundation
             Assert.Equal("2時間", TimeUtility.GetRelativeString(now.AddHours(-2), now, false));
             Assert.Equal("現在", TimeUtility.GetRelativeString(now, now));
         }
+
+        [Fact]
+        public void TaskDelayOfMoreThan25DaysStillWaits()
+        {
+            Assert.False(TimeUtility.TaskDelay(TimeSpan.FromDays(30)).Wait(200));
+        }
     }
 }
