@@ -30,7 +30,7 @@ namespace UtilitiesLib.Basic
                     return false;
                 }
 
-                if (!Directory.Exists(directoryPath))
+                if (directoryPath.Length > 0 && !Directory.Exists(directoryPath))
                 {
                     Directory.CreateDirectory(directoryPath);
                 }
