@@ -31,7 +31,7 @@ namespace InfoBase
         private const byte EmptyInfo = 0;
 
         private static readonly Regex NumRegex
-            = new Regex("^\\d*$", RegexOptions.Compiled);
+            = new Regex("^[0-9]*$", RegexOptions.Compiled);
 
         private readonly byte[] _data;
         private readonly Dictionary<string, int> _shinaiLenDic;

@@ -30,7 +30,7 @@ namespace InfoBase
         public const char SuffixSplitter = ',';
 
         private static readonly Regex ZipRegex = new Regex(@"^\d{7}$", RegexOptions.Compiled);
-        private static readonly Regex NumRegex = new Regex(@"^\d*$", RegexOptions.Compiled);
+        private static readonly Regex NumRegex = new Regex(@"^[0-9]*$", RegexOptions.Compiled);
 
         private readonly ConstantPool _constantPool;
         private readonly byte[] _data;

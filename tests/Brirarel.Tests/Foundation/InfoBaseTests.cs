@@ -43,6 +43,13 @@ namespace Brirarel.Tests.Foundation
         }
 
         [Fact]
+        public void ZipCodeLookupFindsNothingForFullWidthDigits()
+        {
+            var lookup = ZipCodeLookup.Load(GetContentsPath("ZipCode.dat"));
+            Assert.Same(ZipAddress.Empty, lookup.GetAddress("１０００００５"));
+        }
+
+        [Fact]
         public void DamagedDataFileIsRefused()
         {
             var path = Path.GetTempFileName();
