@@ -141,8 +141,10 @@ namespace Main.Card
 
 					// Content is applied through the new card's own initial content, so Editing
 					// gets null here.
-					if(contentRecord != null && !Editing(newCard, null))
+					if(contentRecord != null && !Editing(newCard, null)) {
+						_cardList.Remove(newCard);
 						return null;
+					}
 					return newCard.ShowCard() ? newCard : null;
 				}
 
@@ -152,8 +154,10 @@ namespace Main.Card
 					card = CreateCard(table, recordId, layoutIndex, initializeAction, initLayout, null);
 					_cardList.Add(card);
 
-					if(contentRecord != null && !Editing(card, contentRecord))
+					if(contentRecord != null && !Editing(card, contentRecord)) {
+						_cardList.Remove(card);
 						return null;
+					}
 					return card.ShowCard() ? card : null;
 				}
 				else { 
