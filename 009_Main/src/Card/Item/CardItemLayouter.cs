@@ -344,6 +344,7 @@ namespace Main.Card.Item
 
         private void UpdateNameToolTips()
         {
+            if (this._cardItemList == null) return;
             foreach (CardItem item in this._cardItemList)
             {
                 TextBlock name = item.Name;
