@@ -133,9 +133,9 @@ namespace Main.Card.ItemLayout {
 		private void UpdateRightEllipseLocation() {
 			var left = GetLeft(_border);
 			var top = GetTop(_border);
-			// The sub line's X is used whenever the line is not Collapsed, even while it is
-			// Hidden.
-			var x = _subLine.Visibility == Visibility.Collapsed ? _border.Width : _subLine.X1 - left;
+			// The sub line's X is used whenever the line is not Collapsed and sub info is set,
+			// even while it is Hidden.
+			var x = _subLine.Visibility == Visibility.Collapsed || _subInfo == null ? _border.Width : _subLine.X1 - left;
 			SetLeft(_rightEllipse, left + x - _rightEllipse.Width / 2);
 			SetTop(_rightEllipse, top + (_border.Height - _rightEllipse.Height) / 2);
 		}
