@@ -369,7 +369,7 @@ namespace Main.Card.ItemLayout
         {
             _breadcrumbNavigation.ClearItem();
 
-            var viewNode = targetItem.ViewNode;
+            var viewNode = targetItem?.ViewNode;
             if (viewNode == null)
             {
                 return;
@@ -426,7 +426,7 @@ namespace Main.Card.ItemLayout
         {
             _childNodeNavigation.ClearItem();
 
-            var viewNode = targetItem.ViewNode;
+            var viewNode = targetItem?.ViewNode;
             if (viewNode == null)
             {
                 return;
