@@ -238,8 +238,8 @@ namespace Main.Card.ItemLayout.Properties
                     ? _textBoxForeground
                     : Brushes.Gray;
 
-                // If both the own and the parent margin are null, GetMarginText is handed null.
-                var m = margin ?? _parentMargin;
+                // With neither an own nor a parent margin, zero margins are shown.
+                var m = margin ?? _parentMargin ?? new CardElementMargin();
                 _textBox.Text = GetMarginText(m);
             }
 

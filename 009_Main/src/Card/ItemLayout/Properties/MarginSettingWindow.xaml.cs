@@ -69,7 +69,7 @@ namespace Main.Card.ItemLayout.Properties
 
             // Inherited settings show the parent values in disabled inputs, so unchecking starts
             // editing from them.
-            UpdateControls(margin ?? parentMargin);
+            UpdateControls(margin ?? parentMargin ?? new CardElementMargin());
             SetEnabled(margin != null);
 
             // Figure coordinates are column, row and spans on the 7 by 7 grid; edges highlight the
