@@ -282,6 +282,7 @@ namespace Main.Card.RecordListBinding
             // overlap.
             if (_uiLocker.IsLocked)
             {
+                MainGrid.ReleaseMouseCapture();
                 return;
             }
 
