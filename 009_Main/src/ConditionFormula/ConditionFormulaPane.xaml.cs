@@ -68,6 +68,12 @@ namespace Main.ConditionFormula {
 		);
 
 		private static readonly ComboEditorItem<SimpleConditionCompareType>[] DateCompareComboItems = CreateCompareComboItems(
+				SimpleConditionCompareType.Equals,
+				SimpleConditionCompareType.NotEquals,
+				SimpleConditionCompareType.LaterThan,
+				SimpleConditionCompareType.EarlierThan,
+				SimpleConditionCompareType.LaterEqual,
+				SimpleConditionCompareType.EarlierEqual
 		);
 
 		private static readonly ComboEditorItem<SimpleConditionCompareType>[] LinkCompareComboItems = CreateCompareComboItems(
