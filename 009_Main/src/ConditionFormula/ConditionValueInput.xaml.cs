@@ -191,7 +191,8 @@ namespace Main.ConditionFormula
 		{
 			// Values are cleared only when the field changes. Calling this again with the same
 			// field keeps what was entered.
-			if (field != this._field)
+			bool fieldChanged = field != this._field;
+			if (fieldChanged)
 			{
 				this.ClearConditionValue();
 			}
@@ -236,12 +237,15 @@ namespace Main.ConditionFormula
 				case DataType.TableLink:
 				case DataType.AutoLink:
 					{
-						this._linkTable = field.GetLinkTable();
-						this._recordItem = new RecordItem(this._linkTable);
-						RecordItem[] itemsSource = { this._recordItem };
-						// The combo always holds exactly one item, whose record ids are changed in
-						// place.
-						this.RecordIdComboEditor.ItemsSource = itemsSource;
+						if (fieldChanged)
+						{
+							this._linkTable = field.GetLinkTable();
+							this._recordItem = new RecordItem(this._linkTable);
+							RecordItem[] itemsSource = { this._recordItem };
+							// The combo always holds exactly one item, whose record ids are changed in
+							// place.
+							this.RecordIdComboEditor.ItemsSource = itemsSource;
+						}
 						this.RecordIdComboEditor.Visibility = Visibility.Visible;
 					}
 					break;
