@@ -282,7 +282,7 @@ namespace Main.Cti.Setting.Device {
 			// A setting counts as new when it is not in the list passed to the constructor, so
 			// this relies on DeviceSetting equality and hashing. Only new settings that are
 			// currently connected make this true.
-			var pars = new HashSet<DeviceSetting>(_orgDeviceSettings);
+			var pars = new HashSet<DeviceSetting>(_orgDeviceSettings ?? Enumerable.Empty<DeviceSetting>());
 
 			return GetSettings().Any(setting => !pars.Contains(setting) && _ctiDeviceManager.IsConnected(setting));
 		}
@@ -297,7 +297,7 @@ namespace Main.Cti.Setting.Device {
 				return;
 			}
 
-			var pars = new HashSet<DeviceSetting>(_orgDeviceSettings);
+			var pars = new HashSet<DeviceSetting>(_orgDeviceSettings ?? Enumerable.Empty<DeviceSetting>());
 			foreach (var setting in GetSettings()) {
 				if (pars.Contains(setting)) {
 					continue;
