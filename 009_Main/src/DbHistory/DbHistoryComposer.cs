@@ -553,13 +553,13 @@ namespace Main.DbHistory
         private static void AddSetting(List<DbHistoryDetailItemContent> contentList, List<long> ageList,
             string name, SettingInfo settingInfo)
         {
-            // Only the setting name is written; the Sub content held in SettingInfo is not
-            // emitted.
+            // The setting name is written together with the Sub content held in SettingInfo.
             var content = new DbHistoryDetailItemContent()
             {
                 S = new DbHistoryDetailItemContent.DbSettingContent()
                 {
                     Name = name,
+                    Sub = settingInfo.SettingSub,
                 }
             };
 

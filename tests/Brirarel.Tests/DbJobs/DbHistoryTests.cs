@@ -3,6 +3,7 @@ using System.Linq;
 using DataStructure.History;
 using DataStructure.Serialization;
 using Main.DbHistory;
+using WebApiCommon.Db;
 using Xunit;
 
 namespace Brirarel.Tests.DbJobs
@@ -43,6 +44,25 @@ namespace Brirarel.Tests.DbJobs
             Assert.Equal(TransactionSerializer.Kind.UpdatingRecord, item.Kind);
             Assert.Equal(new[] { 3 }, item.T.Records);
             Assert.Equal(new[] { 2L }, item.T.RAges);
+        }
+
+        [Fact]
+        public void MergedSettingChangeKeepsItsDetail()
+        {
+            var composer = new DbHistoryComposer();
+            var sub = new DbSettingSubContent { Edit = DbSettingEditType.Update, SubName = "顧客" };
+            composer.Compose(new DbHistoryContent
+            {
+                SettingAge = 1,
+                Detail = new DbHistoryDetailContent
+                {
+                    Items = new[] { new DbHistoryDetailItemContent { S = new DbHistoryDetailItemContent.DbSettingContent { Name = "table-layout.setting", Sub = sub } } },
+                },
+            }, new List<DbHistoryDetailItemContent.TableContent>());
+
+            var item = Assert.Single(composer.GetResult().Detail.Items);
+            Assert.Equal("table-layout.setting", item.S.Name);
+            Assert.Equal("更新：顧客", item.S.Sub?.GetString());
         }
     }
 }
