@@ -804,6 +804,7 @@ namespace Main.DbHistory
 
                 var viewRecords = CreateViewList(records);
                 _viewCollection.AddRange(viewRecords);
+                RunFilter();
                 return;
             }
 
