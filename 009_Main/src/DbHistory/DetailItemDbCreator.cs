@@ -264,7 +264,7 @@ namespace Main.DbHistory
             {
                 var childRecord = childTable.GetRecord(i);
                 var layerName = string.Format("{0} 行目", i + 1);
-                var caption = GetCellsString(childRecord);
+                var caption = GetCellsString(childRecord, tableId);
                 using (Layer(layerName, caption))
                 {
                     AddItem(childRecord, tableId);
@@ -273,17 +273,16 @@ namespace Main.DbHistory
         }
 
         /// <summary>
-        /// The caption joins every non-calculated field in declaration order with ", ". Unlike the
-        /// detail rows, it does not consult field permissions, so it can include values whose
-        /// fields are skipped below it.
+        /// The caption joins the same fields as the detail rows below it, the visible,
+        /// non-calculated ones, in declaration order with ", ".
         /// </summary>
-        private string GetCellsString(IRecord record)
+        private string GetCellsString(IRecord record, TableId tableId)
         {
             var valueStrings = new List<string>();
             var fields = record.Band.GetFields();
             foreach (var field in fields)
             {
-                if (field.IsCalculated() == false)
+                if (DbPermissions.IsFieldVisible(tableId, field.Id) && field.IsCalculated() == false)
                 {
                     var valueStr = GetValueString(record, field);
                     valueStrings.Add(valueStr);
