@@ -259,6 +259,7 @@ namespace Main.DbShare.Permissions
             catch (NetHelperException ne)
             {
                 this._uiGlobal.ShowMessage(ne.Message + "\r\n\r\nネットワーク状態を確認して下さい。", "取得失敗", MessageBoxButton.OK);
+                this._done = true;
                 this.Close();
             }
         }
@@ -772,9 +773,16 @@ namespace Main.DbShare.Permissions
 
         private async void SendAndExit()
         {
-            if (await Send())
+            try
             {
-                Exit();
+                if (await Send())
+                {
+                    Exit();
+                }
+            }
+            catch (NetHelperException ne)
+            {
+                this._uiGlobal.ShowMessage(ne.Message + "\r\n\r\nネットワーク状態を確認して下さい。", "登録失敗", MessageBoxButton.OK);
             }
         }
 
