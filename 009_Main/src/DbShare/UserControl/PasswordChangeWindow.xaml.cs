@@ -82,6 +82,12 @@ namespace Main.DbShare.UserControl
         /// </summary>
         private async void OkButtonClick(object sender, RoutedEventArgs e)
         {
+            if (!IsNoPass && NewPassword1 != NewPassword2)
+            {
+                _uiGlobal.ShowMessage("新しいパスワードが一致しません。", "パスワード変更");
+                return;
+            }
+
             using (_uiLocker.Lock())
             {
                 var password = GetNewPassword();
