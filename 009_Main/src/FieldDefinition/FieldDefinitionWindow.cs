@@ -1827,8 +1827,15 @@ public partial class FieldDefinitionWindow : IDataCommittable, IDataEditable
 
             EditingResult editingResult = this.ProcessOk();
             if (!editingResult.IsSuccess) return editingResult;
-            // A successful ProcessOk closes the window. This waits until WindowClosed has
-            // committed or unlocked.
+            // ProcessOk may succeed without closing, when the user cancels or the transition stack
+            // keeps the window open. Nothing is committed then.
+            if (!this._isOk)
+            {
+                this.Activate();
+                return EditingResult.Cancel();
+            }
+            // Otherwise the window is closing. This waits until WindowClosed has committed or
+            // unlocked.
             await this._closeWaiter.WaitAsync();
             return EditingResult.Success();
         }
