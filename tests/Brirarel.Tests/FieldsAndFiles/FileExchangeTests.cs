@@ -92,6 +92,21 @@ namespace Brirarel.Tests.FieldsAndFiles
         }
 
         [Fact]
+        public void FileThatFailedToReadIsReadAgainOnceFixed()
+        {
+            using var t = new TestDb();
+            // A bare quote inside an unquoted field is refused by the CSV reader.
+            var path = WriteFile(t, "商品.csv", "品名,サイズ\r\nモニター,27\"型\r\n", new UTF8Encoding(false));
+            var reader = new TableFileReader();
+            string errorDetail = null;
+            Assert.ThrowsAny<Exception>(() => reader.Setup(path, ImportFormat.Csv, ImportCharCode.Utf8, ref errorDetail));
+
+            File.WriteAllText(path, "品名,サイズ\r\nモニター,27型\r\n", new UTF8Encoding(false));
+            Assert.Equal(TableFileReader.Result.Changed, reader.Setup(path, ImportFormat.Csv, ImportCharCode.Utf8, ref errorDetail));
+            Assert.Equal(new[] { "品名", "サイズ" }, reader.Columns.Select(c => c.FirstItem));
+        }
+
+        [Fact]
         public void ImportedPhoneNumberIsStoredWithoutHyphens()
         {
             using var t = new TestDb();

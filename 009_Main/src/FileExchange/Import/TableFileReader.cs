@@ -72,9 +72,12 @@ namespace Main.FileExchange.Import
                 errorDetail = exception.Message;
             } catch (UnauthorizedAccessException exception) {
                 errorDetail = exception.Message;
+            } catch {
+                ActualPath = null;
+                throw;
             }
-            // Only I/O and access errors are caught; any other exception escapes with ActualPath
-            // already set to the new path.
+            // Only I/O and access errors are returned as Error; any other exception escapes after
+            // ActualPath is reset.
             ActualPath = null;
             return Result.Error;
         }
