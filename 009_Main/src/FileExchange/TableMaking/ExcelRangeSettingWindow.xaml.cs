@@ -132,9 +132,9 @@ namespace Main.FileExchange.TableMaking {
         /// </summary>
         private void ClearRangeSelection(bool allCells = false) {
             if (allCells) {
-                _cellStyleHolder.ClearAllCells(Desktop.Worksheets);
+                _cellStyleHolder?.ClearAllCells(Desktop.Worksheets);
             } else {
-                _cellStyleHolder.CopyTo(_startPosition, _endPosition);
+                _cellStyleHolder?.CopyTo(_startPosition, _endPosition);
             }
 
             _startPosition = _endPosition = null;
