@@ -230,6 +230,12 @@ namespace Main.LayoutKeeping
                     return false;
                 }
 
+                if (text != name && _prevTableContent.FindNamedLayoutContent(text) != null)
+                {
+                    _uiGlobal.ShowMessage("同じ名前の保存が既に存在します。", "名前の変更");
+                    return false;
+                }
+
                 return true;
             })
             {
