@@ -755,7 +755,7 @@ namespace Main.MainPanes.RecordList {
 			var filterIsRelativeDate = tableContent?.Filter?.IsRelativeDate ?? false;
 			var hasFieldOrder = tableContent?.FieldLayout?.HasFieldOrder ?? false;
 			return MainPaneContent.CreateRecordList(_table, GetFilterContent(filterIsRelativeDate), AggregatePane.GetContent(), _recordExpansionController, _controller?.GetTablePage())
-			.GetTableLayoutContent<MainPaneContent>(DataGrid, hasFieldOrder, Helper.FieldWidthController, Helper?.SortManager, _uiGlobal.GlobalSetting);
+			.GetTableLayoutContent<MainPaneContent>(DataGrid, hasFieldOrder, Helper?.FieldWidthController, Helper?.SortManager, _uiGlobal.GlobalSetting);
 		}
 
 		public LayoutContent GetLayoutContent(bool filter, bool filterIsRelativeDate, bool sort, bool field,
