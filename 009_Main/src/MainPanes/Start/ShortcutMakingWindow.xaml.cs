@@ -93,8 +93,8 @@ public partial class ShortcutMakingWindow
         var shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutPath);
         try
         {
-            // The target is quoted so a path containing spaces is kept whole.
-            shortcut.TargetPath = $"\"{targetPath}\"";
+            // The target is set as a plain path; the shortcut keeps a path containing spaces whole.
+            shortcut.TargetPath = targetPath;
             shortcut.Arguments = arguments;
             shortcut.WorkingDirectory = AppData.AppDir;
             // Shared-database shortcuts use window style 7 and direct ones style 1.
