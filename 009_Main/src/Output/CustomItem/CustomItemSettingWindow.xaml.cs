@@ -153,10 +153,18 @@ namespace Main.Output.CustomItem
                 ConcatMultiValuesCheckBox.IsChecked = concatInfo.ConcatenateMultiValues;
                 // Without this hook the info would be built before the editor has its text, so
                 // building is put off until the editor has loaded.
-                ConcatMultiValuesSeparatorComboEditor.SelectedValue = concatInfo.SeparatorString;
+                var separatorText = concatInfo.SeparatorString == "\n" ? NewLineDisplayItem : concatInfo.SeparatorString;
+                ConcatMultiValuesSeparatorComboEditor.SelectedValue = separatorText;
                 // Without this hook the info would be built before the editor has its text, so
                 // building is put off until the editor has loaded.
-                ConcatMultiValuesSeparatorComboEditor.Loaded += (a, b) => UpdateFromItemConcat();
+                ConcatMultiValuesSeparatorComboEditor.Loaded += (a, b) =>
+                {
+                    if (ConcatMultiValuesSeparatorComboEditor.GetText() != separatorText)
+                    {
+                        ConcatMultiValuesSeparatorComboEditor.GetInnerTextBox().Text = separatorText;
+                    }
+                    UpdateFromItemConcat();
+                };
             }
             else
             {
