@@ -95,8 +95,8 @@ namespace Main.Output.Mapping
             // The referenced table is looked up in the whole database, not under linkedTable.
             var refTable = idCreator.Db.GetTable(refTableId);
             var refFieldId = idCreator.GetFieldId(refTable, this.RefTableInfo.RefField);
-            // Only a missing field returns null here; a missing table is dereferenced by the field
-            // lookup on the line before.
+            // A missing table comes back as the database's empty table, which has no fields, so a
+            // missing table or a missing field returns null here.
             var refField = refTable.GetField(refFieldId);
             if (refField == null)
                 return null;
