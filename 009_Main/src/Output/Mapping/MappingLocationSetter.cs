@@ -141,8 +141,8 @@ namespace Main.Output.Mapping
                     (bool remove, bool isOverwritten) = ProcessCellComment(sheet.Comments[commentIndex],
                         nodeDic, sheet.Index);
                     if (isOverwritten) overwritten++;
-                    // A continued comment is shortened rather than removed, so the remaining
-                    // entries stay on the cell.
+                    // A continued comment is shortened entry by entry, so any text left after
+                    // its entries stays on the cell.
                     if (remove) sheet.Comments.RemoveAt(commentIndex);
                 }
             }
@@ -234,9 +234,10 @@ namespace Main.Output.Mapping
             // 継続の解除
             if (isContinued)
             {
-                // Only the first entry is dropped; the rest of the note stays for the next
-                // GetLocation call, which handles the next entry.
+                // The first entry is dropped and the rest of the note is handled in turn.
                 comment.Note = string.Join("\n", lines.Skip(2));
+                var rest = ProcessCellComment(comment, nodeDic, sheetIndex);
+                return (rest.remove, isOverwritten || rest.isOverwritten);
             }
             return (!isContinued, isOverwritten);
         }
