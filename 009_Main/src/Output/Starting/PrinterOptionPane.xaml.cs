@@ -18,6 +18,7 @@ namespace Main.Output.Starting
     {
         private readonly OutputOptionData _optionData;
         private readonly Func<Task> _doneFunc;
+        private bool _updatingCombo;
         
         public PrinterOptionPane(OutputOptionData optionData, Func<Task> doneFunc)
         {
@@ -42,7 +43,13 @@ namespace Main.Output.Starting
             
             // Handlers are attached after the initial values are set, so loading values does not
             // write back piecemeal. One UpdateData call at the end syncs everything.
-            PrinterComboEditor.SelectionChanged += (a, b) => UpdateData();
+            PrinterComboEditor.SelectionChanged += (a, b) =>
+            {
+                if (!_updatingCombo)
+                {
+                    UpdateData();
+                }
+            };
             BasePositionXInput.ValueChanged += (a, b) => UpdateData();
             BasePositionYInput.ValueChanged += (a, b) => UpdateData();
             UsePrinterSettingCheckBox.Checked += (a, b) => UpdateData();
@@ -80,7 +87,7 @@ namespace Main.Output.Starting
         private void SetPrinterInfo(string printQueueFullName, PrintTicket printTicket)
         {
             _optionData.SetPrinterInfo(printQueueFullName, printTicket);
-            // Reselecting the combo raises SelectionChanged. The names now match, so the new
+            // Reselecting the combo does not write back to the option data, so the new
             // ticket is not cleared.
             UpdatePrinterCombo();
         }
@@ -90,9 +97,17 @@ namespace Main.Output.Starting
             var fullName = _optionData.GetPrintQueueFullName();
             var printerItems = PrintManager.GetPrintQueueItems(out var none);
             var selecItem = printerItems.FirstOrDefault(item => item.Value.FullName == fullName);
-            PrinterComboEditor.ItemsSource = printerItems;
-            // If the stored queue is not among the listed queues, the none item is selected.
-            PrinterComboEditor.SelectedItem = selecItem ?? none;
+            _updatingCombo = true;
+            try
+            {
+                PrinterComboEditor.ItemsSource = printerItems;
+                // If the stored queue is not among the listed queues, the none item is selected.
+                PrinterComboEditor.SelectedItem = selecItem ?? none;
+            }
+            finally
+            {
+                _updatingCombo = false;
+            }
         }
 
         private void UpdateData()
