@@ -82,7 +82,7 @@ namespace Main.Output.Starting
             var count = 0;
             // The loop runs per label sheet, not per record. Each sheet may take several records.
             var max = Extractor.GetLabelSheetCount(_records.Count, args);
-            var sum = Convert.ToDouble(max);
+            var sum = Convert.ToDouble(max) * 2.0;
             for (var i = 0; i < max; i++)
             {
                 if (progress.IsCanceled) return false;
