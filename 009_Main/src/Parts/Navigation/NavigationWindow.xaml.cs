@@ -100,11 +100,14 @@ namespace Main.Parts.Navigation
         private void UpdatePosition()
         {
             var targetElement = TargetElement;
-            // A vanished or hidden target closes the guide instead of leaving it pointing at empty
-            // space.
+            // A vanished or hidden target closes the guide, once it is shown, instead of leaving it
+            // pointing at empty space.
             if (targetElement == null || !targetElement.IsVisible)
             {
-                Close();
+                if (IsLoaded)
+                {
+                    Close();
+                }
                 return;
             }
 
