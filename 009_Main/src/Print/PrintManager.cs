@@ -68,22 +68,29 @@ namespace Main.Print
         public PrintQueue GetPrintQueue()
         {
             if (!Initialize()) return null;
-            if (_printerFullName != null)
+            try
             {
-                // Looks the remembered printer up by full name among all queues, so a removed or
-                // renamed printer falls through to the default.
-                var printerQueue = new PrintServer().GetPrintQueues().FirstOrDefault(queue => queue.FullName == _printerFullName);
-                if (printerQueue != null)
+                if (_printerFullName != null)
                 {
-                    return printerQueue;
+                    // Looks the remembered printer up by full name among all queues, so a removed or
+                    // renamed printer falls through to the default.
+                    var printerQueue = new PrintServer().GetPrintQueues().FirstOrDefault(queue => queue.FullName == _printerFullName);
+                    if (printerQueue != null)
+                    {
+                        return printerQueue;
+                    }
                 }
-            }
 
-            // 見つからない場合はデフォルトを取得する
-            var queue = new LocalPrintServer().DefaultPrintQueue;
-            // Remembers the fallback so later calls stay on the same printer.
-            if (queue != null) _printerFullName = queue.FullName;
-            return queue;
+                // 見つからない場合はデフォルトを取得する
+                var queue = new LocalPrintServer().DefaultPrintQueue;
+                // Remembers the fallback so later calls stay on the same printer.
+                if (queue != null) _printerFullName = queue.FullName;
+                return queue;
+            }
+            catch (PrintSystemException)
+            {
+                return null;
+            }
         }
 
         public void SetPrintQueue(PrintQueue printQueue)

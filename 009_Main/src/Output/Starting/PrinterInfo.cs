@@ -18,7 +18,8 @@ namespace Main.Output.Starting
         
         /// <summary>
         /// If the named queue cannot be opened, this falls back to the default queue, or to null
-        /// when useDefaultPrinter is false. The fallback ticket is always null.
+        /// when useDefaultPrinter is false or the print system fails. The fallback ticket is
+        /// always null.
         /// </summary>
         public (PrintQueue queue, PrintTicket ticket) GetQueueAndTicket(bool useDefaultPrinter)
         {
@@ -33,8 +34,13 @@ namespace Main.Output.Starting
                 }
                 catch (PrintSystemException) {}
             }
-            var q = useDefaultPrinter ? new LocalPrintServer().DefaultPrintQueue : null;
-            return (q, null);
+            try
+            {
+                var q = useDefaultPrinter ? new LocalPrintServer().DefaultPrintQueue : null;
+                return (q, null);
+            }
+            catch (PrintSystemException) {}
+            return (null, null);
         }
     }
 }
