@@ -62,6 +62,10 @@ namespace Main.Print.Table
 			// The remembered printer is selected when it is still in the list, otherwise the
 			// default printer.
 			PrinterComboEditor.SelectedItem = targetQueue ?? defItem;
+			if (targetQueue == null)
+			{
+				this.SetPrintQueue((PrinterComboEditor.SelectedItem as ComboEditorItem<PrintQueue>)?.Value);
+			}
 			PrinterComboEditor.SelectionChanged += NonReentrant.Get<SelectionChangedEventArgs>(PrinterComboEditorSelectionChanged, _eventBlock);
 
 			CopyCountInput.Mask = "{number:1-9999}";
