@@ -111,7 +111,7 @@ public partial class ValueListManagementWindow : Window
     {
         // The Delete key skips nothing extra: the verify flag is not read, so the confirmation
         // dialog still appears.
-        if (e.Key == Key.Delete) DeleteValueList(false);
+        if (e.Key == Key.Delete && e.OriginalSource is not TextBox) DeleteValueList(false);
     }
 
     private void DataGridLayoutUpdated(object? sender, EventArgs e)
