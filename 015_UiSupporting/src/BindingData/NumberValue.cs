@@ -52,10 +52,12 @@ namespace UiSupporting.BindingData
             set
             {
                 var oldValue = _value;
+                var hadTextInError = _textInError != null;
                 _value = value as double?;
                 // A value set from code clears any pending invalid text.
                 _textInError = null;
-                if (!CellValueDefines.EqualsDoubleValue(_value, oldValue))
+                SetError(null);
+                if (hadTextInError || !CellValueDefines.EqualsDoubleValue(_value, oldValue))
                     OnPropertyChanged();
             }
         }

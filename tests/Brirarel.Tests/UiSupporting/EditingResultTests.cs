@@ -2,6 +2,7 @@ using Brirarel.Tests.DataStructure;
 using DataStructure;
 using DataStructure.Config;
 using UiSupporting;
+using UiSupporting.BindingData;
 using Xunit;
 
 namespace Brirarel.Tests.UiSupporting
@@ -46,6 +47,20 @@ namespace Brirarel.Tests.UiSupporting
             Assert.True(result.IsError && result.IsLockFailed);
             Assert.Equal(Restriction.Type.CanUpdateData, result.RestrictionError.RestrictionType);
             Assert.Equal(result.RestrictionError.Message, result.GetMessage());
+        }
+
+        [Fact]
+        public void NumberSetFromTheRecordClearsAnEarlierTypingError()
+        {
+            using var t = new TestDb();
+            var table = t.AddTable("顧客", ("金額", DataType.Number, null));
+            var value = new NumberValue(table.FindRootField("金額")) { IsInEditing = true };
+
+            value.Text = "abc";
+            Assert.True(value.HasErrors);
+            value.Value = 100.0;
+
+            Assert.False(value.HasErrors);
         }
     }
 }
