@@ -660,7 +660,7 @@ namespace UiSupporting.DataGrid
                 _lastAgeOnUpdateRecords = lastAge;
 
             // 非表示になったレコードの選択を解除する。
-            foreach (var record in _dataGrid.SelectedItems.Records.OfType<DataRecord>()) {
+            foreach (var record in _dataGrid.SelectedItems.Records.OfType<DataRecord>().ToArray()) {
                 if (record.IsFilteredOut == true) {
                     record.IsActive = false;
                     record.IsSelected = false;
