@@ -240,16 +240,15 @@ namespace UiSupporting.DataGrid
         }
 
         /// <summary>
-        /// Uses GetDbField with true here, unlike the refresh loops, so every field in the block is
-        /// assumed to map to a database field.
+        /// Fields in the block without a database field are skipped, as in the refresh loops.
         /// </summary>
         private static List<Field> GetDynamicFields(HashSet<FieldId> dynamicFieldIdSet, List<Field> fields)
         {
             var list = new List<Field>();
             foreach (var field in fields)
             {
-                var dbField = DataGridFieldManager.GetDbField(field, true);
-                if (dynamicFieldIdSet.Contains(dbField.Id))
+                var dbField = DataGridFieldManager.GetDbField(field, false);
+                if (dbField != null && dynamicFieldIdSet.Contains(dbField.Id))
                 {
                     list.Add(field);
                 }
