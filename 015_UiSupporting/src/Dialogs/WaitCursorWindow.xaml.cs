@@ -49,16 +49,26 @@ namespace UiSupporting.Dialogs
 		{
 			T result = default(T);
 			// The task is awaited only after Loaded, so Close never runs before the modal loop
-			// starts; if the task throws, Close is not reached.
+			// starts; if the task throws, Close still runs and the exception is rethrown to the caller.
 			Loaded += async (a, b) =>
 			{
-				result = await task;
+				try
+				{
+					result = await task;
+				}
+				catch
+				{
+				}
 				Close();
 			};
 
 			ShowDialog();
 			// ロード後、Closeされるので、自動的にダイアログを抜けて、useが続行される。
 
+			if (task.IsFaulted || task.IsCanceled)
+			{
+				task.GetAwaiter().GetResult();
+			}
 			return result;
 		}
 
@@ -66,12 +76,23 @@ namespace UiSupporting.Dialogs
 		{
 			Loaded += async (a, b) =>
 			{
-				await task;
+				try
+				{
+					await task;
+				}
+				catch
+				{
+				}
 				Close();
 			};
 
 			ShowDialog();
 			// ロード後、Closeされるので、自動的にダイアログを抜けて、useが続行される。
+
+			if (task.IsFaulted || task.IsCanceled)
+			{
+				task.GetAwaiter().GetResult();
+			}
 		}
     }
 }
