@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Windows;
 using UiSupporting.UiUtilities;
 using UtilitiesLib.Basic;
@@ -67,26 +68,48 @@ namespace UiSupporting.Dialogs {
 		public static T OpenWithTask<T>(Func<System.Threading.Tasks.Task<T>> func,
 				Window owner = null, Option option = null) {
 			// An OperationCanceledException from the task ends the dialog with default(T) and
-			// IsCanceled set. Any other exception never reaches Exit, so the dialog stays open.
-			return OpenInternal<T>(async dialog => {
+			// IsCanceled set. Any other exception closes the dialog and is rethrown to the caller.
+			Exception error = null;
+			T value = OpenInternal<T>(async dialog => {
 				try {
 					T result = await func.Invoke();
 					dialog.Exit(result);
 				} catch (OperationCanceledException) {
 					dialog.IsCanceled = true;
 					dialog.Exit(default(T));
+				} catch (Exception ex) {
+					error = ex;
+					// There is no result for FinalAction, so it is not run.
+					dialog.DialogOption = null;
+					dialog.Exit(default(T));
 				}
 			}, owner, option);
+			if (error != null) {
+				ExceptionDispatchInfo.Capture(error).Throw();
+			}
+			return value;
 		}
 
 		/// <summary>他のスレッドで処理するときに使うメソッド</summary>
 		public static T OpenWithTask<T>(Func<T> func,
 				Window owner = null, Option option = null) {
-			// If func throws, Exit is never called and the dialog stays open.
-			return OpenInternal<T>(dialog => {
+			// If func throws, the dialog is closed and the exception is rethrown to the caller.
+			Exception error = null;
+			T value = OpenInternal<T>(dialog => {
+				try {
 					T result = func.Invoke();
 					dialog.Exit(result);
+				} catch (Exception ex) {
+					error = ex;
+					// There is no result for FinalAction, so it is not run.
+					dialog.DialogOption = null;
+					dialog.Exit(default(T));
+				}
 			}, owner, option);
+			if (error != null) {
+				ExceptionDispatchInfo.Capture(error).Throw();
+			}
+			return value;
 		}
 
 		private static T OpenInternal<T>(Action<WaitingDialog> action,
