@@ -38,7 +38,7 @@ namespace UiSupporting.UiUtilities {
             try {
                 // Applies the settings straight to the element as local values.
                 SetImeAction(field, obj.SetValue);
-            } catch (Exception e) when (obj == null) {
+            } catch (Exception e) {
                 // ここで処理しないと大量のダイアログが出て収集がつかなくなる
                 UiDefs.WriteErrorLog("ImeUtility.SetImeProperty error", e);
             }
@@ -86,7 +86,7 @@ namespace UiSupporting.UiUtilities {
             // Half-width katakana uses Native without FullShape, unlike the full-width modes.
             case ImeMode.HankakuKatakana:
                 action(InputMethod.PreferredImeStateProperty, InputMethodState.On);
-                action(InputMethod.PreferredImeConversionModeProperty, ImeConversionModeValues.Native);
+                action(InputMethod.PreferredImeConversionModeProperty, ImeConversionModeValues.Native | ImeConversionModeValues.Katakana);
                 break;
             case ImeMode.ZenkakuAlphanumeric:
                 action(InputMethod.PreferredImeStateProperty, InputMethodState.On);
