@@ -39,6 +39,8 @@ namespace UiSupporting.UiUtilities {
         private void Run() {
             if (IsShown) {
                 _action();
+            } else if (_element.IsLoaded) {
+                _element.LayoutUpdated += LayoutUpdated;
             } else {
                 _element.Loaded += Loaded;
             }
