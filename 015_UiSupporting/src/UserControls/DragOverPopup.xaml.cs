@@ -40,6 +40,10 @@ namespace UiSupporting.UserControls {
             // Clipping to the base element keeps the outline inside it when the target is partly
             // scrolled out.
             rect.Intersect(baseRect);
+            if (rect.IsEmpty) {
+                Hide();
+                return;
+            }
             double lineWidth = MainRectangle.StrokeThickness;
 
             // The outline is widened by the stroke on every side so it surrounds the target
