@@ -238,7 +238,7 @@ namespace UiSupporting.UserControls
                 return DefaultRowHeight;
 
             var presenter = RecordPresenter.FromRecord(record);
-            var rowHeight= presenter.ActualHeight;
+            var rowHeight= presenter?.ActualHeight ?? 0;
             if (rowHeight <= 0)
                 return null;
             var offset = presenter.TranslatePoint(new Point(0, 0), DataGrid);
