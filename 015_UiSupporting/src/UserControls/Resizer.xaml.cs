@@ -35,6 +35,7 @@ namespace UiSupporting.UserControls
             InitializeComponent();
 
             _opacity = MainRectangle.Opacity;
+            _baseTransform = MainRectangle.RenderTransform;
 
             Loaded += ResizerLoaded;
             MainRectangle.MouseEnter += (a, b) => ShowResizer(ShowResizerOnMouseEnter);
@@ -77,17 +78,17 @@ namespace UiSupporting.UserControls
                 // adjust resize rectangle according to _target.Margin.Right
                 var right = _target.Margin.Right;
                 // Shifts the handle left by the right margin so it sits on the target's visible
-                // edge; an existing transform is kept and combined with the shift.
+                // edge; the transform the handle had at construction is kept and combined with the shift.
                 if (right > 0)
                 {
                     var translation = new TranslateTransform(-right, 0);
-                    if (MainRectangle.RenderTransform == null)
+                    if (_baseTransform == null)
                     {
                         MainRectangle.RenderTransform = translation;
                     }
                     else
                     {
-                        var m = MainRectangle.RenderTransform.Value;
+                        var m = _baseTransform.Value;
                         MainRectangle.RenderTransform = new MatrixTransform(m * translation.Value);
                     }
                 }
@@ -191,6 +192,8 @@ namespace UiSupporting.UserControls
         }
 
         private readonly double _opacity;
+
+        private readonly Transform _baseTransform;
 
         private Window _window;
 
