@@ -28,8 +28,8 @@ namespace DataStructure.Calculation
         }
 
         /// <summary>
-        /// Same as GetParseResultFunc but marked non-constant, so a database item is read again for
-        /// each context instead of being folded at parse time.
+        /// Same as GetParseResultFunc but keeps the reference info of cellInfo, so the result still
+        /// tells which database item it reads.
         /// </summary>
         public static ParseResult GetParseResultFuncForDbItem(
             CalculationHelper.CalculationFunc calcFunc,

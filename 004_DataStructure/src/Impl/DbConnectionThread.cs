@@ -144,8 +144,8 @@ namespace DataStructure.Impl
         }
 
         /// <summary>
-        /// async void on a dedicated thread: Finalized is always reported, but an exception
-        /// rethrown by RunInternal is not observed by any caller.
+        /// async void on a dedicated thread: Finalized is always reported, and an exception
+        /// rethrown by RunInternal goes on to the process's unhandled-exception handler.
         /// </summary>
         private async void Run()
         {

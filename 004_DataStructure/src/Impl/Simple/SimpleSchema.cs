@@ -286,7 +286,7 @@ namespace DataStructure.Impl.Simple
       {
          foreach (var band in _bandList)
          {
-            // Iterates every slot, including slot 0 and any removed band, with no null check.
+            // Slot 0 and removed bands are null; the FixReference extension returns on null.
             band.FixReference();
          }
       }
