@@ -41,7 +41,7 @@ namespace Main
 
 		public static bool ShouldSaveData(int exitCode)
 		{
-			return exitCode == 0 || exitCode == 1 || exitCode == 102;
+			return exitCode == ExitNormal || exitCode == ExitSessionEnding || exitCode == ExitDebugExit;
 		}
 
 		private void AppStartup(object sender, StartupEventArgs e)

@@ -155,7 +155,7 @@ namespace Main
                 // Set here as well, so connection events arriving after close stop the download.
                 // The process then exits with code 0.
                 _closing = true;
-                App.RunExit(0, null);
+                App.RunExit(App.ExitNormal, null);
             };
 
             _uiGlobal.Disposing += UiGlobalDisposing;
@@ -675,7 +675,7 @@ namespace Main
                         {
                             await WaitIfDbErrorProcessing();
 
-                            App.RunExit(6, DeleteDbAtExit);
+                            App.RunExit(App.ExitShareDbError, DeleteDbAtExit);
                         },
                         DispatcherPriority.Loaded);
                     return;
@@ -925,7 +925,7 @@ namespace Main
                 // A restriction failure while building the container ends the app with exit code
                 // 3.
                 RestrictionMessageBox.Show(_uiGlobal, ex);
-                App.RunExit(3);
+                App.RunExit(App.ExitCannotLoadDb);
             }
         }
 
@@ -1000,7 +1000,7 @@ namespace Main
                 if (e.ShouldExit)
                 {
                     var finalAction = GetFinalAction(e);
-                    App.RunExit(7, finalAction);
+                    App.RunExit(App.ExitFatalDbError, finalAction);
                 }
             });
         }

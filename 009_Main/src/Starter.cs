@@ -116,7 +116,7 @@ namespace Main {
 				}
 				MessageBox.Show(message ?? "プログラムを終了します。", MainInfo.AppName);
 				// Exit code 9 marks termination after an unexpected error.
-				RunExit(9);
+				RunExit(App.ExitUnexpectedError);
 			}
 		}
 
@@ -139,7 +139,7 @@ namespace Main {
 			if (AppData.IsVersion) {
 				startedAction();
 				MessageBox.Show($"Version: {AppData.ProductVersion}", MainInfo.AppName);
-				RunExit(0);
+				RunExit(App.ExitNormal);
 				return;
 			}
 
@@ -149,7 +149,7 @@ namespace Main {
 				OutputVersionFile(AppData.VersionOutPath);
 				// Writing the version file also checks that no forbidden DLLs are in the app
 				// folder, and the exit code reports the result.
-				RunExit(CheckBuiltFiles() ? 0 : 103);
+				RunExit(CheckBuiltFiles() ? App.ExitNormal : App.ExitFileCheckError);
 				return;
 			}
 
@@ -158,13 +158,13 @@ namespace Main {
 			if (errorMessage != null) {
 				startedAction();
 				MessageBox.Show(errorMessage, MainInfo.AppName);
-				RunExit(8);
+				RunExit(App.ExitStartError);
 				return;
 			}
 			// A negative source id ends the process silently with code 0.
 			if (AppData.GetSourceId() < 0) {
 				startedAction();
-				RunExit(0);
+				RunExit(App.ExitNormal);
 				return;
 			}
 
@@ -214,7 +214,7 @@ namespace Main {
 			// --------
 			var failureCount = AppData.SetStartUp(hasNewVer);
 			if (hasUpdated) {
-				RunExit(0);
+				RunExit(App.ExitNormal);
 				return;
 			}
 
@@ -227,7 +227,7 @@ namespace Main {
 					"それでも起動しますか？",
 					MainInfo.AppName, MessageBoxButton.YesNo);
 				if (ret != MessageBoxResult.Yes) {
-					RunExit(8);
+					RunExit(App.ExitStartError);
 					return;
 				}
 			}
@@ -236,7 +236,7 @@ namespace Main {
 			if (!(AppData.TempDirInfo.IsSet || RemakeTempDir("~brirarel"))) {
 				startedAction();
 				MessageBox.Show("作業フォルダの準備に失敗しました。\n" + AppData.TempDirInfo.TempDir, MainInfo.AppName);
-				RunExit(5);
+				RunExit(App.ExitTempDirError);
 				return;
 			}
 
@@ -288,7 +288,7 @@ namespace Main {
 				// Unpacking sets ArgStartUpFilePath, so the pack file must be opened before the
 				// start-up file block below reads it.
 				if ( ! OpenPackFile(_uiGlobal, packFilePath)) {
-					RunExit(8);
+					RunExit(App.ExitStartError);
 					return;
 				}
 			}
@@ -303,7 +303,7 @@ namespace Main {
 					if (result != null) {
 						startedAction();
 						MessageBox.Show("共有DBの準備に失敗：" + result, MainInfo.AppName);
-						RunExit(6);
+						RunExit(App.ExitShareDbError);
 						return;
 					}
 				}
@@ -318,7 +318,7 @@ namespace Main {
 					dataFileLock.Dispose();
 					MessageBox.Show(dataFileLock.ErrorMesssage, MainInfo.AppName);
 					dataFileLock.ActivateOtherProcess();
-					RunExit(2);
+					RunExit(App.ExitAlreadyOpened);
 					return;
 				}
 			}
@@ -332,7 +332,7 @@ namespace Main {
 				mainWindow = new MainWindow(_uiGlobal, dataFileLock, startedAction);
 			} catch (ApplicationException) {
 				startedAction();
-				RunExit(8);
+				RunExit(App.ExitStartError);
 				return;
 			}
 
@@ -696,7 +696,7 @@ namespace Main {
 		// ==================================================
 
 		private void AppSessionEnding(object sender, SessionEndingCancelEventArgs e) {
-			RunExit(1);
+			RunExit(App.ExitSessionEnding);
 		}
 
 		/// <summary>
@@ -704,7 +704,7 @@ namespace Main {
 		/// apart. Whether data is saved depends on the code.
 		/// </summary>
 		public void RunExit(int exitCode, Action finalAction = null) {
-			if (exitCode == 1) {
+			if (exitCode == App.ExitSessionEnding) {
 				((IApp)Application.Current).IsSessionEnding = true;
 			}
 

@@ -57,7 +57,7 @@ namespace Main.CtiConnector {
 				// ReSharper disable once AssignNullToNotNullAttribute
 				staredAction.Invoke ();
 				// Exit code 2 means another instance was found and given focus.
-				RunExit(2);
+				RunExit(App.ExitAlreadyOpened);
 				return;
 			}
 
@@ -67,7 +67,7 @@ namespace Main.CtiConnector {
 				staredAction.Invoke();
 				MessageBox.Show("作業フォルダの準備に失敗しました。\n" + AppData.TempDirInfo.TempDir, appTitle);
 				// Exit code 5 means the temp dir could not be prepared.
-				RunExit(5);
+				RunExit(App.ExitTempDirError);
 				return;
 			}
 
@@ -214,7 +214,7 @@ namespace Main.CtiConnector {
 			this._exiting = true;
 			this._uiGlobal?.Dispose();
 			AppData.TempDirInfo.Delete();
-			RunExit (0);
+			RunExit (App.ExitNormal);
 		}
 
 		private static void RunExit(int exitCode) {

@@ -319,7 +319,7 @@ namespace Main.Data
 			if(result.IsError)
 			{
 				MessageBox.Show("エラー：" + result.GetMessage(), "テストデータ");
-				App.RunExit(101);
+				App.RunExit(App.ExitTestDataError);
 				return;
 			}
 			transaction.Commit();

@@ -130,7 +130,7 @@ namespace Main.Tools
 
         private void ExitButtonClick(object sender, RoutedEventArgs e)
         {
-            App.RunExit(102);
+            App.RunExit(App.ExitDebugExit);
         }
 
         #endregion
