@@ -34,7 +34,7 @@ namespace Main.Card
 		}
 
 		public int		GetZoom()				{ return this._zoom; }
-		public double	GetZoomScale()			{ return this._zoom / 100.0; }
+		public double	GetZoomScale()			{ return this._zoom / (double)NormalZoom; }
 
 
 		/// <summary>
@@ -54,7 +54,7 @@ namespace Main.Card
 
 				this.ProcessOptionPanels( p => p.LayoutTransform = null );
 			} else {
-				double scale = zoom / 100.0;
+				double scale = zoom / (double)NormalZoom;
 				this._panel.LayoutTransform = new ScaleTransform( scale, scale );
 				this._panel.SetValue( ZoomScaleProperty, scale );
 

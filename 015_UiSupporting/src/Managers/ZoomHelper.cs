@@ -18,7 +18,7 @@ namespace UiSupporting.Managers
 
         private readonly FrameworkElement[] _elements;
 
-        private int _zoom = 100;
+        private int _zoom = NormalZoom;
 
         public ZoomHelper(Window window, params FrameworkElement[] elements)
         {
@@ -60,7 +60,7 @@ namespace UiSupporting.Managers
             }
             // Percent to factor, e.g. 150 gives 1.5 on both axes; LayoutTransform affects layout
             // size, not just rendering.
-            double scale = (double)zoom / 100.0;
+            double scale = (double)zoom / NormalZoom;
             if (_windowContent != null)
             {
                 _windowContent.LayoutTransform = new ScaleTransform(scale, scale);

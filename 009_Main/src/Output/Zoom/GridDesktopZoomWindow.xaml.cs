@@ -106,9 +106,9 @@ namespace Main.Output.Zoom {
 			if (zoom != d) this.SetZoom(d);
 		}
 		public static int ZoomDown(int zoom) =>
-			(Math.Max(ZoomMin, zoom - ZoomUnit) + ZoomUnit - 1) / 10 * 10;
+			(Math.Max(ZoomMin, zoom - ZoomUnit) + ZoomUnit - 1) / ZoomUnit * ZoomUnit;
 		public static int ZoomUp(int zoom) =>
-			Math.Min(ZoomMax, zoom + 10) / 10 * 10;
+			Math.Min(ZoomMax, zoom + ZoomUnit) / ZoomUnit * ZoomUnit;
 
 		private void ZoomSliderValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
 			var zoom = this.GetZoom();
