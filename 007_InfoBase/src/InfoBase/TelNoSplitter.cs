@@ -21,7 +21,7 @@ namespace InfoBase
             = typeof(TelNoSplitter).FullName;
 
         private static readonly int ArraySize
-            = (int)Math.Pow(10, 5);
+            = (int)Math.Pow(10, KeyLen);
         private const short DataType = 257;
         private const short DataVersion = 4096;
 
@@ -297,7 +297,7 @@ namespace InfoBase
                 throw new ArgumentException("shigaiNo + shinaiNo is too short.");
             }
 
-            var key = int.Parse(address.Substring(1, 5));
+            var key = int.Parse(address.Substring(1, KeyLen));
             var info = Serialize(shigaiNo.Length, shinaiNo.Length);
 
             // 既存スロットの上書きを避ける
