@@ -55,7 +55,7 @@ namespace Main.Card.Item
         /// <summary>
         /// Exactly one of the two text boxes is used, depending on whether a value list exists.
         /// </summary>
-        [CanBeNull] private TextBox TargetTextBox => (TextBox)_textBox ?? _innerTextBox;
+        [CanBeNull] private TextBox TargetTextBox => _textBox ?? _innerTextBox;
 
         public NumberCardItem(CardItemManager cardItemManager, DataStructure.IField field, FieldCardItemContent content)
             : base(cardItemManager, field, content)

@@ -70,7 +70,7 @@ namespace Main.Card.Item
         /// <summary>
         /// 選択するテキストボックス。
         /// </summary>
-        private TextBox TargetTextBox => (TextBox)_textBox ?? _innerTextBox;
+        private TextBox TargetTextBox => _textBox ?? _innerTextBox;
 
 
         public TextCardItem(CardItemManager cardItemManager, IField field, FieldCardItemContent content, IList<FieldId> rootVisibleFieldIds)
