@@ -18,8 +18,6 @@ using UiSupporting;
 using UiSupporting.ComboEditor;
 using UiSupporting.UiUtilities;
 using UiSupporting.UserControls;
-using BO = System.Boolean;
-using I32 = System.Int32;
 using SelectionChangedEventArgs = Infragistics.Controls.Editors.SelectionChangedEventArgs;
 
 namespace Main.Print.Table
@@ -69,18 +67,18 @@ namespace Main.Print.Table
 			PrinterComboEditor.SelectionChanged += NonReentrant.Get<SelectionChangedEventArgs>(PrinterComboEditorSelectionChanged, _eventBlock);
 
 			CopyCountInput.Mask = "{number:1-9999}";
-			CopyCountInput.ValueType = typeof(I32);
+			CopyCountInput.ValueType = typeof(int);
 			CopyCountInput.Value = _pageInfo.CopyCount;
-			CopyCountInput.ValueChanged += (a, b) => { _pageInfo.CopyCount = CopyCountInput.Value as I32?; };
+			CopyCountInput.ValueChanged += (a, b) => { _pageInfo.CopyCount = CopyCountInput.Value as int?; };
 
 			PageRangeStartInput.Mask = "{number:1-9999}";
-			PageRangeStartInput.ValueType = typeof(I32);
+			PageRangeStartInput.ValueType = typeof(int);
 			PageRangeStartInput.Value = _pageInfo.PageStart;
-			PageRangeStartInput.ValueChanged += (a, b) => { _pageInfo.PageStart = PageRangeStartInput.Value as I32?; };
+			PageRangeStartInput.ValueChanged += (a, b) => { _pageInfo.PageStart = PageRangeStartInput.Value as int?; };
 			PageRangeEndInput.Mask = "{number:1-9999}";
-			PageRangeEndInput.ValueType = typeof(I32);
+			PageRangeEndInput.ValueType = typeof(int);
 			PageRangeEndInput.Value = _pageInfo.PageEnd;
-			PageRangeEndInput.ValueChanged += (a, b) => { _pageInfo.PageEnd = PageRangeEndInput.Value as I32?; };
+			PageRangeEndInput.ValueChanged += (a, b) => { _pageInfo.PageEnd = PageRangeEndInput.Value as int?; };
 
 			PageSizeComboEditor.DisplayMemberPath = "DisplayText";
 			this.UpdatePageSizeCombo();
@@ -234,7 +232,7 @@ namespace Main.Print.Table
 			}
 		}
 		
-		private void SetupReportSettings(Report report, BO setPageRange)
+		private void SetupReportSettings(Report report, bool setPageRange)
 		{
 			if (_printQueue != null)
 			{
@@ -352,7 +350,7 @@ namespace Main.Print.Table
 			this.UpdatePreview();
 		}
 
-		private BO IsPageMargin(PageMarginDef marginDef)
+		private bool IsPageMargin(PageMarginDef marginDef)
 		{
 			return marginDef.MarginEquals(_pageInfo.RealMargin);
 		}
@@ -394,7 +392,7 @@ namespace Main.Print.Table
 				MenuData.MenuLeaf(text, () => { SetFactor(factor); }, null, () => FactorEquals(factor)));
 		}
 
-		private BO FactorEquals(PageFactor factor)
+		private bool FactorEquals(PageFactor factor)
 		{
 			return factor.Equals(_pageInfo.Factor);
 		}
@@ -478,7 +476,7 @@ namespace Main.Print.Table
 			Close();
 		}
 
-		private BO ShowPrintDialog()
+		private bool ShowPrintDialog()
 		{
 			var oldPrintTicket = _pageInfo.PrintTicket;
 			var printDialog = new PrintDialog
