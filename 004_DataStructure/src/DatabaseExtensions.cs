@@ -177,8 +177,7 @@ namespace DataStructure
 			var tableIds = db.TableIds;
 			// Max throws on an empty sequence, so a database with no tables reports age 0.
 			if( tableIds.Length == 0 ) return 0;
-			var age = tableIds.Select( db.GetTable ).Max( table => table.InfoAge );
-			return age;
+			return tableIds.Select( db.GetTable ).Max( table => table.InfoAge );
 		}
 
 		public static ITable[] GetTablesBySort( this IDatabase db, DbPermissionsHolder dbPermissions = null )
@@ -442,8 +441,7 @@ namespace DataStructure
 		}
 		public static double GetAutoNumberNextValue( this IDatabase db, TableId tableId, FieldId fieldId )
 		{
-			var autoNumber = db.GetAutoNumber().GetNextNumber( tableId, fieldId );
-			return autoNumber;
+			return db.GetAutoNumber().GetNextNumber( tableId, fieldId );
 		}
 		public static AutoNumberProvidedContent GetAutoNumber( this IDatabase db )
 		{
@@ -470,8 +468,7 @@ namespace DataStructure
 			// Linkを保持するTableが一つもなければ0にしておく。配列のサイズがゼロだとMax<T>()ではエラーになるため。
 			if( tableIds.Count == 0 ) return 0;
 			// The count check above is what makes Max safe here; tableIds must not be null.
-			var age = tableIds.Max( tableId => db.GetTable( tableId ).GetLinkAge() );
-			return age;
+			return tableIds.Max( tableId => db.GetTable( tableId ).GetLinkAge() );
 		}
 
 		public static ITable FindTable( this IDatabase db, string name )
@@ -533,8 +530,7 @@ namespace DataStructure
 		}
 		public static IValueList[] GetValueLists( this IDatabase db, DataType dataType )
 		{
-			var lists = db.ValueListIds.Select( db.GetValueList ).Where( list => list.Data.DataType == dataType ).ToArray();
-			return lists;
+			return db.ValueListIds.Select( db.GetValueList ).Where( list => list.Data.DataType == dataType ).ToArray();
 		}
 		public static string[] GetValueListNames( this IDatabase db )
 		{
@@ -545,8 +541,7 @@ namespace DataStructure
 		{
 			// The next id is one above the current maximum, so ids freed by deletion below the
 			// maximum are not reused.
-			var valueListId = ValueListId.Get( db, db.GetMaxValueListId() + 1 );
-			return valueListId;
+			return ValueListId.Get( db, db.GetMaxValueListId() + 1 );
 		}
 
 		//----------------------------------------

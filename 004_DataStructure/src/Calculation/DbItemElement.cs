@@ -411,8 +411,7 @@ namespace DataStructure.Calculation {
             public override ICalculationValue GetCalculationValue(IRecord record, CalculationContextInfo info) {
                 // A deleted reference evaluates to empty instead of failing, so formulas that
                 // contain it still calculate.
-                var value = CalculationValue.GetEmpty();
-                return value;
+                return CalculationValue.GetEmpty();
             }
 
             #endregion

@@ -780,8 +780,7 @@ namespace DataStructure.Storing
                 var key = file.NamePrefix;
                 fileDictionary[key] = file;
             }
-            var newFiles = fileDictionary.Values.ToArray();
-            return newFiles;
+            return fileDictionary.Values.ToArray();
         }
     }
 

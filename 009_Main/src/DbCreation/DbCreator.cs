@@ -1806,8 +1806,7 @@ namespace Main.DbCreation
       {
          // This blocks synchronously on the edit lock.
          var lockResult = db.EditLockAsync().Result;
-         var transaction = db.CreateTransaction( lockResult.LockNo );
-         return transaction;
+         return db.CreateTransaction( lockResult.LockNo );
       }
 
       /// <summary>

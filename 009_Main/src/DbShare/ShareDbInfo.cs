@@ -108,8 +108,7 @@ namespace Main.DbShare
             }
             catch(Exception)
             {
-                var msg = @"フォルダが作成できません：" + ParentDir;
-                return msg;
+                return @"フォルダが作成できません：" + ParentDir;
             }
 
             // Only a newly created folder in the old location is hidden. A failure to hide it does

@@ -1816,8 +1816,7 @@ namespace Main.DbShare
         //================================================================================
         private SpacePermissionsHolder GetSpacePermissions(SpaceId spaceId)
         {
-            var holder = UserLoginManager.GetLoginUserSpacePermissionsHolder(spaceId);
-            return holder;
+            return UserLoginManager.GetLoginUserSpacePermissionsHolder(spaceId);
         }
 
         //================================================================================
@@ -1826,8 +1825,7 @@ namespace Main.DbShare
         private bool GetSpaceDbPermissions(SpaceId spaceId, DbId dbId, DbPermissionType type)
         {
             var holder = UserLoginManager.GetLoginUserSpacePermissionsHolder(spaceId);
-            var ok = holder.GetDbPermission(type, dbId);
-            return ok;
+            return holder.GetDbPermission(type, dbId);
         }
 
         /// <summary>

@@ -675,8 +675,7 @@ namespace Main.Net
 			              UseProxy = false,
 			              };
 
-			var client = new HttpClient(handler);
-			return client;
+			return new HttpClient(handler);
 		}
 
 		/// <summary>

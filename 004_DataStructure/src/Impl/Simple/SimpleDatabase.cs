@@ -432,8 +432,7 @@ namespace DataStructure.Impl.Simple
 			var schemaContent = new SchemaContent( (IImplSchema)table.Schema );
 			// データ側テーブル生成時は、重複しないという前提により Age は 0 とする。
 			schemaContent.Age = 0;
-			var newTable = new SimpleTable( this, null, schemaContent );
-			return newTable;
+			return new SimpleTable( this, null, schemaContent );
 		}
 
 		public IImplTable NewTable( TableHeaderContent content )

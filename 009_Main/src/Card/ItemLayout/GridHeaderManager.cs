@@ -539,8 +539,7 @@ namespace Main.Card.ItemLayout {
 					return value.Offset;
 				}
 				if (obj is double) {
-					var doubleValue = (double)obj;
-					return doubleValue;
+					return (double)obj;
 				}
 
 				throw new NotSupportedException(string.Format("非サポート値：{0}", obj));

@@ -597,8 +597,7 @@ namespace Main.Cti.Popup
 		private Brush GetBackgroundBrush([NotNull] CtiPopupInfo info)
 		{
 			var groupItem = CtiManager.FindDestGroupItem(info);
-			var brush = groupItem?.PopupBrush ?? CtiPopupManager.GetDefaultPopupBrush();
-			return brush;
+			return groupItem?.PopupBrush ?? CtiPopupManager.GetDefaultPopupBrush();
 		}
 
 		[NotNull]

@@ -92,8 +92,7 @@ namespace Main.FileExchange.Import
 
         public RecordKey GetRecordKey(object context)
         {
-            var key = new RecordKey(_cellFields.Select(cellField => cellField.GetValue(context)).ToArray());
-            return key;
+            return new RecordKey(_cellFields.Select(cellField => cellField.GetValue(context)).ToArray());
         }
 
         private abstract class CellField

@@ -72,8 +72,7 @@ internal class FieldWidthManager : IFieldWidthManager {
 
     public bool EqualsTableCommonContent( FieldWidthManager? other ) {
 
-        var result = _tableCommonContents.Equals( other?._tableCommonContents );
-        return result;
+        return _tableCommonContents.Equals( other?._tableCommonContents );
     }
 
     /// <summary>

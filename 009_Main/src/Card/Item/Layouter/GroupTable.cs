@@ -27,8 +27,7 @@ namespace Main.Card.Item.Layouter
                 return null;
             }
 
-            var groupTable = new GroupTable(itemGroupList);
-            return groupTable;
+            return new GroupTable(itemGroupList);
         }
 
         /// <summary>トップレベル配置テーブル</summary>

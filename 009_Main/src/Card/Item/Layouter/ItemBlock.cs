@@ -52,8 +52,7 @@ namespace Main.Card.Item.Layouter {
     }
 
     private int GetTotalColumnSpan(ICardItem cardItem) {
-      int total = _itemList.Sum(GetColumnSpanMin) + GetColumnSpanMin(cardItem);
-      return total;
+      return _itemList.Sum(GetColumnSpanMin) + GetColumnSpanMin(cardItem);
     }
 
     private static int GetColumnSpanMin([NotNull]ICardItem cardItem) {
