@@ -124,8 +124,7 @@ namespace Main
 
 		public static void WriteErrorLog(string title, Exception exception = null)
 		{
-			object obj = App.LogLock;
-			lock (obj)
+			lock (App.LogLock)
 			{
 				try
 				{
