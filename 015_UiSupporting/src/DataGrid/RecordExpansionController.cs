@@ -38,16 +38,16 @@ public class RecordExpansionController
 	#region 展開設定記憶
 
 	// Identified セット
-	private readonly HashSet<RecordId> _reversedSettingSet1Id = new HashSet<RecordId>();
+	private readonly HashSet<RecordId> _reversedSingleBandIdSet = new HashSet<RecordId>();
 	/// <summary>
 	/// Records with an empty RecordId are keyed by the object itself; these entries are not saved
 	/// by GetContent.
 	/// </summary>
-	private readonly HashSet<ViewRootRecord> _reversedSettingSet1R = new HashSet<ViewRootRecord>();
+	private readonly HashSet<ViewRootRecord> _reversedSingleBandRecordSet = new HashSet<ViewRootRecord>();
 
 	// Identified 辞書
-	private readonly Dictionary<RecordId, HashSet<BandId>> _reversedSettingDic2Id = new Dictionary<RecordId, HashSet<BandId>>();
-	private readonly Dictionary<ViewRootRecord, HashSet<BandId>> _reversedSettingDic2R = new Dictionary<ViewRootRecord, HashSet<BandId>>();
+	private readonly Dictionary<RecordId, HashSet<BandId>> _reversedMultiBandIdDic = new Dictionary<RecordId, HashSet<BandId>>();
+	private readonly Dictionary<ViewRootRecord, HashSet<BandId>> _reversedMultiBandRecordDic = new Dictionary<ViewRootRecord, HashSet<BandId>>();
 	#endregion
 
 	/// <summary>
@@ -72,12 +72,12 @@ public class RecordExpansionController
 	public Content GetContent()
 	{
 		// Only id-keyed entries are saved; object-keyed entries exist only for this session.
-		var idCount = _reversedSettingDic2Id.Count;
+		var idCount = _reversedMultiBandIdDic.Count;
 		var idKeys = new int[idCount];
 		var idValues = new int[idCount][];
 		var idCnt = 0;
 
-		foreach (var pair in _reversedSettingDic2Id)
+		foreach (var pair in _reversedMultiBandIdDic)
 		{
 			idKeys[idCnt] = pair.Key.Value;
 			idValues[idCnt] = pair.Value.Select(id => id.Value).ToArray();
@@ -87,7 +87,7 @@ public class RecordExpansionController
 		return new Content
 		{
 			IsDefaultExpanded = this.IsDefaultExpanded,
-			ReversedSetting1Id = _reversedSettingSet1Id.Select(id => id.Value).ToArray(),
+			ReversedSetting1Id = _reversedSingleBandIdSet.Select(id => id.Value).ToArray(),
 			ReversedSetting2IdKey = idKeys,
 			ReversedSetting2IdValue = idValues,
 		};
@@ -108,7 +108,7 @@ public class RecordExpansionController
 			if (content.ReversedSetting1Id != null)
 			{
 				var ids = content.ReversedSetting1Id.Select(r => idCreator.GetRecordId(tableValue, r));
-				_reversedSettingSet1Id.AddRange(ids);
+				_reversedSingleBandIdSet.AddRange(ids);
 			}
 
 			if (content.ReversedSetting2IdKey != null && content.ReversedSetting2IdValue != null)
@@ -120,7 +120,7 @@ public class RecordExpansionController
 				{
 					var id = idCreator.GetRecordId(tableValue, content.ReversedSetting2IdKey[i]);
 					var set = new HashSet<BandId>(content.ReversedSetting2IdValue[i].Select(b => idCreator.GetBandId(tableValue, b)));
-					_reversedSettingDic2Id[id] = set;
+					_reversedMultiBandIdDic[id] = set;
 				}
 			}
 		}
@@ -162,10 +162,10 @@ public class RecordExpansionController
 	private void ClearData()
 	{
 		IsDefaultExpanded = false;
-		_reversedSettingSet1Id.Clear();
-		_reversedSettingSet1R.Clear();
-		_reversedSettingDic2Id.Clear();
-		_reversedSettingDic2R.Clear();
+		_reversedSingleBandIdSet.Clear();
+		_reversedSingleBandRecordSet.Clear();
+		_reversedMultiBandIdDic.Clear();
+		_reversedMultiBandRecordDic.Clear();
 	}
 
 	#region 個別レコードの展開 → 展開設定記憶の更新
@@ -198,15 +198,15 @@ public class RecordExpansionController
 			case 1:
 				// BandId は、RootBandId. フィールドが違っても BandId は RootBandId．
 				// 含めない ⇔ (展開=Default)
-				SetExpansionFrom1(dataRecord, viewRootRecord);
+				SetExpansionFromSingleBand(dataRecord, viewRootRecord);
 				break;
 			default:
-				SetExpansionFrom2(dataRecord, viewRootRecord);
+				SetExpansionFromMultiBand(dataRecord, viewRootRecord);
 				break;
 		}
 	}
 
-	private void SetExpansionFrom1(DataRecord dataRecord, ViewRootRecord viewRootRecord)
+	private void SetExpansionFromSingleBand(DataRecord dataRecord, ViewRootRecord viewRootRecord)
 	{
 		// 展開状態が Default からかけ離れている（*ReversedSetting* への記憶に行く）
 		var rid = viewRootRecord.RecordId;
@@ -215,20 +215,20 @@ public class RecordExpansionController
 		if (dataRecord.IsExpanded == IsDefaultExpanded)
 		{
 			// Default に戻った
-			_reversedSettingSet1R.Remove(viewRootRecord);
+			_reversedSingleBandRecordSet.Remove(viewRootRecord);
 			if (!rid.IsEmpty)
-				_reversedSettingSet1Id.Remove(rid);
+				_reversedSingleBandIdSet.Remove(rid);
 		}
 		else
 		{
 			if (rid.IsEmpty)
-				_reversedSettingSet1R.Add(viewRootRecord);
+				_reversedSingleBandRecordSet.Add(viewRootRecord);
 			else
-				_reversedSettingSet1Id.Add(rid);
+				_reversedSingleBandIdSet.Add(rid);
 		}
 	}
 
-	private void SetExpansionFrom2(DataRecord dataRecord, ViewRootRecord viewRootRecord)
+	private void SetExpansionFromMultiBand(DataRecord dataRecord, ViewRootRecord viewRootRecord)
 	{
 		var hashSet = new HashSet<BandId>();
 		// The record's own expansion is stored under the root band id beside the sub-band ids.
@@ -247,15 +247,15 @@ public class RecordExpansionController
 		if (hashSet.Count > 0)
 		{
 			if (rid.IsEmpty)
-				_reversedSettingDic2R[viewRootRecord] = hashSet;
+				_reversedMultiBandRecordDic[viewRootRecord] = hashSet;
 			else
-				_reversedSettingDic2Id[rid] = hashSet;
+				_reversedMultiBandIdDic[rid] = hashSet;
 		}
 		else
 		{
-			_reversedSettingDic2R.Remove(viewRootRecord);
+			_reversedMultiBandRecordDic.Remove(viewRootRecord);
 			if (!rid.IsEmpty)
-				_reversedSettingDic2Id.Remove(rid);
+				_reversedMultiBandIdDic.Remove(rid);
 		}
 	}
 	#endregion
@@ -277,10 +277,10 @@ public class RecordExpansionController
 					// No child
 					return;
 				case 1:
-					UpdateExpansion1(dataRecord, dataItem);
+					UpdateSingleBandExpansion(dataRecord, dataItem);
 					break;
 				default:
-					UpdateExpansion2(dataRecord, dataItem);
+					UpdateMultiBandExpansion(dataRecord, dataItem);
 					break;
 			}
 		}
@@ -297,7 +297,7 @@ public class RecordExpansionController
 			if (dataRecord == null) return;
 			var num = dataRecord.ChildRecords.Count;
 			if (num == 0) return;
-			var action = (num == 1) ? new Action<DataRecord, ViewRootRecord>(UpdateExpansion1) : new Action<DataRecord, ViewRootRecord>(UpdateExpansion2);
+			var action = (num == 1) ? new Action<DataRecord, ViewRootRecord>(UpdateSingleBandExpansion) : new Action<DataRecord, ViewRootRecord>(UpdateMultiBandExpansion);
 			// Copied to an array because setting IsExpanded can change the record collection
 			// during iteration.
 			foreach (var dataRecord2 in _dataGrid.Records.OfType<DataRecord>().ToArray())
@@ -310,29 +310,29 @@ public class RecordExpansionController
 		}
 	}
 
-	private void UpdateExpansion1(DataRecord dataRecord, ViewRootRecord viewRootRecord)
+	private void UpdateSingleBandExpansion(DataRecord dataRecord, ViewRootRecord viewRootRecord)
 	{
-		var expanded = IsExpanded1(viewRootRecord);
+		var expanded = IsSingleBandExpanded(viewRootRecord);
 		if (expanded != dataRecord.IsExpanded)
 		{
 			dataRecord.IsExpanded = expanded;
 		}
 	}
 
-	private bool IsExpanded1(ViewRootRecord viewRootRecord)
+	private bool IsSingleBandExpanded(ViewRootRecord viewRootRecord)
 	{
 		var rid = viewRootRecord.RecordId;
 		// The id lookup comes first, so a saved id wins over an object entry for the same record.
-		if (!rid.IsEmpty && _reversedSettingSet1Id.Contains(rid))
+		if (!rid.IsEmpty && _reversedSingleBandIdSet.Contains(rid))
 			return !IsDefaultExpanded;
-		if (_reversedSettingSet1R.Contains(viewRootRecord))
+		if (_reversedSingleBandRecordSet.Contains(viewRootRecord))
 			return !IsDefaultExpanded;
 		return IsDefaultExpanded;
 	}
 
-	private void UpdateExpansion2(DataRecord dataRecord, ViewRootRecord viewRootRecord)
+	private void UpdateMultiBandExpansion(DataRecord dataRecord, ViewRootRecord viewRootRecord)
 	{
-		var bandIdSet = GetBandIdSet2(viewRootRecord);
+		var bandIdSet = GetReversedBandIdSet(viewRootRecord);
 
 		// A record with no stored set gets the default for every band.
 		bool IsExpanded(BandId bandId) => bandIdSet?.Contains(bandId) == true ? !IsDefaultExpanded : IsDefaultExpanded;
@@ -345,12 +345,12 @@ public class RecordExpansionController
 		}
 	}
 
-	private HashSet<BandId>? GetBandIdSet2(ViewRootRecord viewRootRecord)
+	private HashSet<BandId>? GetReversedBandIdSet(ViewRootRecord viewRootRecord)
 	{
 		var rid = viewRootRecord.RecordId;
-		if (!rid.IsEmpty && _reversedSettingDic2Id.TryGetValue(rid, out var hashSet))
+		if (!rid.IsEmpty && _reversedMultiBandIdDic.TryGetValue(rid, out var hashSet))
 			return hashSet;
-		_reversedSettingDic2R.TryGetValue(viewRootRecord, out var hashSet2);
+		_reversedMultiBandRecordDic.TryGetValue(viewRootRecord, out var hashSet2);
 		return hashSet2;
 	}
 	#endregion
