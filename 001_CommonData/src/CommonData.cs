@@ -189,14 +189,14 @@ public class VersionInfo
 		{
 			return null;
 		}
-		int num;
-		int num2;
-		int num3;
-		if (!int.TryParse(match.Groups["major"].Value, out num) || !int.TryParse(match.Groups["minor"].Value, out num2) || !int.TryParse(match.Groups["rev"].Value, out num3))
+		int major;
+		int minor;
+		int revision;
+		if (!int.TryParse(match.Groups["major"].Value, out major) || !int.TryParse(match.Groups["minor"].Value, out minor) || !int.TryParse(match.Groups["rev"].Value, out revision))
 		{
 			return null;
 		}
-		return new VersionInfo(num, num2, num3);
+		return new VersionInfo(major, minor, revision);
 	}
 
 	public override string ToString()

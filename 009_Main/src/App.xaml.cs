@@ -54,13 +54,13 @@ namespace Main
 
 		public static void RunExit(int exitCode, Action finalAction = null)
 		{
-			IApp iapp = Current as IApp;
-			if (iapp == null)
+			IApp app = Current as IApp;
+			if (app == null)
 			{
 				Environment.Exit(exitCode);
 				return;
 			}
-			IStarter starter = iapp.Starter;
+			IStarter starter = app.Starter;
 			if (starter == null)
 			{
 				return;

@@ -231,8 +231,8 @@ namespace Cti.Sip
 				return;
 			}
 
-			var cooked = $"[SipCtiManager] {format}\r\n";
-			Logout( string.Format( cooked , args ) );
+			var lineFormat = $"[SipCtiManager] {format}\r\n";
+			Logout( string.Format( lineFormat , args ) );
 		}
 
 		/// <inheritdoc />

@@ -182,12 +182,12 @@ namespace DataStructure.Impl
                     for (int i = 0; i < 2; i++)
                     {
                         var ok = false;
-                        var hsr = HasSessionCheckRequest();
+                        var sessionCheckRequested = HasSessionCheckRequest();
                         if (ret)
                         {
                             // A full age check replaces the cheap alive check on the first
                             // success, after a reconnect, when no session exists, or on request.
-                            if (hsr || !_dbApiHelper.HasSession() || !oldRet)
+                            if (sessionCheckRequested || !_dbApiHelper.HasSession() || !oldRet)
                             {
                                 ret = await CheckAndUpdateDb(notifyError: notifyError);
                                 if (!ret)

@@ -342,8 +342,8 @@ namespace DataStructure.Storing
             for (long p = minPhase; p <= maxPhase; p++)
             {
                 var name = GetPhaseDescriptionName(p);
-                var pdc = ReadPhaseDescriptionContent(serializer, name);
-                var pdfiles = pdc?.Files;
+                var phaseDescription = ReadPhaseDescriptionContent(serializer, name);
+                var pdfiles = phaseDescription?.Files;
                 if (pdfiles != null) usingFiles.AddRange(pdfiles.Select(file => file.GetName()));
             }
 

@@ -344,9 +344,9 @@ namespace Main.Card
         {
             if (cellInfo.Cell == null)
             {
-                var zentai = _table.Name;
+                var tableName = _table.Name;
                 var linkName = cellInfo.LinkField.GetName();
-                _uiGlobal.ShowMessage($"「{zentai}」を追加するには、「{linkName}」の入力が必要です。\n（「{zentai}」は「{linkName}」が同じものとリンクします）");
+                _uiGlobal.ShowMessage($"「{tableName}」を追加するには、「{linkName}」の入力が必要です。\n（「{tableName}」は「{linkName}」が同じものとリンクします）");
                 return false;
             }
 

@@ -147,17 +147,17 @@ namespace Main.DbCreation
 		static string GetDropboxInfoPath()
 		{
 			// LocalAppData is checked before AppData; the first existing info.json wins.
-			var lad = Environment.GetEnvironmentVariable("LocalAppData");
-			if (lad != null)
+			var localAppData = Environment.GetEnvironmentVariable("LocalAppData");
+			if (localAppData != null)
 			{
-				var path = Path.Combine(lad, @"Dropbox\info.json");
+				var path = Path.Combine(localAppData, @"Dropbox\info.json");
 				if (File.Exists(path)) return path;
 			}
 
-			var ad = Environment.GetEnvironmentVariable("AppData");
-			if (ad != null)
+			var appData = Environment.GetEnvironmentVariable("AppData");
+			if (appData != null)
 			{
-				var path = Path.Combine(ad, @"Dropbox\info.json");
+				var path = Path.Combine(appData, @"Dropbox\info.json");
 				if (File.Exists(path)) return path;
 			}
 

@@ -54,7 +54,7 @@ namespace Main.DbPacking
                 AddItemReal(Content1Grid, name, text, i++, help);
             }
 
-            void AddItem2(string name, string text, string help = null)
+            void AddCountItem(string name, string text, string help = null)
             {
                 AddItemReal(Content2Grid, name, text, j++, help);
             }
@@ -66,10 +66,10 @@ namespace Main.DbPacking
                 "PCとの関連づけがある場合、関連づけられたPC以外では閲覧のみ可能となります。\n" +
                 "この場合、編集を行うには Brirarel PRO が必要です。");
 
-            AddItem2("テーブル数", content.Tables.ToCommaString());
-            AddItem2("レコード総数", content.AllRecords.ToCommaString());
-            AddItem2("最大フィールド数", content.BandFields.ToCommaString());
-            AddItem2("出力テンプレート数", content.OutputTemplates.ToCommaString());
+            AddCountItem("テーブル数", content.Tables.ToCommaString());
+            AddCountItem("レコード総数", content.AllRecords.ToCommaString());
+            AddCountItem("最大フィールド数", content.BandFields.ToCommaString());
+            AddCountItem("出力テンプレート数", content.OutputTemplates.ToCommaString());
 
 
             // バージョン指定エラー

@@ -132,16 +132,16 @@ namespace Main.Tools
             // With no lock held the button acquires one; otherwise it releases the held lock.
             if (_lockNo.IsEmpty)
             {
-                var ttask = Db.EditLockAsync();
+                var lockTask = Db.EditLockAsync();
                 // A null task means the lock request was refused on the client side before
                 // reaching the server.
-                if (ttask == null)
+                if (lockTask == null)
                 {
                     DbLockButton.IsChecked = false;
                     ShowErrorMessage(EditingResult.ClientContentionOrRestriction(Db));
                     return;
                 }
-                var result = await ttask;
+                var result = await lockTask;
                 if (result.IsSuccess)
                 {
                     DbLockButton.IsChecked = true;

@@ -158,10 +158,10 @@ namespace UiSupporting.DataGrid
                         // Records not changed since Reset (age <= baseline) only need dynamic
                         // fields; newer records, or a forced refresh, re-read every visible field.
                         // For example, baseline 10 and record age 12 gives "all".
-                        var dnyaCond = !forceAllCells && age <= _resetAge;
-                        string refText = dnyaCond ? "dynamic" : "all";
+                        var dynamicFieldsOnly = !forceAllCells && age <= _resetAge;
+                        string refText = dynamicFieldsOnly ? "dynamic" : "all";
                         Log.WriteLine(string.Format("Refresh record={0}({1}), age{2}, fields={3}", rootRecord.Id, rootRecord.GetCaptionName(), age, refText));
-                        foreach (var field in dnyaCond ? dynamicFields : block.Fields)
+                        foreach (var field in dynamicFieldsOnly ? dynamicFields : block.Fields)
                         {
                             var dbField = DataGridFieldManager.GetDbField(field, false);
                             if (dbField != null)

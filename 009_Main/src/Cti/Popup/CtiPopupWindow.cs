@@ -153,7 +153,7 @@ namespace Main.Cti.Popup
 		{
 			var headDisplaySettingList = new List<DisplaySetting>();
 			var bodyDisplaySettingList = _popupSetting.Display.Where(setting => setting.IsShown).ToList();
-			var footTempDisplaySettingList = new List<DisplaySetting>();
+			var footDisplaySettingList = new List<DisplaySetting>();
 
 			// Leading fixed items go to the head panel. The first non-fixed item stops the scan,
 			// so a fixed item between body items stays in the body.
@@ -171,7 +171,7 @@ namespace Main.Cti.Popup
 			{
 				if (!IsFixItem(setting))
 					break;
-				footTempDisplaySettingList.Insert(0, setting);
+				footDisplaySettingList.Insert(0, setting);
 				bodyDisplaySettingList.Remove(setting);
 			}
 
@@ -179,7 +179,7 @@ namespace Main.Cti.Popup
 			using (Db.BeginAccessLock())
 			{
 				AddElements(info, headDisplaySettingList, HeadStackPanel);
-				AddElements(info, footTempDisplaySettingList, FootStackPanel);
+				AddElements(info, footDisplaySettingList, FootStackPanel);
 			}
 		}
 

@@ -568,12 +568,12 @@ namespace Main.DbShare.Permissions
 
             viewNode.AddChild(newNode);
 
-            var xdtn = this.DataTree.GetNodesFromItems(new object[] { newNode }, true).FirstOrDefault();
+            var newTreeNode = this.DataTree.GetNodesFromItems(new object[] { newNode }, true).FirstOrDefault();
 
-            if (xdtn != null)
+            if (newTreeNode != null)
             {
-                xdtn.IsActive = true;
-                xdtn.IsSelected = true;
+                newTreeNode.IsActive = true;
+                newTreeNode.IsSelected = true;
             }
         }
 
