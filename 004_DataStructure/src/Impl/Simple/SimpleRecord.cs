@@ -89,7 +89,7 @@ namespace DataStructure.Impl.Simple
             return result;
         }
 
-        protected object GetCell0()
+        protected object GetFirstCell()
         {
             var fieldIds = _band.FieldIds;
             if (fieldIds.Length == 0) return null;
@@ -256,7 +256,7 @@ namespace DataStructure.Impl.Simple
 
         public override string ToString()
         {
-            return new { Band, FirstCell = GetCell0() }.ToString();
+            return new { Band, FirstCell = GetFirstCell() }.ToString();
         }
 
         [Conditional("DEBUG")]

@@ -252,7 +252,7 @@ namespace DataStructure.Impl.Simple
 
         public override string ToString()
         {
-            return new { Age, Id, Band, FirstCell = GetCell0() }.ToString();
+            return new { Age, Id, Band, FirstCell = GetFirstCell() }.ToString();
         }
 
     }
