@@ -651,7 +651,7 @@ namespace DataStructure.Impl.Simple
                     // A required multi-value cell must be a non-empty array. Both null and a
                     // zero-length array are reported as empty.
                     var cellArray = cellObj as Array;
-                    //#4044 リストの配列のサイズが必ず初期値が1つ入っているサイズになるように変更に伴いLengthが0の場合もエラーとする
+                    // リストの配列のサイズが必ず初期値が1つ入っているサイズになるように変更に伴いLengthが0の場合もエラーとする
                     if (cellArray != null && cellArray.Length != 0)
                     {
                         continue;
