@@ -408,18 +408,18 @@ namespace DataStructure.Permissions
 		#region カードレイアウト機能
 		
 		/// <summary>カードレイアウトの実行が可能か</summary>
-		public bool CanUseCamineRaFunction(CamineRaFunctionType functionType, TableId tableId, int layoutIndex)
+		public bool CanUseCamineRaFunction(CardLayoutFunctionType functionType, TableId tableId, int layoutIndex)
 		{
 			var functionsDef = Content?.Functions;
 			long contentKey = GetCamineRaContentKey(tableId, layoutIndex);
 			var functions = Content?.CamineRaFunctions?.Get(contentKey);
 			switch (functionType)
 			{
-				case CamineRaFunctionType.Edit:
+				case CardLayoutFunctionType.Edit:
 					if (functions?.CamineRaEdit != null) return functions.CamineRaEdit.Value;
 					return functionsDef?.CamineRaEdit ?? true;
 					
-				case CamineRaFunctionType.Display:
+				case CardLayoutFunctionType.Display:
 					// Display has no database-wide fallback; only the per-layout entry can deny
 					// it.
 					return functions?.CamineRaDisplay ?? true;

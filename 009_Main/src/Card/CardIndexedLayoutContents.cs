@@ -4,24 +4,24 @@ using System;
 namespace Main.Card
 {
     /// <summary>
-    /// CamineRaContentの配列で、1カード内の複数レイアウトを格納する。
+    /// CardLayoutContentの配列で、1カード内の複数レイアウトを格納する。
     /// </summary>
     public class CardIndexedLayoutContents
     {
-        public CamineRaContent[] Contents { get; set; }
+        public CardLayoutContent[] Contents { get; set; }
         public int? LastLayoutIndex { get; set; }
 
         /// <summary>
         /// Creates a holder whose only entry, at index 0, is the given layout.
         /// </summary>
-        public static CardIndexedLayoutContents Create(CamineRaContent content)
+        public static CardIndexedLayoutContents Create(CardLayoutContent content)
         {
             var instance = new CardIndexedLayoutContents();
             instance.Contents = new[] { content };
             return instance;
         }
 
-        public CamineRaContent GetCamineRaContent(int layoutIndex)
+        public CardLayoutContent GetCamineRaContent(int layoutIndex)
         {
             // Out-of-range or negative indexes and a null array return null instead of throwing.
             return
@@ -30,17 +30,17 @@ namespace Main.Card
                 : Contents[layoutIndex];
         }
 
-        public void SetCamineRaContent(int layoutIndex, CamineRaContent content)
+        public void SetCamineRaContent(int layoutIndex, CardLayoutContent content)
         {
             // The array grows to exactly layoutIndex + 1, keeping existing entries; gaps stay
             // null. A negative index throws.
             if (Contents == null)
             {
-                Contents = new CamineRaContent[layoutIndex + 1];
+                Contents = new CardLayoutContent[layoutIndex + 1];
             }
             else if (Contents.Length <= layoutIndex)
             {
-                var newContents = new CamineRaContent[layoutIndex + 1];
+                var newContents = new CardLayoutContent[layoutIndex + 1];
                 Array.Copy(Contents, newContents, Contents.Length);
                 Contents = newContents;
             }

@@ -91,7 +91,7 @@ namespace Main.Card
 
       private readonly CardItemManager _cardItemManager;
 
-      private readonly CamineRaController _camineRaController;
+      private readonly CardLayoutController _camineRaController;
 
       private readonly CardZoomHelper _zoomHelper;
 
@@ -99,11 +99,11 @@ namespace Main.Card
       /// レイアウト編集情報
       /// レイアウト編集中はnot null
       /// </summary>
-      private readonly CamineRaEditingBundle _layoutEditingBundle;
+      private readonly CardLayoutEditingBundle _layoutEditingBundle;
       internal bool IsLayoutEditing => _layoutEditingBundle != null;
 
       // related with LayoutManagement
-      private readonly CamineRaHeader _layoutHeader;
+      private readonly CardLayoutHeader _layoutHeader;
       internal string LayoutName => _layoutHeader?.Name;
       internal string LayoutNameDisplay => !string.IsNullOrEmpty(LayoutName) ? "「" + LayoutName + "」レイアウト" : null;
       internal int LayoutIndex => CardPropertyLayoutManager.GetLayoutIndex(_layoutHeader);
@@ -111,7 +111,7 @@ namespace Main.Card
       private CardBehaviorSetting _behaviorSetting;
       internal CardBehaviorSetting BehaviorSetting => _behaviorSetting;
 
-      private readonly ICamineRaContent _layoutContent;
+      private readonly ICardLayoutContent _layoutContent;
       internal CardReopeningRequest ReopeningRequest { get; private set; }
 
       private CardRootRecordDetailContent _rootDetailContent;
@@ -201,7 +201,7 @@ namespace Main.Card
                         CardPropertyLayoutParam param,
                         bool setLocation,
                         IRootRecord initialContentRecord,
-                        CamineRaEditingBundle layoutEditingBundle = null)
+                        CardLayoutEditingBundle layoutEditingBundle = null)
       {
          InitializeComponent();
 
@@ -228,8 +228,8 @@ namespace Main.Card
          _zoomHelper = new CardZoomHelper(RootRecordGrid, _cardItemManager);
 
          var cardRootRecordZoom = LayoutKeeper.CardRootRecordZoom.GetZoom(TableId);
-         var viewArg = new CamineRaViewArg(cardRootRecordZoom, true);
-         _camineRaController = new CamineRaController(this, DockManager, RootScrollViewer, RootRecordGrid, _cardItemManager.Layouter, _zoomHelper, viewArg);
+         var viewArg = new CardLayoutViewArg(cardRootRecordZoom, true);
+         _camineRaController = new CardLayoutController(this, DockManager, RootScrollViewer, RootRecordGrid, _cardItemManager.Layouter, _zoomHelper, viewArg);
 
          SetBehaviorSetting(param?.BehaviorSetting, true);
 
@@ -339,7 +339,7 @@ namespace Main.Card
          return main.OutputManager.GetTemplateDataList(table, main.DbPermissions).Count == 0 && !main.DbPermissions.CanUseOutputFunctions();
       }
 
-      private void RestoreLayout(ICamineRaContent layoutContent, bool setLocation)
+      private void RestoreLayout(ICardLayoutContent layoutContent, bool setLocation)
       {
          if (layoutContent == null)
             return;
@@ -712,7 +712,7 @@ namespace Main.Card
                   PinButtonVisibility = Visibility.Collapsed,
                   WindowPositionMenuVisibility = Visibility.Collapsed
                };
-               var tableLayoutContent = CamineRaContent.GetChildTableLayout(_layoutContent, id);
+               var tableLayoutContent = CardLayoutContent.GetChildTableLayout(_layoutContent, id);
                childRecordsPane = new ChildRecordsPane(_uiGlobal, this, con, tableLayoutContent, IsLayoutEditing);
                con.Content = childRecordsPane;
 
@@ -949,7 +949,7 @@ namespace Main.Card
                      PinButtonVisibility = Visibility.Collapsed,
                      WindowPositionMenuVisibility = Visibility.Collapsed
                   };
-                  var tableLayoutContent = CamineRaContent.GetRefTableLayout(_layoutContent, key);
+                  var tableLayoutContent = CardLayoutContent.GetRefTableLayout(_layoutContent, key);
                   pane = new LazyLinkRefRecordsPane(this, con, _uiGlobal, refTable, linkFieldId, viewRootRecord, tableLayoutContent);
                   con.Content = pane;
 
@@ -2364,17 +2364,17 @@ namespace Main.Card
                Memo = _layoutHeader?.Memo,
                CardCommon = cardRootRecordContent.CardCommon,
                Detail = cardRootRecordContent.Detail,
-               Layout = CamineRaSharedContent.GetContent(GetLayoutContent(), panesAlign),
+               Layout = CardLayoutSharedContent.GetContent(GetLayoutContent(), panesAlign),
                Setting = _behaviorSetting?.GetContent()
             }
          };
       }
       
-      public CamineRaContent GetLayoutContent()
+      public CardLayoutContent GetLayoutContent()
       {
          using (FloatingNameChange(DockManager))
          {
-            return new CamineRaContent
+            return new CardLayoutContent
             {
                LayoutVersion = CardPropertyLayoutManager.GetLayoutVersion(_layoutContent),
                Window = LayoutKeeper.GetWindowLayoutContent(this),
@@ -2421,7 +2421,7 @@ namespace Main.Card
 
       private static long GetRefTableKey(ILinkRefRecordsPane pane)
       {
-         return CamineRaContent.GetRefTableKey(pane.TableId, pane.FieldId);
+         return CardLayoutContent.GetRefTableKey(pane.TableId, pane.FieldId);
       }
 
       private IEnumerable<ChildRecordsPane> GetChildRecordsPane()
@@ -2811,7 +2811,7 @@ namespace Main.Card
 
       internal void ApplyZoom(int zoom)
       {
-         var viewArg = new CamineRaViewArg(zoom, true);
+         var viewArg = new CardLayoutViewArg(zoom, true);
          _camineRaController.UpdateLayout(viewArg);
       }
 
@@ -2822,7 +2822,7 @@ namespace Main.Card
       {
          _camineRaController.SetRootScrollViewerSize(rootScrollViewerSize);
 
-         var viewArg = new CamineRaViewArg(null, true);
+         var viewArg = new CardLayoutViewArg(null, true);
          _camineRaController.UpdateLayout(viewArg);
 
          _layoutEditingBundle?.UpdateExplanationPaneLocation();

@@ -255,7 +255,7 @@ namespace Main.Data
         public void OpenCamineRaManagementWindow()
         {
             var content = Main.CardManagerReal.PropertyLayoutManager.GetContent();
-            new CamineRaManagementWindow(_uiGlobal, content)
+            new CardLayoutManagementWindow(_uiGlobal, content)
             {
                 Owner = _mainWindow,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,

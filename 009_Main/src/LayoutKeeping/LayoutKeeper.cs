@@ -176,14 +176,14 @@ namespace Main.LayoutKeeping
         /// <summary>
         /// The card layout this PC last used for the table at the layout index, or null.
         /// </summary>
-        public CamineRaContent GetCamineRaContent(TableId tableId, int layoutIndex)
+        public CardLayoutContent GetCamineRaContent(TableId tableId, int layoutIndex)
         {
             return _content.CardLayouts.TryGetValue(tableId.Value, out var contents)
                 ? contents.GetCamineRaContent(layoutIndex)
                 : null;
         }
 
-        public void SetCamineRaContent(TableId tableId, CamineRaContent content, int layoutIndex)
+        public void SetCamineRaContent(TableId tableId, CardLayoutContent content, int layoutIndex)
         {
             if (!_content.CardLayouts.TryGetValue(tableId.Value, out var contents))
             {

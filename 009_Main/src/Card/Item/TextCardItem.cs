@@ -132,7 +132,7 @@ namespace Main.Card.Item
                 _textBox.TextWrapping = TextWrapping.Wrap;
                 _textBox.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
 
-                CamineRaController.DebugSetting(_textBox);
+                CardLayoutController.DebugSetting(_textBox);
             }
             else
             {

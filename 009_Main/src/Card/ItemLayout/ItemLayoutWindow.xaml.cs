@@ -45,7 +45,7 @@ namespace Main.Card.ItemLayout
 		private readonly RecordId _recordId;
 
 		private readonly CardItemManager _cardItemManager;
-		private readonly CamineRaController _camineRaController;
+		private readonly CardLayoutController _camineRaController;
 		private readonly CardZoomHelper _zoomHelper;
 		private readonly GridHeaderManager _gridHeaderManager;
 		private readonly ActiveBorderSet _activeBorderSet;
@@ -105,7 +105,7 @@ namespace Main.Card.ItemLayout
 
 			this.RootRecomineRaContent = rootRecomineRaContent;
 
-			this.MainGrid.Background = Card.LayoutManagement.CamineRaEditingBundle.BackgroundBrush;
+			this.MainGrid.Background = Card.LayoutManagement.CardLayoutEditingBundle.BackgroundBrush;
 
 			this.UsageHelpLink.SetAction(() => _uiGlobal.JumpWebPage("https://www.help.example/_card_layout_item/"));
 
@@ -120,8 +120,8 @@ namespace Main.Card.ItemLayout
 
 			_zoomHelper = new CardZoomHelper(RootRecordGrid, _cardItemManager, OperationCanvas, LeftHeaderCanvas, TopHeaderCanvas, BackgroundCanvas);
 
-			var viewArg = new CamineRaViewArg(zoom, editMode: true);
-			_camineRaController = new CamineRaController(this, dockManager, RootScrollViewer, RootRecordGrid, _cardItemManager.Layouter, _zoomHelper, viewArg)
+			var viewArg = new CardLayoutViewArg(zoom, editMode: true);
+			_camineRaController = new CardLayoutController(this, dockManager, RootScrollViewer, RootRecordGrid, _cardItemManager.Layouter, _zoomHelper, viewArg)
 			{
 				AllowWindowSizeAutoAdjust = false,
 			};

@@ -16,7 +16,7 @@ namespace Main.Card.LayoutManagement
         public Item.CardRootRecordDetailContent Detail { get; set; }
 
         /// <summary>画面関連の設定</summary>
-        public CamineRaSharedContent Layout { get; set; }
+        public CardLayoutSharedContent Layout { get; set; }
 
         /// <summary>動作設定</summary>
         public CardBehaviorSettingContent Setting { get; set; }

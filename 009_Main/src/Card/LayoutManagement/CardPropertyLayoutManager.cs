@@ -103,7 +103,7 @@ namespace Main.Card.LayoutManagement
             public CardRootRecordDetailContent Detail { get; }
 
             /// <summary>画面関連の設定</summary>
-            public CamineRaSharedContent Layout { get; }
+            public CardLayoutSharedContent Layout { get; }
 
             /// <summary>動作設定</summary>
             public CardBehaviorSetting Setting { get; }
@@ -203,7 +203,7 @@ namespace Main.Card.LayoutManagement
         /// <summary>指定された伝票レイアウトインデックスを取得する</summary>
         /// <param name="layoutHeader">伝票レイアウト情報</param>
         /// <returns>指定された伝票レイアウトインデックス</returns>
-        public static int GetLayoutIndex(CamineRaHeader layoutHeader)
+        public static int GetLayoutIndex(CardLayoutHeader layoutHeader)
         {
             if (layoutHeader == null)
             {
@@ -286,7 +286,7 @@ namespace Main.Card.LayoutManagement
         {
             // The permission check is per table and per layout index, so an index can exist yet
             // stay hidden from this user.
-            return DbPermissions.CanUseCamineRaFunction(CamineRaFunctionType.Display, tableId, layoutIndex);
+            return DbPermissions.CanUseCamineRaFunction(CardLayoutFunctionType.Display, tableId, layoutIndex);
         }
         
 
@@ -295,9 +295,9 @@ namespace Main.Card.LayoutManagement
         #region LayoutVersion
 
         /// <summary>伝票レイアウトのバージョンを取得する</summary>
-        /// <param name="content">ICamineRaContent</param>
+        /// <param name="content">ICardLayoutContent</param>
         /// <returns>伝票レイアウトのバージョン</returns>
-        public static int GetLayoutVersion(ICamineRaContent content)
+        public static int GetLayoutVersion(ICardLayoutContent content)
         {
             if (content == null)
             {
@@ -512,8 +512,8 @@ namespace Main.Card.LayoutManagement
             };
             // When initLayout is set, the locally kept window state is ignored, so the shared
             // layout is used even if a newer local one exists.
-            ICamineRaContent layoutContent = initLayout ? null : _layoutKeeper?.GetCamineRaContent(tableId, layoutIndex);
-            CamineRaHeader header = new CamineRaHeader();
+            ICardLayoutContent layoutContent = initLayout ? null : _layoutKeeper?.GetCamineRaContent(tableId, layoutIndex);
+            CardLayoutHeader header = new CardLayoutHeader();
             bool layoutVersionUpgraded = false;
             CardBehaviorSetting behaviorSetting = null;
             if (_tableDataDic.TryGetValue(tableId, out TableData tableData))
@@ -534,7 +534,7 @@ namespace Main.Card.LayoutManagement
                         rootProperty.Detail = card.Detail;
                         behaviorSetting = card.Setting;
 
-                        // CamineRaContent
+                        // CardLayoutContent
                         if (layoutContent == null
                             || layoutContent.LayoutVersion < card.Layout.LayoutVersion)
                         {

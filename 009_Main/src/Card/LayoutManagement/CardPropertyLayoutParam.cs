@@ -5,10 +5,10 @@ namespace Main.Card.LayoutManagement
 {
     public class CardPropertyLayoutParam
     {
-        internal CamineRaHeader Header { get; set; }
+        internal CardLayoutHeader Header { get; set; }
         internal bool LayoutVersionUpgraded { get; set; }
         internal Item.CardRootRecordProperty RootRecomineRaProperty { get; set; }
-        internal ICamineRaContent LayoutContent { get; set; }
+        internal ICardLayoutContent LayoutContent { get; set; }
         internal CardBehaviorSetting BehaviorSetting { get; set; }
 
         /// <summary>

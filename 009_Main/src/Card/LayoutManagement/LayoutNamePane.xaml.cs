@@ -24,7 +24,7 @@ namespace Main.Card.LayoutManagement {
 		private MainContainer Main => _uiGlobal.Container<MainContainer>();
 		private MainWindow MainWindow => _uiGlobal.GetWindow<MainWindow>(true);
 		private TableId TableId => _cardWindow.TableId;
-		private CamineRaHeader _layoutHeader;
+		private CardLayoutHeader _layoutHeader;
 		private int CurrentLayoutIndex => CardPropertyLayoutManager.GetLayoutIndex(_layoutHeader);
 		private DbPermissionsHolder DbPermissions => _uiGlobal.DbPermissions;
 		private bool IsLayoutEditing => _cardWindow.IsLayoutEditing;
@@ -41,13 +41,13 @@ namespace Main.Card.LayoutManagement {
 			_propertyLayoutManager = propertyLayoutManager;
 		}
 
-		internal void SetLayout(CamineRaHeader layoutHeader) {
+		internal void SetLayout(CardLayoutHeader layoutHeader) {
 			_layoutHeader = layoutHeader;
 			LayoutNameButton.Text = GetLayoutName(layoutHeader);
 			LayoutNameButton.Foreground = GetForeground(layoutHeader);
 		}
 
-		private string GetLayoutName(CamineRaHeader layoutHeader) {
+		private string GetLayoutName(CardLayoutHeader layoutHeader) {
 			// Index 0 or a null header means no saved layout, so a placeholder name is shown
 			// instead.
 			if (layoutHeader?.LayoutIndex > 0) {
@@ -58,7 +58,7 @@ namespace Main.Card.LayoutManagement {
 			}
 		}
 
-		private static Brush GetForeground(CamineRaHeader layoutHeader) {
+		private static Brush GetForeground(CardLayoutHeader layoutHeader) {
 			return NormalTextBrush;
 		}
 
@@ -104,7 +104,7 @@ namespace Main.Card.LayoutManagement {
 		}
 
 		private bool CanDisplayLayout(TableId tableId, int layoutIndex) {
-			return DbPermissions.CanUseCamineRaFunction(CamineRaFunctionType.Display, tableId, layoutIndex);
+			return DbPermissions.CanUseCamineRaFunction(CardLayoutFunctionType.Display, tableId, layoutIndex);
 		}
 
 		private void SwitchLayout(int layoutIndex) {
@@ -123,7 +123,7 @@ namespace Main.Card.LayoutManagement {
 		}
 
 		private async Task EditLayout(int layoutIndex) {
-			if (!DbPermissions.CanUseCamineRaFunction(CamineRaFunctionType.Edit, TableId, layoutIndex)) {
+			if (!DbPermissions.CanUseCamineRaFunction(CardLayoutFunctionType.Edit, TableId, layoutIndex)) {
 				_uiGlobal.ShowNotPermittedMessage("レイアウト編集");
 				return;
 			}
@@ -164,7 +164,7 @@ namespace Main.Card.LayoutManagement {
 			CardPropertyLayoutParam localParam;
 			CardPropertyLayoutSetContent localContent;
 			if (isAdd) {
-				var layoutName = CamineRaManagementWindow.GetDefaultLayoutName(_propertyLayoutManager.GetCardPropertyLayoutDataArray(tableId));
+				var layoutName = CardLayoutManagementWindow.GetDefaultLayoutName(_propertyLayoutManager.GetCardPropertyLayoutDataArray(tableId));
 				var nameWindow = ShowLayoutNameWindow(layoutName);
 				if (nameWindow == null) {
 					return layoutIndex;
@@ -198,7 +198,7 @@ namespace Main.Card.LayoutManagement {
 			while (true) {
 				localContent = localManager.GetContent();
 				try {
-					CamineRaManagementWindow.VerifyContent(localContent, Db);
+					CardLayoutManagementWindow.VerifyContent(localContent, Db);
 				} catch (CardPropertyLayoutContentException ex) {
 					_uiGlobal.ShowMessage(ex.Message, caption);
 					if (SetLayoutName(localManager, tableId, layoutIndex.Value)) {
@@ -247,7 +247,7 @@ namespace Main.Card.LayoutManagement {
 		private CardPropertyLayoutSharedContent EditItemLayout(CardPropertyLayoutParam param) {
 			var table = _cardWindow.Table;
 			var recordId = _cardWindow.RecordId;
-			var bundle = new CamineRaEditingBundle();
+			var bundle = new CardLayoutEditingBundle();
 			// Editing runs in a separate modal card window; the result comes back through the
 			// bundle, whose SharedContent is null when nothing was produced.
 			var window = new CardWindow(_uiGlobal, table, recordId, param, setLocation: false, initialContentRecord: null, layoutEditingBundle: bundle) {

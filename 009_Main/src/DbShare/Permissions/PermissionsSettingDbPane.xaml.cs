@@ -647,12 +647,12 @@ namespace Main.DbShare.Permissions
 			}
 		}
 
-		private static PermissionsContentDictionary<long, CamineRaFunctionPermissionsContent> GetCamineRaFunctionContents( PermissionsViewRecord[] viewRecords )
+		private static PermissionsContentDictionary<long, CardLayoutFunctionPermissionsContent> GetCamineRaFunctionContents( PermissionsViewRecord[] viewRecords )
 		{
-			var dictionary = new PermissionsContentDictionary<long, CamineRaFunctionPermissionsContent>() ;
+			var dictionary = new PermissionsContentDictionary<long, CardLayoutFunctionPermissionsContent>() ;
 			foreach( var viewRecord in viewRecords )
 			{
-				var content = new CamineRaFunctionPermissionsContent() ;
+				var content = new CardLayoutFunctionPermissionsContent() ;
 				// LongKey, not Key, because this view stores records under the combined layout
 				// key.
 				var key = viewRecord.LongKey ;

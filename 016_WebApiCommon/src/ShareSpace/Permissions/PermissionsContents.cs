@@ -101,7 +101,7 @@ namespace WebApiCommon.ShareSpace.Permissions
 
         // 帳票別
 
-        public PermissionsContentDictionary< long, CamineRaFunctionPermissionsContent > CamineRaFunctions { get; set; }
+        public PermissionsContentDictionary< long, CardLayoutFunctionPermissionsContent > CamineRaFunctions { get; set; }
 
         // ファイル出力機能別
 

@@ -115,7 +115,7 @@ namespace Main.Card.Item.Layouter
 		public bool IsLayouting => _context != null;
 
 		[CanBeNull]
-		internal CamineRaController? LayoutController { get; set; }
+		internal CardLayoutController? LayoutController { get; set; }
 
 		private bool AllowWindowWidthAutoAdjust()
 		{

@@ -8,7 +8,7 @@ using Main.Card.LayoutManagement;
 
 namespace Main.Card
 {
-    public class CamineRaContent : ICamineRaContent
+    public class CardLayoutContent : ICardLayoutContent
     {
         public int LayoutVersion { get; set; }
         /// <summary>
@@ -25,7 +25,7 @@ namespace Main.Card
         public CardItemLayouterContent Layouter { get; set; }
         public CardPanesAlignContent PanesAlign => null;
 
-        public static CardTableLayoutContent GetChildTableLayout(ICamineRaContent content, BandId bandId)
+        public static CardTableLayoutContent GetChildTableLayout(ICardLayoutContent content, BandId bandId)
         {
             if (content?.ChildTableLayout == null)
             {
@@ -49,7 +49,7 @@ namespace Main.Card
         /// <summary>
         /// Returns null when there is no content, no dictionary, or no entry for the pair.
         /// </summary>
-        public static CardTableLayoutContent GetRefTableLayout(ICamineRaContent content, TableIdAndFieldId tableIdAndFieldId)
+        public static CardTableLayoutContent GetRefTableLayout(ICardLayoutContent content, TableIdAndFieldId tableIdAndFieldId)
         {
             if (content?.RefTableLayout == null)
             {

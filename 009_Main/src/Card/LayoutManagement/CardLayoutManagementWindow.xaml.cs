@@ -23,9 +23,9 @@ using UtilitiesLib.Basic;
 namespace Main.Card.LayoutManagement
 {
 	/// <summary>
-	/// CamineRaManagementWindow.xaml の相互作用ロジック
+	/// CardLayoutManagementWindow.xaml の相互作用ロジック
 	/// </summary>
-	public partial class CamineRaManagementWindow : Window
+	public partial class CardLayoutManagementWindow : Window
 	{
 		#region Private members
 
@@ -33,7 +33,7 @@ namespace Main.Card.LayoutManagement
 		private readonly CardPropertyLayoutSetContent _initialContent;
 		private readonly CardPropertyLayoutManager _propertyLayoutManager;
 		private readonly TableNameViewNodeList _viewNodeList = new TableNameViewNodeList();
-		private readonly CamineRaViewTable _viewTable;
+		private readonly CardLayoutViewTable _viewTable;
 		private readonly UiLocker _uiLocker;
 		private bool _autoFitRequest;
 		private bool _close;
@@ -59,14 +59,14 @@ namespace Main.Card.LayoutManagement
 		/// checks, and the manager edits a second clone, so neither the caller's content nor the
 		/// baseline is touched until OK commits.
 		/// </summary>
-		internal CamineRaManagementWindow(UiGlobal uiGlobal, CardPropertyLayoutSetContent content)
+		internal CardLayoutManagementWindow(UiGlobal uiGlobal, CardPropertyLayoutSetContent content)
 		{
 			InitializeComponent();
 
 			_uiGlobal = uiGlobal;
 			_initialContent = content.SerializingClone();
 			_propertyLayoutManager = new CardPropertyLayoutManager(Main, _initialContent.SerializingClone(), null);
-			_viewTable = new CamineRaViewTable(_propertyLayoutManager, IsChanged);
+			_viewTable = new CardLayoutViewTable(_propertyLayoutManager, IsChanged);
 
 			_uiLocker = new UiLocker(BaseGrid, null, null);
 
@@ -153,8 +153,8 @@ namespace Main.Card.LayoutManagement
 
 			var fields = layout.Fields;
 
-			fields.Add(CreateField(nameof(CamineRaViewRecord.Name), true));
-			fields.Add(CreateField(nameof(CamineRaViewRecord.Memo), false));
+			fields.Add(CreateField(nameof(CardLayoutViewRecord.Name), true));
+			fields.Add(CreateField(nameof(CardLayoutViewRecord.Memo), false));
 
 			fieldLayouts.Add(layout);
 		}
@@ -174,7 +174,7 @@ namespace Main.Card.LayoutManagement
 		/// one in the main manager. A layout that exists in only one of them gives null against a
 		/// version, so a newly added or deleted layout also counts as changed.
 		/// </summary>
-		private bool IsChanged(CamineRaViewRecord viewRecord)
+		private bool IsChanged(CardLayoutViewRecord viewRecord)
 		{
 			var tableId = viewRecord.TableId;
 			var layoutIndex = viewRecord.LayoutIndex;
@@ -308,9 +308,9 @@ namespace Main.Card.LayoutManagement
 			return Db.GetTable(GetActiveTableId());
 		}
 
-		private CamineRaViewRecord? GetActiveViewRecord()
+		private CardLayoutViewRecord? GetActiveViewRecord()
 		{
-			var viewRecord = DataGrid.ActiveDataItem as CamineRaViewRecord;
+			var viewRecord = DataGrid.ActiveDataItem as CardLayoutViewRecord;
 			return viewRecord;
 		}
 
@@ -359,7 +359,7 @@ namespace Main.Card.LayoutManagement
 				{
 					if (record is DataRecord dataRecord)
 					{
-						if (dataRecord.DataItem is CamineRaViewRecord viewRecord)
+						if (dataRecord.DataItem is CardLayoutViewRecord viewRecord)
 						{
 							return viewRecord.LayoutIndex == layoutIndex;
 						}
@@ -449,7 +449,7 @@ namespace Main.Card.LayoutManagement
 
 			var param = _propertyLayoutManager.GetCardPropertyLayoutParam(table.Id, layoutIndex, false);
 
-			var dataBundle = new CamineRaEditingBundle();
+			var dataBundle = new CardLayoutEditingBundle();
 			var dialog = new CardWindow(_uiGlobal, table, RecordId.Empty, param, true, null, dataBundle)
 			{
 				Owner = this,
@@ -509,7 +509,7 @@ namespace Main.Card.LayoutManagement
 		private void DataGridMouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
 			var record = DataGridUtility.GetDataRecord(DataGridUtility.GetDataRecordPresenter(e.OriginalSource));
-			if (record?.DataItem is CamineRaViewRecord viewRecord)
+			if (record?.DataItem is CardLayoutViewRecord viewRecord)
 			{
 				EditLayout(viewRecord);
 			}
@@ -521,7 +521,7 @@ namespace Main.Card.LayoutManagement
 			EditLayout(viewRecord);
 		}
 
-		private void EditLayout(CamineRaViewRecord? viewRecord)
+		private void EditLayout(CardLayoutViewRecord? viewRecord)
 		{
 			if (viewRecord == null)
 			{
@@ -546,9 +546,9 @@ namespace Main.Card.LayoutManagement
 			viewRecord.Refresh();
 		}
 
-		private bool CanEditCamineRa(CamineRaViewRecord viewRecord, string caption)
+		private bool CanEditCamineRa(CardLayoutViewRecord viewRecord, string caption)
 		{
-			var canEdit = DbPermissions.CanUseCamineRaFunction(CamineRaFunctionType.Edit, viewRecord.TableId, viewRecord.LayoutIndex);
+			var canEdit = DbPermissions.CanUseCamineRaFunction(CardLayoutFunctionType.Edit, viewRecord.TableId, viewRecord.LayoutIndex);
 			if (!canEdit)
 			{
 				_uiGlobal.ShowNotPermittedMessage(caption);

@@ -16,7 +16,7 @@ namespace Main.Card.LayoutManagement
     /// the edited layout handed back to the opener (<see cref="SharedContent"/>, null when
     /// cancelled).
     /// </summary>
-    public class CamineRaEditingBundle
+    public class CardLayoutEditingBundle
     {
         /// <summary>
         /// Background of windows that edit a card layout.

@@ -4,8 +4,8 @@ namespace WebApiCommon.ShareSpace.Permissions
     /// Permission flags for card layout functions. A null flag means "not set here" and is filled
     /// from the parent group by Merge.
     /// </summary>
-    public class CamineRaFunctionPermissionsContent :
-        IMergeable<CamineRaFunctionPermissionsContent>
+    public class CardLayoutFunctionPermissionsContent :
+        IMergeable<CardLayoutFunctionPermissionsContent>
     {
         public bool? CamineRaEdit { get; set; }
         public bool? CamineRaDisplay { get; set; }
@@ -24,7 +24,7 @@ namespace WebApiCommon.ShareSpace.Permissions
         /// Fills only null flags from the parent and mutates this instance; flags already set here
         /// win over the parent. A null parent leaves everything as is.
         /// </summary>
-        public CamineRaFunctionPermissionsContent Merge(CamineRaFunctionPermissionsContent parent)
+        public CardLayoutFunctionPermissionsContent Merge(CardLayoutFunctionPermissionsContent parent)
         {
             if (parent == null)
             {

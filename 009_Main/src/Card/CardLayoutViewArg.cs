@@ -4,12 +4,12 @@ namespace Main.Card
     /// What a layout pass of the card's record part applies: a zoom (null keeps the current one)
     /// and whether the items are laid out for editing.
     /// </summary>
-    internal class CamineRaViewArg
+    internal class CardLayoutViewArg
     {
         public int? Zoom { get; }
         public bool EditMode { get; }
 
-        public CamineRaViewArg(int? zoom, bool editMode)
+        public CardLayoutViewArg(int? zoom, bool editMode)
         {
             Zoom = zoom;
             EditMode = editMode;

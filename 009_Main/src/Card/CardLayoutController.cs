@@ -16,9 +16,9 @@ namespace Main.Card
     /// <see cref="CardItemLayouter"/>, finishes each layout after WPF has rendered it and fits the
     /// window to the laid-out items where the behaviour setting allows it.
     /// </summary>
-    internal class CamineRaController
+    internal class CardLayoutController
     {
-        private static readonly Logger Log = Logger.Get(nameof(CamineRaController));
+        private static readonly Logger Log = Logger.Get(nameof(CardLayoutController));
 
         private readonly Window _window;
         private readonly ScrollViewer _rootScrollViewer;
@@ -39,8 +39,8 @@ namespace Main.Card
         /// </summary>
         public bool AllowWindowSizeAutoAdjust { get; set; } = true;
 
-        public CamineRaController(Window window, XamDockManager dockManager, ScrollViewer rootScrollViewer, Grid rootGrid,
-            CardItemLayouter layouter, CardZoomHelper zoomHelper, CamineRaViewArg viewArg)
+        public CardLayoutController(Window window, XamDockManager dockManager, ScrollViewer rootScrollViewer, Grid rootGrid,
+            CardItemLayouter layouter, CardZoomHelper zoomHelper, CardLayoutViewArg viewArg)
         {
             _window = window;
             _rootScrollViewer = rootScrollViewer;
@@ -73,7 +73,7 @@ namespace Main.Card
             _behaviorSetting = setting ?? new CardBehaviorSetting(null);
             if (updateLayout)
             {
-                UpdateLayout(new CamineRaViewArg(null, true));
+                UpdateLayout(new CardLayoutViewArg(null, true));
             }
         }
 
@@ -112,7 +112,7 @@ namespace Main.Card
         /// <summary>
         /// Applies the zoom of the argument, if any, and lays all items out again.
         /// </summary>
-        public void UpdateLayout(CamineRaViewArg viewArg)
+        public void UpdateLayout(CardLayoutViewArg viewArg)
         {
             if (_isClosed)
                 return;

@@ -9,7 +9,7 @@ namespace Main.Card
     /// <summary>
     /// Saved card window layout; LayoutVersion tells which format the rest was written in.
     /// </summary>
-    public interface ICamineRaContent
+    public interface ICardLayoutContent
     {
         int LayoutVersion { get; }
         WindowLayoutContent Window { get; }

@@ -3,7 +3,7 @@ namespace DataStructure.Permissions
     /// <summary>
     /// カードレイアウトの機能タイプを表します。
     /// </summary>
-    public enum CamineRaFunctionType
+    public enum CardLayoutFunctionType
     {
         Edit = 0,
         /// <summary>

@@ -12,9 +12,9 @@ namespace Main.Card.LayoutManagement
     /// One list row per saved layout of a table; it is shown in bold when the supplied predicate
     /// reports the layout as changed.
     /// </summary>
-    internal class CamineRaViewRecord : UiSupporting.Mvvm.AbstractViewModel, CommonData.INamedElement
+    internal class CardLayoutViewRecord : UiSupporting.Mvvm.AbstractViewModel, CommonData.INamedElement
     {
-        private readonly Func<CamineRaViewRecord,bool> _isChangedFunc;
+        private readonly Func<CardLayoutViewRecord,bool> _isChangedFunc;
 
         private CardPropertyLayoutManager.CardPropertyLayoutData _layoutData;
 
@@ -34,7 +34,7 @@ namespace Main.Card.LayoutManagement
 
         internal int LayoutIndex { get; }
 
-        public CamineRaViewRecord(DataStructure.TableId tableId, int layoutIndex, Func<CamineRaViewRecord,bool> isChangedFunc)
+        public CardLayoutViewRecord(DataStructure.TableId tableId, int layoutIndex, Func<CardLayoutViewRecord,bool> isChangedFunc)
         {
             TableId = tableId;
             LayoutIndex = layoutIndex;
@@ -75,13 +75,13 @@ namespace Main.Card.LayoutManagement
     /// <summary>
     /// Rows for the current table, kept in layout order as the manager returns them.
     /// </summary>
-    internal class CamineRaViewTable : ObservableCollectionExtended<CamineRaViewRecord>
+    internal class CardLayoutViewTable : ObservableCollectionExtended<CardLayoutViewRecord>
     {
         private DataStructure.TableId _tableId = DataStructure.TableId.Empty;
         private readonly CardPropertyLayoutManager _propertyLayoutManager;
-        private readonly Func<CamineRaViewRecord,bool> _isChangedFunc;
+        private readonly Func<CardLayoutViewRecord,bool> _isChangedFunc;
 
-        public CamineRaViewTable(CardPropertyLayoutManager propertyLayoutManager, Func<CamineRaViewRecord,bool> isChangedFunc)
+        public CardLayoutViewTable(CardPropertyLayoutManager propertyLayoutManager, Func<CardLayoutViewRecord,bool> isChangedFunc)
         {
             _propertyLayoutManager = propertyLayoutManager;
             _isChangedFunc = isChangedFunc;
@@ -97,7 +97,7 @@ namespace Main.Card.LayoutManagement
                 // and selection survive a refresh; switching tables builds every row anew.
                 var existsRecord = _tableId == tableId
                     ? this.ToDictionary(r => r.LayoutIndex)
-                    : new Dictionary<int, CamineRaViewRecord>();
+                    : new Dictionary<int, CardLayoutViewRecord>();
 
                 Clear();
 
@@ -105,7 +105,7 @@ namespace Main.Card.LayoutManagement
                 {
                     if (!existsRecord.TryGetValue(data.LayoutIndex, out var record))
                     {
-                        record = new CamineRaViewRecord(tableId, data.LayoutIndex, _isChangedFunc);
+                        record = new CardLayoutViewRecord(tableId, data.LayoutIndex, _isChangedFunc);
                     }
 
                     record.Update(data);

@@ -3,7 +3,7 @@ namespace Main.Card.LayoutManagement
     /// <summary>
     /// Name and Memo are shown in the layout list.
     /// </summary>
-    public class CamineRaHeader
+    public class CardLayoutHeader
     {
         public int LayoutIndex { get; set; }
 

@@ -9,7 +9,7 @@ namespace Main.Card.LayoutManagement
 {
     /// <summary>伝票 画面関連 （Layout の共有）</summary>
     /// <remarks>画面の位置関係をJson化して保存等する参照Model的なもの</remarks>
-    public class CamineRaSharedContent : ICamineRaContent
+    public class CardLayoutSharedContent : ICardLayoutContent
     {
         #region LayoutContent
 
@@ -51,24 +51,24 @@ namespace Main.Card.LayoutManagement
         #region Merge 処理
 
         /// <summary>
-        /// CamineRaContent から ShareContent を伝票レイアウトを作成する
+        /// CardLayoutContent から ShareContent を伝票レイアウトを作成する
         /// </summary>
-        /// <param name="content">CamineRaContent 伝票レイアウト</param>
+        /// <param name="content">CardLayoutContent 伝票レイアウト</param>
         /// <param name="alignContent">CardPanesAlignContent</param>
         /// <returns>伝票レイアウトと共に保存するモデル</returns>
-        public static CamineRaSharedContent GetContent(CamineRaContent content, CardPanesAlignContent alignContent)
+        public static CardLayoutSharedContent GetContent(CardLayoutContent content, CardPanesAlignContent alignContent)
         {
-            CamineRaSharedContent result =
-                JsonUtility.Deserialize<CamineRaSharedContent>(JsonUtility.Serialize(content, false, null), false);
+            CardLayoutSharedContent result =
+                JsonUtility.Deserialize<CardLayoutSharedContent>(JsonUtility.Serialize(content, false, null), false);
             result.PanesAlign = alignContent;
             return result;
         }
 
         /// <summary>Merge対象の最新のレイアウト情報</summary>
-        /// <param name="layoutContent">読み込み元のICamineRaContent</param>
+        /// <param name="layoutContent">読み込み元のICardLayoutContent</param>
         /// <returns>情報を追加した自身</returns>
-        /// <remarks>_windowがCamineRaContent読込で記憶されていないため参照先から値をとってくる</remarks>
-        public CamineRaSharedContent Merge(ICamineRaContent layoutContent)
+        /// <remarks>_windowがCardLayoutContent読込で記憶されていないため参照先から値をとってくる</remarks>
+        public CardLayoutSharedContent Merge(ICardLayoutContent layoutContent)
         {
             // A clone is taken so that zeroing the size does not alter the caller's kept window
             // layout. With no source window, _window becomes null.
