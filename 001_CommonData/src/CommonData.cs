@@ -80,7 +80,7 @@ public static class NamesDef
 
 	public const string ConditionalFormattingShareSettingName = "conditional-format.setting";
 
-	public const string CamineRaShareSettingName = "card-layout.setting";
+	public const string CardLayoutShareSettingName = "card-layout.setting";
 
 	public const string DataGridFieldWidthSettingName = "field-width.setting";
 

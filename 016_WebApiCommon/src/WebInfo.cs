@@ -69,9 +69,9 @@ namespace WebApiCommon
         public const string PermissionsUrl = "https://www.brirarel.example/_permissions/";
         public const string ConditionalFormattingUrl = "https://www.brirarel.example/_conditional_formatting/";
         public const string RecordSortUrl = "https://www.brirarel.example/_record_sort/";
-        public const string CamineRaUrl = "https://www.brirarel.example/_card_layout/";
-        public const string CamineRaEditUrl = "https://www.brirarel.example/_card_layout_edit/";
-        public const string CamineRaItemUrl = "https://www.brirarel.example/_card_layout_item/";
+        public const string CardLayoutUrl = "https://www.brirarel.example/_card_layout/";
+        public const string CardLayoutEditUrl = "https://www.brirarel.example/_card_layout_edit/";
+        public const string CardLayoutItemUrl = "https://www.brirarel.example/_card_layout_item/";
         public const string Win10FontUrl = "https://www.brirarel.example/_win10font/";
         public const string XctiUsageUrl = "https://www.brirarel.example/_xcti_usage/";
 

@@ -408,10 +408,10 @@ namespace DataStructure.Permissions
 		#region カードレイアウト機能
 		
 		/// <summary>カードレイアウトの実行が可能か</summary>
-		public bool CanUseCamineRaFunction(CardLayoutFunctionType functionType, TableId tableId, int layoutIndex)
+		public bool CanUseCardLayoutFunction(CardLayoutFunctionType functionType, TableId tableId, int layoutIndex)
 		{
 			var functionsDef = Content?.Functions;
-			long contentKey = GetCamineRaContentKey(tableId, layoutIndex);
+			long contentKey = GetCardLayoutContentKey(tableId, layoutIndex);
 			var functions = Content?.CamineRaFunctions?.Get(contentKey);
 			switch (functionType)
 			{
@@ -430,7 +430,7 @@ namespace DataStructure.Permissions
 		}
 
 		/// <summary>カードレイアウトの権限リストのキー</summary>
-		public static long GetCamineRaContentKey(TableId tableId, int layoutIndex)
+		public static long GetCardLayoutContentKey(TableId tableId, int layoutIndex)
 		{
 			// Puts the layout index in the upper 32 bits and the table id in the lower bits.
 			// Example: table 5 with layout 2 gives 2·2³² + 5 = 8589934597. A negative table id

@@ -21,7 +21,7 @@ namespace Main.Card
             return instance;
         }
 
-        public CardLayoutContent GetCamineRaContent(int layoutIndex)
+        public CardLayoutContent GetCardLayoutContent(int layoutIndex)
         {
             // Out-of-range or negative indexes and a null array return null instead of throwing.
             return
@@ -30,7 +30,7 @@ namespace Main.Card
                 : Contents[layoutIndex];
         }
 
-        public void SetCamineRaContent(int layoutIndex, CardLayoutContent content)
+        public void SetCardLayoutContent(int layoutIndex, CardLayoutContent content)
         {
             // The array grows to exactly layoutIndex + 1, keeping existing entries; gaps stay
             // null. A negative index throws.

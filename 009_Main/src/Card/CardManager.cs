@@ -246,7 +246,7 @@ namespace Main.Card
 				card.WindowState = WindowState.Normal;
 
 			if(!card.IsLayoutEditing)
-				_layoutKeeper.SetCamineRaContent(card.TableId, card.GetLayoutContent(), card.LayoutIndex);    // カードを閉じる時、位置を保存する
+				_layoutKeeper.SetCardLayoutContent(card.TableId, card.GetLayoutContent(), card.LayoutIndex);    // カードを閉じる時、位置を保存する
 		}
 
 		private void Closed(object? sender, EventArgs e)

@@ -91,7 +91,7 @@ namespace Main.Card
 
       private readonly CardItemManager _cardItemManager;
 
-      private readonly CardLayoutController _camineRaController;
+      private readonly CardLayoutController _cardLayoutController;
 
       private readonly CardZoomHelper _zoomHelper;
 
@@ -205,10 +205,10 @@ namespace Main.Card
       {
          InitializeComponent();
 
-         var rootRecomineRaProperty = param?.RootRecomineRaProperty;
+         var rootRecordLayoutProperty = param?.RootRecordLayoutProperty;
          var layoutContent = param?.LayoutContent;
 
-         InitializeSize(table, rootRecomineRaProperty, false);
+         InitializeSize(table, rootRecordLayoutProperty, false);
 
          _uiGlobal = uiGlobal;
          _layoutEditingBundle = layoutEditingBundle;
@@ -216,12 +216,12 @@ namespace Main.Card
          _recordId = recordId;
 
          _layoutHeader = param?.Header;
-         _rootDetailContent = rootRecomineRaProperty?.Detail;
+         _rootDetailContent = rootRecordLayoutProperty?.Detail;
          _layoutContent = layoutContent;
          _initialContentRecord = initialContentRecord;
 
-         var dbDefault = rootRecomineRaProperty?.DbDefault;
-         var commonProperty = rootRecomineRaProperty?.CardCommon;
+         var dbDefault = rootRecordLayoutProperty?.DbDefault;
+         var commonProperty = rootRecordLayoutProperty?.CardCommon;
          var layouter = layoutContent?.Layouter;
          _cardItemManager = new CardItemManager(uiGlobal, table, RootScrollViewer, RootRecordGrid, _cellChangedBlock, dbDefault, commonProperty, layouter);
 
@@ -229,7 +229,7 @@ namespace Main.Card
 
          var cardRootRecordZoom = LayoutKeeper.CardRootRecordZoom.GetZoom(TableId);
          var viewArg = new CardLayoutViewArg(cardRootRecordZoom, true);
-         _camineRaController = new CardLayoutController(this, DockManager, RootScrollViewer, RootRecordGrid, _cardItemManager.Layouter, _zoomHelper, viewArg);
+         _cardLayoutController = new CardLayoutController(this, DockManager, RootScrollViewer, RootRecordGrid, _cardItemManager.Layouter, _zoomHelper, viewArg);
 
          SetBehaviorSetting(param?.BehaviorSetting, true);
 
@@ -346,7 +346,7 @@ namespace Main.Card
 
          LayoutKeeper.SetWindowLayoutContent(this, layoutContent.Window, setLocation);
 
-         _camineRaController.SetRootScrollViewerSize(layoutContent.SavedRootSize);
+         _cardLayoutController.SetRootScrollViewerSize(layoutContent.SavedRootSize);
 
          _zoomHelper.SetZoom(layoutContent.SavedZoom);
 
@@ -361,7 +361,7 @@ namespace Main.Card
             ContentManger.DeserializePanesLayout(layoutContent.PanesLayout, DockManager, null);
          }
 
-         _camineRaController.SetCardItemsLayoutContent(layoutContent.ItemsLayout);
+         _cardLayoutController.SetCardItemsLayoutContent(layoutContent.ItemsLayout);
       }
 
       private async void WindowLoaded(object sender, RoutedEventArgs e)
@@ -390,17 +390,17 @@ namespace Main.Card
          }));
       }
 
-      private void InitializeSize(ITable table, CardRootRecordProperty rootRecomineRaProperty, bool enforced = false)
+      private void InitializeSize(ITable table, CardRootRecordProperty rootRecordLayoutProperty, bool enforced = false)
       {
-         ResetWidth(table, rootRecomineRaProperty, enforced);
+         ResetWidth(table, rootRecordLayoutProperty, enforced);
 
          Height = 650;
          SubSplitPane.Height = DefaultSubSplitPaneHeight;
       }
 
-      private void ResetWidth(ITable table, CardRootRecordProperty rootRecomineRaProperty, bool canSmall = false)
+      private void ResetWidth(ITable table, CardRootRecordProperty rootRecordLayoutProperty, bool canSmall = false)
       {
-         var initialWidth = CardItemLayouter.GetInitialWidth(table, rootRecomineRaProperty);
+         var initialWidth = CardItemLayouter.GetInitialWidth(table, rootRecordLayoutProperty);
          // The width only grows unless canSmall is true. Example: at 800 px with an initial width
          // of 700, the width stays 800. Before any width is set, Width is NaN, the comparison is
          // false, and the initial width is applied.
@@ -414,7 +414,7 @@ namespace Main.Card
       {
          // Not done while the bottom pane is shown, because that pane takes its own share of the
          // height.
-         if (!IsLoaded || SubSplitPane.Visibility == Visibility.Visible || !_camineRaController.AllowWindowHeightAutoAdjust())
+         if (!IsLoaded || SubSplitPane.Visibility == Visibility.Visible || !_cardLayoutController.AllowWindowHeightAutoAdjust())
             return;
 
          var rootHeight = RootScrollViewer.ActualHeight;
@@ -650,14 +650,14 @@ namespace Main.Card
 
       internal IDisposable ResizeGuard()
       {
-         return _camineRaController.ResizeGuard();
+         return _cardLayoutController.ResizeGuard();
       }
 
       internal void SetBehaviorSetting(CardBehaviorSetting setting, bool updateLayout = true)
       {
          // A null setting is replaced by a default setting.
          _behaviorSetting = setting ?? new CardBehaviorSetting(null);
-         _camineRaController.SetBehaviorSetting(_behaviorSetting, updateLayout);
+         _cardLayoutController.SetBehaviorSetting(_behaviorSetting, updateLayout);
       }
 
       private void UpdateSchema(bool isInitializing)
@@ -687,7 +687,7 @@ namespace Main.Card
 
          // On initialization the card starts from the stored item layout. Later schema updates
          // carry over the layout currently shown.
-         var itemsLayoutContent = isInitializing ? null : _camineRaController.GetCardItemsLayoutContent();
+         var itemsLayoutContent = isInitializing ? null : _cardLayoutController.GetCardItemsLayoutContent();
 
          _cardItemManager.UpdateViewTable(viewTable, _rootDetailContent, itemsLayoutContent);
 
@@ -1531,7 +1531,7 @@ namespace Main.Card
 
          using (_cardItemManager.SwitchingRootRecordContent())
          {
-            var content = window.RootRecomineRaContent;
+            var content = window.RootRecordLayoutContent;
             _cardItemManager.UpdateProperty(content.DbDefault, content.CardCommon);
 
             _rootDetailContent = content.Detail;
@@ -1548,7 +1548,7 @@ namespace Main.Card
          if (!e.HeightChanged)
             return;
 
-         _camineRaController.RequestWindowHeightAutoAdjust();
+         _cardLayoutController.RequestWindowHeightAutoAdjust();
       }
 
       private void FooterGridSizeChanged(object sender, SizeChangedEventArgs e)
@@ -1566,7 +1566,7 @@ namespace Main.Card
          var current = e.NewSize.Width < 380;
          if (before != current)
          {
-            _camineRaController.RequestWindowHeightAutoAdjust();
+            _cardLayoutController.RequestWindowHeightAutoAdjust();
          }
 
          if (current)
@@ -2292,7 +2292,7 @@ namespace Main.Card
 
          _linkRefRecordsPaneDic.Clear();
 
-         _camineRaController.Close();
+         _cardLayoutController.Close();
       }
 
       #region コミット中処理防止
@@ -2379,7 +2379,7 @@ namespace Main.Card
                LayoutVersion = CardPropertyLayoutManager.GetLayoutVersion(_layoutContent),
                Window = LayoutKeeper.GetWindowLayoutContent(this),
                PanesLayout = ContentManger.SerializePanesLayout(DockManager),
-               ItemsLayout = _camineRaController.GetCardItemsLayoutContent(),
+               ItemsLayout = _cardLayoutController.GetCardItemsLayoutContent(),
                ChildTableLayout = GetChildTableLayoutContent(),
                RefTableLayout = GetRefTableLayoutContent(),
                SavedZoom = _zoomHelper.GetZoom(),
@@ -2750,7 +2750,7 @@ namespace Main.Card
 
       private void ManageLayout()
       {
-         MainWindow.Menu.OpenCamineRaManagementWindow();
+         MainWindow.Menu.OpenCardLayoutManagementWindow();
       }
 
       /* 下はデバッグ用メニューです */
@@ -2812,7 +2812,7 @@ namespace Main.Card
       internal void ApplyZoom(int zoom)
       {
          var viewArg = new CardLayoutViewArg(zoom, true);
-         _camineRaController.UpdateLayout(viewArg);
+         _cardLayoutController.UpdateLayout(viewArg);
       }
 
       /// <summary>
@@ -2820,10 +2820,10 @@ namespace Main.Card
       /// </summary>
       internal void AdjustWindowSize(Size rootScrollViewerSize)
       {
-         _camineRaController.SetRootScrollViewerSize(rootScrollViewerSize);
+         _cardLayoutController.SetRootScrollViewerSize(rootScrollViewerSize);
 
          var viewArg = new CardLayoutViewArg(null, true);
-         _camineRaController.UpdateLayout(viewArg);
+         _cardLayoutController.UpdateLayout(viewArg);
 
          _layoutEditingBundle?.UpdateExplanationPaneLocation();
       }

@@ -157,7 +157,7 @@ namespace Main.Data
                 MenuLeaf("テーブル定義...", () => Main.TableManager.OpenFieldDefinition(_mainWindow.GetActiveTable().Id), () => _mainWindow.GetActiveTable() != null),
                 MenuLeaf("条件付き書式...", () => Main.ConditionalFormattingManager.OpenConditionalFormattingWindow(_uiGlobal, _mainWindow.GetActiveTable(), _mainWindow), () => _mainWindow.GetActiveTable() != null),
                 MenuLeaf("値リスト...", () => Main.ValueListWindowManager.OpenManager(), () => HasDb),
-                MenuLeaf("カードレイアウト管理...", OpenCamineRaManagementWindow, () => HasDb));
+                MenuLeaf("カードレイアウト管理...", OpenCardLayoutManagementWindow, () => HasDb));
         }
 
         private MenuItem CreateToolMenu()
@@ -252,7 +252,7 @@ namespace Main.Data
             UpdateMainMenu();
         }
 
-        public void OpenCamineRaManagementWindow()
+        public void OpenCardLayoutManagementWindow()
         {
             var content = Main.CardManagerReal.PropertyLayoutManager.GetContent();
             new CardLayoutManagementWindow(_uiGlobal, content)

@@ -366,7 +366,7 @@ namespace Main.DbHistory
 			// The total number of layouts is counted across all tables before the loop, because
 			// the header needs it. This calls GetCardPropertyLayoutDataArray twice for each table.
 			int num = sortedTables.Sum((ITable t) => manager.GetCardPropertyLayoutDataArray(t.Id).Length);
-			IDisposable camineRaRoot = Layer("カードレイアウト", num + " レイアウト");
+			IDisposable cardLayoutRoot = Layer("カードレイアウト", num + " レイアウト");
 			try
 			{
 				ITable[] array = sortedTables;
@@ -455,9 +455,9 @@ namespace Main.DbHistory
 			}
 			finally
 			{
-				if (camineRaRoot != null)
+				if (cardLayoutRoot != null)
 				{
-					camineRaRoot.Dispose();
+					cardLayoutRoot.Dispose();
 				}
 			}
 		}

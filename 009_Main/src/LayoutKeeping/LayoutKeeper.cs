@@ -176,20 +176,20 @@ namespace Main.LayoutKeeping
         /// <summary>
         /// The card layout this PC last used for the table at the layout index, or null.
         /// </summary>
-        public CardLayoutContent GetCamineRaContent(TableId tableId, int layoutIndex)
+        public CardLayoutContent GetCardLayoutContent(TableId tableId, int layoutIndex)
         {
             return _content.CardLayouts.TryGetValue(tableId.Value, out var contents)
-                ? contents.GetCamineRaContent(layoutIndex)
+                ? contents.GetCardLayoutContent(layoutIndex)
                 : null;
         }
 
-        public void SetCamineRaContent(TableId tableId, CardLayoutContent content, int layoutIndex)
+        public void SetCardLayoutContent(TableId tableId, CardLayoutContent content, int layoutIndex)
         {
             if (!_content.CardLayouts.TryGetValue(tableId.Value, out var contents))
             {
                 _content.CardLayouts[tableId.Value] = contents = new CardIndexedLayoutContents();
             }
-            contents.SetCamineRaContent(layoutIndex, content);
+            contents.SetCardLayoutContent(layoutIndex, content);
         }
 
         public int? GetCardLastLayoutIndex(TableId tableId)

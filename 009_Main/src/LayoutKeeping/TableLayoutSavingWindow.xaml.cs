@@ -108,7 +108,7 @@ namespace Main.LayoutKeeping
 
         private void StandardOn(bool on)
         {
-            StandamineRaRadioButton.IsChecked = on;
+            StandardLayoutRadioButton.IsChecked = on;
             NamedLayoutRadioButton.IsChecked = !on;
         }
 
@@ -126,7 +126,7 @@ namespace Main.LayoutKeeping
         private void Setup(TableLayoutContent.TableContent content)
         {
             var baseLayout = content.BaseLayout;
-            StandamineRaRadioButton.IsChecked = true;
+            StandardLayoutRadioButton.IsChecked = true;
             StandardRelativeDateCheckBox.IsChecked = baseLayout?.Filter?.IsRelativeDate == true;
             StandardFieldOrderCheckBox.IsChecked = baseLayout?.FieldLayout?.HasFieldOrder == true;
             if (baseLayout != null)

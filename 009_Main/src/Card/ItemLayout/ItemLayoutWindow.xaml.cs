@@ -45,7 +45,7 @@ namespace Main.Card.ItemLayout
 		private readonly RecordId _recordId;
 
 		private readonly CardItemManager _cardItemManager;
-		private readonly CardLayoutController _camineRaController;
+		private readonly CardLayoutController _cardLayoutController;
 		private readonly CardZoomHelper _zoomHelper;
 		private readonly GridHeaderManager _gridHeaderManager;
 		private readonly ActiveBorderSet _activeBorderSet;
@@ -91,9 +91,9 @@ namespace Main.Card.ItemLayout
 		internal bool IsLayouting => Layouter.IsLayouting;
 		internal ActiveBorderSet ActiveBorderSet => _activeBorderSet;
 
-		internal CardRootRecordContent RootRecomineRaContent { get; private set; }
+		internal CardRootRecordContent RootRecordLayoutContent { get; private set; }
 
-		public ItemLayoutWindow(UiGlobal uiGlobal, ITable table, RecordId recordId, Size mainSize, int zoom, CardRootRecordContent rootRecomineRaContent, CardItemLayouterContent layouterContent)
+		public ItemLayoutWindow(UiGlobal uiGlobal, ITable table, RecordId recordId, Size mainSize, int zoom, CardRootRecordContent rootRecordLayoutContent, CardItemLayouterContent layouterContent)
 		{
 			this.InitializeComponent();
 
@@ -103,15 +103,15 @@ namespace Main.Card.ItemLayout
 			this._table = table;
 			this._recordId = recordId;
 
-			this.RootRecomineRaContent = rootRecomineRaContent;
+			this.RootRecordLayoutContent = rootRecordLayoutContent;
 
 			this.MainGrid.Background = Card.LayoutManagement.CardLayoutEditingBundle.BackgroundBrush;
 
 			this.UsageHelpLink.SetAction(() => _uiGlobal.JumpWebPage("https://www.help.example/_card_layout_item/"));
 
-			var dbDefaultProperty = new DbDefaultProperty(rootRecomineRaContent?.DbDefault);
+			var dbDefaultProperty = new DbDefaultProperty(rootRecordLayoutContent?.DbDefault);
 
-			var cardCommonProperty = new CardCommonProperty(rootRecomineRaContent?.CardCommon);
+			var cardCommonProperty = new CardCommonProperty(rootRecordLayoutContent?.CardCommon);
 
 			_cardItemManager = new CardItemManager(uiGlobal, table, RootScrollViewer, RootRecordGrid, _cellChangedBlock, dbDefaultProperty, cardCommonProperty, layouterContent)
 			{
@@ -121,7 +121,7 @@ namespace Main.Card.ItemLayout
 			_zoomHelper = new CardZoomHelper(RootRecordGrid, _cardItemManager, OperationCanvas, LeftHeaderCanvas, TopHeaderCanvas, BackgroundCanvas);
 
 			var viewArg = new CardLayoutViewArg(zoom, editMode: true);
-			_camineRaController = new CardLayoutController(this, dockManager, RootScrollViewer, RootRecordGrid, _cardItemManager.Layouter, _zoomHelper, viewArg)
+			_cardLayoutController = new CardLayoutController(this, dockManager, RootScrollViewer, RootRecordGrid, _cardItemManager.Layouter, _zoomHelper, viewArg)
 			{
 				AllowWindowSizeAutoAdjust = false,
 			};
@@ -150,7 +150,7 @@ namespace Main.Card.ItemLayout
 
 			_defaultViewNode = CardViewNode.CreateItemDefault(this._cardItemManager);
 
-			_cardViewList = InitializeUi(rootRecomineRaContent?.Detail);
+			_cardViewList = InitializeUi(rootRecordLayoutContent?.Detail);
 			_rootViewNode = _cardViewList.First();
 
 			// Sub panes cannot be closed, pinned or moved; closing only hides them.
@@ -263,7 +263,7 @@ namespace Main.Card.ItemLayout
 				}
 			}
 
-			_camineRaController.SetRootScrollViewerSize(viewSize);
+			_cardLayoutController.SetRootScrollViewerSize(viewSize);
 		}
 
 		private CardViewList InitializeUi(CardRootRecordDetailContent rootRecordDetailContent)
@@ -1783,13 +1783,13 @@ namespace Main.Card.ItemLayout
 
 		/// <summary>
 		/// Consistency messages are shown before the content is captured. Cancel leaves
-		/// RootRecomineRaContent as it was passed in.
+		/// RootRecordLayoutContent as it was passed in.
 		/// </summary>
 		private void OkButtonClick(object sender, RoutedEventArgs e)
 		{
 			PropertyConsistent();
 
-			this.RootRecomineRaContent = this._cardItemManager.GetContent();
+			this.RootRecordLayoutContent = this._cardItemManager.GetContent();
 
 			this.DialogResult = true;
 			Close();
@@ -1797,7 +1797,7 @@ namespace Main.Card.ItemLayout
 
 		private void WindowClosed(object sender, EventArgs e)
 		{
-			_camineRaController.Close();
+			_cardLayoutController.Close();
 		}
 
 		#endregion

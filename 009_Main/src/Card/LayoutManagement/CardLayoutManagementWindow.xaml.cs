@@ -528,7 +528,7 @@ namespace Main.Card.LayoutManagement
 				return;
 			}
 
-			if (!CanEditCamineRa(viewRecord, "レイアウト編集"))
+			if (!CanEditCardLayout(viewRecord, "レイアウト編集"))
 			{
 				return;
 			}
@@ -546,9 +546,9 @@ namespace Main.Card.LayoutManagement
 			viewRecord.Refresh();
 		}
 
-		private bool CanEditCamineRa(CardLayoutViewRecord viewRecord, string caption)
+		private bool CanEditCardLayout(CardLayoutViewRecord viewRecord, string caption)
 		{
-			var canEdit = DbPermissions.CanUseCamineRaFunction(CardLayoutFunctionType.Edit, viewRecord.TableId, viewRecord.LayoutIndex);
+			var canEdit = DbPermissions.CanUseCardLayoutFunction(CardLayoutFunctionType.Edit, viewRecord.TableId, viewRecord.LayoutIndex);
 			if (!canEdit)
 			{
 				_uiGlobal.ShowNotPermittedMessage(caption);
@@ -601,7 +601,7 @@ namespace Main.Card.LayoutManagement
 				return;
 			}
 
-			if (!CanEditCamineRa(viewRecord, "レイアウト削除"))
+			if (!CanEditCardLayout(viewRecord, "レイアウト削除"))
 			{
 				return;
 			}
@@ -629,7 +629,7 @@ namespace Main.Card.LayoutManagement
 				return;
 			}
 
-			if (!CanEditCamineRa(viewRecord, "名前変更"))
+			if (!CanEditCardLayout(viewRecord, "名前変更"))
 			{
 				return;
 			}
@@ -731,7 +731,7 @@ namespace Main.Card.LayoutManagement
 			// Passes both new and initial content so the main manager can compare against what
 			// this dialog started from; the window closes whether or not an error message comes
 			// back, so a failed commit means starting over.
-			var errorMessage = await MainPropertyLayoutManager.CommitCamineRaSet(newContent, _initialContent);
+			var errorMessage = await MainPropertyLayoutManager.CommitCardLayoutSet(newContent, _initialContent);
 			if (errorMessage != null)
 			{
 				ShowMessage(errorMessage);

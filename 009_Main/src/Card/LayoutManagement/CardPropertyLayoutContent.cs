@@ -1,6 +1,6 @@
 namespace Main.Card.LayoutManagement
 {
-    /// <summary>Content Data for CamineRa</summary>
+    /// <summary>Content Data for CardLayout</summary>
     public class CardPropertyLayoutContent
     {
         /// <summary>名前</summary>

@@ -286,7 +286,7 @@ namespace Main.Card.LayoutManagement
         {
             // The permission check is per table and per layout index, so an index can exist yet
             // stay hidden from this user.
-            return DbPermissions.CanUseCamineRaFunction(CardLayoutFunctionType.Display, tableId, layoutIndex);
+            return DbPermissions.CanUseCardLayoutFunction(CardLayoutFunctionType.Display, tableId, layoutIndex);
         }
         
 
@@ -380,7 +380,7 @@ namespace Main.Card.LayoutManagement
             List<CardPropertyLayoutTableContent> tables =
                 _tableDataDic.Values.Select(GetTableContent).ToList();
             // Sorts tables by numeric id so that the serialized content is stable.
-            // CommitCamineRaSet compares serialized content, and a dictionary's enumeration
+            // CommitCardLayoutSet compares serialized content, and a dictionary's enumeration
             // order would otherwise make equal data compare unequal.
             tables.Sort((a, b) => a.Table - b.Table);
             return new CardPropertyLayoutSetContent
@@ -512,7 +512,7 @@ namespace Main.Card.LayoutManagement
             };
             // When initLayout is set, the locally kept window state is ignored, so the shared
             // layout is used even if a newer local one exists.
-            ICardLayoutContent layoutContent = initLayout ? null : _layoutKeeper?.GetCamineRaContent(tableId, layoutIndex);
+            ICardLayoutContent layoutContent = initLayout ? null : _layoutKeeper?.GetCardLayoutContent(tableId, layoutIndex);
             CardLayoutHeader header = new CardLayoutHeader();
             bool layoutVersionUpgraded = false;
             CardBehaviorSetting behaviorSetting = null;
@@ -553,7 +553,7 @@ namespace Main.Card.LayoutManagement
             {
                 Header = header,
                 LayoutVersionUpgraded = layoutVersionUpgraded,
-                RootRecomineRaProperty = rootProperty,
+                RootRecordLayoutProperty = rootProperty,
                 LayoutContent = layoutContent,
                 BehaviorSetting = behaviorSetting,
             };
@@ -569,13 +569,13 @@ namespace Main.Card.LayoutManagement
             // Every add or update also replaces the database-wide default property with the one
             // sent by the editor.
             _defaultProperty = new DbDefaultProperty(content.DbDefault);
-            CardPropertyLayoutContent camineRa = content.CardPropertyLayout;
+            CardPropertyLayoutContent cardLayout = content.CardPropertyLayout;
             // New layouts start at version 1, so any kept local layout at version 0
             // (InitialVersion) is treated as older and replaced on next open.
-            camineRa.Layout.LayoutVersion = FirstVersion;
+            cardLayout.Layout.LayoutVersion = FirstVersion;
 
             TableData tableData = GetTableData(tableId, true);
-            int layoutIndex = AddLayoutContent(tableData, camineRa);
+            int layoutIndex = AddLayoutContent(tableData, cardLayout);
             // The assigned index is returned to the caller through the content object.
             content.LayoutIndex = layoutIndex;
         }
@@ -604,15 +604,15 @@ namespace Main.Card.LayoutManagement
         public CardPropertyLayoutData UpdateCardPropertyLayout(TableId tableId, CardPropertyLayoutSharedContent content)
         {
             _defaultProperty = new DbDefaultProperty(content.DbDefault);
-            CardPropertyLayoutContent camineRa = content.CardPropertyLayout;
+            CardPropertyLayoutContent cardLayout = content.CardPropertyLayout;
             // Bumping the version makes users' locally kept layouts older than the shared one, so
             // GetCardPropertyLayoutParam re-applies it on next open. The content object passed in
             // is modified.
-            camineRa.Layout.LayoutVersion++;
+            cardLayout.Layout.LayoutVersion++;
 
             TableData tableData = GetTableData(tableId, true);
             int layoutIndex = content.LayoutIndex;
-            CardPropertyLayoutData card = new CardPropertyLayoutData(layoutIndex, camineRa);
+            CardPropertyLayoutData card = new CardPropertyLayoutData(layoutIndex, cardLayout);
             // Unlike the other methods, the index is not range-checked: it must be an existing
             // slot above 0, or the assignment throws or overwrites the placeholder.
             tableData.Cards[layoutIndex] = card;
@@ -713,7 +713,7 @@ namespace Main.Card.LayoutManagement
         /// <param name="content">伝票レイアウトの設定値</param>
         /// <param name="prevContent">前の整場の内容</param>
         /// <returns>エラーメッセージ。成功時は null</returns>
-        public async Task<string> CommitCamineRaSet(
+        public async Task<string> CommitCardLayoutSet(
             CardPropertyLayoutSetContent content, CardPropertyLayoutSetContent prevContent)
         {
             // Only the instance owned by MainContainer may commit, because the conflict check

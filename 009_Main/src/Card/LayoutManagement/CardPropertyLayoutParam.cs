@@ -7,7 +7,7 @@ namespace Main.Card.LayoutManagement
     {
         internal CardLayoutHeader Header { get; set; }
         internal bool LayoutVersionUpgraded { get; set; }
-        internal Item.CardRootRecordProperty RootRecomineRaProperty { get; set; }
+        internal Item.CardRootRecordProperty RootRecordLayoutProperty { get; set; }
         internal ICardLayoutContent LayoutContent { get; set; }
         internal CardBehaviorSetting BehaviorSetting { get; set; }
 
@@ -19,7 +19,7 @@ namespace Main.Card.LayoutManagement
         public static bool Compare(CardPropertyLayoutParam a, CardPropertyLayoutParam b)
         {
             if(!JsonUtility.SerializingCompare(a.Header, b.Header)) return false;
-            if (!Item.CardRootRecordProperty.Compare(a.RootRecomineRaProperty, b.RootRecomineRaProperty)) return false;
+            if (!Item.CardRootRecordProperty.Compare(a.RootRecordLayoutProperty, b.RootRecordLayoutProperty)) return false;
             if(!JsonUtility.SerializingCompare(a.LayoutContent, b.LayoutContent)) return false;
             // BehaviorSetting may be null on either side; two nulls compare as equal only if
             // SerializingCompare treats them that way.

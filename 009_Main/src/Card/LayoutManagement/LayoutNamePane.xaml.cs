@@ -104,7 +104,7 @@ namespace Main.Card.LayoutManagement {
 		}
 
 		private bool CanDisplayLayout(TableId tableId, int layoutIndex) {
-			return DbPermissions.CanUseCamineRaFunction(CardLayoutFunctionType.Display, tableId, layoutIndex);
+			return DbPermissions.CanUseCardLayoutFunction(CardLayoutFunctionType.Display, tableId, layoutIndex);
 		}
 
 		private void SwitchLayout(int layoutIndex) {
@@ -123,7 +123,7 @@ namespace Main.Card.LayoutManagement {
 		}
 
 		private async Task EditLayout(int layoutIndex) {
-			if (!DbPermissions.CanUseCamineRaFunction(CardLayoutFunctionType.Edit, TableId, layoutIndex)) {
+			if (!DbPermissions.CanUseCardLayoutFunction(CardLayoutFunctionType.Edit, TableId, layoutIndex)) {
 				_uiGlobal.ShowNotPermittedMessage("レイアウト編集");
 				return;
 			}
@@ -210,7 +210,7 @@ namespace Main.Card.LayoutManagement {
 			}
 			// The commit receives the base content as well as the new content; a non-null result
 			// is a message for the user.
-			var msg = await _propertyLayoutManager.CommitCamineRaSet(localContent, baseContent);
+			var msg = await _propertyLayoutManager.CommitCardLayoutSet(localContent, baseContent);
 			if (msg != null) {
 				_uiGlobal.ShowMessage(msg, caption);
 			}

@@ -184,7 +184,7 @@ class DbPermissionsContentRecordGetter {
 				// combines a table id with a layout index and only matching keys produce rows.
 				foreach (var table in _db.GetTablesBySort((DbPermissionsHolder?)null)) {
 					foreach (var layoutData in _mainContainer.CardManagerReal.PropertyLayoutManager.GetCardPropertyLayoutDataArray(table.Id)) {
-						var key = DbPermissionsHolder.GetCamineRaContentKey(table.Id, layoutData.LayoutIndex);
+						var key = DbPermissionsHolder.GetCardLayoutContentKey(table.Id, layoutData.LayoutIndex);
 						if (dbContent.CamineRaFunctions.TryGetValue(key, out var pContent)) {
 							var name = $"「{layoutData.Name}({table.Name})」カードレイアウト";
 							var changeArray = new bool?[] { pContent.CamineRaEdit, pContent.CamineRaDisplay };

@@ -65,7 +65,7 @@ namespace Main.DbShare.Permissions
 			SetCheckBoxValue( ImportCheckBox, detail => detail?.Functions?.Import, ( detail, val ) => detail.GetFunctions().Import = val ) ;
 			SetCheckBoxValue( ExportCheckBox, detail => detail?.Functions?.Export, ( detail, val ) => detail.GetFunctions().Export = val ) ;
 			SetCheckBoxValue( PackingCheckBox, detail => detail?.Functions?.Packing, ( detail, val ) => detail.GetFunctions().Packing = val ) ;
-			SetCheckBoxValue( CamineRaEditCheckBox, detail => detail?.Functions?.CamineRaEdit, ( detail, val ) => detail.GetFunctions().CamineRaEdit = val ) ;
+			SetCheckBoxValue( CardLayoutEditCheckBox, detail => detail?.Functions?.CamineRaEdit, ( detail, val ) => detail.GetFunctions().CamineRaEdit = val ) ;
 			SetCheckBoxValue( OutputTemplateAddCheckBox, detail => detail?.Functions?.OutputTemplateAdd, ( detail, val ) => detail.GetFunctions().OutputTemplateAdd = val ) ;
 			SetCheckBoxValue( OutputTemplateUpdateCheckBox, detail => detail?.Functions?.OutputTemplateUpdate, ( detail, val ) => detail.GetFunctions().OutputTemplateUpdate = val ) ;
 			SetCheckBoxValue( OutputRunCheckBox, detail => detail?.Functions?.OutputRun, ( detail, val ) => detail.GetFunctions().OutputRun = val ) ;
@@ -81,7 +81,7 @@ namespace Main.DbShare.Permissions
 			TableDetailButton.Click += ( sender, e ) => OpenDetailWindow( GetTableViewInfo, SetTableContents ) ;
 			ValueListDetailButton.Click += ( sender, e ) => OpenDetailWindow( GetValueListViewInfo, SetValueListContents ) ;
 			TableFunctionDetailButton.Click += ( sender, e ) => OpenDetailWindow( GetTableFunctionsViewInfo, SetTableFunctionContents ) ;
-			CamineRaDetailButton.Click += ( sender, e ) => OpenDetailWindow( GetCamineRaFunctionsViewInfo, SetCamineRaFunctionContents ) ;
+			CardLayoutDetailButton.Click += ( sender, e ) => OpenDetailWindow( GetCardLayoutFunctionsViewInfo, SetCardLayoutFunctionContents ) ;
 			OutputFunctionDetailButton.Click += ( sender, e ) => OpenDetailWindow( GetOutputFunctionsViewInfo, SetOutputFunctionContents ) ;
 		}
 
@@ -570,12 +570,12 @@ namespace Main.DbShare.Permissions
 
 
 
-		private PermissionsViewInfo GetCamineRaFunctionsViewInfo()
+		private PermissionsViewInfo GetCardLayoutFunctionsViewInfo()
 		{
 			var defaultDbFunctions = _defaultDbContent?.Detail?.Functions ;
 			var dbFunctions = DbContent?.Detail?.Functions ;
-			var defaultCamineRaFunctions = _defaultDbContent?.Detail?.CamineRaFunctions ;
-			var camineRaFunctions = DbContent?.Detail?.CamineRaFunctions ;
+			var defaultCardLayoutFunctions = _defaultDbContent?.Detail?.CamineRaFunctions ;
+			var cardLayoutFunctions = DbContent?.Detail?.CamineRaFunctions ;
 
 			bool GetDbFunctionValue( Func<DbFunctionPermissionsContent, bool?> getFunc )
 			{
@@ -595,8 +595,8 @@ namespace Main.DbShare.Permissions
 					{
 						// Card layout entries are keyed by a long built from the table id and the
 						// layout index, so they use LongKey rather than Key.
-						// GetCamineRaFunctionContents reads LongKey back to match.
-						var key = DbPermissionsHolder.GetCamineRaContentKey( table.Id, layoutData.LayoutIndex ) ;
+						// GetCardLayoutFunctionContents reads LongKey back to match.
+						var key = DbPermissionsHolder.GetCardLayoutContentKey( table.Id, layoutData.LayoutIndex ) ;
 						var record = new PermissionsViewRecord
 						{
 							LongKey = key,
@@ -606,14 +606,14 @@ namespace Main.DbShare.Permissions
 								new PermissionsViewCell
 								{
 									Text = "編集",
-									DefaultValue = defaultCamineRaFunctions?.Get( key )?.CamineRaEdit ?? GetDbFunctionValue( c => c?.CamineRaEdit ),
-									Value = camineRaFunctions?.Get( key )?.CamineRaEdit,
+									DefaultValue = defaultCardLayoutFunctions?.Get( key )?.CamineRaEdit ?? GetDbFunctionValue( c => c?.CamineRaEdit ),
+									Value = cardLayoutFunctions?.Get( key )?.CamineRaEdit,
 								},
 								new PermissionsViewCell
 								{
 									Text = "表示",
-									DefaultValue = defaultCamineRaFunctions?.Get( key )?.CamineRaDisplay ?? true,
-									Value = camineRaFunctions?.Get( key )?.CamineRaDisplay,
+									DefaultValue = defaultCardLayoutFunctions?.Get( key )?.CamineRaDisplay ?? true,
+									Value = cardLayoutFunctions?.Get( key )?.CamineRaDisplay,
 								},
 							},
 						} ;
@@ -630,11 +630,11 @@ namespace Main.DbShare.Permissions
 			} ;
 		}
 
-		private void SetCamineRaFunctionContents( PermissionsViewRecord[] viewRecords )
+		private void SetCardLayoutFunctionContents( PermissionsViewRecord[] viewRecords )
 		{
 			using( _db.BeginAccessLock() )
 			{
-				var dictionary = GetCamineRaFunctionContents( viewRecords ) ;
+				var dictionary = GetCardLayoutFunctionContents( viewRecords ) ;
 				if( dictionary == null )
 				{
 					if( DbContent.Detail?.CamineRaFunctions != null )	DbContent.Detail.CamineRaFunctions = null ;
@@ -647,7 +647,7 @@ namespace Main.DbShare.Permissions
 			}
 		}
 
-		private static PermissionsContentDictionary<long, CardLayoutFunctionPermissionsContent> GetCamineRaFunctionContents( PermissionsViewRecord[] viewRecords )
+		private static PermissionsContentDictionary<long, CardLayoutFunctionPermissionsContent> GetCardLayoutFunctionContents( PermissionsViewRecord[] viewRecords )
 		{
 			var dictionary = new PermissionsContentDictionary<long, CardLayoutFunctionPermissionsContent>() ;
 			foreach( var viewRecord in viewRecords )

@@ -237,10 +237,10 @@ namespace Main.Card.Item.Layouter
 
 		public static double GetInitialWidth(
 			[NotNull] ITable table,
-            CardRootRecordProperty rootRecomineRaProperty)
+            CardRootRecordProperty rootRecordLayoutProperty)
 		{
-			double nameColumnWidth = CardRootRecordProperty.GetLabelColumnWidthData(rootRecomineRaProperty).MaxWidth;
-			double valueColumnWidth = CardRootRecordProperty.GetEditorColumnWidthData(rootRecomineRaProperty).Width;
+			double nameColumnWidth = CardRootRecordProperty.GetLabelColumnWidthData(rootRecordLayoutProperty).MaxWidth;
+			double valueColumnWidth = CardRootRecordProperty.GetEditorColumnWidthData(rootRecordLayoutProperty).Width;
 			double onePairWidth = nameColumnWidth + valueColumnWidth;
 			// Two label+editor pairs plus 20 of slack. For example, 100 + 200 per pair gives 620.
 			double baseWidth = onePairWidth * 2 + 20; // 余裕を持たせる
