@@ -741,7 +741,7 @@ namespace Main.Card.LayoutManagement
 			}
 			catch (Exception e)
 			{
-				App.WriteErrorLog("CamineRaManagementWindow error", e);
+				App.WriteErrorLog("CardLayoutManagementWindow error", e);
 			}
 		}
 
