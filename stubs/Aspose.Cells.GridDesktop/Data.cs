@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Cells.GridDesktop (a paid package that is not used), written from its callers in
-// 009_Main: grid cells over Aspose.Cells stand-in cells (values, fonts, styles, sizes).
+// Main: grid cells over Aspose.Cells stand-in cells (values, fonts, styles, sizes).
 using System.Drawing;
 using ClosedXML.Excel;
 using AC = Aspose.Cells;

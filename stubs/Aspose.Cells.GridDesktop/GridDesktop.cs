@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Cells.GridDesktop (a paid package that is not used), written from its callers in
-// 009_Main. The control draws nothing: it holds its sheets in an Aspose.Cells stand-in workbook, keeps
+// Main. The control draws nothing: it holds its sheets in an Aspose.Cells stand-in workbook, keeps
 // focus, selection and zoom, and raises the events its callers listen to.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Cells.GridDesktop (a paid package that is not used), written from its callers in
-// 009_Main: a grid cell style (fill, alignment, wrapping, borders) read from and written to the cell's
+// Main: a grid cell style (fill, alignment, wrapping, borders) read from and written to the cell's
 // ClosedXML style.
 using System;
 using System.Collections.Generic;

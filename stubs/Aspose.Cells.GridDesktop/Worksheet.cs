@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Cells.GridDesktop (a paid package that is not used), written from its callers in
-// 009_Main: a grid sheet over an Aspose.Cells stand-in sheet, with the grid's focus, selection, zoom,
+// Main: a grid sheet over an Aspose.Cells stand-in sheet, with the grid's focus, selection, zoom,
 // merges, read-only cells and a hit test from the row heights and column widths.
 using System;
 using System.Collections;

@@ -1,4 +1,4 @@
-// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in 009_Main.
+// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in Main.
 // Paper sizes carry the Windows paper numbers that .xlsx stores; sizes and margins are held here and the
 // standard ones are handed to ClosedXML's page setup. A custom paper size lives only in memory.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in 009_Main.
+// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in Main.
 // Rendering is not part of the stand-in: "saving as PDF" writes a valid PDF with one blank page, of the
 // sheet's paper size, for each visible sheet; "saving as HTML" writes each visible sheet's used range as a
 // plain table of the cells' displayed text.

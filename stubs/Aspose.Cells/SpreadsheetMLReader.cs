@@ -1,4 +1,4 @@
-// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in 009_Main:
+// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in Main:
 // reads the XML Spreadsheet (SpreadsheetML 2003) that spreadsheets put on the clipboard into a ClosedXML
 // workbook: sheets, cell values, merges, number formats and borders.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in 009_Main.
+// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in Main.
 // A Style is a copy of a cell's ClosedXML style: SetStyle gives the target the whole source style,
 // then the parts the caller changed.
 using System;

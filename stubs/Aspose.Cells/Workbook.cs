@@ -1,4 +1,4 @@
-// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in 009_Main.
+// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in Main.
 // The workbook holds its sheets in a ClosedXML workbook, which reads and writes .xlsx; the clipboard's
 // XML Spreadsheet is read by SpreadsheetMLReader; XPS and PDF "rendering" give blank pages only.
 using System;

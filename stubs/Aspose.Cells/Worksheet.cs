@@ -1,4 +1,4 @@
-// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in 009_Main:
+// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in Main:
 // sheets, cells, values, ranges, merges and comments over a ClosedXML worksheet. Rows and columns are 0-based.
 using System;
 using System.Collections;

@@ -1,4 +1,4 @@
-// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in 009_Main.
+// Stand-in for Aspose.Cells (a paid package that is not used), written from its callers in Main.
 // Rendering is not part of the stand-in: "saving as XPS" writes a valid XPS document with one blank page,
 // of the sheet's paper size, for each visible sheet, so that a preview can open it.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the Independentsoft.Sip library (not available): the small value types of a SIP
-// user agent that 002_Cti uses.
+// user agent that Cti uses.
 using System;
 
 namespace Independentsoft.Sip

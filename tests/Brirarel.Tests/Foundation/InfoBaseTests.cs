@@ -5,14 +5,14 @@ using Xunit;
 
 namespace Brirarel.Tests.Foundation
 {
-    /// <summary>Reads the data files that ship under 009_Main/Contents, as Main's Starter does.</summary>
+    /// <summary>Reads the data files that ship under Main/Contents, as Main's Starter does.</summary>
     public class InfoBaseTests
     {
         private static string GetContentsPath(string name)
         {
             for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
             {
-                var path = Path.Combine(dir.FullName, "009_Main", "Contents", name);
+                var path = Path.Combine(dir.FullName, "Main", "Contents", name);
                 if (File.Exists(path)) return path;
             }
             throw new FileNotFoundException(name);
