@@ -367,7 +367,7 @@ namespace DataStructure.Serialization
 					{
 						var linkTable = db.GetTable(info.LinkTableId);
 
-						info.LinkFieldId = info.LinkFieldId;
+						info.LinkFieldId = FieldId.Get(linkTable, info.LinkFieldId.Value);
 						field.LinkInfo = info;
 					};
 
