@@ -128,9 +128,9 @@ namespace Main.FieldDefinition.AutoInput
 							DataTypeDefines.GetSupportInitialKinds(DataType.DateTime)
 							.Where(kind => kind != ValueKind.None)
 							.Cast<Enum>());
-					// With nothing stored, the list starts on Missing, because Empty is filtered
-					// out of the items.
-					InitComboEditor.SelectedValue = initialValue == null || Equals(initialValue, ValueKind.None) ? ValueKind.None : initialValue;
+					// Date fields keep their initial value as InitialKind; with nothing stored (None)
+					// no item is selected, because None is filtered out of the items.
+					InitComboEditor.SelectedValue = setting.InitialKind;
 					return;
 
 				case DataType.TableLink:
