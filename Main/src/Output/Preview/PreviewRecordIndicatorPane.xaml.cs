@@ -36,6 +36,8 @@ namespace Main.Output.Preview {
 			this.NumberTextBox.IsEnabled = dataCount > 0;
 			var index = dataCount > 0 ? 0 : -1;
 			this.UpdateIndex( index, true );
+			// UpdateIndex returns early when the index is unchanged; the buttons still follow the new count.
+			this.UpdateControls();
 		}
 
 		private static string GetUnitName( MappingType mappingType ) {
