@@ -237,7 +237,7 @@ namespace Main.DbShare.UserControl
                 Contents = AdjustContents(contents)
             };
 
-            var managerContent = new UserLoginManagerContent { Data = JsonUtility.StringSerialize(userLoginDataContents) };
+            var managerContent = new UserLoginManagerContent { Data = JsonUtility.StringSerialize(userLoginDataContents, true) };
             JsonUtility.SaveObject(managerContent, _dataPath, false);
         }
 
