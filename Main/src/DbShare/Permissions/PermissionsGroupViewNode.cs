@@ -86,9 +86,7 @@ public class PermissionsGroupViewNode : AbstractViewModel
         for (PermissionsGroupViewNode permissionsGroupViewNode = baseNode.Parent; permissionsGroupViewNode != null; permissionsGroupViewNode = permissionsGroupViewNode.Parent)
         {
             spacePermissionsContent.Merge(JsonUtility.SerializingClone(permissionsGroupViewNode.SpaceContent));
-            // If the merged db content is still null, the ancestor's own instance is taken without
-            // cloning, so a later merge can change that ancestor's content.
-            dbPermissionsContent = dbPermissionsContent?.Merge(JsonUtility.SerializingClone(permissionsGroupViewNode.DbContent)) ?? permissionsGroupViewNode.DbContent;
+            dbPermissionsContent = dbPermissionsContent?.Merge(JsonUtility.SerializingClone(permissionsGroupViewNode.DbContent)) ?? JsonUtility.SerializingClone(permissionsGroupViewNode.DbContent);
         }
 
         return (space: spacePermissionsContent, db: dbPermissionsContent);
